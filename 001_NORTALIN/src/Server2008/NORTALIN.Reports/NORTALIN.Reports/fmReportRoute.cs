@@ -1,0 +1,21 @@
+using NORTALIN.Web;
+using Excel = Microsoft.Office.Interop.Excel;//Подключили использование Excel
+using EPExcel = OfficeOpenXml.ExcelPackage;
+using WC = System.Web.UI.WebControls;
+using System.Web.UI.WebControls;
+using ExcelOfficeProfile;
+using System.Runtime.Serialization.Json;
+using System.ServiceModel.Web;
+using NORTALIN.Route;
+
+
+namespace NORTALIN.ReportStructure
+{
+    public enum QuickReportActionEnum
+    {
+        Parking = 0,
+        Move = 1,
+        Refueling = 2,
+        Drain = 3
+    }
+}

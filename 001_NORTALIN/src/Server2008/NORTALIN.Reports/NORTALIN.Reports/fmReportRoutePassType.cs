@@ -1,0 +1,21 @@
+using NORTALIN.Web;
+using Excel = Microsoft.Office.Interop.Excel;//Подключили использование Excel
+using EPExcel = OfficeOpenXml.ExcelPackage;
+using WC = System.Web.UI.WebControls;
+using System.Web.UI.WebControls;
+using ExcelOfficeProfile;
+using System.Runtime.Serialization.Json;
+using System.ServiceModel.Web;
+using NORTALIN.Route;
+
+namespace NORTALIN.ReportStructure
+{
+    public enum AdditionalEquipmentActionEnum
+    {
+        ParkingWithIgnition = 1,
+        ParkingWorking = 2,
+        Move = 3,
+        MoveWorking = 4,
+        Parking = 5        
+    }
+}

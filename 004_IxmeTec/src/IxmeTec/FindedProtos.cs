@@ -1,0 +1,8 @@
+namespace IxmeTec
+{
+    public class FindedProtos
+    {
+        public string Proto = "";
+        public string IMEI = "";
+    }
+}
