@@ -23,6 +23,7 @@ namespace   NORTALIN
     public enum fmFunctionDB
     {
         NoFunction = 0,
+        None = NoFunction,
         Max = 1,
         Min = 2,
         Count = 3,

@@ -1,6 +1,5 @@
 using System;
 using System.Data;
-using fmdl2;
 using System.Threading;
 using MySql.Data.MySqlClient;
 

@@ -1,0 +1,32 @@
+using System;
+using System.IO;
+
+namespace NORTALIN.Tests
+{
+    /// <summary>Папка с config.cfg для базы на этой машине (MariaDB или PostgreSQL, что запускает .ci/run).</summary>
+    public static class TestDb
+    {
+        public const string User = "nortalin";
+        public const string Pass = "nortalin";
+
+        /// <summary>Создаёт папку с config.cfg для базы name и возвращает её путь.</summary>
+        public static string ConfigDir(string name, string driver = "MySQL Data", int port = 3306)
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "nortalin_tests", name + "_" + Guid.NewGuid().ToString("N").Substring(0, 8));
+            Directory.CreateDirectory(dir);
+            File.WriteAllText(Path.Combine(dir, "config.cfg"),
+                "db_driver=" + driver + "\ndb_ip=127.0.0.1\ndb_port=" + port + "\ndb_name=" + name +
+                "\ndb_user=" + User + "\ndb_pass=" + Pass + "\nfma_ip=127.0.0.1\nfma_http=8009\n");
+            return dir;
+        }
+
+        /// <summary>Создаёт заново базу name средствами FMWork (через подключение без базы) и возвращает папку её config.cfg.</summary>
+        public static string NewDatabase(string name)
+        {
+            FMWork server = new FMWork("tests", ConfigDir(""));
+            server.Execute("DROP DATABASE IF EXISTS `" + name + "`");
+            server.CreateDataBase(name);
+            return ConfigDir(name);
+        }
+    }
+}
