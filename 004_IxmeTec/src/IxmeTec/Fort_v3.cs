@@ -1,10 +1,11 @@
 using System;
+using IxmeTec;
 
-namespace IxmeTec
+namespace Protocols
 {
-  public class Fort_v3 : Tworker
+  public class Protocol : Tworker
   {
-    public Fort_v3()
+    public Protocol()
     {
       Name = "FORT-DB";
       
@@ -12,7 +13,7 @@ namespace IxmeTec
 
     public override Tworker getNew()
     {
-      return new Fort_v3();
+      return new Protocol();
     }
 
     
@@ -43,6 +44,7 @@ namespace IxmeTec
       int maxiter = 0;
       try
       {
+        Buff.setData(data, len);
         while (i < len)
         {
           maxiter++;

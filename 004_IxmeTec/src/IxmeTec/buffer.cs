@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 
 namespace IxmeTec
@@ -10,6 +11,11 @@ namespace IxmeTec
         List<byte> data = new List<byte>();
 
         public void clear() { data.Clear(); }
+
+        /// <summary>
+        /// Запомнить принятые байты (их HEX пишется в razbor_err.txt при ошибке разбора)
+        /// </summary>
+        public void setData(byte[] bytes, int len) { data.Clear(); data.AddRange(new ArraySegment<byte>(bytes, 0, len)); }
 
         public bool BuffHaveData() { return data.Count > 0; }
 
