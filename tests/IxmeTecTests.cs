@@ -140,6 +140,20 @@ namespace NORTALIN.Tests
             Assert.Contains("HEX: " + BitConverter.ToString(data).Replace("-", ""), File.ReadAllText(err));
         }
 
+        [Fact] // Задача 2: координаты числом float (0x42) южнее экватора и западнее Гринвича
+        public void Job2_ProcessData_NegativeFloatCoordinates()
+        {
+            List<MTInfo> rec = new List<MTInfo>();
+            Protocols.Protocol w = Worker(rec, new List<string>(), new List<byte[]>());
+            byte[] item = new byte[] { 0x2F, 0x42 }.Concat(BitConverter.GetBytes(-5530.0f)).Concat(BitConverter.GetBytes(-3715.0f))
+                .Concat(new byte[] { 0xC8, 0x01, 0x5A, 0x00, 0x64, 0x00 }).ToArray(); // скорость 456, курс 90, высота 100
+            byte[] p = Packet(0x5A, false, item);
+
+            w.ProcessData(p, p.Length);
+            Assert.Equal(-55.5, rec[0].getSensorValue("lat"), 6);
+            Assert.Equal(-37.25, rec[0].getSensorValue("lon"), 6);
+        }
+
         [Fact] // Задача 3: загрузчик находит FORT-DB в Protocols/, удаляет там IxmeTec.dll, узнаёт протокол и IMEI
         public void Job3_SupportedProtocols_LoadsFortPlugin()
         {

@@ -417,11 +417,11 @@ namespace Protocols
                       //Координаты
                       float lat = System.BitConverter.ToSingle(new byte[] { data[i + j++], data[i + j++], data[i + j++], data[i + j++] }, 0);
                       int cel = (int)(lat / 100);
-                      lat = Math.Abs(lat - cel * 100);
+                      lat = lat - cel * 100;
                       info.addSensor("lat", (double)(cel + lat / 60));
                       lat = System.BitConverter.ToSingle(new byte[] { data[i + j++], data[i + j++], data[i + j++], data[i + j++] }, 0);
                       cel = (int)(lat / 100);
-                      lat = Math.Abs(lat - cel * 100);
+                      lat = lat - cel * 100;
                       info.addSensor("lon", (double)(cel + lat / 60));
                       info.addSensor("speed", System.BitConverter.ToUInt16(new byte[] { data[i + j++], data[i + j++] }, 0) / 10);
                       info.addSensor("angle", (double)System.BitConverter.ToUInt16(new byte[] { data[i + j++], data[i + j++] }, 0));
