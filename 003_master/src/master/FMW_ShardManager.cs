@@ -351,7 +351,7 @@ namespace NORTALIN
             {
                 if (MainShard.shard_config.driver_type == fmDBMSenum.SQLite)
                 {
-                    worker.Execute("CREATE TABLE IF NOT EXISTS `f_w_shards` (shard_id Integer Primary key AUTOINCREMENT, `shard_name` Text NOT NULL, `shard_driver` Text NOT NULL, `shard_host` Text NOT NULL, `db_port` Int NOT NULL DEFAULT 0, `db_name` Text NOT NULL, `db_user` Text NOT NULL, `db_pass` Text NOT NULL, `max_pool_size` Int NOT NULL DEFAULT 0, `timeout_alter` Int NOT NULL DEFAULT 0, `timeout_ping` Int NOT NULL DEFAULT 0, `timeout_command` Int NOT NULL DEFAULT 0, `timeout_conn` Int NOT NULL DEFAULT 0)", "");
+                    worker.Execute("CREATE TABLE IF NOT EXISTS `f_w_shards` (shard_id Integer Primary key AUTOINCREMENT, `shard_name` Text NOT NULL, `shard_driver` Text NOT NULL, `shard_host` Text NOT NULL, `db_port` Int NOT NULL DEFAULT 0, `db_name` Text NOT NULL, `db_user` Text NOT NULL, `db_pass` Text NOT NULL, `max_pool_size` Int NOT NULL DEFAULT 15, `timeout_alter` Int NOT NULL DEFAULT 36000, `timeout_ping` Int NOT NULL DEFAULT 5, `timeout_command` Int NOT NULL DEFAULT 30, `timeout_conn` Int NOT NULL DEFAULT 50)", "");
                     return null;
                 }
 

@@ -1,3 +1,4 @@
+using Mono.Data.Sqlite;
 using System;
 using System.Data;
 
@@ -5,6 +6,9 @@ namespace NORTALIN
 {
     class FMW_Connection_SQLite : FMW_Connection
     {
+        private SqliteConnection? Conn = null;
+        private SqliteCommand? Cmd = null;
+
         private bool problem_catch = false;
 
         internal FMW_Connection_SQLite(FMWork Worker, fmShardConfig _Shard) : base(Worker, _Shard)
@@ -12,7 +16,45 @@ namespace NORTALIN
 
         internal override bool RebuildingConn(bool save_free = true)
         {
-            return false;
+            lock (this)
+            {
+                FreeConn = false;
+                Dispose();
+
+                Conn = new SqliteConnection(fmGetConnString(shard_config.db_name));
+                Cmd = new SqliteCommand("", Conn);
+
+                if (Cmd != null)
+                    Cmd.CommandTimeout = shard_config.timeout_command;
+                TranzCommandTimeout = -1;
+
+                bool f = problemConn;
+
+                try
+                {
+                    Conn.Open();
+                    problemConn = false;
+                    FreeConn = false;
+                    if (!PingSelect())
+                        return false;
+                    return true;
+                }
+                catch (Exception ex)
+                {
+                    Conn = null;
+                    Cmd = null;
+
+                    problemConn = true;
+                    if (!f)
+                        worker.AddError("Возникла проблема при открытии подключения. DB: " + shard_config.shard_name, ex);
+
+                    return false;
+                }
+                finally
+                {
+                    if (save_free) SetConnFree(false);
+                }
+            } //End lock
         }
 
         private string fmGetConnString(string fn)
@@ -33,25 +75,126 @@ namespace NORTALIN
             }
         }
 
+        //Проверяем подключение
         internal override bool PingSelect()
         {
-            return false;
+            try
+            {
+                if (Conn == null || Cmd == null)
+                {
+                    if (RebuildingConn(false))
+                        worker.Add("Ping()", "Подключение было восстановлено. DB: " + shard_config.shard_name);
+                }
+
+                if (Conn.State == ConnectionState.Closed)
+                {
+                    try
+                    {
+                        return RebuildingConn(false);
+                    }
+                    catch (Exception e2)
+                    {
+                        if (!problemConn)
+                            worker.AddError("Ping Error. Conn.Open(). DB: " + shard_config.shard_name, e2);
+                        problemConn = true;
+
+                        return false;
+                    }
+                }
+
+                Cmd.CommandTimeout = shard_config.timeout_ping;
+                Cmd.CommandText = "select sqlite_version()";
+
+                Cmd.ExecuteNonQuery();
+
+                if (problemConn)
+                {
+                    problemConn = false;
+                    worker.Add("Подключение к БД восстановлено. DB: " + shard_config.shard_name);
+                }
+                return true;
+            }
+            catch (Exception e)
+            {
+                if (problemConn == false)
+                {
+                    worker.AddError("Ping Error. DB: " + shard_config.shard_name, e);
+                }
+                problemConn = true;
+                return false;
+            }
         }
 
         internal override int fmExecuteNonQuery(FMW_query query)
         {
-            return -1;
+            Exception? ex_result = null;
+            try
+            {
+                int result = 0;
+
+                CurrentRequest = query;
+
+                Cmd.CommandText = query.query;
+
+                SetCmdTimeout(query);
+
+                result = Cmd.ExecuteNonQuery();
+
+                return result;
+            }
+            catch (Exception e)
+            {
+                ex_result = e;
+                return -1;
+            }
+            finally
+            {
+                CurrentRequest = null;
+                if (ex_result != null)
+                    throw new Exception("fmExecuteNonQuery(" + query + "). DB: " + shard_config.shard_name, ex_result);
+            }
         }
 
 
         private void SetCmdTimeout(FMW_query query)
         {
-           
+            Cmd.CommandTimeout = shard_config.timeout_command;
+            if (query.query_type == FMW_query_type.ALTER)
+                Cmd.CommandTimeout = shard_config.timeout_alter;
+            if (!string.IsNullOrEmpty(transId) && TranzCommandTimeout > 0)
+                Cmd.CommandTimeout = TranzCommandTimeout;
         }
 
         internal override DataTable? fmExecuteToDataTable(FMW_query query)
         {
-            return null;
+            Exception? ex_result = null;
+            DataTable data = new DataTable();
+
+            try
+            {
+                Cmd.CommandText = query.query;
+
+                SetCmdTimeout(query);
+
+                using (SqliteDataAdapter da = new SqliteDataAdapter(Cmd))
+                {
+                    CurrentRequest = query;
+
+                    da.Fill(data);
+                }
+                return data;
+            }
+            catch (Exception e)
+            {
+                ex_result = e;
+                return null;
+            }
+            finally
+            {
+                CurrentRequest = null;
+                if (ex_result != null)
+                    throw new Exception("fmExecuteToDataTable(" + query + "). DB: " + shard_config.shard_name, ex_result);
+            }
         }
 
         internal override void ConnectionBegin()
@@ -67,6 +210,8 @@ namespace NORTALIN
 
         internal override void Dispose()
         {
+            if (Cmd != null) { try { Cmd.Cancel(); } catch { } }
+            if (Conn != null) Conn.Dispose();
         }
     }
 }
