@@ -21,6 +21,7 @@ namespace NORTALIN.Tests
             string tables = string.Join(",", worker.SelectTable("SELECT name FROM sqlite_master WHERE type = 'table'").Rows.Cast<DataRow>().Select(r => r[0]));
             Assert.Contains("f_logs", tables);
             Assert.Contains("f_w_shards_rules", tables);
+            Assert.Equal(1, worker.SelectCount("f_w_shards_rules", "shard_id", "shard_id=1")); // правило Base главного шарда
 
             worker.Execute("CREATE TABLE t_cars (id INTEGER, name TEXT)");
             Assert.Equal(1, worker.Insert("t_cars", new List<string> { "id", "name" }, new List<string> { "1", "Volvo" }));

@@ -1353,7 +1353,7 @@ namespace NORTALIN
                 fmwq.query = "SELECT last_insert_id()";
             }
             else
-                fmwq.query = fmwq.query + " SELECT last_insert_id();"; //Больше там вставлять никого не надо
+                fmwq.query = fmwq.query + (mainDBconfig.driver_type == fmDBMSenum.SQLite ? " SELECT last_insert_rowid();" : " SELECT last_insert_id();"); //Больше там вставлять никого не надо
             fmwq.tranzID = tranz;
 
             dt = fmExecuteToDataTable(fmwq);
@@ -1378,7 +1378,7 @@ namespace NORTALIN
                 fmwq.query = "SELECT last_insert_id()";
             }
             else
-                fmwq.query = fmwq.query + " SELECT last_insert_id();"; //Больше там вставлять никого не надо
+                fmwq.query = fmwq.query + (mainDBconfig.driver_type == fmDBMSenum.SQLite ? " SELECT last_insert_rowid();" : " SELECT last_insert_id();"); //Больше там вставлять никого не надо
             fmwq.tranzID = tranz;
 
             dt = fmExecuteToDataTable(fmwq);
