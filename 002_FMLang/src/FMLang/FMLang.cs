@@ -185,6 +185,11 @@ namespace NORTALIN
         }
 
 
+        public string translate(string key)
+        {
+            return translate(key, currentCulture);
+        }
+
         public string translate(string key, string culture)
         {
             try
