@@ -41,7 +41,7 @@ namespace NORTALIN.Web
         /// </summary>
         public static Dictionary<string, string> ReportsDictRNISReport = new Dictionary<string, string>() { { "agroCultural", "AgroCulturalReport" }, { "journal", "JournalReport" } };
         public static double rnisMinActivityDist;
-        public static CultureInfo doubleCulture;
+        public static CultureInfo doubleCulture = new CultureInfo("en-US");
         public static FMLang lang;
         /// <summary>
         /// Словарь типов отчетов - "код отчета" = "Название класса"
@@ -281,6 +281,31 @@ namespace NORTALIN.Web
             catch (Exception ex)
             {
                 worker.AddError("WebServerInit error", ex);
+            }
+            return res;
+        }
+        /// <summary>
+        /// Значение свойства сервера из f_server_properties по ключу
+        /// </summary>
+        public static string getServerProperty(FMWork worker, string key)
+        {
+            return worker.SelectField("f_server_properties", "value", "key=" + key, "");
+        }
+        /// <summary>
+        /// Все свойства сервера из f_server_properties: ключ - значение
+        /// </summary>
+        public static List<KeyValuePair<string, string>> getServerProperties(FMWork worker)
+        {
+            List<KeyValuePair<string, string>> res = new List<KeyValuePair<string, string>>();
+            try
+            {
+                DataTable dt = worker.SelectTable("f_server_properties", false, "");
+                foreach (DataRow dr in dt.Rows)
+                    res.Add(new KeyValuePair<string, string>(dr["key"].ToString(), dr["value"].ToString()));
+            }
+            catch (Exception ex)
+            {
+                worker.AddError("getServerProperties error", ex);
             }
             return res;
         }

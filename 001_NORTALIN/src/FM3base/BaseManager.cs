@@ -37,7 +37,7 @@ namespace NORTALIN
         }
 
         // Или короткая форма
-        public BaseManager(FMWork _worker, UsersManager um)
+        public BaseManager(FMWork _worker, UsersManager um = null)
         {
             try
             {

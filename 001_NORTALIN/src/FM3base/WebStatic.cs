@@ -119,6 +119,28 @@ namespace NORTALIN.Web
             }
         }
 
+        /// <summary>
+        /// Журнал запросов отчетов (f_logs_report_stats): запись о начале построения отчета. Возвращает id записи
+        /// </summary>
+        public static ulong addReportLogInfo(FMWork worker, DateTime from, DateTime to, int obj_cnt, string rep_type, ulong user_id)
+        {
+            try {
+                return worker.InsertAndLastId("f_logs_report_stats", new List<string> { "srv_start", "period_start", "period_stop", "obj_cnt", "rep_type", "user_uid" },
+                    new List<string> { worker.GetDateTime(DateTime.UtcNow), worker.GetDateTime(from), worker.GetDateTime(to), obj_cnt.ToString(), rep_type, user_id.ToString() });
+            } catch (Exception ex) {
+                worker.AddError("WebStatic addReportLogInfo()", ex);
+                return 0;
+            }
+        }
+
+        /// <summary>
+        /// Журнал запросов отчетов: отметка об окончании построения отчета
+        /// </summary>
+        public static void updateReportLogInfo(FMWork worker, ulong id)
+        {
+            worker.UpdateWhere("f_logs_report_stats", "srv_stop", worker.GetDateTime(DateTime.UtcNow), "uid=" + id, "");
+        }
+
 
         public static Fgroup getGroupRoot(FMWork worker, List<Fgroup> AllGroups, ulong id_group)
         {
@@ -154,6 +176,13 @@ namespace NORTALIN.Web
                 return null;
             }
 
+        }
+        /// <summary>
+        /// Корневая группа для группы объектов, группы загружаются из базы
+        /// </summary>
+        public static Fgroup getGroupRoot(FMWork worker, ulong id_group)
+        {
+            return getGroupRoot(worker, getGroupsAllHash(worker), id_group);
         }
 
         /// <summary>
@@ -667,6 +696,43 @@ namespace NORTALIN.Web
                 return null;
             } catch (Exception ex) {
                 worker.AddError("getVisibleRoutesList() in WebStatic.cs", ex);
+                return null;
+            }
+        }
+        /// <summary>
+        /// Маршруты, назначенные объекту (f_routes_obj)
+        /// </summary>
+        public static List<fmRoute> getRoutesByObjectId(FMWork worker, ulong object_id)
+        {
+            List<fmRoute> list = new List<fmRoute>();
+            try {
+                List<string> ids = worker.SelectList("f_routes_obj", "route_id", "object_id=" + object_id, true, "");
+                for (int i = 0; i < ids.Count; i++) {
+                    fmRoute r = fmRoute.Load(worker, Convert.ToUInt64(ids[i]));
+                    if (r != null)
+                        list.Add(r);
+                }
+            } catch (Exception ex) {
+                worker.AddError("getRoutesByObjectId() in WebStatic.cs", ex);
+            }
+            return list;
+        }
+        /// <summary>
+        /// Маршруты компании
+        /// </summary>
+        public static List<fmRoute> getRoutesList(FMWork worker, ulong current_company)
+        {
+            try {
+                List<fmRoute> list = new List<fmRoute>();
+                DataTable dt = worker.SelectTable("f_routes", "company_id=" + current_company, false, "");
+                for (int i = 0; i < dt.Rows.Count; i++) {
+                    fmRoute r = fmRoute.Parse(worker, dt.Rows[i]);
+                    if (r != null)
+                        list.Add(r);
+                }
+                return list;
+            } catch (Exception ex) {
+                worker.AddError("getRoutesList() in WebStatic.cs", ex);
                 return null;
             }
         }

@@ -107,7 +107,7 @@ namespace NORTALIN.SendTask
                     {
                         string additional_info = $"Sending SMS to {task.address} (job number: {retID})";
                         if (smsCount > 1) additional_info = $"Sending SMS to {task.address} (job number: {retID}, parts: {smsCount})";
-                        account.updateAccountBalance(worker, additional_info, -account.sms_cost * smsCount, 0, Billing.fmInvoice.invoice_operation_type.invoice_operation_expense, "ru-ru", System.DateTime.UtcNow, transID, "");
+                        account.updateAccountBalance(worker, additional_info, -account.sms_cost * smsCount, 0, (uint)smsCount, "ru-ru", System.DateTime.UtcNow, transID, "");
                     }
                 }
 

@@ -260,6 +260,26 @@ namespace NORTALIN.Web
 
         #region session functions
         /// <summary>
+        /// Проверка логина и пароля. Возвращает "Ok:users_id" или текст ошибки
+        /// </summary>
+        public static string checkUser(FMWork worker, string login, string password, string lang)
+        {
+            try
+            {
+                DataRow row = worker.SelectRow("f_users", "users_name=" + login + " and users_deleted is null", "");
+                if (row == null || row["users_pass"].ToString() != MD5HashWithSalt(password))
+                    return WebStatic.lang.translate("ErrorLoginOrPassword", lang);
+                if (Convert.ToInt32(row["users_ban"]) != 0 || Convert.ToInt32(row["billing_ban"]) != 0)
+                    return WebStatic.lang.translate("ErrorUserBlocked", lang);
+                return "Ok:" + row["users_id"];
+            }
+            catch (Exception ex)
+            {
+                worker.AddError("checkUser in WebStatic.cs", ex);
+                return "Exception: " + ex.Message;
+            }
+        }
+        /// <summary>
         /// Создает и сохраняет сессию в таблице f_sessions
         /// </summary>
         public static string SessionCreate(FMWork.FMWork worker, string login, string password, string lang, double time_zone, string ip, string host_name, string rnis_subsys_id = "")

@@ -971,7 +971,7 @@ namespace NORTALIN
         /// возвращает список датчиков, отображаемых в Отчете с типом "катонный отчет" - любой отчет
         /// (значит - будет фильтровать по типу отчета датчика)
         /// </summary>
-        public List<Fsensor> getSensors(string SensorReportType, bool onlyVisible = false)
+        public List<Fsensor> getSensors(string SensorReportType = null, bool onlyVisible = false)
         {
             List<Fsensor> ss = new List<Fsensor>();
             if (string.IsNullOrEmpty(SensorReportType)) return AllSensors;

@@ -152,6 +152,9 @@ namespace NORTALIN.Web
 
         [DataMember]
         public String result { get; set; }
+
+        // Группировка пробега: значение параметра "repprobeg=N" запроса данных GPS (0 - только итог)
+        public enum GroupType { Day = 1 }
     }
 
     [DataContract]

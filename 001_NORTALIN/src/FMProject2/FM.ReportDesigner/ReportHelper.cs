@@ -631,7 +631,7 @@ namespace NORTALIN.ReportDesigner
 			return ret;
         }
 
-		public static ApiParamValues TruncatePointsByPeriod(ApiParamValues vals, DateTime start, DateTime stop, bool needEqualByPrevPeriod)
+		public static ApiParamValues TruncatePointsByPeriod(ApiParamValues vals, DateTime start, DateTime stop, bool needEqualByPrevPeriod = false)
         {
 			ApiParamValues ret = new ApiParamValues() { vals = new List<ValuePoint>() };
 			if (vals == null || vals.vals.Count == 0) return ret;

@@ -734,6 +734,14 @@ namespace NORTALIN.Web
         }
 
         /// <summary>
+        /// Проверяет, принадлежит ли группа объектов компании (корневая группа - группа компании)
+        /// </summary>
+        public static bool IsGroupInCompany(FMWork worker, ulong id_group, ulong id_company)
+        {
+            return getCompanyIdByGroupId(worker, id_group) == id_company;
+        }
+
+        /// <summary>
         /// Данная рекурсивная функция выполняет выборку из list
         /// списка групп (предназначенного для ограничения доступа к объектам)
         /// в приоритетном порядке.

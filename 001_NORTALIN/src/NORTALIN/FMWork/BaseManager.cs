@@ -261,7 +261,7 @@ namespace NORTALIN
         /// <param name="protocol_id">Принадлежность к типу протокола</param>
         /// <returns></returns>
         public static List<NORTALIN.Web.ObjectParamClass> getObjectProperties(FMWork worker, ulong object_id, uint protocol_id,
-            DataTable dtProp, string transId = "", DataTable objProp = null, DataTable propDepend = null)
+            DataTable dtProp = null, string transId = "", DataTable objProp = null, DataTable propDepend = null)
         {
             try
             {
@@ -578,7 +578,7 @@ namespace NORTALIN
         /// </summary>
         /// <param name="list">список параметров</param>
         /// <returns>0 - OK, -1 - error</returns>
-        internal static int SaveParams(FMWork worker, List<NORTALIN.Web.ObjectParamClass> list, FObject obj, string transId = "")
+        internal static int SaveParams(FMWork worker, List<NORTALIN.Web.ObjectParamClass> list, FObject obj = null, string transId = "")
         {
             try
             {

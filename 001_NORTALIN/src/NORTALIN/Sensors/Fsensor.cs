@@ -974,7 +974,7 @@ namespace NORTALIN.Sensors
 
         public List<ObjectParamClass> getSensorsParams()
         {
-            return BaseManager.getSensorProperties(worker, object_id, sensor_id, sensor_type_id);
+            return BaseManager.getSensorProperties(worker, object_id, sensor_id, sensor_type_id, null, null);
         }
 
         [Obsolete("Warning. See!", true)]

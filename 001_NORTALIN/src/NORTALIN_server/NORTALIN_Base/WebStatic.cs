@@ -120,6 +120,41 @@ namespace NORTALIN.Web
             }
         }
 
+        /// <summary>
+        /// Количество всех объектов на сервере (для проверки лицензии)
+        /// </summary>
+        public static uint getAllObjectsCount(FMWork worker)
+        {
+            try
+            {
+                uint r = 0;
+                string str = worker.SelectField(@"f_objects", @"object_id", fmFunctionDB.Count);
+                if (!string.IsNullOrEmpty(str)) uint.TryParse(str, out r);
+                return r;
+            }
+            catch (Exception ee)
+            {
+                worker.AddError(@"getAllObjectsCount()", ee);
+                return 0;
+            }
+        }
+
+        /// <summary>
+        /// Устанавливаем время последнего изменения объекта (UTC), чтобы сервер перечитал его настройки
+        /// </summary>
+        public static void setObjectLastChange(FMWork worker, ulong object_id, string transId = "")
+        {
+            worker.UpdateWhere(@"f_objects", @"last_change", worker.GetDateTime(DateTime.UtcNow), @"object_id=" + object_id, transId);
+        }
+
+        /// <summary>
+        /// Устанавливаем иконку датчика
+        /// </summary>
+        public static void SetSensorIcon(FMWork worker, ulong sensor_id, string icon)
+        {
+            worker.UpdateWhere(@"f_sensors", @"icon", icon, @"sensor_id=" + sensor_id, "");
+        }
+
         public static ulong getMaxObjInCompany(FMWork.FMWork worker, ulong id_company)
         {
             try

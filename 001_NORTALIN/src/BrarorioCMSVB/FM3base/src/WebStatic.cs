@@ -440,6 +440,34 @@ namespace NORTALIN.Web
             }
             return res;
         }
+        /// <summary>
+        /// Пользователи компании; удалённые (их компания записана в описании) - если viewDeleted
+        /// </summary>
+        public static List<fmUsersClass> getUserByCompanyId(FMWork worker, ulong company_id, bool viewDeleted)
+        {
+            List<fmUsersClass> res = new List<fmUsersClass>();
+            try
+            {
+                List<string> groups = worker.SelectList("f_users_groups", "users_groups_id", "users_company_id=" + company_id, true, "");
+                DataTable DT = worker.SelectTable("f_users", false, "");
+                for (int i = 0; i < DT.Rows.Count; i++)
+                {
+                    fmUsersClass user = fmUsersClass.Parse(worker, DT.Rows[i]);
+                    if (user.DateDeleted == new DateTime())
+                    {
+                        if (groups.Contains(user.IdUsersGroup.ToString())) res.Add(user);
+                    }
+                    else if (viewDeleted && user.Description == company_id.ToString())
+                        res.Add(user);
+                }
+            }
+            catch (Exception ex)
+            {
+                worker.AddError(string.Format("getUserByCompanyId({0}) in WebStatic.cs", company_id), ex);
+                return null;
+            }
+            return res;
+        }
 
         static private List<fmGroupsUsersClass> getUserGroupsAll(FMWork.FMWork worker)
         {

@@ -154,7 +154,7 @@ namespace NORTALIN.ReportStructure.AgroReport
                     op.addInfo.durationSpan = op.HPPEnterTime - op.zoneLeaveTime;
                     Fsensor ext_sensor = obj.reports_manager.getSensor4Report("extpwr");
                     ApiParamValues extPwrData = (ApiParamValues)obj.reports_manager.getReportData(start, stop, "graph", "graph", ext_sensor);
-                    List<DeviceWorkReport.deviceWorkAlarmInfo> alarms = DeviceWorkReport.getAlarms(worker, obj, extPwrData, "ext_pwr_loose");
+                    List<DeviceWorkReport.deviceWorkAlarmInfo> alarms = DeviceWorkReport.getAlarms(worker, obj, extPwrData, "ext_pwr_loose", 0, 0);
                     op.addInfo.extPwrOffCount = alarms.Count;
                     foreach (var alarm in alarms)
                         op.addInfo.extPwrOffDurationSpan += alarm.stop - alarm.start;

@@ -268,7 +268,7 @@ namespace NORTALIN.ReportStructure
                 if (repStops.stops[i].dt_from > start) {
                   int addorder_count1;
                   TimeSpan timeSpan1 = obj.reports_manager.getMotohours(start, repStops.stops[i].dt_from, addEquip_workTime, out addorder_count1);
-                  TableRow tableRow1 = new TableRow(new List<string>(){ 
+                  TableRow tableRow0 = new TableRow(new List<string>(){ 
                     moving_str, 
                     worker.GetCultureDateTime(start.AddHours(sess.Time_zone), sess.Lang),
                     WebStatic.ToStringTime(Convert.ToInt64((repStops.stops[i].dt_from - start).TotalSeconds), WebStatic.lang, sess.Lang),
@@ -276,8 +276,8 @@ namespace NORTALIN.ReportStructure
                     addorder_count1.ToString(),
                     ""
                   }, addorder_style);
-                  if(addorder_count1>0)reportTable2.rows.Add(tableRow1);
-                  tableRow1.clickData = string.Format("'track','{0}','{1}','{2}','{3}'", obj_uid, start.ToString(WebStatic.datePatt), repStops.stops[i].dt_from.ToString(WebStatic.datePatt), table2_widths.Count);
+                  if(addorder_count1>0)reportTable2.rows.Add(tableRow0);
+                  tableRow0.clickData = string.Format("'track','{0}','{1}','{2}','{3}'", obj_uid, start.ToString(WebStatic.datePatt), repStops.stops[i].dt_from.ToString(WebStatic.datePatt), table2_widths.Count);
                   
                   sum_move_stops = checked(sum_move_stops + addorder_count1);
                   sum_move_time_all = sum_move_time_all + (repStops.stops[i].dt_from - start);
