@@ -2,9 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Newtonsoft.Json;
-using NORTALIN.Object;
 using NORTALIN.Sensors;
-using NORTALIN.Equipment;
 using NORTALIN.Web;
 
 namespace NORTALIN.ReportStructure

@@ -1,14 +1,10 @@
 using System;
 using System.Data;
 using System.Collections.Generic;
-using FMWork;
-using FMLang;
 using System.Web;
-using Apache;
 using NORTALIN.Web;
 using ProjNet.CoordinateSystems;
 using ProjNet.CoordinateSystems.Transformations;
-using ApiWork;
 using NORTALIN.Sensors;
 using System.Linq;
 

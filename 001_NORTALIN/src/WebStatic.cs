@@ -12,7 +12,6 @@ using NORTALIN;
 using NORTALIN.Base;
 using NORTALIN.Utils;
 using NORTALIN.Alarms;
-using NORTALIN.PostgresTranslateLibrary;
 namespace NORTALIN.Web
 {
     public static partial class WebStatic

@@ -6,7 +6,6 @@ using System.Drawing;
 using Newtonsoft.Json;
 using System.Linq;
 using NORTALIN.Base;
-using NORTALIN.Net;
 using System.Data;
 
 namespace NORTALIN.ReportStructure

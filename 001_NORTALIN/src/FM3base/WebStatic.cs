@@ -8,16 +8,12 @@ using System.Web.UI.WebControls;
 using NORTALIN.Base;
 using NORTALIN.Event;
 using NORTALIN.geoZones;
-using NORTALIN.Map;
 using NORTALIN.ReportStructure;
 using NORTALIN.Reference;
-using NORTALIN.ReportStructure.Fuel;
 using NORTALIN.RNIS;
 using NORTALIN.Routes;
-using NORTALIN.StandartsModel;
-using NORTALIN.Technics;
 using NORTALIN.Sensors;
-using FMUsers;
+using static NORTALIN.FMUsers;
  
 namespace NORTALIN.Web
 {

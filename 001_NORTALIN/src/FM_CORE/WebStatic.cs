@@ -5,10 +5,9 @@ using System.IO;
 using System.Web;
 using System.Data;
 using System.Collections;
-using FMUsers;
+using static NORTALIN.FMUsers;
 using Newtonsoft.Json;
 using NORTALIN.Sensors;
-using NORTALIN.Classes.DBFrom2;
 using NORTALIN.geoZones;
 using System.Diagnostics.SymbolStore;
 using System.Linq;
@@ -19,10 +18,6 @@ using System.Runtime.Serialization.Formatters.Binary;
 using System.Runtime.CompilerServices;
 using System.Web.Security;
 using NORTALIN.ReportStructure;
-using NORTALIN.DataStream;
-using NORTALIN.Lang.Protocol;
-using FMLang.TXT;
-using NORTALIN.Cache;
 
 namespace NORTALIN.Web
 {

@@ -7,9 +7,7 @@ using System.Web;
 using System.Web.UI.WebControls;
 using NORTALIN.Base;
 using NORTALIN.Schedules;
-using FMDB;
-using FMDeviceType;
-using FMUsers;
+using static NORTALIN.FMUsers;
 using System.Web.UI;
 
 namespace NORTALIN.Web

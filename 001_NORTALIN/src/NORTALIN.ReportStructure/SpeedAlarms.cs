@@ -2,9 +2,9 @@ using System;
 using System.Linq;
 using NORTALIN.Base;
 using NORTALIN.Web;
-using NORTALIN.Config;
 using System.Collections.Generic;
 using NORTALIN.SpeedLimit;
+using NORTALIN.Sensors;
 namespace NORTALIN.ReportStructure
 {
     public class SpeedAlarms

@@ -3,11 +3,10 @@ using System.Collections.Generic;
 using System.Linq;
 using NORTALIN.geoZones;
 using NORTALIN.Reference;
-using FMWork;
 using NORTALIN.Web;
 using NORTALIN.Base;
-using NORTALIN.Interfaces;
 using System.Drawing;
+using NORTALIN.Sensors;
 
 namespace NORTALIN.ReportStructure
 {

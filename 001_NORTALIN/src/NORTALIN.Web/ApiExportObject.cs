@@ -87,7 +87,7 @@ namespace NORTALIN.Web
                 }
 
                 
-                List<NORTALIN.Web.ObjectParamClass> lstParamRows = NORTALIN.Web.BaseManager.getObjectProperties(worker, obj.oid, obj.protocol_id);
+                List<NORTALIN.Web.ObjectParamClass> lstParamRows = NORTALIN.BaseManager.getObjectProperties(worker, obj.oid, obj.protocol_id);
                 //  !!! Setting param's values !!!
                 #region set values for Params of Object
                 Hashtable hparam = new Hashtable();
@@ -186,7 +186,7 @@ namespace NORTALIN.Web
                     }
 
                     #region set values for Params
-                    List<NORTALIN.Web.ObjectParamClass> lstParam = NORTALIN.Web.BaseManager.getSensorProperties(worker, 0, 0, nomen, null, prop_table);
+                    List<NORTALIN.Web.ObjectParamClass> lstParam = NORTALIN.BaseManager.getSensorProperties(worker, 0, 0, nomen, null, prop_table);
 
                     Hashtable hProps = new Hashtable();
                     foreach (var item_sens_prop in item.props)

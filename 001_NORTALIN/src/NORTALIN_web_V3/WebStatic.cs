@@ -1,6 +1,5 @@
 using NORTALIN.Base;
-using FMUsers;
-using FMWork;
+using static NORTALIN.FMUsers;
 using System;
 using System.Web;
 using System.Data;
@@ -18,7 +17,7 @@ namespace NORTALIN.Web
     public static partial class WebStatic
     {
         #region parsing permissions
-        public static List<ulong> getVisibleObjects(FMWork.FMWork worker, ulong id_group_user, fmPermisType permissType)
+        public static List<ulong> getVisibleObjects(FMWork worker, ulong id_group_user, fmPermisType permissType)
         {
             try
             {
@@ -123,7 +122,7 @@ namespace NORTALIN.Web
         /// <summary>
         /// Возвращает все объекты компании current_company.
         /// </summary>
-        public static List<ulong> getVisibleObjectsByCompany(FMWork.FMWork worker, ulong id_group_user, ulong current_company)
+        public static List<ulong> getVisibleObjectsByCompany(FMWork worker, ulong id_group_user, ulong current_company)
         {
             try
             {
@@ -148,7 +147,7 @@ namespace NORTALIN.Web
         /// <param name="id_group_user">id группы пользователей</param>
         /// <param name="id_object">id объекта</param>
         /// <returns>Есть ли объект в одной из видимых групп пользователя (таблица f_users_groups_vis) или в любой из её дочерних групп</returns>
-        public static bool IsVisibleObject(FMWork.FMWork worker, ulong id_group_user, ulong id_object)
+        public static bool IsVisibleObject(FMWork worker, ulong id_group_user, ulong id_object)
         {
             try
             {
@@ -204,7 +203,7 @@ namespace NORTALIN.Web
             }
             
         }       
-        public static bool IsVisibleCompany(FMWork.FMWork worker, ulong id_group_user, ulong id_company)
+        public static bool IsVisibleCompany(FMWork worker, ulong id_group_user, ulong id_company)
         {
             try
             {
@@ -262,7 +261,7 @@ namespace NORTALIN.Web
         /// <summary>
         /// Создает и сохраняет сессию в таблице f_sessions
         /// </summary>
-        public static string SessionCreate(FMWork.FMWork worker, string login, string password, string lang, double time_zone, string ip, string host_name, string rnis_subsys_id = "")
+        public static string SessionCreate(FMWork worker, string login, string password, string lang, double time_zone, string ip, string host_name, string rnis_subsys_id = "")
         {
             try
             {
@@ -290,7 +289,7 @@ namespace NORTALIN.Web
         /// <summary>
         /// Создает сессию, но не сохраняет её
         /// </summary>
-        public static fmSession SessionCreateWithoutSave(FMWork.FMWork worker, string login, string password, string lang, double time_zone, string ip, string host_name, string rnis_subsys_id, out string errorText)
+        public static fmSession SessionCreateWithoutSave(FMWork worker, string login, string password, string lang, double time_zone, string ip, string host_name, string rnis_subsys_id, out string errorText)
         {
             errorText = "";
             fmSession session = null;
@@ -387,7 +386,7 @@ namespace NORTALIN.Web
 
             return session;
         }
-        public static fmSession SessionCheck(FMWork.FMWork worker, string session_id)
+        public static fmSession SessionCheck(FMWork worker, string session_id)
         {
             try
             {
@@ -408,7 +407,7 @@ namespace NORTALIN.Web
             }
             return null;
         }
-        public static fmSession SessionCheck(FMWork.FMWork worker, string session_id, string updater)
+        public static fmSession SessionCheck(FMWork worker, string session_id, string updater)
         {
             try
             {
@@ -432,7 +431,7 @@ namespace NORTALIN.Web
             }
             return null;
         }
-        public static fmSession SessionCheck(FMWork.FMWork worker, string session_id, int SessionTime)
+        public static fmSession SessionCheck(FMWork worker, string session_id, int SessionTime)
         {
             try
             {
@@ -444,7 +443,7 @@ namespace NORTALIN.Web
                 return null;
             }
         }
-        public static fmSession SessionCheck(FMWork.FMWork worker, string session_id, ulong current_company)
+        public static fmSession SessionCheck(FMWork worker, string session_id, ulong current_company)
         {
             try
             {
@@ -465,7 +464,7 @@ namespace NORTALIN.Web
             }
             return null;
         }
-        static fmSession SessionCheck(FMWork.FMWork worker, string session_id, int SessionTime, string updater, ulong current_company, bool updateSmallInterval)
+        static fmSession SessionCheck(FMWork worker, string session_id, int SessionTime, string updater, ulong current_company, bool updateSmallInterval)
         {
             try
             {
@@ -530,7 +529,7 @@ namespace NORTALIN.Web
         /// <summary>
         ///Удаляет сессию из f_sessions
         /// </summary>
-        public static string SessionDelete(FMWork.FMWork worker, string session_id)
+        public static string SessionDelete(FMWork worker, string session_id)
         {
             try
             {
@@ -561,7 +560,7 @@ namespace NORTALIN.Web
         #endregion
 
         #region geoZones functions
-        public static List<fmGeoZoneGroup> getGeoZonesGroupsList(FMWork.FMWork worker, ulong id_user)
+        public static List<fmGeoZoneGroup> getGeoZonesGroupsList(FMWork worker, ulong id_user)
         {
             try
             {
@@ -609,7 +608,7 @@ namespace NORTALIN.Web
                 return null;
             }
         }
-        public static List<fmGeoZoneGroup> getGeoZonesGroupsByCompany(FMWork.FMWork worker, ulong id_user, ulong current_company)
+        public static List<fmGeoZoneGroup> getGeoZonesGroupsByCompany(FMWork worker, ulong id_user, ulong current_company)
         {
             try
             {
@@ -660,7 +659,7 @@ namespace NORTALIN.Web
         /// <summary>
         /// Проверяет id группы пользователей, если группа имеет тип Admin_Server, то возвращает true иначе false
         /// </summary>
-        public static bool IsAdminServer(FMWork.FMWork worker, ulong id_group)
+        public static bool IsAdminServer(FMWork worker, ulong id_group)
         {
             try
             {
@@ -674,7 +673,7 @@ namespace NORTALIN.Web
             return false;
         }
 
-        public static bool IsDealer(FMWork.FMWork worker, ulong id_group)
+        public static bool IsDealer(FMWork worker, ulong id_group)
         {
             try
             {
@@ -691,7 +690,7 @@ namespace NORTALIN.Web
         /// <summary>
         /// Проверяет id группы пользователей, если группа имеет тип Admin_Company, то возвращает true иначе false
         /// </summary>
-        public static bool IsAdminCompany(FMWork.FMWork worker, ulong id_group)
+        public static bool IsAdminCompany(FMWork worker, ulong id_group)
         {
             try
             {
@@ -707,7 +706,7 @@ namespace NORTALIN.Web
         /// <summary>
         /// Проверяет id пользователя, если его группа имеет тип Admin_Server, то возвращает true иначе false
         /// </summary>
-        public static bool IsAdminServerByUserId(FMWork.FMWork worker, ulong id_user)
+        public static bool IsAdminServerByUserId(FMWork worker, ulong id_user)
         {
             try
             {
@@ -725,7 +724,7 @@ namespace NORTALIN.Web
         /// утверждает, что пользователю доступны рабочие области "Управление объектами" и "Управление пользователями"
         /// если у него доступно действие "Управление пользователями" или тип самих прав выше custom
         /// </summary>
-        public static bool IsAccessAdmin(FMWork.FMWork worker, ulong user_group_id)
+        public static bool IsAccessAdmin(FMWork worker, ulong user_group_id)
         {
             try
             {
@@ -764,7 +763,7 @@ namespace NORTALIN.Web
                 return false;
             }
         }
-        public static bool canCreateCompany(FMWork.FMWork worker, ulong user_group_id)
+        public static bool canCreateCompany(FMWork worker, ulong user_group_id)
         {
             try
             {
@@ -788,7 +787,7 @@ namespace NORTALIN.Web
 		/// <summary>
         /// Проверяет корневая ли это группа компании (возвращает ИСТИНУ) или обычная группа (возвращает ЛОЖЬ)
         /// </summary>
-        public static bool IsGroupOfCompany(FMWork.FMWork worker, ulong id_group)
+        public static bool IsGroupOfCompany(FMWork worker, ulong id_group)
         {
             string root_group_id = worker.SelectField("f_users_company", "users_company_group", "users_company_group=" + id_group);
             if (string.IsNullOrEmpty(root_group_id)) return false;
@@ -798,7 +797,7 @@ namespace NORTALIN.Web
         /// Получает имя компании, к которой принадлежит объект. Если компании не существует, возвращается пустая строка.
         /// </summary>
         /// <param name="oid">id объекта</param>
-        public static string getCompanyNameByObjectId(FMWork.FMWork worker, ulong oid)
+        public static string getCompanyNameByObjectId(FMWork worker, ulong oid)
         {
             string result = "";
             try
@@ -817,7 +816,7 @@ namespace NORTALIN.Web
         /// Получает компанию по id любой из групп, которой она принадлежит, если компании не существует, возвращает null.
         /// Загружает данные из базы.
         /// </summary>
-        public static fmCompanyClass getCompanyByGroupId(FMWork.FMWork worker, ulong id_group)
+        public static fmCompanyClass getCompanyByGroupId(FMWork worker, ulong id_group)
         {
             try
             {
@@ -840,7 +839,7 @@ namespace NORTALIN.Web
         /// Получает id компании по id любой из групп, которой она принадлежит. Если компании не существует, возвращается 0.
         /// Загружает данные из базы.
         /// </summary>
-        public static ulong getCompanyIdByGroupId(FMWork.FMWork worker, ulong id_group)
+        public static ulong getCompanyIdByGroupId(FMWork worker, ulong id_group)
         {
             try
             {
@@ -862,7 +861,7 @@ namespace NORTALIN.Web
         /// Хэштабилца allGroups - таблица всех групп в поле group_id храниться ключ - id группы, а в поле tag - объект типа Fgroup. Данные должны быть уже загружены, иначе будет произведена загрузка данных из базы.        
         /// Таблица userCompanyGroups - таблица компаний где в поле users_company_group хранится id группы.
         /// </summary>
-        public static ulong getCompanyIdByGroup(FMWork.FMWork worker, Fgroup group, Hashtable allGroups, DataTable userCompanyGroups)
+        public static ulong getCompanyIdByGroup(FMWork worker, Fgroup group, Hashtable allGroups, DataTable userCompanyGroups)
         {
             try
             {

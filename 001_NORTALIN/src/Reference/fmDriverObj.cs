@@ -5,7 +5,6 @@ using System.Collections.Generic;
 using System.Linq;
 using NORTALIN.Base;
 using NORTALIN.Web;
-using NORTALIN.Common;
 
 namespace NORTALIN.Reference
 {

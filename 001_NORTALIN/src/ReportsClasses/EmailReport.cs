@@ -1,5 +1,4 @@
 using System;
-using FMWork;
 using System.Collections.Generic;
 using System.Data;
 using NORTALIN.Sensors;
@@ -123,7 +122,7 @@ namespace NORTALIN.ReportStructure
             return result;
         }
 
-        public EmailReport(FMWork.FMWork worker, DataRow row, bool loadObjs = true)
+        public EmailReport(FMWork worker, DataRow row, bool loadObjs = true)
         {
             reportSendHour = Convert.ToInt32(row["send_hour"]);
             sendTime = (reportTimes)int.Parse(row["report_period"].ToString());
@@ -144,7 +143,7 @@ namespace NORTALIN.ReportStructure
             }
         }
 
-        public void loadObjects(FMWork.FMWork worker)
+        public void loadObjects(FMWork worker)
         {
             try
             {
@@ -158,7 +157,7 @@ namespace NORTALIN.ReportStructure
             catch { }
         }
 
-        public string create(FMWork.FMWork worker)
+        public string create(FMWork worker)
         {
             string result = null;
             string transId = "";
@@ -198,7 +197,7 @@ namespace NORTALIN.ReportStructure
             return result;
         }
 
-        private int saveObjects(FMWork.FMWork worker, string transId = "")
+        private int saveObjects(FMWork worker, string transId = "")
         {
             int res = 0;
             foreach (ulong obj_uid in obj_uids)
@@ -210,7 +209,7 @@ namespace NORTALIN.ReportStructure
             return res;
         }
 
-        public string update(FMWork.FMWork worker)
+        public string update(FMWork worker)
         {
             string result = null;
             string transId = "";
@@ -254,7 +253,7 @@ namespace NORTALIN.ReportStructure
             return result;
         }
 
-        public string delete(FMWork.FMWork worker)
+        public string delete(FMWork worker)
         {
             string result = null;
             string transId = "";
@@ -271,7 +270,7 @@ namespace NORTALIN.ReportStructure
             return result;
         }
 
-        public static List<EmailReport> loadReportsByCompanyId(FMWork.FMWork worker, ulong company_id, bool loadObjs = true)
+        public static List<EmailReport> loadReportsByCompanyId(FMWork worker, ulong company_id, bool loadObjs = true)
         {
             List<EmailReport> result = new List<EmailReport>();
             try
@@ -294,7 +293,7 @@ namespace NORTALIN.ReportStructure
             return result;
         }
 
-        public static EmailReport Load(FMWork.FMWork worker, ulong id)
+        public static EmailReport Load(FMWork worker, ulong id)
         {
             try
             {
@@ -310,7 +309,7 @@ namespace NORTALIN.ReportStructure
             }
         }
 
-        public static List<EmailReport> loadAllReports(FMWork.FMWork worker, bool loadObjs = true)
+        public static List<EmailReport> loadAllReports(FMWork worker, bool loadObjs = true)
         {
             List<EmailReport> result = new List<EmailReport>();
             try
@@ -386,7 +385,7 @@ namespace NORTALIN.ReportStructure
             return result;
         }
 
-        public string sendReport(FMWork.FMWork worker, string rootWebDirectory)
+        public string sendReport(FMWork worker, string rootWebDirectory)
         {
             string res = string.Empty;
             if (!checkSendTime()) return res;

@@ -2,7 +2,6 @@ using System;
 using NORTALIN.Sensors;
 using System.Collections.Generic;
 using System.Linq;
-using FMWork;
 using NORTALIN.Web;
 
 namespace NORTALIN.ReportStructure
@@ -18,7 +17,7 @@ namespace NORTALIN.ReportStructure
             public double lon = 0;
         }
 
-        public static List<deviceWorkAlarmInfo> getAlarms(FMWork.FMWork worker, NORTALIN.Base.FObject obj, ApiParamValues data, string alarm_type, int min_duration, double alarm_value)
+        public static List<deviceWorkAlarmInfo> getAlarms(FMWork worker, NORTALIN.Base.FObject obj, ApiParamValues data, string alarm_type, int min_duration, double alarm_value)
         {
             List<deviceWorkAlarmInfo> infos = new List<deviceWorkAlarmInfo>();
             if (data == null || data.vals.Count == 0)
@@ -76,7 +75,7 @@ namespace NORTALIN.ReportStructure
             return infos;
         }
 
-        public static Structure getReport(FMWork.FMWork worker, DateTime start, DateTime stop, ulong obj_uid, NORTALIN.Base.fmSession sess, Structure report, ObjectsManager OM, int min_gps_durat, int min_pwr_durat, int min_gsm_durat, bool show_no_data)
+        public static Structure getReport(FMWork worker, DateTime start, DateTime stop, ulong obj_uid, NORTALIN.Base.fmSession sess, Structure report, ObjectsManager OM, int min_gps_durat, int min_pwr_durat, int min_gsm_durat, bool show_no_data)
         {
             try
             {

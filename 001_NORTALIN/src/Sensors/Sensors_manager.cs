@@ -624,7 +624,7 @@ namespace NORTALIN
                             uint maxCrit = 5;
                             // к каждому датчику - выбираем из таблицы события f_alarm - которые не закрыты !!
                             DataTable events = worker.SelectTable("f_alarms", new List<string>() { "uid", "sens_event_id", "event_id" },
-                                string.Format("ztime is null and o_id={0} and s_id={1} and atype={2}", object_id, sen.Sensor_id, (int)EventConstants.Type.Sensor),
+                                string.Format("ztime is null and o_id={0} and s_id={1} and atype={2}", object_id, sen.Sensor_id, (int)NORTALIN.Alarms.fmAlarmTypeEnum.sensor),
                                 false,
                                 "");
 
@@ -1698,7 +1698,7 @@ namespace NORTALIN
 
                 worker.Add("Create a sensor", "Sensor created", "sensor_name: " + sensor_name + ", Object: " + object_id + ", sensor_id="+last_sensor_id);
                 worker.UpdateWhere("f_objects", "last_change", worker.GetDateTime(DateTime.UtcNow), "object_id=" + object_id, transId);
-                BaseManager.UserActionLog(worker, Id_User, (ulong)EventConstants.SensorActions.Create, "", "sensor_id=" + last_sensor_id, transId);
+                BaseManager.UserActionLog(worker, Id_User, (ulong)fmLogAction.SensorCreate, "", "sensor_id=" + last_sensor_id, transId);
 
 
                 // 2. дописать в *=* и перечитать датчики
@@ -1957,7 +1957,7 @@ namespace NORTALIN
                 }
                 worker.Add("Sensor a change", "Sensor updated", "Sensor_name=" + sensor_name + ", Object: " + object_id + ", sensor_id=" + sensor_id);
                 worker.UpdateWhere("f_objects", "last_change", worker.GetDateTime(DateTime.UtcNow), "object_id=" + object_id, "");
-                BaseManager.UserActionLog(worker, Id_User, (ulong)EventConstants.SensorActions.Change, "", "sensor_id="+sensor_id, "");
+                BaseManager.UserActionLog(worker, Id_User, (ulong)fmLogAction.SensorChange, "", "sensor_id="+sensor_id, "");
                 if (sen.visible != vis)
                     worker.UpdateWhere("f_sensors", "sensor_vis", vis ? "1" : "0", "sensor_id=" + sensor_id, "");
 
@@ -2090,7 +2090,7 @@ namespace NORTALIN
             sensor.ClearNullFlag();
             worker.Add("Deleting a sensor", "Sensor deleted", "sensor_id=" + sensor_id);
             worker.UpdateWhere("f_objects", "last_change", worker.GetDateTime(DateTime.UtcNow), "object_id=" + object_id, transId);
-            BaseManager.UserActionLog(worker, Id_User, (ulong)EventConstants.SensorActions.Delete, "", "sensor_id="+ sensor_id, transId);
+            BaseManager.UserActionLog(worker, Id_User, (ulong)fmLogAction.SensorDelete, "", "sensor_id="+ sensor_id, transId);
             AllSensors.Remove(sensor);
 
             fobject.saveWSS(transId);
@@ -2120,7 +2120,7 @@ namespace NORTALIN
                         AllSensors.Remove(AllSensors[c - 1]);
                 }
                 ManualDeleteBadSensors();
-                BaseManager.UserActionLog(worker, Id_User, (ulong)EventConstants.SensorActions.DeleteAll, "", "object_id: " + object_id, transId);
+                BaseManager.UserActionLog(worker, Id_User, (ulong)fmLogAction.AllSensorsDelete, "", "object_id: " + object_id, transId);
 
                 return "Ok - id:" + object_id;
             }

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using NORTALIN.Web;
+using MathNet.Numerics.Interpolation;
 
 namespace NORTALIN.Sensors
 {
@@ -11,7 +12,7 @@ namespace NORTALIN.Sensors
     public class calibration
     {
         private double[,] Calibration;
-        private double[] spline = null;
+        private CubicSpline spline = null;
         private int c_type = 1;
 
 
@@ -58,7 +59,7 @@ namespace NORTALIN.Sensors
                 cx[i] = Calibration[i, 0];
                 cy[i] = Calibration[i, 1];
             }
-            spline3.buildakimaspline(cx, cy, cx.Length, ref spline);
+            spline = CubicSpline.InterpolateAkima(cx, cy);
             return true;
         }
 
@@ -84,7 +85,7 @@ namespace NORTALIN.Sensors
                 }
                 // калибровка в 5 точек и плюс - сплайны Акимы
                 if (spline != null && c_type >= 5)
-                    return spline3.splineinterpolation(ref spline, value);
+                    return spline.Interpolate(value);
             }
             catch { }
             return value;

@@ -4,15 +4,9 @@ using System.Data;
 using System.Linq;
 using System.Web;
 using NORTALIN.geoZones;
-using FMUsers;
-using FMLang;
-using FormatCoord;
+using static NORTALIN.FMUsers;
 
-using Koordinates;
-using Road = NORTALIN.Roads.fmRoad;
-using RoadProperties = NORTALIN.Roads.fmRoadProperties;
-using Company = FMUsers.fmCompanyClass;
-using NORTALIN.IntegratedSystems;
+using Company = NORTALIN.FMUsers.fmCompanyClass;
 
 namespace NORTALIN.Web
 {
@@ -46,7 +40,7 @@ namespace NORTALIN.Web
                 main.Uid = main.Save(worker);
                 if (main.Uid != 0) {
                     worker.Add("Creating a maintenance", "Maintenance created", main.getFields());
-                    BaseManager.UserActionLog(worker,Id_User, UserLogAction.MaintenanceCreated, "", main.getFields(), "");
+                    BaseManager.UserActionLog(worker,Id_User, (ulong)Base.fmLogAction.MaintenanceCreate, "", main.getFields(), "");
                     return "Ok";
                 }
 
@@ -73,7 +67,7 @@ namespace NORTALIN.Web
                 int del = main.Delete(worker);
                 if (del > 0) {
                     worker.Add("Deleting a maintenance", "Maintenance deleted", main.getFields());
-                    BaseManager.UserActionLog(worker,Id_User, UserLogAction.MaintenanceDeleted, "", main.getFields(), "");
+                    BaseManager.UserActionLog(worker,Id_User, (ulong)Base.fmLogAction.MaintenanceDelete, "", main.getFields(), "");
                     return "Ok";
                 }
                 worker.Add("Deleting a maintenance", lang.translate("ErrorMaintenanceNotDelete") + ". " + worker.Error, main.getFields());
@@ -106,7 +100,7 @@ namespace NORTALIN.Web
                 int upd = main.Update(worker);
                 if (upd > -1) {
                     worker.Add("Editing a maintenance", "Maintenance updated", main.getFields());
-                    BaseManager.UserActionLog(worker,Id_User, UserLogAction.MaintenanceChanged, "", main.getFields(), "");
+                    BaseManager.UserActionLog(worker,Id_User, (ulong)Base.fmLogAction.MaintenanceChange, "", main.getFields(), "");
                     return "Ok";
                 }
                 worker.Add("Editing a maintenance", lang.translate("ErrorMaintenanceNotUpdate") + ". " + worker.Error, main.getFields());
@@ -133,7 +127,7 @@ namespace NORTALIN.Web
 
                 //проверить есть ли такой контроль от одной компании
                 string strС_id = worker.SelectField("f_geozones_control", "geozones_control_id",
-                    "name=" + FMBytes.dbString(control.Name) +
+                    "name=" + quoteSqlText(control.Name) +
                     " and company_id="+control.Сompany_id,
                     "");
                 if (!String.IsNullOrEmpty(strС_id)) {
@@ -144,7 +138,7 @@ namespace NORTALIN.Web
                 control.Uid = control.Insert(worker);
                 if (control.Uid != 0) {
                     worker.Add("Creating a control geozone", "Control geozone created", control.getFields());
-                    BaseManager.UserActionLog(worker,Id_User, UserLogAction.GeozoneControlCreated, "", control.getFields(), "");
+                    BaseManager.UserActionLog(worker,Id_User, (ulong)Base.fmLogAction.GeozoneControlCreate, "", control.getFields(), "");
                     return "Ok";
                 }
 
@@ -176,7 +170,7 @@ namespace NORTALIN.Web
 
                 //проверить есть ли такой контроль от одной компании
                 string strС_id = worker.SelectField(fmFuelingZoneControl.table_name, "fuelings_control_id",
-                    "name=" + FMBytes.dbString(control.Name) +
+                    "name=" + quoteSqlText(control.Name) +
                     " and company_id=" + control.Сompany_id,
                     "");
                 if (!String.IsNullOrEmpty(strС_id))
@@ -189,7 +183,7 @@ namespace NORTALIN.Web
                 if (control.Uid != 0)
                 {
                     worker.Add("Creating a control geozone", "Control geozone created", control.getFields());
-                    BaseManager.UserActionLog(worker, Id_User, UserLogAction.GeozoneControlCreated, "", control.getFields(), "");
+                    BaseManager.UserActionLog(worker, Id_User, (ulong)Base.fmLogAction.FuelingzoneControlCreate, "", control.getFields(), "");
                     return "Ok";
                 }
 
@@ -216,7 +210,7 @@ namespace NORTALIN.Web
 
                 //проверить есть ли такой контроль от одной компании
                 string strС_id = worker.SelectField("f_geozones_control", "geozones_control_id",
-                    "name=" + FMBytes.dbString(control.Name) +
+                    "name=" + quoteSqlText(control.Name) +
                     " and geozones_control_id<>" + control.Uid +
                     " and company_id="+control.Сompany_id, "");
                 if (!String.IsNullOrEmpty(strС_id)) {
@@ -227,7 +221,7 @@ namespace NORTALIN.Web
                 int upd = control.Update(worker);
                 if (upd > -1) {
                     worker.Add("Editing a control geozone", "Control geozone updated", control.getFields());
-                    BaseManager.UserActionLog(worker,Id_User, UserLogAction.GeozoneControlChanged, "", control.getFields(), "");
+                    BaseManager.UserActionLog(worker,Id_User, (ulong)Base.fmLogAction.GeozoneControlChange, "", control.getFields(), "");
                     return "Ok";
                 }
                 worker.Add("Editing a control geozone", lang.translate("ErrorGeoControlNotUpdate") + ". " + worker.Error, control.getFields());
@@ -256,7 +250,7 @@ namespace NORTALIN.Web
 
                 //проверить есть ли такой контроль от одной компании
                 string strС_id = worker.SelectField(fmFuelingZoneControl.table_name, "fuelings_control_id",
-                    "name=" + FMBytes.dbString(control.Name) +
+                    "name=" + quoteSqlText(control.Name) +
                     " and fuelings_control_id<>" + control.Uid +
                     " and company_id=" + control.Сompany_id, "");
                 if (!String.IsNullOrEmpty(strС_id))
@@ -269,7 +263,7 @@ namespace NORTALIN.Web
                 if (upd > -1)
                 {
                     worker.Add("Editing a control Fueling zone", "Control Fueling zone updated", control.getFields());
-                    BaseManager.UserActionLog(worker, Id_User, UserLogAction.FuelingsControlChanged, "", control.getFields(), "");
+                    BaseManager.UserActionLog(worker, Id_User, (ulong)Base.fmLogAction.FuelingzoneControlChange, "", control.getFields(), "");
                     return "Ok";
                 }
                 worker.Add("Editing a control Fueling zone", lang.translate("ErrorSave") + ". " + worker.Error, control.getFields());
@@ -312,7 +306,7 @@ namespace NORTALIN.Web
                 int del = control.Delete(worker);
                 if (del > 0) {
                     worker.Add("Deleting a control geozone", "Control geozone deleted", control.getFields());
-                    BaseManager.UserActionLog(worker,Id_User, UserLogAction.GeozoneControlDeleted, "", control.getFields(), "");
+                    BaseManager.UserActionLog(worker,Id_User, (ulong)Base.fmLogAction.GeozoneControlDelete, "", control.getFields(), "");
                     return "Ok";
                 }
                 worker.Add("Deleting a control geozone", lang.translate("ErrorGeoControlNotDelete") + ". " + worker.Error, control.getFields());
@@ -346,7 +340,7 @@ namespace NORTALIN.Web
                 if (del > 0)
                 {
                     worker.Add("Deleting a control Fueling zone", "Control Fueling zone deleted", control.getFields());
-                    BaseManager.UserActionLog(worker, Id_User, UserLogAction.FuelingsControlDeleted, "", control.getFields(), "");
+                    BaseManager.UserActionLog(worker, Id_User, (ulong)Base.fmLogAction.FuelingzoneControlDelete, "", control.getFields(), "");
                     return "Ok";
                 }
                 worker.Add("Deleting a control Fueling zone", lang.translate("ErrorFuelingControlNotDelete") + ". " + worker.Error, control.getFields());
@@ -376,7 +370,7 @@ namespace NORTALIN.Web
 
                 //проверить есть ли такой контроль от одной компании
                 string str = worker.SelectField("f_routes", "route_id",
-                    "name=" + FMBytes.dbString(route.Name) +
+                    "name=" + quoteSqlText(route.Name) +
                     " and company_id="+route.Company_id,
                     "");
                 if (!String.IsNullOrEmpty(str)) {
@@ -387,7 +381,7 @@ namespace NORTALIN.Web
                 route.Route_id = route.Save(worker);
                 if (route.Route_id != 0) {
                     worker.Add("Creating a route", "Route created", route.getFields());
-                    BaseManager.UserActionLog(worker, Id_User, UserLogAction.RouteCreated, "", route.getFields(), "");
+                    BaseManager.UserActionLog(worker, Id_User, (ulong)Base.fmLogAction.RouteCreate, "", route.getFields(), "");
                     return "Ok";
                 }
 
@@ -412,7 +406,7 @@ namespace NORTALIN.Web
 
                 //проверить есть ли такой контроль от одной компании
                 string str = worker.SelectField("f_routes", "route_id",
-                    "name=" + FMBytes.dbString(route.Name) +
+                    "name=" + quoteSqlText(route.Name) +
                     " and route_id<>" + route.Route_id +
                     " and company_id="+route.Company_id, "");
                 if (!String.IsNullOrEmpty(str)) {
@@ -423,7 +417,7 @@ namespace NORTALIN.Web
                 int upd = route.Update(worker);
                 if (upd > -1) {
                     worker.Add("Editing a route", "Route updated", route.getFields());
-                    BaseManager.UserActionLog(worker,Id_User, UserLogAction.RouteChanged, "", route.getFields(), "");
+                    BaseManager.UserActionLog(worker,Id_User, (ulong)Base.fmLogAction.RouteChange, "", route.getFields(), "");
                     return "Ok";
                 }
                 worker.Add("Editing a route", lang.translate("ErrorRouteNotUpdate") + ". " + worker.Error, route.getFields());
@@ -448,7 +442,7 @@ namespace NORTALIN.Web
                 string del = route.Delete(worker);
                 if (String.IsNullOrEmpty(del)) {
                     worker.Add("Deleting a route", "Route deleted", route.getFields());
-                    BaseManager.UserActionLog(worker,Id_User, UserLogAction.RouteDeleted, "", route.getFields(), "");
+                    BaseManager.UserActionLog(worker,Id_User, (ulong)Base.fmLogAction.RouteDelete, "", route.getFields(), "");
                     return "Ok";
                 }
 
@@ -483,7 +477,7 @@ namespace NORTALIN.Web
 
                         //проверить есть ли такой контроль от одной компании
                         string str = worker.SelectField("f_schedules", "uid",
-                            "sch_name=" + FMBytes.dbString(schedule.name) +
+                            "sch_name=" + quoteSqlText(schedule.name) +
                             " and company_id="+schedule.company_id,
                             "");
                         if (!String.IsNullOrEmpty(str)) {
@@ -507,7 +501,7 @@ namespace NORTALIN.Web
                         schedule.Save2db(worker);
                         if (schedule.schedule_id != 0) {
                             worker.Add("Creating a schedule", "Schedule created", schedule.getFields());
-                            BaseManager.UserActionLog(worker,Id_User, UserLogAction.ScheduleCreated, "", schedule.getFields(), "");
+                            BaseManager.UserActionLog(worker,Id_User, (ulong)Base.fmLogAction.ScheduleCreate, "", schedule.getFields(), "");
                             return "Ok";
                         }
 
@@ -532,7 +526,7 @@ namespace NORTALIN.Web
 
                         //проверить есть ли такой контроль от одной компании
                         string str = worker.SelectField("f_schedules", "uid",
-                            "sch_name=" + FMBytes.dbString(schedule.name) +
+                            "sch_name=" + quoteSqlText(schedule.name) +
                             " and company_id="+schedule.company_id+
                             " and uid<>" + schedule.schedule_id,
                             "");
@@ -558,7 +552,7 @@ namespace NORTALIN.Web
                         int upd = schedule.Save2db(worker);
                         if (upd > -1) {
                             worker.Add("Editing a schedule", "Schedule updated", schedule.getFields());
-                            BaseManager.UserActionLog(worker,Id_User, UserLogAction.ScheduleChanged, "", schedule.getFields(), "");
+                            BaseManager.UserActionLog(worker,Id_User, (ulong)Base.fmLogAction.ScheduleChange, "", schedule.getFields(), "");
                             return "Ok";
                         }
                         worker.Add("Editing a schedule", lang.translate("ErrorScheduleNotUpdate") + ". " + worker.Error, schedule.getFields());
@@ -588,7 +582,7 @@ namespace NORTALIN.Web
                 int del = schedule.Delete(worker);
                 if (del > 0) {
                     worker.Add("Deleting a schedule", "Schedule deleted", schedule.getFields());
-                    BaseManager.UserActionLog(worker,Id_User, UserLogAction.ScheduleDeleted, "", schedule.getFields(), "");
+                    BaseManager.UserActionLog(worker,Id_User, (ulong)Base.fmLogAction.ScheduleDelete, "", schedule.getFields(), "");
                     return "Ok";
                 }
                 worker.Add("Deleting a schedule", lang.translate("ErrorScheduleNotDelete") + ". " + worker.Error, schedule.getFields());
@@ -617,7 +611,7 @@ namespace NORTALIN.Web
 
                 //проверить есть ли такой контроль от одной компании
                 string str = worker.SelectField("f_speed_limit", "speed_limit_id",
-                    "name=" + FMBytes.dbString(speedLim.Name) +
+                    "name=" + quoteSqlText(speedLim.Name) +
                     " and company_id="+speedLim.Сompany_id, "");
                 if (!String.IsNullOrEmpty(str)) {
                     worker.Add("Creating a speed limit", lang.translate("ErrorSpeedLimitExists"), speedLim.getFields());
@@ -627,7 +621,7 @@ namespace NORTALIN.Web
                 speedLim.Uid = speedLim.Insert(worker);
                 if (speedLim.Uid != 0) {
                     worker.Add("Creating a speed limit", "Speed limit created", speedLim.getFields());
-                    BaseManager.UserActionLog(worker,Id_User, UserLogAction.SpeedLimitCreated, "", speedLim.getFields(), "");
+                    BaseManager.UserActionLog(worker,Id_User, (ulong)Base.fmLogAction.SpeedLimitCreate, "", speedLim.getFields(), "");
                     return "Ok";
                 }
 
@@ -652,7 +646,7 @@ namespace NORTALIN.Web
 
                 //проверить есть ли такой контроль от одной компании
                 string str = worker.SelectField("f_speed_limit", "speed_limit_id",
-                    "name=" + FMBytes.dbString(speedLim.Name) +
+                    "name=" + quoteSqlText(speedLim.Name) +
                     " and company_id="+speedLim.Сompany_id+
                     " and speed_limit_id<>"+speedLim.Uid, "");
                 if (!String.IsNullOrEmpty(str)) {
@@ -663,7 +657,7 @@ namespace NORTALIN.Web
                 int upd = speedLim.Update(worker);
                 if (upd > -1) {
                     worker.Add("Editing a speed limit", "Speed limit updated", speedLim.getFields());
-                    BaseManager.UserActionLog(worker,Id_User, UserLogAction.SpeedLimitChanged, "", speedLim.getFields(), "");
+                    BaseManager.UserActionLog(worker,Id_User, (ulong)Base.fmLogAction.SpeedLimitChange, "", speedLim.getFields(), "");
                     return "Ok";
                 }
                 worker.Add("Editing a speed limit", lang.translate("ErrorSpeedLimitNotUpdate") + ". " + worker.Error, speedLim.getFields());
@@ -688,7 +682,7 @@ namespace NORTALIN.Web
                 int del = speedLim.Delete(worker);
                 if (del > 0) {
                     worker.Add("Deleting a speed limit", "Speed limit deleted", speedLim.getFields());
-                    BaseManager.UserActionLog(worker,Id_User, UserLogAction.SpeedLimitDeleted, "", speedLim.getFields(), "");
+                    BaseManager.UserActionLog(worker,Id_User, (ulong)Base.fmLogAction.SpeedLimitDelete, "", speedLim.getFields(), "");
                     return "Ok";
                 }
                 worker.Add("Deleting a speed limit", lang.translate("ErrorSpeedLimitNotDelete") + ". " + worker.Error, speedLim.getFields());

@@ -1,7 +1,5 @@
 using NORTALIN;
-using FMLang;
-using FMUsers;
-using FMWork;
+using static NORTALIN.FMUsers;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;

@@ -1,7 +1,6 @@
 using NORTALIN.Base;
 using NORTALIN.Web;
-using FMUsers;
-using FMWork;
+using static NORTALIN.FMUsers;
 using System;
 using System.Collections.Generic;
 using System.Data;

@@ -66,7 +66,7 @@ namespace NORTALIN.Event
         {
             try
             {
-                worker.Delete("f_alarms", string.Format("sens_event_id={0} and atype={1}", this.uid, (int)fmAlarmEventType.userEvent));
+                worker.Delete("f_alarms", string.Format("sens_event_id={0} and atype={1}", this.uid, (int)NORTALIN.Alarms.fmAlarmTypeEnum.objects));
                 int r = worker.Delete("f_events_objects", string.Format("events_objects_id={0}", this.uid));
                 WebStatic.setObjectLastChange(worker, this.object_id);
                 return r;

@@ -77,7 +77,7 @@ namespace NORTALIN.Event
         {
             try
             {
-                worker.Delete("f_alarms", string.Format("sens_event_id={0} and atype={1}", this.uid, (int)fmAlarmEventType.sensorEvent));
+                worker.Delete("f_alarms", string.Format("sens_event_id={0} and atype={1}", this.uid, (int)fmAlarmTypeEnum.sensor));
                 string obj_uid = worker.SelectField(new List<string>() { "f_events_sensors as es", "f_sensors as s" }, "s.object_id", "es.sensor_id=s.sensor_id and es.events_sensors_id=" + this.uid);
 
                 int r = worker.Delete("f_events_sensors", string.Format("events_sensors_id={0}", this.uid));

@@ -1,14 +1,6 @@
 using System.Net.Mail;
 using NORTALIN.Base;
 using NORTALIN.Billing;
-using NORTALIN.Fuel;
-using NORTALIN.Models;
-using NORTALIN.Units;
-using FMWork.Core.Enums;
-using FORT.FortProtocols;
-using FORT.GPSRetranslators;
-using FORT;
-using Marshal = FORT.Marshal;
 using System;
 using System.Data;
 using System.Data.SqlClient;
@@ -22,7 +14,6 @@ using System.Runtime.InteropServices;
 using System.Resources;
 using System.Xml.Serialization;
 using OfficeOpenXml.Style;
-using FORT.Notification;
 using OfficeOpenXml.Table.PivotTable;
 
 namespace NORTALIN.Web

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Data;
-using FMWork;
 
 namespace NORTALIN.geoZones
 {
@@ -563,13 +562,13 @@ namespace NORTALIN.geoZones
                     var c = beforeObjects.Except(afterObjects);
                     foreach (string cc in c)
                     {
-                        worker.Delete("f_alarms", String.Format("o_id={0} and s_id={1} and atype={2}", cc, control_id, (int)NORTALIN.Alarm.fmAlarmType.Geozone),transId);
+                        worker.Delete("f_alarms", String.Format("o_id={0} and s_id={1} and atype={2}", cc, control_id, (int)NORTALIN.Alarms.fmAlarmTypeEnum.zone),transId);
                         worker.Delete("f_z_i", String.Format("oid={0} and zid={1}",cc ,control_id),transId);
                     }
                 }
                 else
                 {
-                    worker.Delete("f_alarms", String.Format("s_id={0} and atype={1}", control_id, (int)NORTALIN.Alarm.fmAlarmType.Geozone), transId);
+                    worker.Delete("f_alarms", String.Format("s_id={0} and atype={1}", control_id, (int)NORTALIN.Alarms.fmAlarmTypeEnum.zone), transId);
                     worker.Delete("f_z_i", String.Format("zid={0}", control_id), transId);
                 }
             }

@@ -2,7 +2,7 @@ using NORTALIN.Base;
 using NORTALIN.ReportStructure;
 using NORTALIN.Sensors;
 using NORTALIN.Web;
-using FMUsers;
+using static NORTALIN.FMUsers;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;

@@ -9,7 +9,7 @@ using NORTALIN.ReportStructure;
 using NORTALIN.Reference;
 using NORTALIN.geoZones;
 using NORTALIN.Agriculture;
-using static NORTALIN.ReportDesigner.ReportsManager;
+using static NORTALIN.ReportsManager;
 
 namespace NORTALIN.ReportDesigner
 {

@@ -4,9 +4,6 @@ using System.Linq;
 using System.Linq.Expressions;
 using System.Xml.Serialization;
 using System.Data;
-using RU.ZENDELIO.TORRIVIK.FMBase;
-using RU.ZENDELIO.TORRIVIK.FMWork;
-using RU.ZENDELIO.TORRIVIK.Logger;
 
 namespace NORTALIN.Billing
 {

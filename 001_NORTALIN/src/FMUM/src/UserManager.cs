@@ -6,7 +6,7 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Web;
 using System.Web.SessionState;
-using FMUsers;
+using static NORTALIN.FMUsers;
 
 namespace NORTALIN {
     /// <summary>

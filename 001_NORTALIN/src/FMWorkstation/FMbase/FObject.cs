@@ -3,11 +3,8 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Data;
 using System.Globalization;
-using FMLang;
-using NORTALIN.Db;
 using NORTALIN.Web;
 using NORTALIN.Sensors;
-using NORTALIN.Sensors.Events;
 using NORTALIN.Schedules;
 
 namespace NORTALIN.Base

@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Data;
 using System.Timers;
 using IxmeTec;
-using NORTALIN.Db;
 
 namespace NORTALIN.Base
 {

@@ -2,16 +2,12 @@ using System;
 using System.Collections.Generic;
 using System.Xml.Serialization;
 using System.Data;
-using FMWork;
 using NORTALIN.Utils;
 using System.Web;
 using System.Web.UI;
 using System.Web.UI.WebControls;
 using NORTALIN.Event;
-using NORTALIN.Measure;
 using NORTALIN.Alarms;
-using NORTALIN.Sensor;
-using NORTALIN.Device;
 
 namespace NORTALIN.Maintenance
 {

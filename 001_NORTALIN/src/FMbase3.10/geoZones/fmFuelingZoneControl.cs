@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using NORTALIN.Event;
-using FMWork;
 using System.Data;
 using NORTALIN.Alarms;
 
@@ -179,7 +178,7 @@ namespace NORTALIN.geoZones
             {
               worker.Delete(obj_table_name, "fuelings_control_id=" + control_uid);
               int result =   worker.Delete(table_name, "fuelings_control_id=" + control_uid);
-              worker.Delete("f_alarms", string.Format("atype={0} and s_id={1}",((int)AlarmTypes.Fueling).ToString(), control_uid));
+              worker.Delete("f_alarms", string.Format("atype={0} and s_id={1}",((int)fmAlarmTypeEnum.fielings).ToString(), control_uid));
               return result;
             }
             catch (Exception e)

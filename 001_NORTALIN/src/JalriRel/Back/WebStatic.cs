@@ -3,13 +3,12 @@ using System.Collections.Generic;
 using System.Data;
 using System.Linq;
 using NORTALIN.Base;
-using FMUsers;
+using static NORTALIN.FMUsers;
 using System.Web;
 using System.Security.Cryptography;
 using NORTALIN.Billing;
 using NORTALIN.geoZones;
 using NORTALIN.SpeedLimit;
-using FMUnit;
 
 
 namespace NORTALIN.Web

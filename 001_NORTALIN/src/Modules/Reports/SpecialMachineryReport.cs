@@ -6,7 +6,6 @@ using System.Drawing;
 using NORTALIN.Base;
 using NORTALIN.Web;
 using NORTALIN.Sensors;
-using NORTALIN.Config;
 
 namespace NORTALIN.ReportStructure
 {

@@ -1,5 +1,4 @@
 using System;
-using FMLang;
 using NORTALIN.Web;
 
 

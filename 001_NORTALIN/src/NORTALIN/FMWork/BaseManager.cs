@@ -3,15 +3,10 @@
 using System;
 using System.IO;
 using NORTALIN.Base;
-using NORTALIN.Classes;
-using NORTALIN.Database;
-using NORTALIN.Preferences;
-using NORTALIN.Protocols;
 using System.Collections.Generic;
 using System.Data;
 using System.Linq;
 using System.Threading;
-using NORTALIN.ReportGenerators;
 using NORTALIN.geoZones;
 using NORTALIN.Web;
 using Newtonsoft.Json;

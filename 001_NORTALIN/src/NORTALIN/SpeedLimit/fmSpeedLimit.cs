@@ -9,9 +9,7 @@ using System.Collections;
 using NORTALIN.Event;
 using NORTALIN.Sensors;
 using NORTALIN.geoZones;
-using NORTALIN.objControls;
-using NORTALIN.visualGeo;
-using FMUsers;
+using static NORTALIN.FMUsers;
 
 namespace NORTALIN.SpeedLimit
 {
@@ -542,7 +540,7 @@ namespace NORTALIN.SpeedLimit
                 //В f_alarms
                 foreach (string item in _res)
                 {
-                    worker.Delete("f_alarms", string.Format("o_id={0} and s_id={1} and atype={2}", item, control_id, (int)NORTALIN.accessType.Control), "");
+                    worker.Delete("f_alarms", string.Format("o_id={0} and s_id={1} and atype={2}", item, control_id, (int)NORTALIN.Alarms.fmAlarmTypeEnum.speed_zone), "");
                     worker.Delete("f_z_i", string.Format("oid={0} and zid={1}", item, control_id), "");
                 }
             }

@@ -6,8 +6,6 @@ using System.Linq;
 using System.Runtime.Remoting.Contexts;
 using System.Web;
 using NORTALIN.Sensors;
-using FMLang;
-using FMWork;
 using NORTALIN.Base;
 using IxmeTec;
 using Newtonsoft.Json;
@@ -17,7 +15,7 @@ namespace NORTALIN.Web
 {
     public static partial class WebStatic
     {
-        public static Fgroup getGroupRoot(FMWork.FMWork worker, Fgroup group, Hashtable allGroups)
+        public static Fgroup getGroupRoot(FMWork worker, Fgroup group, Hashtable allGroups)
         {
             try
             {
@@ -41,7 +39,7 @@ namespace NORTALIN.Web
             }
         }
 
-        public static ulong getCompanyIDByGroupId(FMWork.FMWork worker, ulong id_users_group)
+        public static ulong getCompanyIDByGroupId(FMWork worker, ulong id_users_group)
         {
             try
             {
@@ -63,7 +61,7 @@ namespace NORTALIN.Web
         /// <param name="worker"></param>
         /// <param name="Id_User"></param>
         /// <returns></returns>
-        public static ulong getCompanyIdByUserId(FMWork.FMWork worker, ulong Id_User)
+        public static ulong getCompanyIdByUserId(FMWork worker, ulong Id_User)
         {
             try
             {
@@ -84,7 +82,7 @@ namespace NORTALIN.Web
         /// <param name="worker"></param>
         /// <param name="Id_Company">компания</param>
         /// <returns></returns>
-        public static ulong getGroupIdCompany(FMWork.FMWork worker, ulong Id_Company)
+        public static ulong getGroupIdCompany(FMWork worker, ulong Id_Company)
         {
             try
             {
@@ -99,7 +97,7 @@ namespace NORTALIN.Web
             }
         }
 
-        public static ulong getCountObjByGroupId(FMWork.FMWork worker, ulong id_group)
+        public static ulong getCountObjByGroupId(FMWork worker, ulong id_group)
         {
             try
             {
@@ -120,7 +118,7 @@ namespace NORTALIN.Web
             }
         }
 
-        public static ulong getMaxObjInCompany(FMWork.FMWork worker, ulong id_company)
+        public static ulong getMaxObjInCompany(FMWork worker, ulong id_company)
         {
             try
             {
@@ -137,7 +135,7 @@ namespace NORTALIN.Web
             }
         }
 
-        public static ulong getUserGroupIdByUserId(FMWork.FMWork worker, ulong Id_User, string transId = "")
+        public static ulong getUserGroupIdByUserId(FMWork worker, ulong Id_User, string transId = "")
         {
             try
             {
@@ -152,7 +150,7 @@ namespace NORTALIN.Web
             }
         }
 
-        public static List<KeyValuePair<uint, string>> getSupportedProtocols(FMWork.FMWork worker)
+        public static List<KeyValuePair<uint, string>> getSupportedProtocols(FMWork worker)
         {
             List<KeyValuePair<uint, string>> listp = new List<KeyValuePair<uint, string>>();
             try
@@ -171,7 +169,7 @@ namespace NORTALIN.Web
             return new List<KeyValuePair<uint, string>>();
         }
 
-        public static string getProtocolName(FMWork.FMWork worker, uint proto_id)
+        public static string getProtocolName(FMWork worker, uint proto_id)
         {
             try
             {
@@ -192,7 +190,7 @@ namespace NORTALIN.Web
         /// <param name="group_id"></param>
         /// <param name="protocol_id"></param>
         /// <returns></returns>
-        public static string CreateObject(FMWork.FMWork worker, ulong Id_User, string name, string imei, ulong group_id, uint protocol_id, string lng, string rnis_distr = "", string rnis_owner = "")
+        public static string CreateObject(FMWork worker, ulong Id_User, string name, string imei, ulong group_id, uint protocol_id, string lng, string rnis_distr = "", string rnis_owner = "")
         {
             return CreateObject(worker, Id_User, name, imei, group_id, protocol_id, lng, 0, rnis_distr, rnis_owner);
         }
@@ -205,7 +203,7 @@ namespace NORTALIN.Web
         /// <param name="imei">imei обьекта</param>
         /// <param name="protocol_id">протокол обьекта</param>
         /// <returns></returns>
-        public static bool checkExistsObjectByIMEIAndProto(FMWork.FMWork worker, ulong oid, string imei, uint protocol_id)
+        public static bool checkExistsObjectByIMEIAndProto(FMWork worker, ulong oid, string imei, uint protocol_id)
         {
             bool exists = false;
             try
@@ -248,7 +246,7 @@ namespace NORTALIN.Web
         /// <param name="protocol_id"></param>
         /// <param name="mega_id">если такой объект уже был и был удален - новому объекту присваивается этот id</param>
         /// <returns></returns>
-        public static string CreateObject(FMWork.FMWork worker, ulong Id_User, string name, string imei, ulong group_id, uint protocol_id, string lng, ulong mega_id, string rnis_distr = "", string rnis_owner = "")
+        public static string CreateObject(FMWork worker, ulong Id_User, string name, string imei, ulong group_id, uint protocol_id, string lng, ulong mega_id, string rnis_distr = "", string rnis_owner = "")
         {
             string oid = "";
             try
@@ -513,7 +511,7 @@ namespace NORTALIN.Web
         /// <param name="praobject_id"></param>
         /// <returns></returns>
 
-        public static string CloneObject(FMWork.FMWork worker, ulong Id_User, string name, string imei, ulong group_id, ulong praobject_id, string lng)
+        public static string CloneObject(FMWork worker, ulong Id_User, string name, string imei, ulong group_id, ulong praobject_id, string lng)
         {
             string oid = "";
 
@@ -641,7 +639,7 @@ namespace NORTALIN.Web
 
             return "ErrorUnknown";
         }
-        public static string ChangeObject(FMWork.FMWork worker, ulong Id_User, ulong object_id, string name, ulong group_id, string imei, string rnis_distr = "", string rnis_owner = "")
+        public static string ChangeObject(FMWork worker, ulong Id_User, ulong object_id, string name, ulong group_id, string imei, string rnis_distr = "", string rnis_owner = "")
         {
             try
             {

@@ -10,7 +10,7 @@ using NORTALIN.Web;
 using NORTALIN.geoZones;
 using NORTALIN.ReportDesigner;
 using NORTALIN.Reference;
-using ReportsManager;
+using static NORTALIN.ReportsManager;
 
 namespace NORTALIN.ReportStructure.AgroReport
 {
@@ -88,7 +88,7 @@ namespace NORTALIN.ReportStructure.AgroReport
         public ulong trailerId { get; set; }
         public string trailerName { get; set; } = "";
         public double trailerWidth { get; set; } = 0;
-        public ReportPeriod period = new ReportPeriod();
+        public ReportPeriodApi period = new ReportPeriodApi();
 
         public double NormalFuelBy1Ha;
 
@@ -100,7 +100,7 @@ namespace NORTALIN.ReportStructure.AgroReport
 
     public class ObjectDayInfo
     {
-        public ReportPeriod period = new ReportPeriod();
+        public ReportPeriodApi period = new ReportPeriodApi();
 
         public TimeSpan allMotoHours = new TimeSpan();
         public double allFuel = 0;
@@ -201,11 +201,11 @@ namespace NORTALIN.ReportStructure.AgroReport
                     foreach (RepDIon ign in motoHours.Igns) ignitionPeriods.Add(new Period() { start = ign.dt, stop = ign.endDT });
                 }
 
-                List<ReportPeriod> dayPeriods = new List<ReportPeriod>();
+                List<ReportPeriodApi> dayPeriods = new List<ReportPeriodApi>();
                 List<Periods> utcDays = obj.reports_manager.getUTCPeriodsByDays(start, stop, sess.Time_zone);
                 for (int i = 0; i < utcDays.Count; i++)
                 {
-                    dayPeriods.Add(new ReportPeriod() { name = sess.GetLocalTime(utcDays[i].begin).ToString("dd.MM.yy"), start = utcDays[i].begin, stop = utcDays[i].end });
+                    dayPeriods.Add(new ReportPeriodApi() { name = sess.GetLocalTime(utcDays[i].begin).ToString("dd.MM.yy"), start = utcDays[i].begin, stop = utcDays[i].end });
                 }
 
                 ApiStops stops = (ApiStops)obj.reports_manager.getReportData(start, stop, "stops", "stops=0;dtz=" + sess.Time_zone.ToString());
@@ -226,7 +226,7 @@ namespace NORTALIN.ReportStructure.AgroReport
                     }
                 }
 
-                foreach (ReportPeriod dayPeriod in dayPeriods)
+                foreach (ReportPeriodApi dayPeriod in dayPeriods)
                 {
                     ObjectDayInfo day = new ObjectDayInfo() { period = dayPeriod };
                     result.days.Add(day);
@@ -251,7 +251,7 @@ namespace NORTALIN.ReportStructure.AgroReport
                     foreach (RepDIon workPeriod in trailerWork.Igns)
                     {
                         TrailersPeriodWork work = new TrailersPeriodWork();
-                        work.period = new ReportPeriod() { start = workPeriod.dt, stop = workPeriod.endDT };
+                        work.period = new ReportPeriodApi() { start = workPeriod.dt, stop = workPeriod.endDT };
 
                         fmTrailer trailer = WebStatic.getTrailerObjectOnDate(worker, obj, work.period.start, work.period.stop);
                         if (trailer == null) continue;

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using NORTALIN.Web;
-using FMUsers;
+using static NORTALIN.FMUsers;
 
 namespace NORTALIN.Base {
     /// <summary>

@@ -7,7 +7,6 @@ using NORTALIN.Sensors;
 using System.Drawing;
 using NORTALIN.SpeedLimit;
 using System.Globalization;
-using NORTALIN.DictElement;
 
 namespace NORTALIN.ReportStructure
 {

@@ -1,16 +1,13 @@
 using System;
 using System.Data;
 using System.Collections.Generic;
-using FMWork;
 using NORTALIN.Event;
-using FMLang;
-using FMUsers;
+using static NORTALIN.FMUsers;
 using NORTALIN.Base;
 using NORTALIN.Billing;
 using NORTALIN.geoZones;
 using NORTALIN.Routes;
 using NORTALIN.SpeedLimit;
-using NORTALIN.Icons;
 using NORTALIN.CompositSensor;
 using NORTALIN.Agriculture;
 using NORTALIN.Reference;
@@ -19,7 +16,7 @@ namespace NORTALIN.Web
 {
     public static partial class WebStatic
     {
-        public static string createGeoZone(FMWork.FMWork worker, ulong Id_User, fmGeoZone zone, UInt64 current_company, string lng)
+        public static string createGeoZone(FMWork worker, ulong Id_User, fmGeoZone zone, UInt64 current_company, string lng)
         {
             try
             {
@@ -63,7 +60,7 @@ namespace NORTALIN.Web
             }
         }
 
-        public static string updateGeoZone(FMWork.FMWork worker, ulong Id_User, fmGeoZone zone, UInt64 current_company, string lng)
+        public static string updateGeoZone(FMWork worker, ulong Id_User, fmGeoZone zone, UInt64 current_company, string lng)
         {
             try
             {
@@ -113,7 +110,7 @@ namespace NORTALIN.Web
             }
         }
 
-        public static string deleteGeoZone(FMWork.FMWork worker, UInt64 Id_User, UInt64 geo_id, string lng)
+        public static string deleteGeoZone(FMWork worker, UInt64 Id_User, UInt64 geo_id, string lng)
         {
             try
             {
@@ -192,7 +189,7 @@ namespace NORTALIN.Web
             }
         }
 
-        public static List<fmEvent> getEventsAll(FMWork.FMWork worker)
+        public static List<fmEvent> getEventsAll(FMWork worker)
         {
             try
             {
@@ -209,7 +206,7 @@ namespace NORTALIN.Web
             }
         }
 
-        public static List<fmEvent> getEventsList(FMWork.FMWork worker, UInt64 current_company)
+        public static List<fmEvent> getEventsList(FMWork worker, UInt64 current_company)
         {
             try
             {
@@ -229,7 +226,7 @@ namespace NORTALIN.Web
             }
         }
 
-        public static fmEvent getEventById(FMWork.FMWork worker, UInt64 id_event)
+        public static fmEvent getEventById(FMWork worker, UInt64 id_event)
         {
             try
             {
@@ -243,7 +240,7 @@ namespace NORTALIN.Web
             }
         }
 
-        public static fmPermissionsClass getPermissionByGroupId(FMWork.FMWork worker, UInt64 user_group_id, string transId = "")
+        public static fmPermissionsClass getPermissionByGroupId(FMWork worker, UInt64 user_group_id, string transId = "")
         {
             try
             {
@@ -256,7 +253,7 @@ namespace NORTALIN.Web
             }
         }
 
-        public static fmPermissionsClass getPermissionByUserId(FMWork.FMWork worker, UInt64 user_id)
+        public static fmPermissionsClass getPermissionByUserId(FMWork worker, UInt64 user_id)
         {
             try
             {
@@ -275,7 +272,7 @@ namespace NORTALIN.Web
             }
         }
 
-        public static List<fmSession> getSessionList(FMWork.FMWork worker, ulong user_id)
+        public static List<fmSession> getSessionList(FMWork worker, ulong user_id)
         {
             try
             {
@@ -323,17 +320,17 @@ namespace NORTALIN.Web
             }
         }
 
-        public static string getObjectName(FMWork.FMWork worker, ulong id_object)
+        public static string getObjectName(FMWork worker, ulong id_object)
         {
             return worker.SelectField("f_objects", "object_name", "object_id=" + id_object);
         }
 
-        public static string getGroupName(FMWork.FMWork worker, ulong id_group)
+        public static string getGroupName(FMWork worker, ulong id_group)
         {
             return worker.SelectField("f_groups", "group_name", "group_id=" + id_group);
         }
 
-        public static List<fmUsersClass> getUsersList(FMWork.FMWork worker, UInt64 user_id, bool viewDeleted)
+        public static List<fmUsersClass> getUsersList(FMWork worker, UInt64 user_id, bool viewDeleted)
         {
             try
             {
@@ -417,7 +414,7 @@ namespace NORTALIN.Web
                 return null;
             }
         }
-        public static List<fmUsersClass> getUsersByGroup(FMWork.FMWork worker, ulong user_group_id)
+        public static List<fmUsersClass> getUsersByGroup(FMWork worker, ulong user_group_id)
         {
             List<fmUsersClass> res = new List<fmUsersClass>();
             try
@@ -441,7 +438,7 @@ namespace NORTALIN.Web
             return res;
         }
 
-        static private List<fmGroupsUsersClass> getUserGroupsAll(FMWork.FMWork worker)
+        static private List<fmGroupsUsersClass> getUserGroupsAll(FMWork worker)
         {
             try
             {
@@ -462,7 +459,7 @@ namespace NORTALIN.Web
             }
         }
 
-        public static List<fmGroupsUsersClass> getUsersGroupsList(FMWork.FMWork worker, UInt64 user_id)
+        public static List<fmGroupsUsersClass> getUsersGroupsList(FMWork worker, UInt64 user_id)
         {
             try
             {
@@ -500,7 +497,7 @@ namespace NORTALIN.Web
             }
         }
 
-        public static List<fmCompanyClass> getCompanyList(FMWork.FMWork worker, UInt64 user_id)
+        public static List<fmCompanyClass> getCompanyList(FMWork worker, UInt64 user_id)
         {
             try
             {
@@ -522,7 +519,7 @@ namespace NORTALIN.Web
             }
         }
 
-        public static List<ulong> getCompaniesIdList(FMWork.FMWork worker, UInt64 user_id)
+        public static List<ulong> getCompaniesIdList(FMWork worker, UInt64 user_id)
         {
             try
             {
@@ -544,7 +541,7 @@ namespace NORTALIN.Web
             }
         }
 
-        public static List<ulong> getCompanyIDsByUserGroupId(FMWork.FMWork worker, ulong user_group_id)
+        public static List<ulong> getCompanyIDsByUserGroupId(FMWork worker, ulong user_group_id)
         {
             try
             {
@@ -566,7 +563,7 @@ namespace NORTALIN.Web
             }
         }
 
-        public static List<fmCompanyClass> getCompanyListWithObjectsInfo(FMWork.FMWork worker, UInt64 user_id, string lng)
+        public static List<fmCompanyClass> getCompanyListWithObjectsInfo(FMWork worker, UInt64 user_id, string lng)
         {
             try
             {
@@ -602,7 +599,7 @@ namespace NORTALIN.Web
             }
         }
 
-        public static List<ulong> getVisibleAccountsUids(FMWork.FMWork worker, ulong user_group_id)
+        public static List<ulong> getVisibleAccountsUids(FMWork worker, ulong user_group_id)
         {
             List<ulong> res = new List<ulong>();
             try

@@ -1,11 +1,8 @@
 using NORTALIN.Web;
-using NORTALIN.postgreSQLProvider;
 using Newtonsoft.Json;
 using ProjNet.CoordinateSystems.Transformations;
 using ProjNet.CoordinateSystems;
 using System.Xml.Serialization;
-using NORTALIN.AtlantaServices;
-using StyleAttributes;
 
 namespace NORTALIN.geoZones
 {

@@ -1,12 +1,5 @@
 using System;
 using NORTALIN.Web;
-using System.Net.Json;
-using DotSpatial.Topology;
-using DotSpatial.Topology.GeometriesGraph;
-using DotSpatial.Topology.Operation.Overlay.Snap;
-using DotSpatial.Topology.Geometries;
-using DotSpatial.Serialization;
-using DotSpatial.Projections;
 using Newtonsoft.Json;
 
 namespace NORTALIN.geoZones

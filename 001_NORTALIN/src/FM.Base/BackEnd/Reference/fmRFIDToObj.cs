@@ -3,7 +3,6 @@ using System.Linq;
 using System.Collections.Generic;
 using System.Runtime.Serialization;
 
-using FMWork;
 using System.Data;
 using NORTALIN.Web;
 

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Linq;
-using FMWork;
 using NORTALIN.Web;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;

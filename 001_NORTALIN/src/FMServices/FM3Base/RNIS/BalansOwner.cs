@@ -3,11 +3,8 @@ using System.Collections.Generic;
 using System.Data;
 using System.Linq;
 using NORTALIN.Base;
-using FMServices;
-using FMWork.DataBase;
 using OfficeOpenXml;
 using OfficeOpenXml.Style;
-using Protocols;
 
 namespace NORTALIN.RNIS
 {

@@ -1,5 +1,4 @@
 using NORTALIN.Base;
-using FMWork.DataBase;
 using System;
 using System.Collections.Generic;
 using System.Data;

@@ -3,7 +3,7 @@ using System.Data;
 using System.Reflection;
 using NORTALIN.Base;
 using NORTALIN.Web;
-using FMUsers;
+using static NORTALIN.FMUsers;
 
 namespace NORTALIN.Reference
 {

@@ -5,7 +5,6 @@ using NORTALIN.Sensors;
 using NORTALIN.Web;
 using NORTALIN.ReportStructure;
 using System.Linq;
-using NORTALIN.LogController;
 using NORTALIN.Schedules;
 
 namespace NORTALIN.RNIS

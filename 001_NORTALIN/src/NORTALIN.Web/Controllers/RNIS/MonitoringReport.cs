@@ -4,7 +4,6 @@ using System.Web.Script.Serialization;
 using NORTALIN.Sensors;
 using NORTALIN.Web;
 using NORTALIN.ReportStructure;
-using NORTALIN.LogController;
 
 namespace NORTALIN.RNIS
 {

@@ -97,7 +97,7 @@ namespace NORTALIN.RNIS
             List<fileDocument> result = new List<fileDocument>();
             try
             {
-                DataTable t = work.SelectTable(table, string.Format("owner_type={0}", (int)documentOwnerType.ARCHIVE), true, "");
+                DataTable t = work.SelectTable(table, string.Format("owner_type={0}", (int)documentOwnerType.Archive), true, "");
                               
 
                 foreach (DataRow row in t.Rows)

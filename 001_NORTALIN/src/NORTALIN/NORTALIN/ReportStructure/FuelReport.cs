@@ -5,14 +5,11 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using NORTALIN.ReportStructure;
-using FMLang;
 using System.Globalization;
 using System.IO;
 using System.Drawing.Imaging;
 using System.Runtime.Serialization.Json;
 using NORTALIN.Base;
-using NORTALIN.DBManager;
-using NORTALIN.Interfaces;
 using NORTALIN.Sensors;
 using NORTALIN.Web;
 

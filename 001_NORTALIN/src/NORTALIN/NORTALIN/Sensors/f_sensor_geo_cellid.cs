@@ -4,7 +4,6 @@ using System.Data;
 using System.Linq;
 
 using NORTALIN.Base;
-using NORTALIN.Protocols;
 
 namespace NORTALIN.Sensors
 {

@@ -4,8 +4,6 @@ using System.Data;
 using System.Linq;
 using System.Text;
 
-using NORTALIN.Bcf;
-using NORTALIN.Protocols;
 using NORTALIN.Web;
 
 namespace NORTALIN.Sensors

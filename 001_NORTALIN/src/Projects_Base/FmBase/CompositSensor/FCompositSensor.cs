@@ -1,5 +1,4 @@
 using NORTALIN.Event;
-using NORTALIN.Event.EventRules;
 using NORTALIN.geoZones;
 using NORTALIN.Sensors;
 using NORTALIN.Web;

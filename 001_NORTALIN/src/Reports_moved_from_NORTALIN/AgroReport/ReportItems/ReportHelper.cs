@@ -5,7 +5,6 @@ using System.Web;
 using System.Web.UI.WebControls;
 
 using NORTALIN.geoZones;
-using NORTALIN.SensorIntervals;
 using NORTALIN.Base;
 using NORTALIN.Web;
 using NORTALIN.Reference;
@@ -14,17 +13,10 @@ using Newtonsoft.Json.Converters;
 using Newtonsoft.Json.Linq;
 using Newtonsoft.Json.Serialization;
 using NORTALIN.Sensors;
-using NORTALIN.CustomProcessing;
 using NORTALIN.ReportDesigner;
 using NORTALIN.ReportStructure.AgroReport;
-using NORTALIN.CustomProcessing.fmOpalBoiler;
-using FMService.FMServiceLib;
-using FMService.FMServiceLib.Agro;
-using FMService.FMServiceLib.Enum;
 
-using ReportsManager;
 using System.Runtime.CompilerServices;
-using CustomProcessing;
 
 namespace NORTALIN.ReportDesigner
 {

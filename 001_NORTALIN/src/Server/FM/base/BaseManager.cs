@@ -3,13 +3,10 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Xml.Serialization;
 using System.Security.Cryptography;
-using FMSecurity;
 using NORTALIN.Web;
 using NORTALIN.Base;
 using NORTALIN.Sensors;
-using FM.Sensors;
 using System.Runtime.Serialization.Json;
-using ZedGraph;
 using NORTALIN.ReportStructure;
 
 namespace NORTALIN

@@ -1,12 +1,10 @@
 using NORTALIN.Web;
-using Excel = Microsoft.Office.Interop.Excel;//Подключили использование Excel
 using EPExcel = OfficeOpenXml.ExcelPackage;
 using WC = System.Web.UI.WebControls;
 using System.Web.UI.WebControls;
-using ExcelOfficeProfile;
 using System.Runtime.Serialization.Json;
 using System.ServiceModel.Web;
-using NORTALIN.Route;
+using NORTALIN.Routes;
 
 
 namespace NORTALIN.ReportStructure

@@ -5,7 +5,6 @@ using NORTALIN.Web;
 
 using NORTALIN.Base;
 using NORTALIN.ReportStructure;
-using FMWork;
 using NORTALIN.Routes;
 using NORTALIN.Sensors;
 

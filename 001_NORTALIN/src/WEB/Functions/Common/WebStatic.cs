@@ -2,20 +2,16 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Web;
-using NORTALIN.Lang;
 using System.Windows.Forms;
 using System.Data;
 using NORTALIN.Agriculture;
 using NORTALIN.Base;
 using NORTALIN.geoZones;
-using NORTALIN.Layers;
 using NORTALIN.Maintenance;
-using NORTALIN.ObjHistory;
 using NORTALIN.Reference;
 using NORTALIN.ReportStructure;
 using NORTALIN.ReportStructure.AgroReport;
-using NORTALIN.geoZones.BasicTypes;
-using NORTALIN.Events;
+using NORTALIN.Event;
 
 namespace NORTALIN.Web
 {

@@ -4,7 +4,6 @@ using System.Web;
 using NORTALIN.Web;
 using NORTALIN.Sensors;
 using NORTALIN.Base;
-using NORTALIN.Sensors.FuelConsumption;
 
 
 namespace NORTALIN.ReportStructure

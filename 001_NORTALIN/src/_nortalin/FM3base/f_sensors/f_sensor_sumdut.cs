@@ -6,6 +6,7 @@ namespace NORTALIN.Sensors
 	using System.Data;
 	using System.Text;
 	using NORTALIN.Web;
+	using static NORTALIN.Web.WebStatic;
 
 	/// <summary>
     /// Класс датчика

@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Linq;
 using NORTALIN.Base;
 using NORTALIN.Web;
-using FMLang;
 using System.Globalization;
 using NORTALIN.Sensors;
 using NORTALIN.Reference;
@@ -387,7 +386,7 @@ namespace NORTALIN.ReportStructure
                                 {
                                     if (loc_val > minDrainValue)
                                     {
-                                        NORTALIN.ReportStructure.ReportsManager.RefulDrain drain = new ReportsManager.RefulDrain();
+                                        ReportsManager.RefulDrain drain = new ReportsManager.RefulDrain();
                                         drain.is_drt_sensor = true;
                                         drain.drain = true;
                                         drain.dt = real_start_time;
@@ -556,7 +555,7 @@ namespace NORTALIN.ReportStructure
                                 new CSSStyle()
                             );
                         }
-                        NORTALIN.ReportStructure.ReportsManager.RefulDrain receiverData = new ReportsManager.RefulDrain();
+                        ReportsManager.RefulDrain receiverData = new ReportsManager.RefulDrain();
                         FObject receiver = null;
                         int deltaPercent = 100;
                         if (controlRecieveFuel && list[i].drain)

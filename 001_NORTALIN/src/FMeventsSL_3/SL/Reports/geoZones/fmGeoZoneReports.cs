@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Runtime.Serialization;
 using NORTALIN.Base;
 using NORTALIN.Web;
-using FMWork;
 
 namespace NORTALIN.geoZones
 {

@@ -3,10 +3,7 @@ using System.Collections.Generic;
 using System.Data;
 using System.Linq;
 using NORTALIN.Base;
-using FMWork;
 using NORTALIN.Web;
-using NORTALIN.Reports;
-using FMLang;
 
 #pragma warning disable 660,661
 namespace NORTALIN.Event
@@ -47,7 +44,7 @@ namespace NORTALIN.Event
             actions = _actions;
             enabledTime = _enabledTime;
         }
-        public ulong Save(FMWork.FMWork worker)
+        public ulong Save(FMWork worker)
         {
             try
             {
@@ -61,7 +58,7 @@ namespace NORTALIN.Event
             }
             catch (Exception e) { worker.AddError("Save() in fmEvent.cs", e); return 0; }
         }
-        public String Delete(FMWork.FMWork worker)
+        public String Delete(FMWork worker)
         {
             String error = "";
             try
@@ -77,11 +74,11 @@ namespace NORTALIN.Event
             }
             catch (Exception e) { worker.AddError("Delete() in fmEvent.cs", e); return e.Message; }
         }
-        public static fmEvent Parse(FMWork.FMWork worker, DataRow row, DataTable acts = null, bool needLoadActions = true)
+        public static fmEvent Parse(FMWork worker, DataRow row, DataTable acts = null, bool needLoadActions = true)
         {
             return Parse(worker, row, needLoadActions, acts);
         }
-        public static fmEvent Parse(FMWork.FMWork worker, DataRow row, bool needLoadActions, DataTable acts = null)
+        public static fmEvent Parse(FMWork worker, DataRow row, bool needLoadActions, DataTable acts = null)
         {
             try
             {
@@ -115,7 +112,7 @@ namespace NORTALIN.Event
             }
             catch (Exception e) { worker.AddError("Parse() in fmEvent.cs", e); return null; }
         }
-        public int Update(FMWork.FMWork worker)
+        public int Update(FMWork worker)
         {
             try
             {
@@ -157,7 +154,7 @@ namespace NORTALIN.Event
             }
             catch (Exception e) { worker.AddError("Update() in fmEvent.cs", e); return 0; }
         }
-        public List<UInt64> getSensors(FMWork.FMWork worker)
+        public List<UInt64> getSensors(FMWork worker)
         {
             try
             {
@@ -168,7 +165,7 @@ namespace NORTALIN.Event
             }
             catch (Exception e) { worker.AddError("getSensors() in fmEvent.cs", e); return null; }
         }
-        public List<UInt64> getSensors(FMWork.FMWork worker, UInt64 obj_uid)
+        public List<UInt64> getSensors(FMWork worker, UInt64 obj_uid)
         {
             try
             {
@@ -180,15 +177,15 @@ namespace NORTALIN.Event
             }
             catch (Exception e) { worker.AddError("getSensors() in fmEvent.cs", e); return null; }
         }
-        public static fmEvent Load(FMWork.FMWork worker, UInt64 event_id)
+        public static fmEvent Load(FMWork worker, UInt64 event_id)
         {
             return Load(worker, event_id, true);
         }
-        public static fmEvent Load(FMWork.FMWork worker, UInt64 event_id, bool needLoadActions)
+        public static fmEvent Load(FMWork worker, UInt64 event_id, bool needLoadActions)
         {
             return Parse(worker, worker.SelectRow("f_events", "event_id=" + event_id), needLoadActions);
         }
-        public static List<fmEvent> loadAllEvents(FMWork.FMWork worker)
+        public static List<fmEvent> loadAllEvents(FMWork worker)
         {
             DataTable tmpEvents = worker.SelectTable("f_events");
             DataTable tmpActions = worker.SelectTable("f_events_actions");
@@ -240,12 +237,12 @@ namespace NORTALIN.Event
                 ", message: " + this.Message + ", company_id: " + this.Company_id +   ", actions.Count: " + this.Actions.Count;
         }
 
-        public String getObjectsName(FMWork.FMWork worker)
+        public String getObjectsName(FMWork worker)
         {
             return listToString(worker, worker.SelectList(new List<string>() { "f_objects as o", "f_sensors as s", "f_events_sensors as e" }, 
                 "o.object_name", "o.object_id=s.object_id and s.sensor_id=e.sensor_id and e.event_id=" + event_id));
         }
-        public List<UInt64> GetObjectsOids(FMWork.FMWork worker)
+        public List<UInt64> GetObjectsOids(FMWork worker)
         {
             var tmp = worker.SelectList(new List<string>() { "f_objects as o", "f_sensors as s", "f_events_sensors as e" },
                 "o.object_id", "o.object_id=s.object_id and s.sensor_id=e.sensor_id and e.event_id=" + event_id);
@@ -254,24 +251,24 @@ namespace NORTALIN.Event
             foreach (var t in tmp) result.Add(Convert.ToUInt64(t));
             return result;
         }
-        public String getEvObjectsName(FMWork.FMWork worker)
+        public String getEvObjectsName(FMWork worker)
         {
             return listToString(worker, worker.SelectList(new List<string>() { "f_objects as o", "f_events_objects as e" }, 
                 "o.object_name", "o.object_id=e.object_id and e.event_id=" + event_id));
         }
-        public String getGeozonesControlName(FMWork.FMWork worker)
+        public String getGeozonesControlName(FMWork worker)
         {
             return listToString(worker, worker.SelectList("f_geozones_control", "name", "event_id=" + event_id));
         }
-        public String getFuelControlName(FMWork.FMWork worker)
+        public String getFuelControlName(FMWork worker)
         {
             return listToString(worker, worker.SelectList(geoZones.fmFuelingZoneControl.table_name, "name", "event_id=" + event_id));
         }
-        public String getSpeedLimitName(FMWork.FMWork worker)
+        public String getSpeedLimitName(FMWork worker)
         {
             return listToString(worker, worker.SelectList("f_speed_limit", "speed_limit_id", "event_id=" + event_id));
         }
-        private String listToString(FMWork.FMWork worker, List<String> list)
+        private String listToString(FMWork worker, List<String> list)
         {
             try
             {
@@ -380,7 +377,7 @@ namespace NORTALIN.Event
             event_action_data = action_data;
         }
 
-        public ulong Save(FMWork.FMWork worker, ulong _event_id)
+        public ulong Save(FMWork worker, ulong _event_id)
         {
             try
             {
@@ -396,7 +393,7 @@ namespace NORTALIN.Event
             }
             catch (Exception e) { worker.AddError("Save() in fmEventAction.cs", e); return 0; }
         }
-        public int Delete(FMWork.FMWork worker)
+        public int Delete(FMWork worker)
         {
             try
             {

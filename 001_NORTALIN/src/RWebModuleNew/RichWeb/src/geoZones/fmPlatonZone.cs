@@ -3,10 +3,8 @@ using System.Data;
 using System.Linq;
 using System.Collections.Generic;
 using NORTALIN.Web;
-using FMWork;
 using NORTALIN.geoZones;
 using NORTALIN.Base;
-using NORTALIN.Reports;
 
 namespace NORTALIN.geoZones
 {
@@ -20,7 +18,7 @@ namespace NORTALIN.geoZones
         public long id;
         public string name;
         
-        public static fmPlatonZone parse(FMWork.FMWork worker, DataRow row, bool needPoints = true)
+        public static fmPlatonZone parse(FMWork worker, DataRow row, bool needPoints = true)
         {
             if (row == null) return null;
             try
@@ -43,7 +41,7 @@ namespace NORTALIN.geoZones
                 worker.AddError("fmPlatonZone parse", ex); return null;
             }
         }
-        public static List<fmPlatonZone> getByRectangle(FMWork.FMWork worker, double min_lat, double min_lon, double max_lat, double max_lon)
+        public static List<fmPlatonZone> getByRectangle(FMWork worker, double min_lat, double min_lon, double max_lat, double max_lon)
         {
             var result = new List<fmPlatonZone>();
             try

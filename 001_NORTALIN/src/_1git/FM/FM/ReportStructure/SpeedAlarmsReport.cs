@@ -6,7 +6,6 @@ using System.Drawing;
 using NORTALIN;
 using NORTALIN.Base;
 using NORTALIN.Web;
-using NORTALIN.Geo;
 using NORTALIN.Sensors;
 
 namespace NORTALIN.ReportStructure

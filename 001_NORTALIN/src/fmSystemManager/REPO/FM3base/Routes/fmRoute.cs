@@ -4,7 +4,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Web;
 using System.Xml.Serialization;
-using FMUsers;
+using static NORTALIN.FMUsers;
 using NORTALIN.Web;
 
 namespace NORTALIN.Routes {

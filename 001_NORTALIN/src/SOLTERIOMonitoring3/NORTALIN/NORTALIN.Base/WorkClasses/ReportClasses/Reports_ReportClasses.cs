@@ -5,7 +5,6 @@ using System.Web;
 using NORTALIN.geoZones;
 using NORTALIN.Web;
 using NORTALIN.Base;
-using FMWork;
 using NORTALIN.Reference;
 using IxmeTec;
 using NORTALIN.Sensors;
@@ -14,9 +13,7 @@ using ProjNet.CoordinateSystems;
 using System.Drawing;
 using ProjNet.CoordinateSystems.Transformations;
 using Newtonsoft.Json;
-using FMLang;
 using System.Globalization;
-using NORTALIN.Interfaces;
 
 namespace NORTALIN.ReportStructure
 {
