@@ -269,7 +269,7 @@ namespace NORTALIN.Web
                 if (row == null || row["users_pass"].ToString() != MD5HashWithSalt(password))
                     return WebStatic.lang.translate("ErrorLoginOrPassword", lang);
                 if (Convert.ToInt32(row["users_ban"]) != 0 || Convert.ToInt32(row["billing_ban"]) != 0)
-                    return WebStatic.lang.translate("ErrorUserBlocked", lang);
+                    return WebStatic.lang.translate("Banned", lang);
                 return "Ok:" + row["users_id"];
             }
             catch (Exception ex)

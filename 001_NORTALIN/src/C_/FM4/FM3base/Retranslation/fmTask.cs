@@ -156,7 +156,7 @@ namespace NORTALIN.Reference
                     List<ReportsManager.PeriodsWithDist> ents = p.zone.getZoneEntrances(track);
                     if (ents.Count == 0)
                     {
-                        res.alarms.Add(new fmTaskAlarm(p.Date_start, p.Date_finish, WebStatic.lang.translate("TaskPointNotVisited", lang) + ": " + p.Geo_name));
+                        res.alarms.Add(new fmTaskAlarm(p.Date_start, p.Date_finish, WebStatic.lang.translate("NoVisited", lang) + ": " + p.Geo_name));
                         continue;
                     }
                     foreach (ReportsManager.PeriodsWithDist e in ents)
