@@ -3,15 +3,10 @@
 using System;
 using System.IO;
 using NORTALIN.Base;
-using NORTALIN.Classes;
-using NORTALIN.Database;
-using NORTALIN.Preferences;
-using NORTALIN.Protocols;
 using System.Collections.Generic;
 using System.Data;
 using System.Linq;
 using System.Threading;
-using NORTALIN.ReportGenerators;
 using NORTALIN.geoZones;
 using NORTALIN.Web;
 using Newtonsoft.Json;
@@ -261,7 +256,7 @@ namespace NORTALIN
         /// <param name="protocol_id">Принадлежность к типу протокола</param>
         /// <returns></returns>
         public static List<NORTALIN.Web.ObjectParamClass> getObjectProperties(FMWork worker, ulong object_id, uint protocol_id,
-            DataTable dtProp, string transId = "", DataTable objProp = null, DataTable propDepend = null)
+            DataTable dtProp = null, string transId = "", DataTable objProp = null, DataTable propDepend = null)
         {
             try
             {
@@ -578,7 +573,7 @@ namespace NORTALIN
         /// </summary>
         /// <param name="list">список параметров</param>
         /// <returns>0 - OK, -1 - error</returns>
-        internal static int SaveParams(FMWork worker, List<NORTALIN.Web.ObjectParamClass> list, FObject obj, string transId = "")
+        internal static int SaveParams(FMWork worker, List<NORTALIN.Web.ObjectParamClass> list, FObject obj = null, string transId = "")
         {
             try
             {
