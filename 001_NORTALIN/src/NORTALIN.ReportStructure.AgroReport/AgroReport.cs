@@ -192,7 +192,7 @@ namespace NORTALIN.ReportStructure.AgroReport
 					return report;
 				}
 				if (group_by_shift && !info.objectInfo.hasSchedules)
-					tbl.rows.Add(new TableRow(new List<string> { WebStatic.lang.translate("ErrorCompanySchedules", lang) }, note));
+					tbl.rows.Add(new TableRow(new List<string> { WebStatic.lang.translate("NoObjectSchedules", lang) }, note));
 
 				CSSStyle bold = new CSSStyle(true);
 				foreach (ReportPeriodApi p in info.periodsInfo)
