@@ -855,7 +855,7 @@ namespace NORTALIN
                             {
                                 worker.Add("Started updating a system to version 3.1.0");
                                 string z = "";
-                                z = "CREATE TABLE IF NOT EXISTS f_constructor_report(uid BIGINT(20) NOT NULL AUTO_INCREMENT,company_id BIGINT(20) NOT NULL DEFAULT '0',name VARCHAR(255) NOT NULL,split VARCHAR(255) NOT NULL,caption TEXT NOT NULL,rows TEXT NOT NULL,land TINYINT(1) NOT NULL DEFAULT '0', PRIMARY KEY (uid)) CHARACTER SET=utf8";
+                                z = "CREATE TABLE IF NOT EXISTS f_constructor_report(uid BIGINT(20) NOT NULL AUTO_INCREMENT,company_id BIGINT(20) NOT NULL DEFAULT '0',name VARCHAR(255) NOT NULL,split VARCHAR(255) NOT NULL,caption TEXT NOT NULL,`rows` TEXT NOT NULL,land TINYINT(1) NOT NULL DEFAULT '0', PRIMARY KEY (uid)) CHARACTER SET=utf8";
                                 worker.Execute(z);
 
                                 try

@@ -879,7 +879,7 @@ namespace NORTALIN
             worker.Execute(a);
 
             // таблица конструкторов отчетов
-            a = "CREATE TABLE IF NOT EXISTS f_constructor_report (uid BIGINT(20) NOT NULL AUTO_INCREMENT,company_id BIGINT(20) NOT NULL DEFAULT '0',name VARCHAR(255) NOT NULL,split VARCHAR(255) NOT NULL,caption TEXT NOT NULL,rows TEXT NOT NULL,land TINYINT(1) NOT NULL DEFAULT '0',PRIMARY KEY (uid)) CHARACTER SET=utf8";
+            a = "CREATE TABLE IF NOT EXISTS f_constructor_report (uid BIGINT(20) NOT NULL AUTO_INCREMENT,company_id BIGINT(20) NOT NULL DEFAULT '0',name VARCHAR(255) NOT NULL,split VARCHAR(255) NOT NULL,caption TEXT NOT NULL,`rows` TEXT NOT NULL,land TINYINT(1) NOT NULL DEFAULT '0',PRIMARY KEY (uid)) CHARACTER SET=utf8";
             worker.Execute(a);
 
             a = "CREATE TABLE IF NOT EXISTS `f_users_groups_rep` (" +
