@@ -23,10 +23,21 @@ namespace NORTALIN.Tests
         /// <summary>Создаёт заново базу name средствами FMWork (через подключение без базы) и возвращает папку её config.cfg.</summary>
         public static string NewDatabase(string name)
         {
-            FMWork server = new FMWork("tests", ConfigDir(""));
+            using FMWork server = new FMWork("tests", ConfigDir(""));
             server.Execute("DROP DATABASE IF EXISTS `" + name + "`");
             server.CreateDataBase(name);
             return ConfigDir(name);
+        }
+
+        /// <summary>Создаёт заново базу PostgreSQL name (через Npgsql, из базы postgres).</summary>
+        public static void NewPgDatabase(string name)
+        {
+            using (var conn = new Npgsql.NpgsqlConnection("Host=127.0.0.1;Port=5432;Database=postgres;Username=" + User + ";Password=" + Pass))
+            {
+                conn.Open();
+                new Npgsql.NpgsqlCommand("DROP DATABASE IF EXISTS " + name + " WITH (FORCE)", conn).ExecuteNonQuery();
+                new Npgsql.NpgsqlCommand("CREATE DATABASE " + name, conn).ExecuteNonQuery();
+            }
         }
     }
 }

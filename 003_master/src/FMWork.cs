@@ -423,6 +423,7 @@ namespace NORTALIN
                 Stopping();
 
                 ShardManager.Dispose();
+                GC.SuppressFinalize(this); //логи уже записаны в Stopping(), финализатору здесь делать нечего
             }
             catch (Exception e)
             {
@@ -720,12 +721,11 @@ namespace NORTALIN
         /// <example><code>
         /// Sql.Delete("f_users");
         /// </code></example>
-        public int Delete(string nameTable, string transId = "")
+        public int Delete(string nameTable)
         {
             try
             {
                 FMW_query fmwq = Query_Parser.getRequestDelete(nameTable, null, null, false, 0);
-                fmwq.tranzID = transId;
                 return fmExecuteNonQuery(fmwq);
             }
             catch (Exception e)
@@ -1287,7 +1287,7 @@ namespace NORTALIN
                 int i = 0;
                 if (allQueries.Count > 0)
                 {
-                    string tranz = "";
+                    string tranz = transId;
                     try
                     {
                         int length = 0;
@@ -2074,7 +2074,7 @@ namespace NORTALIN
         /// <remarks>	NULL - в случае ошибки
         ///	Например SELECT count(status) from test_count
         /// </remarks>
-        public string SelectField(string table, string field, fmFunctionDB function, string transId = "")
+        public string SelectField(string table, string field, fmFunctionDB function = fmFunctionDB.Count, string transId = "")
         {
             try
             {
@@ -2120,7 +2120,7 @@ namespace NORTALIN
             try
             {
                 FMW_query fmwq = Query_Parser.getRequestSelect(tables, new List<string> { field }, null, where, null, null, null, false, 1, false);
-                return SelectField(fmwq, "");
+                return SelectField(fmwq, transId);
             }
             catch (Exception e)
             {
@@ -2209,7 +2209,7 @@ namespace NORTALIN
             }
         }
 
-        public List<string> SelectList(string table, string field, bool distinct, string transId = "")
+        public List<string> SelectList(string table, string field, bool distinct = false, string transId = "")
         {
             try
             {
@@ -2237,7 +2237,7 @@ namespace NORTALIN
             }
         }
 
-        public List<string> SelectList(string table, string field, string where, bool distinct, string transId = "")
+        public List<string> SelectList(string table, string field, string where, bool distinct = false, string transId = "")
         {
             try
             {
@@ -2251,7 +2251,7 @@ namespace NORTALIN
             }
         }
 
-        public List<string> SelectList(List<string> table, string field, string where, bool distinct, string transId = "")
+        public List<string> SelectList(List<string> table, string field, string where, bool distinct = false, string transId = "")
         {
             try
             {
@@ -2722,7 +2722,7 @@ namespace NORTALIN
             }
         }
 
-        public DataRow SelectRow(string table, List<string> field, string where, string orderBy, bool asc, string transId = "")
+        public DataRow SelectRow(string table, List<string> field, string where, string orderBy, bool asc = false, string transId = "")
         {
             try
             {
@@ -2743,6 +2743,7 @@ namespace NORTALIN
         {
             try
             {
+                if (query.Trim().IndexOf(' ') == -1) return SelectTable(query, transId, false); //Передано имя таблицы: второй аргумент - условие where
                 FMW_query fmwq = Query_Parser.getCustomRequest(query, FMW_query_type.SELECT);
                 fmwq.tranzID = transId;
                 return fmExecuteToDataTable(fmwq);
@@ -2784,7 +2785,7 @@ namespace NORTALIN
             }
         }
 
-        public DataTable SelectTable(string table, string where, string orderBy, bool asc, bool distinct, string transId = "")
+        public DataTable SelectTable(string table, string where, string orderBy, bool asc = true, bool distinct = false, string transId = "")
         {
             try
             {
@@ -2829,7 +2830,7 @@ namespace NORTALIN
             }
         }
 
-        public DataTable SelectTable(string table, List<string> field, string where, bool distinct, string transId = "")
+        public DataTable SelectTable(string table, List<string> field, string where, bool distinct = false, string transId = "")
         {
             try
             {
@@ -2859,7 +2860,7 @@ namespace NORTALIN
             }
         }
 
-        public DataTable SelectTable(List<string> table, List<string> field, string where, bool distinct, string transId = "")
+        public DataTable SelectTable(List<string> table, List<string> field, string where, bool distinct = false, string transId = "")
         {
             try
             {
@@ -2889,7 +2890,7 @@ namespace NORTALIN
             }
         }
 
-        public DataTable SelectTable(List<string> table, string where, bool distinct, string transId = "")
+        public DataTable SelectTable(List<string> table, string where, bool distinct = false, string transId = "")
         {
             try
             {
@@ -2904,7 +2905,7 @@ namespace NORTALIN
             }
         }
 
-        public DataTable SelectTable(string table, List<string> field, string where, string orderBy, bool asc, bool distinct, string transId = "")
+        public DataTable SelectTable(string table, List<string> field, string where, string orderBy, bool asc, bool distinct = false, string transId = "")
         {
             try
             {
@@ -3241,7 +3242,7 @@ namespace NORTALIN
             }
         }
 
-        public int AlterTableIndex(string table, List<string> fields, bool unique, string transId = "")
+        public int AlterTableIndex(string table, List<string> fields, bool unique = false, string transId = "")
         {
             try
             {
@@ -4229,6 +4230,14 @@ namespace NORTALIN
             {
                 fmExceptionMessage(string.Format("AddSystem(message, extension, description)"), e);
             }
+        }
+
+        /// <summary> Выводит информационное сообщение в лог
+        /// </summary>
+        /// <param name="message">Тип сообщения</param>
+        public void AddInformation(string message)
+        {
+            AddLog(message, "", fmLogLevel.Info, DateTime.UtcNow);
         }
 
         /// <summary> Выводит предупреждение в лог

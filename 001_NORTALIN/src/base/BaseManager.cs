@@ -1303,7 +1303,7 @@ namespace NORTALIN
                                     List<fmActionsBaseClass> lab = NORTALIN.Web.WebStatic.getActionBase(worker);
                                     if (lab.Count == 7)
                                     {
-                                        worker.Delete("f_users_actions", tran);
+                                        worker.Delete("f_users_actions", "", tran);
                                         worker.UpdateAdd("f_users_actions_base", "users_actions_base_id", 1, "users_actions_base_id<>1", tran);
                                         worker.UpdateWhere("f_users_actions_base", new List<string>() { "users_actions_base_name", "users_actions_base_descr" }, new List<string>() { "ActionsBaseTreeGroups", "ActionsBaseTreeGroupsDescr" }, "users_actions_base_id=1", tran);
                                         worker.Insert("f_users_actions_base", new List<string>() { "users_actions_base_id", "users_actions_base_name", "users_actions_base_descr" },

@@ -24,11 +24,14 @@ namespace   NORTALIN
     {
         NoFunction = 0,
         None = NoFunction,
-        Max = 1,
-        Min = 2,
-        Count = 3,
-        Avg = 4,
-        Sum = 5
+        Max = 1, MAX = Max,
+        Min = 2, MIN = Min,
+        Count = 3, COUNT = Count, count = Count,
+        Avg = 4, AVG = Avg,
+        Sum = 5, SUM = Sum, sum = Sum,
+        VAL_INT = 6,
+        SUM_DECIMAL = 7,
+        MAX_DATE = 8
     }
 
     /// <summary>

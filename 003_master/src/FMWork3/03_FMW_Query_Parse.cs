@@ -573,7 +573,7 @@ namespace NORTALIN
                 for (int i = 0; i < fieldAgr.Count; i++)
                     if (fieldAgr[i] != fmFunctionDB.None)
                     {
-                        s.Append(fieldAgr[i]);
+                        s.Append(fieldAgr[i] switch { fmFunctionDB.VAL_INT => "COUNT", fmFunctionDB.SUM_DECIMAL => "SUM", fmFunctionDB.MAX_DATE => "MAX", _ => fieldAgr[i].ToString() });
                         s.Append("(");
                         
                         //table

@@ -13,6 +13,10 @@ namespace NORTALIN
         internal FMW_Shard_Job_Manager Job_Manager;
         List<FMW_Shard> Shards = new List<FMW_Shard>();
         internal FMW_Shard MainShard;
+        //Таблица f_o_i для FOI-шарда на PostgreSQL (уникальный ключ (oid,sid) - для ON CONFLICT в InsertOrUpdate)
+        internal const string FOI_create_pg = "CREATE TABLE f_o_i (oid BIGINT NOT NULL DEFAULT 0, sid BIGINT NOT NULL DEFAULT 0, pid BIGINT NOT NULL DEFAULT 0, key VARCHAR(50) NULL, val DOUBLE PRECISION NULL, " +
+            "dt TIMESTAMP NOT NULL DEFAULT '0001-01-01 00:00:00', dt_add TIMESTAMP NOT NULL, tval VARCHAR(255) NULL, gps VARCHAR(50) NULL, sens TEXT NULL, sens_st TEXT NULL, status TEXT NULL, ico VARCHAR(50) NULL, " +
+            "st INT NOT NULL DEFAULT 5, UNIQUE (oid, sid)); CREATE INDEX ON f_o_i (dt_add, pid); CREATE INDEX ON f_o_i (sid, dt_add)";
 
         internal FMWork worker = null;
         private Timer ShardPing;
@@ -538,6 +542,9 @@ namespace NORTALIN
                     shrd.CheckTablesAndRules(dt_rules, dt);
                     check += shrd.shard_config.shard_name + ", ";
                 }
+                //FOI-шард на PostgreSQL: f_o_i создается здесь (в BaseManager - определение для MySQL)
+                FMW_Shard foi = shardByRule(FMW_ShardRule.FOI);
+                if (foi.shard_config.driver_type == fmDBMSenum.PostgreSQL && !foi.checkTableName(worker.FOI_table_name)) worker.Execute(FOI_create_pg, "");
             }
             catch (Exception ex)
             {
