@@ -52,9 +52,9 @@ namespace NORTALIN.Tests
         // Короткий пакет 0x5A без номера: уровень GSM
         static byte[] GsmPacket() { return Packet(0x5A, false, new byte[] { 0x3F, 0xDF }); }
 
-        static Protocols.Protocol Worker(List<MTInfo> records, List<string> log, List<byte[]> answers)
+        static global::Protocols.Protocol Worker(List<MTInfo> records, List<string> log, List<byte[]> answers)
         {
-            Protocols.Protocol w = new Protocols.Protocol();
+            global::Protocols.Protocol w = new global::Protocols.Protocol();
             w.ToDBevent = (mt, pref) => records.Add(mt);
             w.LogTW = (s, id, ex) => log.Add(s);
             w.TWanswer = b => answers.Add(b);
@@ -65,19 +65,19 @@ namespace NORTALIN.Tests
         public void Job1_CheckProtocol_FirstPacketGivesImei()
         {
             byte[] p = FullPacket();
-            Assert.True(new Protocols.Protocol().checkProtocol(p, p.Length, out string imei));
+            Assert.True(new global::Protocols.Protocol().checkProtocol(p, p.Length, out string imei));
             Assert.Equal(Imei, imei);
 
             byte[] other = System.Text.Encoding.ASCII.GetBytes("$GPRMC,102030.00,A,5545.1234,N");
-            Assert.False(new Protocols.Protocol().checkProtocol(other, other.Length, out imei));
-            Assert.False(new Protocols.Protocol().checkProtocol(p, p.Length - 1, out imei)); // пакет ещё не весь
+            Assert.False(new global::Protocols.Protocol().checkProtocol(other, other.Length, out imei));
+            Assert.False(new global::Protocols.Protocol().checkProtocol(p, p.Length - 1, out imei)); // пакет ещё не весь
         }
 
         [Fact] // Задача 2: ProcessData - два пакета за одно чтение дают две записи MTInfo с датчиками; FORT-DB не подтверждает
         public void Job2_ProcessData_TwoPacketsInOneRead()
         {
             List<MTInfo> rec = new List<MTInfo>(); List<string> log = new List<string>(); List<byte[]> ans = new List<byte[]>();
-            Protocols.Protocol w = Worker(rec, log, ans);
+            global::Protocols.Protocol w = Worker(rec, log, ans);
             byte[] data = FullPacket().Concat(GsmPacket()).ToArray();
 
             Assert.Equal(data.Length, w.ProcessData(data, data.Length));
@@ -114,7 +114,7 @@ namespace NORTALIN.Tests
         public void Job2_ProcessData_PacketSplitAcrossReads()
         {
             List<MTInfo> rec = new List<MTInfo>(); List<string> log = new List<string>();
-            Protocols.Protocol w = Worker(rec, log, new List<byte[]>());
+            global::Protocols.Protocol w = Worker(rec, log, new List<byte[]>());
             byte[] p = FullPacket();
             byte[] tail = p.Skip(40).ToArray();
 
@@ -129,7 +129,7 @@ namespace NORTALIN.Tests
             string err = Path.Combine(Path.GetDirectoryName(typeof(Tworker).Assembly.Location), "razbor_err.txt");
             File.Delete(err);
             List<MTInfo> rec = new List<MTInfo>(); List<string> log = new List<string>();
-            Protocols.Protocol w = Worker(rec, log, new List<byte[]>());
+            global::Protocols.Protocol w = Worker(rec, log, new List<byte[]>());
             byte[] broken = Packet(0x5A, false, new byte[] { 0x2F, 0x41, 0x00 }); // координаты обрываются на знаке широты
             byte[] data = broken.Concat(GsmPacket()).ToArray();
 
@@ -144,7 +144,7 @@ namespace NORTALIN.Tests
         public void Job2_ProcessData_NegativeFloatCoordinates()
         {
             List<MTInfo> rec = new List<MTInfo>();
-            Protocols.Protocol w = Worker(rec, new List<string>(), new List<byte[]>());
+            global::Protocols.Protocol w = Worker(rec, new List<string>(), new List<byte[]>());
             byte[] item = new byte[] { 0x2F, 0x42 }.Concat(BitConverter.GetBytes(-5530.0f)).Concat(BitConverter.GetBytes(-3715.0f))
                 .Concat(new byte[] { 0xC8, 0x01, 0x5A, 0x00, 0x64, 0x00 }).ToArray(); // скорость 456, курс 90, высота 100
             byte[] p = Packet(0x5A, false, item);
