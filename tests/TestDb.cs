@@ -29,6 +29,27 @@ namespace NORTALIN.Tests
             return ConfigDir(name);
         }
 
+        /// <summary>Корень репозитория (tests/bin/Debug → ../../..).</summary>
+        public static readonly string Root = Path.GetFullPath(Path.Combine(Path.GetDirectoryName(typeof(TestDb).Assembly.Location), "..", "..", ".."));
+
+        /// <summary>Создаёт заново базу NORTALIN name так, как это делает сам проект: CreateDataBaseNORTALIN,
+        /// CreateBaseTables и справочные данные LoadFM3XML(001_NORTALIN/Data/FM3.xml). Возвращает папку её config.cfg.</summary>
+        public static string NewNortalinDatabase(string name)
+        {
+            using (FMWork server = new FMWork("tests", ConfigDir("")))
+            {
+                server.Execute("DROP DATABASE IF EXISTS `" + name + "`");
+                BaseManager.CreateDataBaseNORTALIN(name, server);
+            }
+            string dir = ConfigDir(name);
+            using (FMWork worker = new FMWork("tests", dir))
+            {
+                BaseManager.CreateBaseTables(worker);
+                BaseManager.LoadFM3XML(Path.Combine(Root, "001_NORTALIN", "Data", "FM3.xml"), worker);
+            }
+            return dir;
+        }
+
         /// <summary>Создаёт заново базу PostgreSQL name (через Npgsql, из базы postgres).</summary>
         public static void NewPgDatabase(string name)
         {
