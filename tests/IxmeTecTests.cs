@@ -11,26 +11,14 @@ namespace NORTALIN.Tests
 {
     /// <summary>
     /// Протокол FORT-DB (Fort_v3.cs, класс Protocols.Protocol в Protocols/FORT.dll) и загрузчик протоколов.
-    /// Пакет, как его разбирает Fort_v3:
-    ///   [0]=0xDA; [1..2] не читаются; [3..4] длина всего пакета (старший байт первым); [5] тип пакета:
-    ///   0x5D/0x5E: [6..13] серийный номер в BCD (16 цифр, первая - чётность), блоки с байта 14;
-    ///   0x5A/0x5B: без номера, блоки с байта 6.
-    ///   Блок: id (0x1F питание, 0x2F GPS, 0x3F связь, 0x4F входы/выходы/термо/АЦП, 0x5F счётчики/RFID/CAN/ДУТ),
-    ///   байт длины, затем элементы: старшая тетрада - тип, младшая - размер или номер.
+    /// Пакеты собирает FortPacket (там же их разметка).
     /// </summary>
     public class IxmeTecTests
     {
         static readonly byte[] ImeiBcd = { 0x03, 0x56, 0x93, 0x80, 0x35, 0x64, 0x38, 0x09 };
         const string Imei = "356938035643809";
 
-        static byte[] Packet(byte type, bool withImei, params byte[][] blocks)
-        {
-            List<byte> p = new List<byte> { 0xDA, 0, 0, 0, 0, type };
-            if (withImei) p.AddRange(ImeiBcd);
-            foreach (byte[] b in blocks) { p.Add(b[0]); p.Add((byte)(b.Length - 1)); p.AddRange(b.Skip(1)); }
-            p[3] = (byte)(p.Count >> 8); p[4] = (byte)p.Count;
-            return p.ToArray();
-        }
+        static byte[] Packet(byte type, bool withImei, params byte[][] blocks) { return FortPacket.Packet(type, withImei ? ImeiBcd : null, blocks); }
 
         // Полный пакет 0x5D со всеми блоками
         static byte[] FullPacket()
