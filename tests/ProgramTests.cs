@@ -100,11 +100,12 @@ namespace NORTALIN.Tests
                 Label progress = Get<Label>(f, "SensNullProgresslabel"), state = Get<Label>(f, "currentStatelabel");
                 BackgroundWorker bw = Get<BackgroundWorker>(f, "backgroundWorker3101");
 
+                // «Прервать» в момент, когда форма показывает первый обработанный объект
+                bool first = true;
+                progress.TextChanged += (s, e) => { if (first && progress.Text == "1 / 2") { first = false; Click(f, "button3101Cancel_Click"); } };
                 Click(f, "button3101_Click");
                 Assert.False(start.Enabled);
                 Assert.True(cancel.Enabled);
-                Pump(() => progress.Text == "1 / 2");
-                Click(f, "button3101Cancel_Click");
                 Pump(() => !bw.IsBusy && start.Enabled);
                 Assert.Equal("1 / 2", progress.Text);
                 Assert.False(cancel.Enabled);
@@ -124,6 +125,29 @@ namespace NORTALIN.Tests
                 Assert.Equal(2, w.SelectCount("f_logs", "uid", "message=Fill nulls ended. version 3.10.1"));
             }
             finally { File.Delete(cfg); }
+        }
+
+        [Fact] // Задача: CheckVersion — админ сервера на базе старой версии получает шаги обновления по порядку, остальные ничего
+        public void CheckVersion_AdminServerUpgradesInOrder_OthersNothing()
+        {
+            FMWork w = db.Worker;
+            w.Insert("f_users_company", new List<string> { "users_company_id", "users_company_name", "users_company_group" }, new List<string> { "1", "c", "1" });
+            foreach (int type in new[] { (int)fmPermisType.Admin_Server, (int)fmPermisType.Admin_Company })
+            {
+                w.Insert("f_users_permissions", new List<string> { "users_permissions_id", "users_permissions_name", "users_permissions_type" }, new List<string> { type.ToString(), "p" + type, type.ToString() });
+                w.Insert("f_users_groups", new List<string> { "users_groups_id", "users_company_id", "users_groups_name", "users_permissions_id" }, new List<string> { type.ToString(), "1", "g" + type, type.ToString() });
+                w.Insert("f_users", new List<string> { "users_id", "users_groups_id", "users_name" }, new List<string> { type.ToString(), type.ToString(), "u" + type });
+            }
+            w.UpdateWhere("f_server_properties", "value", "3.9.1", "key=version");
+            using (FMWork w2 = new FMWork("checkver", db.Dir))
+            {
+                Assert.Null(BaseManager.CheckVersion(w2, 2));
+                Assert.Equal("3.9.1", w2.SelectField("f_server_properties", "value", "key=version"));
+                Assert.Equal("3.9.1", BaseManager.CheckVersion(w2, 1));
+            }
+            Assert.Equal("3.10.1", w.SelectField("f_server_properties", "value", "key=version"));
+            List<string> steps = w.SelectList("f_logs", "message", "message like Started updating%", false);
+            Assert.Equal(new List<string> { "Started updating a system to version 3.10.0", "Started updating a system to version 3.10.1" }, steps);
         }
     }
 }
