@@ -31,5 +31,21 @@ namespace NORTALIN.Tests
             Assert.False(new sensor_filter("").IsFiltered(10));
             Assert.Equal(" AND (v>=20 AND v<=100 AND (v<=40 OR v>=50)) ", f.getDBwhereStr("v"));
         }
+
+        [Fact] // Задача 5: отложенный пересчёт под блокировкой f_recalc — мёртвая (старше 5 минут) блокировка снимается, своя ставится и снимается
+        public void RecalcLock_StaleLockReplaced_ThenUnlocked()
+        {
+            using FMWork w = new FMWork("tests", TestDb.NewNortalinDatabase("nt_sens_lock"));
+            Fsensor s = new Fsensor() { worker = w, sensor_id = 777, object_id = 1 };
+            DateTime now = DateTime.UtcNow;
+            ulong stale = w.InsertAndLastId("f_recalc", new List<string> { "sensor_id", "worker", "dt_from", "dt_to", "dt_start", "dt_last" },
+                new List<string> { "777", "other", w.GetDateTime(now), w.GetDateTime(now), w.GetDateTime(now.AddMinutes(-20)), w.GetDateTime(now.AddMinutes(-10)) });
+            ulong uid = s.lockSensorDB(now.AddDays(-1), now, "");
+            Assert.True(uid > stale);
+            Assert.Equal(uid.ToString(), w.SelectField("f_recalc", "uid", "sensor_id=777"));
+            Assert.Equal(1, w.SelectCount("f_recalc", "uid", "sensor_id=777"));
+            s.UnLockSensorDB(uid);
+            Assert.Equal(0, w.SelectCount("f_recalc", "uid", "sensor_id=777"));
+        }
     }
 }
