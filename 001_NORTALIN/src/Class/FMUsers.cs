@@ -69,7 +69,7 @@ namespace NORTALIN
             return "ErrorUserDeleteCompany";
           var company_ids = worker.SelectList(new List<string>() { "f_users_permissions as p", fmGroupsUsersClass.nameTable + " as g" },
               "g.users_company_id", "p.users_permissions_type=1 and p.users_permissions_id=g.users_permissions_id", true, "");
-          if (company_ids.Count == 1 && company_ids[0] == company_id)
+          if (company_ids.Count == 1 && company_ids[0] == Uid.ToString())
             return "ErrorDeleteLastSuperCompany";
         }
         catch (Exception e)
@@ -182,7 +182,7 @@ namespace NORTALIN
             }
             try
             {
-              notifyTimezone = row[7].ToString();
+              notifyTimezone = row[8].ToString();
             }
             catch
             {
@@ -869,7 +869,7 @@ namespace NORTALIN
             DataRow row = worker.SelectRow(nameTable, id + uid, "");
             name = row[1].ToString();
             description = row[2].ToString();
-            type = (fmPermisType)row[3];
+            type = (fmPermisType)Convert.ToInt32(row[3]);
             company_id = Convert.ToUInt64(row[4]);
             return null;
           }
@@ -1665,11 +1665,11 @@ namespace NORTALIN
             name = row[2].ToString();
             pass = row[3].ToString();
             description = row[4].ToString();
-            settings = row[5].ToString();
+            settings = row[9].ToString();
             ban = Convert.ToInt32(row[6]);
             if (string.IsNullOrEmpty(row[7].ToString())) dateDeleted = new DateTime(); else dateDeleted = DateTime.Parse(row[7].ToString());
             multilogin = Convert.ToInt32(row[8]);
-            email = row[9].ToString();
+            email = row[11].ToString();
             return null;
           }
           return getErrorInstanceId(worker, this);
