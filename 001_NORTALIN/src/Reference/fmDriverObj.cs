@@ -53,7 +53,7 @@ namespace NORTALIN.Reference
 
         private static string likePattern(string value)
         {
-            return "'%" + value.Replace("\\", "\\\\").Replace("'", "''") + "%'";
+            return "%" + value + "%";
         }
         #endregion
 

@@ -394,7 +394,7 @@ namespace NORTALIN.geoZones
 
         public static int DeleteByObjectId(FMWork worker, ulong object_id, string transId = "")
         {
-            int res = worker.Delete("f_geozones_control_obj", "object_id=" + object_id, transId);
+            int res = worker.Delete(obj_table_name, "object_id=" + object_id, transId);
             return res;
         }
 

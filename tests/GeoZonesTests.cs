@@ -1,0 +1,99 @@
+using System;
+using System.Collections.Generic;
+using Xunit;
+using NORTALIN.Event;
+using NORTALIN.geoZones;
+using NORTALIN.SpeedLimit;
+using NORTALIN.Web;
+
+namespace NORTALIN.Tests
+{
+    public class RefsDbGeoZones : RefsDb { public RefsDbGeoZones() : base("nt_refs_geozones") { } }
+
+    public class GeoZonesTests : IClassFixture<RefsDbGeoZones>
+    {
+        readonly FMWork worker;
+        public GeoZonesTests(RefsDbGeoZones db) { db.Use(); worker = db.worker; }
+
+        /// <summary>Квадрат 0.01° x 0.01° (55.00–55.01 с.ш., 37.00–37.01 в.д.).</summary>
+        internal static fmGeoZone NewSquare(FMWork worker, string name)
+        {
+            fmGeoZone z = new fmGeoZone { geo_name = name, company_id = 1, geo_type = 2 };
+            z.points.AddRange(new[] { new fmGeoZonePoint(55.00, 37.00, 0), new fmGeoZonePoint(55.01, 37.00, 1), new fmGeoZonePoint(55.01, 37.01, 2), new fmGeoZonePoint(55.00, 37.01, 3) });
+            Assert.Null(z.createGeoZone(worker));
+            return z;
+        }
+
+        /// <summary>Трек через квадрат по широте 55.005: снаружи, внутри (2 точки), снаружи; скорость 90 внутри.</summary>
+        internal static ApiTrack Track(DateTime t0)
+        {
+            ApiTrack track = new ApiTrack { coords = new List<TrackPoint>() };
+            double[] lons = { 36.99, 37.003, 37.007, 37.02 };
+            for (int i = 0; i < lons.Length; i++)
+                track.coords.Add(new TrackPoint { lat = 55.005, lon = lons[i], dt = t0.AddMinutes(i), speed = i == 1 || i == 2 ? 90 : 40, dst = 0.25 });
+            return track;
+        }
+
+        [Fact] // Задача 6: геозона — создание, площадь (ProjNET UTM), попадание точки, въезды по треку, загрузка из БД
+        public void GeoZone_CreateSquareEntrances()
+        {
+            fmGeoZone z = NewSquare(worker, "square");
+            Assert.InRange(z.getSquare(), 70.0, 72.0); // 1112 м x 638 м ≈ 71 га
+            fmGeoZone loaded = new fmGeoZone(worker, z.geo_id, true);
+            Assert.Equal(4, loaded.points.Count);
+            Assert.True(loaded.pointIntoZone(55.005, 37.005));
+            Assert.False(loaded.pointIntoZone(55.005, 37.02));
+            DateTime t0 = new DateTime(2024, 5, 1, 8, 0, 0);
+            var ents = loaded.getZoneEntrances(Track(t0));
+            Assert.Single(ents);
+            Assert.Equal(t0.AddMinutes(1), ents[0].begin);
+            Assert.Equal(t0.AddMinutes(3), ents[0].end);
+            Assert.Equal("Ok - id:" + z.geo_id, WebStatic.deleteGeoZone(worker, 2, z.geo_id, "ru-ru"));
+            Assert.Equal(0, worker.SelectCount("f_geozones_points", "geo_id", "geo_id=" + z.geo_id));
+        }
+
+        [Fact] // Задача 6: точка и линия — попадание в радиус
+        public void PointIntoZone_PointAndLine()
+        {
+            fmGeoZone p = new fmGeoZone { geo_type = 0, radius = 100 };
+            p.points.Add(new fmGeoZonePoint(55.0, 37.0, 0));
+            p.correctMaxRectOnRadius();
+            Assert.True(p.pointIntoZone(55.0005, 37.0)); // ~56 м
+            Assert.False(p.pointIntoZone(55.002, 37.0)); // ~222 м
+            fmGeoZone l = new fmGeoZone { geo_type = 1, radius = 50 };
+            l.points.AddRange(new[] { new fmGeoZonePoint(55.0, 37.0, 0), new fmGeoZonePoint(55.0, 37.01, 1) });
+            l.correctMaxRectOnRadius();
+            Assert.True(l.pointIntoZone(55.0003, 37.005)); // ~33 м от линии
+            Assert.False(l.pointIntoZone(55.001, 37.005)); // ~111 м
+        }
+
+        [Fact] // Задача 6: deleteGeoZone отказывает без прав и пока зона в ограничении скорости; ограничение скорости по треку
+        public void DeleteGeoZone_RefusalsAndSpeedLimit()
+        {
+            fmGeoZone z = NewSquare(worker, "speed");
+            ulong ev = new fmEvent("ev", fmEventCrit.Critical, "msg", 1, new List<fmEventAction>()).Save(worker);
+            fmSpeedLimit sl = new fmSpeedLimit("sl60", 60, ev, 1, 0, new List<ulong> { 1 }, new List<ulong> { z.geo_id });
+            Assert.NotEqual(0UL, sl.Insert(worker));
+            Assert.Equal(WebStatic.lang.translate("PermissionsNotEnough", "ru-ru"), WebStatic.deleteGeoZone(worker, 1, z.geo_id, "ru-ru"));
+            Assert.StartsWith(WebStatic.lang.translate("ErrorGeoSpeedLimits", "ru-ru") + ": sl60", WebStatic.deleteGeoZone(worker, 2, z.geo_id, "ru-ru"));
+
+            DateTime t0 = new DateTime(2024, 5, 1, 8, 0, 0);
+            var periods = fmSpeedLimit.Load(worker, sl.Uid).getAlarmsPeriods(worker, Track(t0));
+            Assert.Single(periods);
+            Assert.Equal(t0.AddMinutes(1), periods[0].begin);
+            Assert.Equal(t0.AddMinutes(3), periods[0].end);
+        }
+
+        [Fact] // Слип задачи 6: fmFuelingZoneControl.DeleteByObjectId удалял привязки контроля геозон, а не свои
+        public void FuelingZoneControl_DeleteByObjectId_OwnTable()
+        {
+            fmGeoZone z = NewSquare(worker, "fuel");
+            ulong ev = new fmEvent("ev2", fmEventCrit.Critical, "msg", 1, new List<fmEventAction>()).Save(worker);
+            Assert.NotEqual(0UL, new fmGeoZoneControl("gc", ev, fmGeoZoneType.Safeguard, 1, new List<ulong> { 1 }, new List<ulong> { z.geo_id }).Insert(worker));
+            Assert.NotEqual(0UL, new fmFuelingZoneControl("fc", ev, fmFuelingZoneType.always, 1, new List<ulong> { 1 }, new List<ulong> { z.geo_id }).Insert(worker));
+            fmFuelingZoneControl.DeleteByObjectId(worker, 1);
+            Assert.Equal(0, worker.SelectCount(fmFuelingZoneControl.obj_table_name, "object_id", "object_id=1"));
+            Assert.Equal(1, worker.SelectCount("f_geozones_control_obj", "object_id", "object_id=1"));
+        }
+    }
+}
