@@ -103,7 +103,7 @@ namespace NORTALIN.ReportDesigner
         }
         public static Fragmentation GetById(string Id, string language)
         {
-            return GetAll(language).First(x => x.id == Id);
+            return GetAll(language).FirstOrDefault(x => x.id == Id);
         }
 
 

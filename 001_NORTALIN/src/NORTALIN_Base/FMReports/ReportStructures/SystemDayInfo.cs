@@ -93,16 +93,16 @@ namespace NORTALIN.ReportStructure
             string str = worker.SelectField("f_objects", "object_id");
             int.TryParse(str, out res.obj_all);
 
-            str = worker.SelectField("f_objects", "object_id", "block_time is null");
+            str = worker.SelectField("f_objects", "object_id", "block_time is null", fmFunctionDB.Count);
             int.TryParse(str, out res.obj_act);
 
             str = worker.SelectField("f_users_company", "users_company_id");
             int.TryParse(str, out res.cmp_all);
 
-            str = worker.SelectField("f_users", "users_id", "users_deleted is null");
+            str = worker.SelectField("f_users", "users_id", "users_deleted is null", fmFunctionDB.Count);
             int.TryParse(str, out res.usr_all);
 
-            str = worker.SelectField("f_users", "users_id", "users_deleted is null and users_ban=0 and billing_ban=0");
+            str = worker.SelectField("f_users", "users_id", "users_deleted is null and users_ban=0 and billing_ban=0", fmFunctionDB.Count);
             int.TryParse(str, out res.usr_act);
 
 
