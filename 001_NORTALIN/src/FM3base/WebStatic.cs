@@ -370,7 +370,7 @@ namespace NORTALIN.Web
                     "f_protocols.protocol_name like %111 taho% and f_objects.protocol_id=f_protocols.protocol_id", true, "");
 
                 if (UIds == null || UIds.Count == 0) return list;
-                foreach (string uid in UIds) list.Add(Convert.ToUInt64(uid));
+                foreach (string uid in UIds) if (objs.Contains(Convert.ToUInt64(uid))) list.Add(Convert.ToUInt64(uid));
 
             } catch (Exception ex) {
                 worker.Add("getOidsTahographs", "Error!", ex.Message);
@@ -585,7 +585,7 @@ namespace NORTALIN.Web
             try {
                 string where = "";
                 if (district != 0) where = " and b.distr_uid=" + district;
-                if (balanceowner != 0) where = " and b.uid=" + balanceowner;
+                if (balanceowner != 0) where += " and b.uid=" + balanceowner;
                 DataTable allData = worker.SelectTable(
                     new List<string>() { "f_objects as o", "f_rnis_balansowner as b" },
                     new List<string>() { "b.uid", "b.name", "owner_uid as cnt" },

@@ -576,10 +576,11 @@ namespace NORTALIN
                         s.Append(fieldAgr[i] switch { fmFunctionDB.VAL_INT => "COUNT", fmFunctionDB.SUM_DECIMAL => "SUM", fmFunctionDB.MAX_DATE => "MAX", _ => fieldAgr[i].ToString() });
                         s.Append("(");
                         
-                        //table
-                        s.Append(fmSeparateTableAndField(fmwq, list[i]));
+                        //table (псевдоним "поле as имя" - после скобки)
+                        string[] alias = list[i].Split(new[] { " as " }, StringSplitOptions.None);
+                        s.Append(fmSeparateTableAndField(fmwq, alias[0]));
 
-                        s.Append(")");
+                        s.Append(alias.Length > 1 ? ") as " + alias[1] : ")");
                         s.Append(",");
                     }
                     else

@@ -684,11 +684,11 @@ namespace NORTALIN.Web
             try
             {
                 List<fmCommandMsg> list = new List<fmCommandMsg>();
-                string where = String.Empty;
+                string where = "c.object_id=o.object_id";
                 if (objects.Count == 0)
                     return list;
                 if (date_to != DateTime.MinValue)
-                    where = String.Format("c.object_id=o.object_id and (date_create>={1} or date_io>={1}) and (date_create<={0} or date_io<={0})", worker.GetDateTime(date_to), worker.GetDateTime(date_from));
+                    where += String.Format(" and (date_create>={1} or date_io>={1}) and (date_create<={0} or date_io<={0})", worker.GetDateTime(date_to), worker.GetDateTime(date_from));
 
                 bool more100 = false;
                 if (objects.Count <= 100)
