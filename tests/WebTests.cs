@@ -72,6 +72,109 @@ namespace NORTALIN.Tests
             Assert.Null(WebStatic.SessionCheck(w, sid, 30));
         }
 
+        [Fact] // Задача 1: старт веб-сервера (WebServerInit -> WebStaticPrimaryInfo, журнал API) и куки SGUID
+        public void Job1_WebServerInitAndCookies()
+        {
+            w.UpdateWhere("f_server_properties", "value", "20", "key=SessionTime");
+            w.Insert("f_server_properties", new List<string> { "key", "value" }, new List<string> { "logApi", "true" });
+            WebStaticPrimaryInfo wspi = WebStatic.WebServerInit(w);
+            Assert.Equal(20, wspi.SessionTime);
+            Assert.Equal(w.SelectField("f_sensors_types", "sensor_type_id", "sensor_sys_name=gps"), wspi.gps_type_id.ToString());
+            Assert.True(apiLogging.Logging);
+            w.Delete("f_server_properties", "key=logApi");
+            WebStatic.WebServerInit(w);
+            Assert.False(apiLogging.Logging);
+
+            HttpCookie c = WebStatic.WebServerFillCookie(new CookieHelper { session_id = "s1", Culture = "en-us", login = "user" });
+            Assert.Equal("SGUID", c.Name);
+            CookieHelper ch = WebStatic.WebServerParseCookie(c);
+            Assert.Equal("s1", ch.session_id);
+            Assert.Equal("en-us", ch.Culture);
+            Assert.Equal("user", ch.login);
+            Assert.Equal("msg-lang-ru.js", ch.msgfile);
+        }
+
+        [Fact] // Задача 2: отказы входа — заблокированный, удалённый, чужой IP
+        public void Job2_LoginRefusals()
+        {
+            ulong g = f.UserGroupId;
+            WebFixture.Id(WebStatic.CreateUser(w, f.AdminId, new fmUsersClass(g, "banned", "pw", "", "", 1, new DateTime(), 0, "")));
+            Assert.Equal(WebStatic.lang.translate("Banned", "en-us"), WebStatic.SessionCreate(w, "banned", "pw", "en-us", 0, "127.0.0.1", "h"));
+
+            fmUsersClass ipUser = new fmUsersClass(g, "ipuser", "pw", "", "", 0, new DateTime(), 0, "");
+            ipUser.allowedIPs.Add("10.0.0.1");
+            WebFixture.Id(WebStatic.CreateUser(w, f.AdminId, ipUser));
+            Assert.Equal(WebStatic.lang.translate("NotAllowedIP", "en-us"), WebStatic.SessionCreate(w, "ipuser", "pw", "en-us", 0, "127.0.0.1", "h"));
+            Assert.True(Guid.TryParse(WebStatic.SessionCreate(w, "ipuser", "pw", "en-us", 0, "10.0.0.1", "h"), out _));
+
+            ulong del = WebFixture.Id(WebStatic.CreateUser(w, f.AdminId, new fmUsersClass(g, "gone", "pw", "", "", 0, new DateTime(), 0, "")));
+            string sid = WebStatic.SessionCreate(w, "gone", "pw", "en-us", 0, "127.0.0.1", "h");
+            Assert.StartsWith("Ok", WebStatic.DeleteUser(w, f.AdminId, fmUsersClass.Load(w, del), 0));
+            Assert.Null(WebStatic.SessionCheck(w, sid, 30));
+            Assert.Equal(WebStatic.lang.translate("ErrorLoginOrPassword", "en-us"), WebStatic.SessionCreate(w, "gone", "pw", "en-us", 0, "127.0.0.1", "h"));
+        }
+
+        [Fact] // Задача 2: без MultiLogin новый вход закрывает прежнюю сессию; с MultiLogin обе живы; getSessionList и getCountActiveUsers
+        public void Job2_MultiLoginAndSessionList()
+        {
+            string s1 = WebStatic.SessionCreate(w, "user", "pw", "en-us", 0, "127.0.0.1", "h");
+            string s2 = WebStatic.SessionCreate(w, "user", "pw", "en-us", 0, "127.0.0.1", "h");
+            Assert.Null(WebStatic.SessionCheck(w, s1, 30));
+            Assert.NotNull(WebStatic.SessionCheck(w, s2, 30));
+            string a1 = WebStatic.SessionCreate(w, "cadmin", "pw", "en-us", 0, "127.0.0.1", "h");
+            string a2 = WebStatic.SessionCreate(w, "cadmin", "pw", "en-us", 0, "127.0.0.1", "h");
+            Assert.NotNull(WebStatic.SessionCheck(w, a1, 30));
+            Assert.Equal(w.SelectList("f_sessions", "session_id").Count, WebStatic.getCountActiveUsers(w));
+            List<string> list = WebStatic.getSessionList(w, f.CompAdminId).ConvertAll(x => x.Id_session);
+            Assert.Contains(s2, list);
+            Assert.Contains(a2, list);
+            Assert.DoesNotContain(list, x => WebStatic.getSessionList(w, f.AdminId).Find(y => y.Id_session == x) == null);
+            WebStatic.SessionDelete(w, s2); WebStatic.SessionDelete(w, a1); WebStatic.SessionDelete(w, a2);
+        }
+
+        [Fact] // Задача 2: SessionCheck через HttpContext (SessionTime из Application["WSPI"]): метки moi/alarms, смена компании, истечение
+        public void Job2_SessionCheckStampsAndExpiry()
+        {
+            HttpContext.Current = new HttpContext(new HttpRequest("", "http://127.0.0.1/", ""), new HttpResponse(new StringWriter()));
+            HttpContext.Current.Application["WSPI"] = new WebStaticPrimaryInfo { SessionTime = 30 };
+            string sid = WebStatic.SessionCreate(w, "cadmin", "pw", "en-us", 3, "127.0.0.1", "h");
+            Assert.NotNull(WebStatic.SessionCheck(w, sid, "moi_alarm"));
+            Assert.True(Convert.ToDateTime(w.SelectField("f_sessions", "moi_request", "session_id=" + sid)) > DateTime.UtcNow.AddHours(-1));
+            Assert.True(Convert.ToDateTime(w.SelectField("f_sessions", "alarms_request", "session_id=" + sid)) > DateTime.UtcNow.AddHours(-1));
+            Assert.NotNull(WebStatic.SessionCheck(w, sid, (ulong)1));
+            Assert.Equal("1", w.SelectField("f_sessions", "current_company", "session_id=" + sid));
+            Assert.Equal(3, w.DeltaTimeZone);
+            w.UpdateWhere("f_sessions", "time_request", w.GetDateTime(DateTime.UtcNow.AddMinutes(-31)), "session_id=" + sid);
+            Assert.Null(WebStatic.SessionCheck(w, sid));
+            Assert.Null(w.SelectField("f_sessions", "session_id", "session_id=" + sid));
+        }
+
+        [Fact] // Задача 5: команды — неотправленные, ответ (updateCommandMsg), списки за период и уникальные тексты
+        public void Job5_Commands()
+        {
+            ulong car3 = WebFixture.Obj(w, "car3", 4, f.CompId, 1);
+            DateTime from = DateTime.UtcNow.AddMinutes(-1);
+            ulong c1 = new fmCommandMsg(car3, f.UserId, fmCmdType.Command, "a", fmCmdChannel.SMS).Save(w);
+            new fmCommandMsg(car3, f.UserId, fmCmdType.Command, "a", fmCmdChannel.SMS).Save(w);
+            new fmCommandMsg(car3, f.UserId, fmCmdType.Command, "b", fmCmdChannel.SMS).Save(w);
+            new fmCommandMsg(f.Car2, f.UserId, fmCmdType.Command, "x", fmCmdChannel.SMS).Save(w);
+
+            Assert.Equal(3, WebStatic.getCommandMsgUnsent(w, f.CompAdminGroupId, from, fmCmdChannel.SMS).FindAll(m => m.Object_id == car3).Count);
+            Assert.DoesNotContain(WebStatic.getCommandMsgUnsent(w, f.CompAdminGroupId, from, fmCmdChannel.SMS), m => m.Object_id == f.Car2);
+            Assert.Null(WebStatic.updateCommandMsg(w, c1, DateTime.UtcNow, "answer"));
+            Assert.Equal(2, WebStatic.getCommandMsgUnsent(w, f.CompAdminGroupId, from, fmCmdChannel.SMS).FindAll(m => m.Object_id == car3).Count);
+
+            List<fmCommandMsg> list = WebStatic.getCommandMsgList(w, f.CompAdminGroupId, from);
+            Assert.Equal(3, list.FindAll(m => m.Object_id == car3).Count);
+            Assert.DoesNotContain(list, m => m.Object_id == f.Car2);
+            Assert.Single(WebStatic.getCommandMsgList(w, f.CompAdminGroupId, from, 1));
+            Assert.Contains(WebStatic.getCommandMsgList(w, new List<ulong> { car3 }, from, DateTime.UtcNow.AddMinutes(1)), m => m.Message == "answer" && m.Object_name == "car3");
+            List<string> uniq = WebStatic.getCommandMsgListUnique(w, car3, fmCmdType.Command, 5);
+            uniq.Sort();
+            Assert.Equal(new List<string> { "a", "answer", "b" }, uniq);
+            Assert.Equal(2, WebStatic.getCommandMsgListUnique(w, car3, fmCmdType.Command, 2).Count);
+        }
+
         [Fact] // Ошибка из задачи 11: getOidsTahographs отдавал тахографы всех компаний, а не видимые группе пользователя
         public void Slip_OidsTahographsOnlyVisible()
         {
