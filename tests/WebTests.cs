@@ -6,6 +6,13 @@ using NORTALIN.Base;
 using NORTALIN.Web;
 using Xunit;
 using static NORTALIN.FMUsers;
+using System.Linq;
+using NORTALIN.Event;
+using NORTALIN.geoZones;
+using NORTALIN.Routes;
+using NORTALIN.SpeedLimit;
+using NORTALIN.Reference;
+using NORTALIN.Billing;
 
 namespace NORTALIN.Tests
 {
@@ -23,6 +30,7 @@ namespace NORTALIN.Tests
             Worker = new FMWork("tests", Dir);
             if (WebStatic.lang == null)
                 WebStatic.lang = new FMLang(Worker, Path.Combine(TestDb.Root, "002_FMLang", "Localization"), "CommonString");
+            NORTALIN.Reference.fmReferenceBase.worker = Worker;
             AdminId = Id(WebStatic.CreateSuperUser(Worker, "admin", "pw"));
             CompId = Id(WebStatic.CreateCompany(Worker, new fmCompanyClass("Comp", "", 10, "", 0), AdminId));
             ulong pa = Id(WebStatic.CreatePermiss(Worker, AdminId, new fmPermissionsClass("PCA", "", fmPermisType.Admin_Company, CompId)));
@@ -31,6 +39,7 @@ namespace NORTALIN.Tests
             ulong pc = Id(WebStatic.CreatePermiss(Worker, AdminId, new fmPermissionsClass("PC", "", fmPermisType.Custom, CompId)));
             UserGroupId = Id(WebStatic.CreateUsersGroup(Worker, AdminId, new fmGroupsUsersClass(CompId, "Users", "", pc)));
             UserId = Id(WebStatic.CreateUser(Worker, AdminId, new fmUsersClass(UserGroupId, "user", "pw", "", "", 0, new DateTime(), 0, "")));
+            WebStatic.CreateVis(Worker, new fmGroupsUsersVisibleClass(UserGroupId, 4)); // обычный пользователь видит группу объектов компании
             // объекты: CreateObject упирается в лицензию (заглушка всегда отказывает), поэтому строки f_objects пишутся прямо
             Worker.Insert("f_protocols", new List<string> { "protocol_name", "protocol_type" }, new List<string> { "111 taho", "taho" });
             Taho = Convert.ToUInt32(Worker.SelectField("f_protocols", "protocol_id", "protocol_name=111 taho"));
@@ -173,6 +182,86 @@ namespace NORTALIN.Tests
             uniq.Sort();
             Assert.Equal(new List<string> { "a", "answer", "b" }, uniq);
             Assert.Equal(2, WebStatic.getCommandMsgListUnique(w, car3, fmCmdType.Command, 2).Count);
+        }
+
+        /// <summary>Правило видимости списков: администратор сервера видит оба элемента, администратор компании и
+        /// обычный пользователь (видимость на группу компании) — только элемент своей компании.</summary>
+        void Visible<T>(Func<ulong, ulong, IEnumerable<T>> list, Func<T, ulong> id, ulong inSuper, ulong inComp)
+        {
+            Assert.Subset(new HashSet<ulong>(list(f.AdminId, 1).Select(id)), new HashSet<ulong> { inSuper, inComp });
+            Assert.Equal(new[] { inComp }, list(f.CompAdminId, f.CompAdminGroupId).Select(id).Where(x => x == inSuper || x == inComp));
+            Assert.Equal(new[] { inComp }, list(f.UserId, f.UserGroupId).Select(id).Where(x => x == inSuper || x == inComp));
+        }
+
+        [Fact] // Задача 6: компании, группы объектов и объекты по правам группы пользователя
+        public void Job6_CompaniesGroupsObjects()
+        {
+            Visible((u, g) => WebStatic.getCompanyList(w, u), c => c.Uid, 1, f.CompId);
+            Visible((u, g) => WebStatic.getVisibleObjects(w, g, fmPermisType.NotSetted), o => o, f.Car2, f.Car1);
+            Assert.Contains(WebStatic.getVisibleGroups(w, f.UserGroupId), x => x.group_id == 4);
+            Assert.DoesNotContain(WebStatic.getVisibleGroups(w, f.UserGroupId), x => x.group_id == 2);
+            Assert.Contains(WebStatic.getUsersList(w, f.CompAdminId, false), x => x.Uid == f.UserId);
+            Assert.DoesNotContain(WebStatic.getUsersList(w, f.CompAdminId, false), x => x.Uid == f.AdminId);
+        }
+
+        [Fact] // Задача 6: события и контроль геозон по правам группы пользователя
+        public void Job6_EventsAndControls()
+        {
+            ulong e1 = new fmEvent("ev1", fmEventCrit.Critical, "m", 1, new List<fmEventAction>()).Save(w);
+            ulong e2 = new fmEvent("ev2", fmEventCrit.Critical, "m", f.CompId, new List<fmEventAction>()).Save(w);
+            Visible((u, g) => WebStatic.getVisibleEvents(w, g), x => x.Event_id, e1, e2);
+            Assert.Equal("Ok", WebStatic.CreateGeozoneControl(w, f.AdminId, new fmGeoZoneControl("gc1", e1, fmGeoZoneType.Safeguard, 1, null, null)));
+            Assert.Equal("Ok", WebStatic.CreateGeozoneControl(w, f.AdminId, new fmGeoZoneControl("gc2", e2, fmGeoZoneType.Safeguard, f.CompId, null, null)));
+            Visible((u, g) => WebStatic.getVisibleGeozonesControls(w, g), x => x.Name == "gc1" ? 1UL : 2UL, 1, 2);
+        }
+
+        [Fact] // Задача 6: геозоны, маршруты и ограничения скорости по правам группы пользователя
+        public void Job6_GeozonesRoutesSpeedLimits()
+        {
+            ulong z1 = Zone("z1", 1), z2 = Zone("z2", f.CompId);
+            Visible((u, g) => WebStatic.getGeoZonesList(w, u), x => x.geo_id, z1, z2);
+            Assert.Equal("Ok", WebStatic.CreateRoute(w, f.AdminId, new fmRoute("r1", 1, new List<fmRoutePoint>(), new List<ulong>())));
+            Assert.Equal("Ok", WebStatic.CreateRoute(w, f.AdminId, new fmRoute("r2", f.CompId, new List<fmRoutePoint>(), new List<ulong>())));
+            Visible((u, g) => WebStatic.getVisibleRoutesList(w, u), x => x.Company_id == 1 ? 1UL : 2UL, 1, 2);
+            Assert.Equal("Ok", WebStatic.CreateSpeedLimit(w, f.AdminId, new fmSpeedLimit("s2", 60, new fmEvent("sp", fmEventCrit.Critical, "m", f.CompId, new List<fmEventAction>()).Save(w), f.CompId, 1, new List<ulong>(), new List<ulong>())));
+            Assert.Equal(new[] { "s2" }, WebStatic.getSpeedLimitList(w, f.CompId).Select(x => x.Name));
+            Assert.Empty(WebStatic.getSpeedLimitList(w, 1));
+        }
+
+        [Fact] // Задача 6: водители и счета по правам группы пользователя, прицепы по компании
+        public void Job6_DriversAccountsTrailers()
+        {
+            ulong d1 = WebFixture.Id(new fmDriver { Name = "d1", Company_id = 1 }.Create(f.AdminId, "en-us"));
+            ulong d2 = WebFixture.Id(new fmDriver { Name = "d2", Company_id = f.CompId }.Create(f.AdminId, "en-us"));
+            Visible((u, g) => WebStatic.getVisibleDrivers(w, g), x => x.Uid, d1, d2);
+            fmAccount a1 = new fmAccount { account_number = "A1" }, a2 = new fmAccount { account_number = "A2" };
+            a1.compUids.Add(1);
+            a2.compUids.Add(f.CompId);
+            Assert.StartsWith("Ok", WebStatic.CreateAccount(w, a1, f.AdminId));
+            Assert.StartsWith("Ok", WebStatic.CreateAccount(w, a2, f.AdminId));
+            Visible((u, g) => WebStatic.getAccountsList(w, u), x => x.Uid, a1.Uid, a2.Uid);
+            ulong t2 = WebFixture.Id(new fmTrailer { Name = "t2", Company_id = f.CompId }.Create(f.AdminId, "en-us"));
+            Assert.Equal(new[] { t2 }, WebStatic.getTrailerList(w, f.CompId).Select(x => x.Uid));
+            Assert.Empty(WebStatic.getTrailerList(w, 1));
+        }
+
+        [Fact] // Задача 7: сведения о лицензии — заглушка лицензии отказывает: дней нет (-1), CreateObject не создаёт объект; срок хранения данных
+        public void Job7_LicenceRefused()
+        {
+            Assert.Equal(-1, WebStatic.getLicEstimatedDays(w, f.AdminId));
+            Assert.Equal(-1, WebStatic.getLicEstimatedDays(w, f.CompAdminId));
+            Assert.Equal("ErrorLicenseCheck", WebStatic.CreateObject(w, f.AdminId, "new", "123", 4, 1, "en-us"));
+            Assert.Null(w.SelectField("f_objects", "object_id", "object_name=new"));
+            Assert.Equal(6, WebStatic.getExpirationDataMonth(w));
+            w.Insert("f_server_properties", new List<string> { "key", "value" }, new List<string> { "dataExpireMonth", "12" });
+            Assert.Equal(12, WebStatic.getExpirationDataMonth(w));
+        }
+
+        ulong Zone(string name, ulong company)
+        {
+            fmGeoZone z = new fmGeoZone { geo_name = name, geo_type = 0, radius = 100 };
+            z.points.Add(new fmGeoZonePoint(55.75, 37.61, 0));
+            return WebFixture.Id(WebStatic.createGeoZone(w, f.AdminId, z, company, "en-us"));
         }
 
         [Fact] // Ошибка из задачи 11: getOidsTahographs отдавал тахографы всех компаний, а не видимые группе пользователя
