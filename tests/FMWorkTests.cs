@@ -160,7 +160,7 @@ namespace NORTALIN.Tests
             TestDb.NewPgDatabase("nt_fmw_pg");
             FMWork main = new FMWork("tests", dir);
             ulong id = main.InsertAndLastId("f_w_shards", L("shard_name", "shard_driver", "shard_host", "db_port", "db_name", "db_user", "db_pass"),
-                L("PgFoi", "PostgreSQL", "127.0.0.1", "5432", "nt_fmw_pg", TestDb.User, TestDb.Pass));
+                L("PgFoi", "PostgreSQL", "127.0.0.1", "5432", TestDb.Prefix + "nt_fmw_pg", TestDb.User, TestDb.Pass));
             main.Insert("f_w_shards_rules", L("shard_id", "rule"), L(id.ToString(), "FOI"));
             main.Dispose();
 

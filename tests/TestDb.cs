@@ -8,6 +8,8 @@ namespace NORTALIN.Tests
     {
         public const string User = "nortalin";
         public const string Pass = "nortalin";
+        /// <summary>Приставка к именам баз (NT_DB_PREFIX), чтобы два прогона тестов на одной машине не делили базы.</summary>
+        public static readonly string Prefix = Environment.GetEnvironmentVariable("NT_DB_PREFIX") ?? "";
 
         /// <summary>Создаёт папку с config.cfg для базы name и возвращает её путь.</summary>
         public static string ConfigDir(string name, string driver = "MySQL Data", int port = 3306)
@@ -23,6 +25,7 @@ namespace NORTALIN.Tests
         /// <summary>Создаёт заново базу name средствами FMWork (через подключение без базы) и возвращает папку её config.cfg.</summary>
         public static string NewDatabase(string name)
         {
+            name = Prefix + name;
             using FMWork server = new FMWork("tests", ConfigDir(""));
             server.Execute("DROP DATABASE IF EXISTS `" + name + "`");
             server.CreateDataBase(name);
@@ -36,6 +39,7 @@ namespace NORTALIN.Tests
         /// CreateBaseTables и справочные данные LoadFM3XML(001_NORTALIN/Data/FM3.xml). Возвращает папку её config.cfg.</summary>
         public static string NewNortalinDatabase(string name)
         {
+            name = Prefix + name;
             using (FMWork server = new FMWork("tests", ConfigDir("")))
             {
                 server.Execute("DROP DATABASE IF EXISTS `" + name + "`");
@@ -60,6 +64,7 @@ namespace NORTALIN.Tests
         /// <summary>Создаёт заново базу PostgreSQL name (через Npgsql, из базы postgres).</summary>
         public static void NewPgDatabase(string name)
         {
+            name = Prefix + name;
             using (var conn = new Npgsql.NpgsqlConnection("Host=127.0.0.1;Port=5432;Database=postgres;Username=" + User + ";Password=" + Pass))
             {
                 conn.Open();
