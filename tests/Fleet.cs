@@ -53,6 +53,8 @@ namespace NORTALIN.Tests
         /// <summary>Топливо (dut, л; ДУТ даёт литры x10, калибровка "0_0;1000_100"): 60 в начале, расход 0.2 л на шаг
         /// (по 6 л на поездки 1 и 2, 12 л на поездку 3), заправка 40 л, слив 25 л, 51 в конце</summary>
         public const double Truck1FuelStart = 60, Truck1FuelEnd = 51, Truck1Filled = 40, Truck1Drained = 25, Truck1FuelUsed = 24;
+        /// <summary>Пакеты, где уровень вырос (08:10, 08:15) и упал (10:30); dut "fillings" даёт одну заправку 54→94 от пакета 08:05,
+        /// "rashod" за день 49 л (60 + 40 - 51: расход и слив)</summary>
         public static readonly DateTime Truck1FillTime = Day.AddHours(8) + TimeSpan.FromMinutes(10), Truck1DrainTime = Day.AddHours(10.5);
         /// <summary>Расходомер (drt на cnt2 и зажигании, импульс = 0.1 л, калибровка "0_0;10_1"): 24 л за день; cnt2 с 0</summary>
         public const double Truck1FlowLitres = 24;
@@ -76,10 +78,14 @@ namespace NORTALIN.Tests
         public const string Car3Name = "Легковая 3", Car3Imei = "356938035643803";
         // 12:00-12:20 поездка 10 шагов на север от 55°, точка 12:10 - широта 95° (отбрасывается: lat1=0, sat1=0, пробега нет);
         public const int Car3Packets = 11;
+        /// <summary>Пробег за день, м: 8 шагов по 928 и 1855 за два шага через неверную точку</summary>
+        public const int Car3Meters = 8 * Truck1StepMeters + 1855;
         public static readonly DateTime Car3BadTime = Day.AddHours(12) + TimeSpan.FromMinutes(10);
         #endregion
 
-        public static ulong CompanyId, GroupId, ProtocolId;
+        /// <summary>Имя базы парка: NT_FLEET_DB или nt_fleet</summary>
+        public static readonly string DbName = string.IsNullOrEmpty(Environment.GetEnvironmentVariable("NT_FLEET_DB")) ? "nt_fleet" : Environment.GetEnvironmentVariable("NT_FLEET_DB");
+        public static ulong CompanyId, GroupId;
         public static ulong Truck1, Truck2, Car3;
 
         static readonly Lazy<string> dir = new Lazy<string>(Build);
@@ -109,27 +115,23 @@ namespace NORTALIN.Tests
 
         static string Build()
         {
-            string name = Environment.GetEnvironmentVariable("NT_FLEET_DB");
-            string d = TestDb.NewNortalinDatabase(string.IsNullOrEmpty(name) ? "nt_fleet" : name);
+            string d = TestDb.NewNortalinDatabase(DbName);
             FMWork w = new FMWork("tests", d);
             InitStatics(w);
-            FMUsers.fmCompanyClass company = new FMUsers.fmCompanyClass { Name = "Парк", MaxObj = 10 };
-            WebStatic.CreateCompany(w, company, 0);
-            CompanyId = company.Uid;
-            GroupId = ulong.Parse(w.SelectField("f_groups", "group_id", "parent_id=" + company.IdGroup));
-            ProtocolId = ulong.Parse(w.SelectField("f_protocols", "protocol_id", "protocol_name=FORT-DB"));
+            GroupId = CreateCompany(w, "Парк");
+            CompanyId = WebStatic.getCompanyIdByObjectGroupId(w, GroupId);
 
-            FObject t1 = CreateObject(w, Truck1Name, Truck1Imei);
+            FObject t1 = CreateObject(w, GroupId, Truck1Name, Truck1Imei);
             AddSensor(w, t1, "ign", new[] { "di1" });
             AddSensor(w, t1, "dut", new[] { "lls1" }, "calibration", "0_0;1000_100");
             AddSensor(w, t1, "drt", new[] { "cnt2", "ign1" }, "calibration", "0_0;10_1");
             AddSensor(w, t1, "pulse", new[] { "cnt1" });
             AddSensor(w, t1, "allmotohours", new[] { "ign1" });
             AddSensor(w, t1, "distance", new[] { "gps1" });
-            FObject t2 = CreateObject(w, Truck2Name, Truck2Imei);
+            FObject t2 = CreateObject(w, GroupId, Truck2Name, Truck2Imei);
             AddSensor(w, t2, "ign", new[] { "di1" });
             AddSensor(w, t2, "dut", new[] { "lls1", null, "ign1" }, "calibration", "0_0;1000_100");
-            FObject c3 = CreateObject(w, Car3Name, Car3Imei);
+            FObject c3 = CreateObject(w, GroupId, Car3Name, Car3Imei);
             Truck1 = t1.oid; Truck2 = t2.oid; Car3 = c3.oid;
 
             Feed(w, new Dictionary<string, List<byte[]>> { { Truck1Imei, Truck1Day() }, { Truck2Imei, Truck2Day() }, { Car3Imei, Car3Day() } });
@@ -137,18 +139,30 @@ namespace NORTALIN.Tests
             return d;
         }
 
+        /// <summary>Компания (WebStatic.CreateCompany от имени сервера, user 0) и её группа объектов; возвращает group_id</summary>
+        public static ulong CreateCompany(FMWork worker, string name)
+        {
+            FMUsers.fmCompanyClass company = new FMUsers.fmCompanyClass { Name = name, MaxObj = 10 };
+            WebStatic.CreateCompany(worker, company, 0);
+            return ulong.Parse(worker.SelectField("f_groups", "group_id", "parent_id=" + company.IdGroup));
+        }
+
+        /// <summary>protocol_id протокола FORT-DB</summary>
+        public static uint FortId(FMWork worker) { return uint.Parse(worker.SelectField("f_protocols", "protocol_id", "protocol_name=FORT-DB")); }
+
         /// <summary>
         /// Объект так, как его делает WebStatic.CreateObject после проверки лицензии (checkDefence - заглушка, всегда отказ):
         /// строка f_objects, таблица f_d_&lt;oid&gt; со столбцами протокола, датчики gps и address, датчики-входы (rfid, act).
         /// </summary>
-        public static FObject CreateObject(FMWork worker, string name, string imei)
+        public static FObject CreateObject(FMWork worker, ulong group, string name, string imei)
         {
-            ulong company = WebStatic.getCompanyIdByObjectGroupId(worker, GroupId);
+            ulong company = WebStatic.getCompanyIdByObjectGroupId(worker, group);
+            uint protocol = FortId(worker);
             worker.Insert("f_objects", new List<string>() { "group_id", "object_name", "imei", "protocol_id", "last_change", "company_id" },
-                new List<string>() { GroupId.ToString(), name, imei, ProtocolId.ToString(), worker.GetDateTime(DateTime.UtcNow), company.ToString() });
-            DataRow row = worker.SelectRow("f_objects", "group_id=" + GroupId + " AND object_name=" + name);
+                new List<string>() { group.ToString(), name, imei, protocol.ToString(), worker.GetDateTime(DateTime.UtcNow), company.ToString() });
+            DataRow row = worker.SelectRow("f_objects", "group_id=" + group + " AND object_name=" + name);
             FObject obj = new FObject(worker, row);
-            DataTable dt = worker.SelectTable(new List<string>() { "f_protocols_sensors", "f_sensors_types" }, "f_protocols_sensors.sensor_type_id=f_sensors_types.sensor_type_id AND f_protocols_sensors.protocol_id=" + ProtocolId, false);
+            DataTable dt = worker.SelectTable(new List<string>() { "f_protocols_sensors", "f_sensors_types" }, "f_protocols_sensors.sensor_type_id=f_sensors_types.sensor_type_id AND f_protocols_sensors.protocol_id=" + protocol, false);
             string clist = "";
             foreach (DataRow r in dt.Rows)
             {
@@ -192,12 +206,13 @@ namespace NORTALIN.Tests
             ObjectsManager om = new ObjectsManager(bm);
             om.SetWorkWeb(Lang);
             om.SetWorkML3();
+            uint protocol = FortId(worker);
             foreach (var t in packets)
             {
                 global::Protocols.Protocol proto = new global::Protocols.Protocol();
                 proto.ToDBevent = (mt, pref) =>
                 {
-                    FObject o = om.getObject(mt.IMEI, (uint)ProtocolId);
+                    FObject o = om.getObject(mt.IMEI, protocol);
                     worker.Insert(o.sensorManager.NewSensorsData(mt));
                 };
                 foreach (byte[] p in t.Value) proto.ProcessData(p, p.Length);
