@@ -38,16 +38,16 @@ namespace NORTALIN.Tests
         public const int Truck1Packets = 169;
         /// <summary>Шагов движения (по 0.5' широты) за день: 30 + 30 + 60</summary>
         public const int Truck1Steps = 120;
-        /// <summary>Пробег за день, м (сумма столбца gps&lt;sid&gt;: 120 шагов по Truck1StepMeters)</summary>
+        /// <summary>Пробег за день, м (сумма столбца probeg&lt;sid gps&gt;, gps "probeg": 120 шагов по Truck1StepMeters)</summary>
         public const int Truck1Meters = Truck1Steps * Truck1StepMeters;
         /// <summary>Один шаг 0.5' широты на 55.5° по CountDistanceClass.Distance, м (округлён столбцом int)</summary>
         public const int Truck1StepMeters = 928;
         /// <summary>Начала движения (f_sensor_stops.movement=1): 07:00, 08:30, 11:30; остановки (movement=0): 08:00, 09:30, 13:30</summary>
         public static readonly DateTime[] Truck1Starts = { Day.AddHours(7), Day.AddHours(8.5), Day.AddHours(11.5) };
         public static readonly DateTime[] Truck1Stops = { Day.AddHours(8), Day.AddHours(9.5), Day.AddHours(13.5) };
-        /// <summary>Стоянки между поездками: 30 мин (08:00-08:30) и 120 мин (09:30-11:30)</summary>
+        /// <summary>Стоянки между поездками: 30 мин (08:00-08:30) и 120 мин (09:30-11:30); gps "stops" за сутки даёт ещё 00:00-07:00 и 13:30-24:00</summary>
         public static readonly TimeSpan[] Truck1StopLengths = { TimeSpan.FromMinutes(30), TimeSpan.FromMinutes(120) };
-        /// <summary>Зажигание: 07:00-09:40 и 11:30-13:40, всего 4 ч 50 мин моточасов</summary>
+        /// <summary>Зажигание: 07:00-09:40 и 11:30-13:40, всего 4 ч 50 мин моточасов (ign "motohours": 9600 с и 7800 с); те же периоды у карты водителя</summary>
         public static readonly DateTime[][] Truck1Ignition = { new[] { Day.AddHours(7), Day.AddHours(9) + TimeSpan.FromMinutes(40) }, new[] { Day.AddHours(11.5), Day.AddHours(13) + TimeSpan.FromMinutes(40) } };
         public static readonly TimeSpan Truck1EngineHours = TimeSpan.FromMinutes(290);
         /// <summary>Топливо (dut, л; ДУТ даёт литры x10, калибровка "0_0;1000_100"): 60 в начале, расход 0.2 л на шаг
@@ -68,6 +68,8 @@ namespace NORTALIN.Tests
         public const string Truck2Name = "Грузовик 2", Truck2Imei = "356938035643802";
         // 08:00-09:00 стоянка, зажигание выкл.; 09:00 зажигание вкл., по меридиану 38° на север от 56°, 20 шагов до 09:40;
         // стоянка 09:40-10:40 (зажигание вкл.), 10:40-11:20 обратно на юг, зажигание выкл. с 11:30, пакеты до 12:00
+        /// <summary>Пакетов 73; 40 шагов по 928 м; остановки (f_sensor_stops) 09:00 старт, 09:40 стоп, 10:40 старт, 11:20 стоп;
+        /// dut при выключенном зажигании пишет WebStatic.NANvalue (нет значения)</summary>
         public const int Truck2Packets = 73;
         public const int Truck2Steps = 40;
         public const uint Truck2Driver = 11259375;
