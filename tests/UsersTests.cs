@@ -128,5 +128,132 @@ namespace NORTALIN.Tests
             Assert.Equal("u@x", u2.Email);
             Assert.Equal("{\"a\":1}", u2.Settings);
         }
+        ulong Obj(string name, ulong group, ulong company)
+        {
+            w.Insert("f_objects", new List<string> { "group_id", "object_name", "imei", "protocol_id", "last_change", "company_id" },
+                new List<string> { group.ToString(), name, name, "1", w.GetDateTime(DateTime.UtcNow), company.ToString() }, "");
+            return Convert.ToUInt64(w.SelectField("f_objects", "object_id", "object_name=" + name, ""));
+        }
+
+        [Fact] // Задача 2: видимые объекты и группы, видимость объекта и компании, админ сервера
+        public void Job2_Visibility()
+        {
+            ulong superComp = WebStatic.getCompanyIdByUserId(w, f.AdminId);
+            ulong root = WebStatic.getGroupIdCompany(w, f.CompId);
+            ulong sub = UsersFixture.Id(WebStatic.CreateGroup(w, f.AdminId, "Job2Sub", root));
+            ulong mine = Obj("job2a", sub, f.CompId);
+            ulong other = Obj("job2b", WebStatic.getGroupIdCompany(w, superComp), superComp);
+
+            Assert.Contains(other, WebStatic.getVisibleObjects(w, f.AdminGroupId));
+            foreach (ulong g in new[] { f.CompAdminGroupId, f.UserGroupId })
+            {
+                List<ulong> vis = WebStatic.getVisibleObjects(w, g);
+                Assert.Contains(mine, vis);
+                Assert.DoesNotContain(other, vis);
+                Assert.True(WebStatic.IsVisibleObject(w, g, mine));
+                Assert.False(WebStatic.IsVisibleObject(w, g, other));
+                Assert.True(WebStatic.IsVisibleCompany(w, g, f.CompId));
+                Assert.False(WebStatic.IsVisibleCompany(w, g, superComp));
+                Assert.False(WebStatic.IsAdminServer(w, g));
+            }
+            List<Fgroup> groups = WebStatic.getVisibleGroups(w, f.UserGroupId);
+            Assert.Contains(groups, g => g.group_id == sub);
+            Assert.DoesNotContain(groups, g => g.group_id == WebStatic.getGroupIdCompany(w, superComp));
+            Assert.True(WebStatic.IsVisibleObject(w, f.AdminGroupId, mine));
+        }
+
+        ulong Group(string name, ulong permiss) => UsersFixture.Id(WebStatic.CreateUsersGroup(w, f.AdminId, new fmGroupsUsersClass(f.CompId, name, "", permiss)));
+
+        [Fact] // Задача 2: права на правку по типу прав (Custom по действиям 1/2/3, Admin_Company, Dealer, Operator, RNIS)
+        public void Job2_EditRightsByPermissionType()
+        {
+            ulong p = UsersFixture.Id(WebStatic.CreatePermiss(w, f.AdminId, new fmPermissionsClass("Job2P", "", fmPermisType.Custom, f.CompId)));
+            ulong g = Group("Job2G", p);
+            Assert.False(WebStatic.IsEditTreeObj(w, g));
+            Assert.False(WebStatic.IsAccessAdmin(w, g));
+            WebStatic.CreateActions(w, new fmActionsClass(p, 2));
+            Assert.True(WebStatic.IsEditTreeObj(w, g));
+            Assert.False(WebStatic.IsEditTreeGrp(w, g));
+            WebStatic.CreateActions(w, new fmActionsClass(p, 3));
+            Assert.True(WebStatic.IsAccessAdmin(w, g));
+
+            Assert.True(WebStatic.IsEditTreeObj(w, f.CompAdminGroupId));
+            Assert.False(WebStatic.IsEditCompany(w, f.CompAdminGroupId));
+            Assert.True(WebStatic.IsEditCompany(w, Group("Job2Dealers", WebStatic.SavePermiss(w, fmPermisType.Dealer, 0))));
+            ulong op = Group("Job2Operators", WebStatic.SavePermiss(w, fmPermisType.Operator, 0));
+            Assert.False(WebStatic.IsEditGeozone(w, op));
+            Assert.False(WebStatic.IsEditReferences(w, op));
+            ulong rnis = Group("Job2Rnis", WebStatic.SavePermiss(w, fmPermisType.RNIS_user, 0));
+            Assert.False(WebStatic.IsEditTreeGrp(w, rnis));
+            Assert.True(WebStatic.IsEditReferences(w, rnis));
+        }
+
+        [Fact] // Задача 2a: UsersManager — загрузка таблиц, геттеры, создание через него, настройки пользователя, активные пользователи
+        public void Job2a_UsersManager()
+        {
+            var um = new UsersManager(f.Dir);
+            Assert.Equal("user", um.getUser(f.UserId).Name);
+            Assert.Equal("Comp", um.getCompany(f.CompId).Name);
+            Assert.True(um.IsAdminServer(f.AdminId));
+            Assert.True(um.IsAdminCompany(f.CompAdminId));
+            Assert.Equal(fmPermisType.Custom, um.getPermissionTypeByUser(f.UserId));
+            Assert.Equal(new[] { f.CompId }, um.getCompanyList(f.UserId).ConvertAll(c => c.Uid));
+            Assert.Contains(um.getUsersList(f.CompAdminId, false), u => u.Uid == f.UserId);
+
+            var bm = new BaseManager(w, um) { Id_User = f.AdminId };
+            ulong cid = UsersFixture.Id(um.CreateCompany(bm, new fmCompanyClass("Job2a", "", 3, "", 0)));
+            Assert.Equal("Компания с таким названием уже существует", um.CreateCompany(bm, new fmCompanyClass("Job2a", "", 3, "", 0)));
+            ulong uid = UsersFixture.Id(um.CreateUser(f.AdminId, new fmUsersClass(f.UserGroupId, "job2a", "pw", "", "", 0, new DateTime(), 0, "")));
+            Assert.Equal(um.MD5HashWithSalt("pw"), um.getUser(uid).Pass);
+            Assert.Equal("Ok - id:" + uid, um.DeleteUser(f.AdminId, um.getUser(uid)));
+            Assert.Equal("Ok - id:" + cid, um.DeleteCompany(bm, um.getCompany(cid)));
+
+            Assert.Equal("Ok", UsersManager.SaveUserSettings(w, f.UserId, "{\"tzid\":\"Europe/Moscow\",\"email\":\"u@x\"}", "none"));
+            Assert.Equal("Europe/Moscow", w.SelectField("f_users", "tzid", "users_id=" + f.UserId, ""));
+            Assert.Contains("\"email\":\"u@x\"", UsersManager.GetUserSettings(w, f.UserId));
+
+            var session = Session();
+            session["login"] = "user";
+            um.AddActiveUser(session, "BM1", "127.0.0.1");
+            Assert.Equal(1, um.GetCountActiveUsers());
+            Assert.Single(um.getActiveUsersList(f.CompAdminId));
+            Assert.False(um.KickUserLogin(session, "user"));
+            um.RemoveActiveUser("BM1");
+            Assert.Equal(0, um.GetCountActiveUsers());
+        }
+
+        [Fact] // Задача 2a: UsersManager.CreateSuperUser на пустой базе (SuperCompany, права Admin_Server, SuperGroup, пользователь)
+        public void Job2a_CreateSuperUserOnEmptyDatabase()
+        {
+            string dir = TestDb.NewNortalinDatabase("nt_usr_um");
+            using (FMWork worker = new FMWork("tests", dir))
+            {
+                ulong id = UsersFixture.Id(UsersManager.CreateSuperUser(new BaseManager(worker), "root", "pw"));
+                var um = new UsersManager(dir);
+                Assert.True(um.IsAdminServer(id));
+                Assert.Equal("SuperCompany", um.getCompany(um.getGroup(um.getUser(id).IdUsersGroup).IdCompany).Name);
+            }
+        }
+
+        static System.Web.SessionState.HttpSessionState Session()
+        {
+            var c = new System.Web.SessionState.HttpSessionStateContainer(Guid.NewGuid().ToString(), new System.Web.SessionState.SessionStateItemCollection(),
+                new System.Web.HttpStaticObjectsCollection(), 20, true, System.Web.HttpCookieMode.UseCookies, System.Web.SessionState.SessionStateMode.InProc, false);
+            return (System.Web.SessionState.HttpSessionState)Activator.CreateInstance(typeof(System.Web.SessionState.HttpSessionState),
+                System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance, null, new object[] { c }, null);
+        }
+
+        [Fact] // Задача 2a (промах issue 9): UsersManager проверяет базовые действия 3 (Admin) и 2 (TreeObjects), как засеяно в f_users_actions_base
+        public void Job2a_ActionBases()
+        {
+            ulong p = UsersFixture.Id(WebStatic.CreatePermiss(w, f.AdminId, new fmPermissionsClass("Job2aP", "", fmPermisType.Custom, f.CompId)));
+            ulong uid = UsersFixture.Id(WebStatic.CreateUser(w, f.AdminId, new fmUsersClass(Group("Job2aG", p), "job2aa", "pw", "", "", 0, new DateTime(), 0, "")));
+            WebStatic.CreateActions(w, new fmActionsClass(p, 3));
+            WebStatic.CreateActions(w, new fmActionsClass(p, 2));
+            Assert.Equal("ActionsBaseAdmin", w.SelectField("f_users_actions_base", "users_actions_base_name", "users_actions_base_id=3", ""));
+            var um = new UsersManager(f.Dir);
+            Assert.True(um.IsAccessAdmin(uid));
+            Assert.True(um.IsEditTreeObject(uid));
+        }
     }
 }

@@ -524,7 +524,7 @@ namespace NORTALIN {
                 if (permission.Type == NORTALIN.Base.fmPermisType.Operator) return false;
                 // если права кастом - смотрим если такое действие
                 for (int i = 0; i < Actions.Count; i++) {
-                    if (Actions[i].IdPermission == permission.Uid && Actions[i].IdActionBase == 1) return true;
+                    if (Actions[i].IdPermission == permission.Uid && Actions[i].IdActionBase == 2) return true;
                 }
                 return false;
             }
@@ -546,7 +546,7 @@ namespace NORTALIN {
                 if (permission.Type == NORTALIN.Base.fmPermisType.Operator || permission.Type == NORTALIN.Base.fmPermisType.User_Exp) return false;
                 // если права кастом - смотрим если такое действие
                 for (int i = 0; i < Actions.Count; i++) {
-                    if (Actions[i].IdPermission == permission.Uid && Actions[i].IdActionBase == 2) return true;
+                    if (Actions[i].IdPermission == permission.Uid && Actions[i].IdActionBase == 3) return true;
                 }
                 return false;
             }
