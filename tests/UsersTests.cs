@@ -235,6 +235,30 @@ namespace NORTALIN.Tests
             }
         }
 
+        [Fact] // Задача 4: веб-сессия fmSession — Save/Parse/Delete, видимые объекты, местное и UTC время
+        public void Job4_Session()
+        {
+            var s = new fmSession { Id_session = Guid.NewGuid().ToString(), Login = "user", Id_user = f.UserId, Id_group_user = f.UserGroupId,
+                Time_conn = DateTime.UtcNow, Time_request = DateTime.UtcNow, Lang = "en-us", Time_zone = 5, timeZoneId = "Europe/Moscow", Host_IP = "127.0.0.1" };
+            s.SetPemissType(fmPermisType.Custom);
+            Assert.Equal("Ok", s.Save(w));
+            s.UpdateVisibleObjects(w, new List<ulong> { 7, 9 });
+
+            fmSession p = fmSession.Parse(w.SelectRow("f_sessions", "session_id=" + s.Id_session, ""));
+            Assert.Equal(f.UserId, p.Id_user);
+            Assert.Equal(fmPermisType.Custom, p.GetPermissType(w));
+            Assert.True(p.IsVisibleObject(w, 9));
+            Assert.False(p.IsVisibleObject(w, 8));
+            var utc = new DateTime(2024, 7, 1, 12, 0, 0);
+            Assert.Equal(utc.AddHours(3), p.GetLocalTime(utc));
+            Assert.Equal(utc, p.GetUTCTime(utc.AddHours(3)));
+            Assert.Equal(utc.AddHours(5), new fmSession { Time_zone = 5 }.GetLocalTime(utc));
+
+            Assert.Equal("Ok", p.Delete(w));
+            Assert.Null(p.Delete(w));
+            Assert.Null(fmSession.Parse(w.SelectRow("f_sessions", "session_id=" + s.Id_session, "")));
+        }
+
         static System.Web.SessionState.HttpSessionState Session()
         {
             var c = new System.Web.SessionState.HttpSessionStateContainer(Guid.NewGuid().ToString(), new System.Web.SessionState.SessionStateItemCollection(),
