@@ -146,6 +146,7 @@ namespace NORTALIN.Tests
             Assert.True(obj.saveParams(props) >= 0);
             Assert.Equal("A123", BaseManager.getObjetProperty(w, o, "state_number"));
             Assert.Contains("A123", w.SelectField("f_objects", "wsp", "object_id=" + o, ""));
+            Assert.Contains("gps", w.SelectField("f_objects", "wss", "object_id=" + o, ""));
 
             webExportObject exp = new FObject(w, o, true, "en-us").getExportObject(null);
             Assert.Equal("300", exp.imei);

@@ -82,11 +82,13 @@ namespace NORTALIN.Tests
             Assert.Equal(cid.ToString(), deleted.Description);
             Assert.Equal("deleted_users", w.SelectField("f_users_groups", "users_groups_name", "users_groups_id=" + deleted.IdUsersGroup, ""));
 
+            ulong oid = Obj("job1o", UsersFixture.Id(WebStatic.CreateGroup(w, f.AdminId, "Job1Cars", comp.IdGroup)), cid);
             Assert.Equal("Ok", comp.AllowDeleteCompany(w, f.AdminId));
             Assert.Equal("Ok - id:" + cid, WebStatic.PreparedDeleteCompany(w, fmCompanyClass.Load(w, cid), f.AdminId, "en-us", 0));
             Assert.False(fmCompanyClass.IsCompanyExists(w, cid));
             Assert.Null(w.SelectField("f_groups", "group_id", "group_id=" + comp.IdGroup, ""));
             Assert.Null(w.SelectField("f_users_permissions", "users_permissions_id", "users_permissions_id=" + pid, ""));
+            Assert.Null(w.SelectField("f_objects", "object_id", "object_id=" + oid, ""));
         }
         [Fact] // Задача 1, отказы: мало прав, имя занято, своя компания и последняя компания суперадминистраторов
         public void Job1_Refusals()
@@ -206,6 +208,11 @@ namespace NORTALIN.Tests
             ulong uid = UsersFixture.Id(um.CreateUser(f.AdminId, new fmUsersClass(f.UserGroupId, "job2a", "pw", "", "", 0, new DateTime(), 0, "")));
             Assert.Equal(um.MD5HashWithSalt("pw"), um.getUser(uid).Pass);
             Assert.Equal("Ok - id:" + uid, um.DeleteUser(f.AdminId, um.getUser(uid)));
+            var list = new List<fmPermissionsClass>();
+            ulong pid = UsersFixture.Id(um.CreatePermiss(f.AdminId, new fmPermissionsClass("Job2aUM", "", fmPermisType.Custom, cid), list));
+            ulong gid = UsersFixture.Id(um.CreateUsersGroup(f.AdminId, new fmGroupsUsersClass(cid, "Job2aUM", "", pid)));
+            Assert.Equal("Ok - id:" + gid, um.DeleteUsersGroup(f.AdminId, um.getGroup(gid)));
+            Assert.Equal("Ok - id:" + pid, um.DeletePermiss(f.AdminId, um.getPermission(pid), list));
             Assert.Equal("Ok - id:" + cid, um.DeleteCompany(bm, um.getCompany(cid)));
 
             Assert.Equal("Ok", UsersManager.SaveUserSettings(w, f.UserId, "{\"tzid\":\"Europe/Moscow\",\"email\":\"u@x\"}", "none"));
