@@ -75,6 +75,9 @@ namespace NORTALIN.Tests
             Assert.Equal(32, loaded.Pass.Length);
             Assert.True(loaded.CheckIP("10.0.0.1"));
             Assert.False(loaded.CheckIP("10.0.0.2"));
+            string hash = loaded.Pass;
+            Assert.Equal("Ok - id:" + uid, WebStatic.ChangeUser(w, f.AdminId, loaded, hash, "other"));
+            Assert.NotEqual(hash, fmUsersClass.Load(w, uid).Pass);
 
             Assert.Equal("Ok - id:" + uid, WebStatic.DeleteUser(w, f.AdminId, loaded, 0));
             var deleted = fmUsersClass.Load(w, uid);
@@ -99,6 +102,7 @@ namespace NORTALIN.Tests
             Assert.Equal("ErrorCompanyExists", WebStatic.CreateCompany(w, new fmCompanyClass("Comp", "", 1, "", 0), f.AdminId));
             Assert.Equal("ErrorGroupUserName", WebStatic.CreateUsersGroup(w, f.AdminId, new fmGroupsUsersClass(f.CompId, "deleted_users", "", f.CustomPermId)));
             Assert.Equal("ErrorUserDeletedYourself", WebStatic.DeleteUser(w, f.AdminId, fmUsersClass.Load(w, f.AdminId), 0));
+            Assert.Equal("ErrorUserDeleteOnce", WebStatic.DeleteUser(w, f.CompAdminId, fmUsersClass.Load(w, f.AdminId), 0));
             ulong superComp = WebStatic.getCompanyIdByUserId(w, f.AdminId);
             Assert.Equal("ErrorUserDeleteCompany", fmCompanyClass.Load(w, superComp).AllowDeleteCompany(w, f.AdminId));
             // Дилер из другой компании не может удалить единственную компанию суперадминистраторов
