@@ -98,7 +98,7 @@ namespace NORTALIN.Billing
 
         public fmAccount(DataRow dr, FMWork worker, DataTable all_objs = null, bool lightLoad = false)//перенести в account менеджер
         {
-            loadFromDB(dr, worker, all_objs, lightLoad = false);
+            loadFromDB(dr, worker, all_objs, lightLoad);
         }
 
         public void loadFromDB(DataRow dr, FMWork worker, DataTable all_objs = null, bool lightLoad = false)//перенести в account менеджер
@@ -585,7 +585,7 @@ namespace NORTALIN.Billing
         {
             try
             {
-                DataRow dr = worker.SelectRow(new List<string>() { "f_account_companies as c", "f_accounts as a" }, new List<string>() { "a.*" }, $@"c.cid={dealer_company_uid} and a.acc_type={(int)fmAccountType.dealer}","");
+                DataRow dr = worker.SelectRow(new List<string>() { "f_account_companies as c", "f_accounts as a" }, new List<string>() { "a.*" }, $@"c.cid={dealer_company_uid} and c.aid=a.uid and a.acc_type={(int)fmAccountType.dealer}","");
                 fmAccount acc = new fmAccount(dr, worker);
 
                 return acc;

@@ -266,7 +266,7 @@ namespace NORTALIN.Event
         }
         public String getSpeedLimitName(FMWork worker)
         {
-            return listToString(worker, worker.SelectList("f_speed_limit", "speed_limit_id", "event_id=" + event_id));
+            return listToString(worker, worker.SelectList("f_speed_limit", "name", "event_id=" + event_id));
         }
         private String listToString(FMWork worker, List<String> list)
         {
