@@ -3,6 +3,8 @@ using System.IO;
 using Xunit;
 using NORTALIN.Base;
 using NORTALIN.Reference;
+using NORTALIN.Schedules;
+using NORTALIN.Event;
 using NORTALIN.Web;
 
 namespace NORTALIN.Tests
@@ -68,6 +70,74 @@ namespace NORTALIN.Tests
             obj.SetWorkReport();
             Assert.Equal(d.Uid, fmDriver.getDriverOnDate(worker, obj, when.AddHours(1), when.AddHours(2), out string rfid).Uid);
             Assert.Null(fmDriver.getDriverOnDate(worker, obj, when.AddHours(-2), when.AddHours(-1), out rfid));
+        }
+
+        [Fact] // Задача 5: расписание и смены объекта (spans "from,duration,дни"), дни-исключения, fmEvent.isWorkedTime
+        public void Schedule_WorkTimeShifts_IsWorkedTime()
+        {
+            fmSchedule work = new fmSchedule { company_id = 1, name = "Будни", From = new DateTime(2020, 1, 1), To = new DateTime(2030, 1, 1) };
+            work.Spans.Add(fmSchedulePart.Parse("480,540,1,2,3,4,5")); // 08:00–17:00 пн–пт
+            work.ExcDays.Add(new DateTime(2024, 5, 1));
+            Assert.Equal(1, work.Save2db(worker));
+            fmSchedule night = new fmSchedule { company_id = 1, name = "Ночь", From = work.From, To = work.To };
+            night.Spans.Add(fmSchedulePart.Parse("1320,480,1,2,3,4,5,6,7")); // 22:00–06:00
+            night.Save2db(worker);
+            Assert.NotEqual(0UL, fmScheduleObj.Save(worker, 1, work.schedule_id, night.schedule_id, 0, 0));
+
+            fmScheduleObj so = fmScheduleObj.LoadByObjId(worker, 1);
+            Assert.Equal("480,540,1,2,3,4,5", so.WorkTime.Spans[0].getString2db());
+            Assert.False(so.WorkTime.isWorkDay(new DateTime(2024, 5, 1)));
+            Assert.True(so.WorkTime.isWorkDay(new DateTime(2024, 5, 2)));
+            DateTime thu = new DateTime(2024, 5, 2);
+            fmEvent ev = new fmEvent { enabledTime = fmEventWorkTime.Work };
+            Assert.True(ev.isWorkedTime(so, thu.AddHours(10)));
+            Assert.False(ev.isWorkedTime(so, thu.AddHours(20)));
+            Assert.False(ev.isWorkedTime(so, thu.AddDays(2).AddHours(10))); // суббота
+            ev.enabledTime = fmEventWorkTime.NotWork;
+            Assert.True(ev.isWorkedTime(so, thu.AddHours(20)));
+            ev.enabledTime = fmEventWorkTime.Shift;
+            Assert.True(ev.isWorkedTime(so, thu.AddHours(3)));
+            Assert.False(ev.isWorkedTime(so, thu.AddHours(12)));
+        }
+
+        [Fact] // Задача 5: задание с точками-геозонами — посещение по треку и нарушение «не посещена»
+        public void Task_PostAlarms()
+        {
+            geoZones.fmGeoZone a = GeoZonesTests.NewSquare(worker, "A");
+            geoZones.fmGeoZone b = new geoZones.fmGeoZone { geo_name = "B", company_id = 1, geo_type = 0, radius = 100 };
+            b.points.Add(new geoZones.fmGeoZonePoint(56.0, 38.0, 0));
+            Assert.Null(b.createGeoZone(worker));
+            DateTime t0 = new DateTime(2024, 5, 1, 8, 0, 0);
+            // задания пишут веб-страницы, которых нет в этом коммите: строка f_tasks вставляется здесь
+            ulong task = worker.InsertAndLastId("f_tasks", new System.Collections.Generic.List<string> { "name", "company_id", "object_id", "date_start", "date_finish", "deviation", "downtime", "downtime_in_task", "date_relative", "control_departure", "view_events", "downtime_value", "points_in_series" },
+                new System.Collections.Generic.List<string> { "Рейс", "1", "1", worker.GetDateTime(t0.AddHours(-1)), worker.GetDateTime(t0.AddHours(2)), "0", "0", "0", "0", "0", "0", "0", "1" });
+            Assert.StartsWith("Ok - id:", new fmTaskPoint(task, a.geo_id, t0.AddHours(-1), t0.AddHours(1), 0).Create());
+            Assert.StartsWith("Ok - id:", new fmTaskPoint(task, b.geo_id, t0.AddHours(1), t0.AddHours(2), 1).Create());
+
+            fmTask loaded = fmTask.getTasksOnPeriodByObjectId(worker, 1, t0, t0.AddHours(1))[0];
+            fmTaskVisit v = loaded.getPostAlarms(worker, GeoZonesTests.Track(t0).coords, new FObject(worker, 1, false, "ru-ru"), "ru-ru");
+            Assert.Single(v.pointVisits);
+            Assert.Equal(t0.AddMinutes(1), v.realBegin);
+            Assert.Single(v.alarms);
+            Assert.Equal(WebStatic.lang.translate("NoVisited", "ru-ru") + ": B", v.alarms[0].text);
+        }
+
+        [Fact] // Задача 5: сервер ретрансляции с объектами (свой объект и внешний id_), идентификатор Wialon из свойств, замена списка, удаление
+        public void Retranslation_ServerObjects()
+        {
+            worker.Execute("INSERT INTO f_properties (object_id,`key`,value) VALUES (1,'id_wialon','W-1')");
+            fmRetranslation r = new fmRetranslation { Name = "Wialon", Company_id = 1, Proto = fmRetrProto.WialonIPS, URL = "127.0.0.1:20332",
+                Login = "", Password = "", Proxy = "", Proxy_login = "", Proxy_password = "" };
+            r.setObjectsFromList(new System.Collections.Generic.List<string> { "1", "id_77" }, new DateTime(2024, 5, 1));
+            Assert.StartsWith("Ok - id:", r.Create(0, "ru-ru"));
+            fmRetranslation loaded = fmRetranslation.LoadAll(worker, true).Find(x => x.Uid == r.Uid);
+            Assert.Equal(2, loaded.Objects.Count);
+            Assert.Equal("W-1", loaded.Objects.Find(o => o.Object_ident == "1").IMEI);
+            loaded.Objects.RemoveAll(o => o.Object_ident == "1");
+            Assert.StartsWith("Ok - id:", loaded.Update(0, "ru-ru", false));
+            Assert.Equal("id_77", worker.SelectField("f_transfer_objects", "object_ident", "server_id=" + r.Uid));
+            Assert.StartsWith("Ok - id:", loaded.Delete(0, "ru-ru"));
+            Assert.Equal(0, worker.SelectCount("f_transfer_objects", "server_id", "server_id=" + r.Uid));
         }
     }
 }
