@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using Xunit;
 using NORTALIN.Event;
 using NORTALIN.geoZones;
+using NORTALIN.Routes;
 using NORTALIN.SpeedLimit;
 using NORTALIN.Web;
 
@@ -91,9 +92,41 @@ namespace NORTALIN.Tests
             ulong ev = new fmEvent("ev2", fmEventCrit.Critical, "msg", 1, new List<fmEventAction>()).Save(worker);
             Assert.NotEqual(0UL, new fmGeoZoneControl("gc", ev, fmGeoZoneType.Safeguard, 1, new List<ulong> { 1 }, new List<ulong> { z.geo_id }).Insert(worker));
             Assert.NotEqual(0UL, new fmFuelingZoneControl("fc", ev, fmFuelingZoneType.always, 1, new List<ulong> { 1 }, new List<ulong> { z.geo_id }).Insert(worker));
+            int guarded = worker.SelectCount("f_geozones_control_obj", "object_id", "object_id=1");
             fmFuelingZoneControl.DeleteByObjectId(worker, 1);
             Assert.Equal(0, worker.SelectCount(fmFuelingZoneControl.obj_table_name, "object_id", "object_id=1"));
-            Assert.Equal(1, worker.SelectCount("f_geozones_control_obj", "object_id", "object_id=1"));
+            Assert.NotEqual(0, guarded);
+            Assert.Equal(guarded, worker.SelectCount("f_geozones_control_obj", "object_id", "object_id=1"));
+        }
+
+        [Fact] // Задача 6: охранная зона — тревоги вне зоны по треку (getZoneAlarms); маршрут A→B — рейс от выезда из A до въезда в B
+        public void ControlZoneAlarms_RouteVisits()
+        {
+            fmGeoZone a = NewSquare(worker, "routeA");
+            fmGeoZone b = new fmGeoZone { geo_name = "routeB", company_id = 1, geo_type = 0, radius = 200 };
+            b.points.Add(new fmGeoZonePoint(55.005, 37.03, 0));
+            Assert.Null(b.createGeoZone(worker));
+            DateTime t0 = new DateTime(2024, 5, 1, 8, 0, 0);
+            ApiTrack track = Track(t0);
+            track.coords.Add(new TrackPoint { lat = 55.005, lon = 37.03, dt = t0.AddMinutes(4), dst = 0.25 });
+            track.coords.Add(new TrackPoint { lat = 55.005, lon = 37.05, dt = t0.AddMinutes(5), dst = 0.25 });
+
+            ulong ev = new fmEvent("ev3", fmEventCrit.Critical, "", 1, new List<fmEventAction>()).Save(worker);
+            fmGeoZoneControl gc = new fmGeoZoneControl("guard", ev, fmGeoZoneType.Safeguard, 1, new List<ulong> { 1 }, new List<ulong> { a.geo_id });
+            gc.Insert(worker);
+            var alarms = fmGeoZoneControl.Load(worker, gc.Uid).getZoneAlarms(worker, track);
+            Assert.Equal(2, alarms.Count);
+            Assert.Equal(t0.AddMinutes(1), alarms[0].end);
+            Assert.Equal(t0.AddMinutes(3), alarms[1].begin);
+            Assert.True(alarms[1].unEnded);
+
+            fmRoute route = new fmRoute("A-B", 1, new List<fmRoutePoint> { new fmRoutePoint(0, a.geo_id), new fmRoutePoint(0, b.geo_id) }, new List<ulong> { 1 });
+            Assert.NotEqual(0UL, route.Save(worker));
+            var visits = fmRoute.Load(worker, route.Route_id).getRouteVisits(worker, track, 0);
+            Assert.Single(visits);
+            Assert.Equal(t0.AddMinutes(3), visits[0].start_time);
+            Assert.Equal(t0.AddMinutes(4), visits[0].end_time);
+            Assert.Equal(2, visits[0].visited_points.Count);
         }
     }
 }
