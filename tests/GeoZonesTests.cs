@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using Xunit;
+using NORTALIN.Base;
 using NORTALIN.Event;
 using NORTALIN.geoZones;
 using NORTALIN.Routes;
@@ -127,6 +128,27 @@ namespace NORTALIN.Tests
             Assert.Equal(t0.AddMinutes(3), visits[0].start_time);
             Assert.Equal(t0.AddMinutes(4), visits[0].end_time);
             Assert.Equal(2, visits[0].visited_points.Count);
+        }
+
+        [Fact] // Задача 6: fmGeoZoneReports.getGeoZoneEntrances по треку грузовика 1 парка (стоянка 08:00–08:30 у 55°45', обратный путь днём)
+        public void GeoZoneReports_Entrances_FleetTruck()
+        {
+            using FMWork fw = Fleet.Worker();
+            fmGeoZone z = new fmGeoZone { geo_name = "stop1", company_id = Fleet.CompanyId, geo_type = 2 };
+            z.points.AddRange(new[] { new fmGeoZonePoint(55.74, 37.49, 0), new fmGeoZonePoint(55.76, 37.49, 1), new fmGeoZonePoint(55.76, 37.51, 2), new fmGeoZonePoint(55.74, 37.51, 3) });
+            Assert.Null(z.createGeoZone(fw));
+            try
+            {
+                BaseManager bm = new BaseManager(fw);
+                new ObjectsManager(bm).SetWorkWeb(Fleet.Lang);
+                var res = new fmGeoZoneReports().getGeoZoneEntrances(bm, Fleet.Truck1, z.geo_id, Fleet.Day, Fleet.Day.AddDays(1));
+                Assert.Equal("Ok", res.result);
+                Assert.Equal(2, res.entrances.Count);
+                Assert.InRange(res.entrances[0].dt_in, Fleet.Day.AddHours(7.8), Fleet.Day.AddHours(8));
+                Assert.InRange(res.entrances[0].dt_out, Fleet.Day.AddHours(8.5), Fleet.Day.AddHours(8.6));
+                Assert.True(res.entrances[1].dt_in > Fleet.Day.AddHours(11.5));
+            }
+            finally { z.deleteGeoZone(fw); }
         }
     }
 }

@@ -139,5 +139,23 @@ namespace NORTALIN.Tests
             Assert.StartsWith("Ok - id:", loaded.Delete(0, "ru-ru"));
             Assert.Equal(0, worker.SelectCount("f_transfer_objects", "server_id", "server_id=" + r.Uid));
         }
+
+        [Fact] // Задача 5: getDriverOnDate по отчёту RFID-датчика грузовика 1 парка (карта водителя при включённом зажигании)
+        public void DriverOnDate_FromRfidSensor_FleetTruck()
+        {
+            using FMWork fw = Fleet.Worker();
+            fmReferenceBase.worker = fw;
+            fmDriver d = new fmDriver { Name = "Кузнецов", Company_id = Fleet.CompanyId, RFID = Fleet.Truck1Driver.ToString() };
+            try
+            {
+                Assert.StartsWith("Ok - id:", d.Create(0, Fleet.Lang));
+                FObject truck = new FObject(fw, Fleet.Truck1, true, Fleet.Lang);
+                truck.SetWorkReport();
+                fmDriver found = fmDriver.getDriverOnDate(fw, truck, Fleet.Day.AddHours(7), Fleet.Day.AddHours(8), out string unknown);
+                Assert.Equal(d.Uid, found?.Uid);
+                Assert.Equal("Кузнецов", fmDriver.getNameByRFID(fw, Fleet.Truck1Driver.ToString(), Fleet.CompanyId));
+            }
+            finally { d.Delete(0, Fleet.Lang); fmReferenceBase.worker = worker; }
+        }
     }
 }
