@@ -48,6 +48,7 @@ namespace NORTALIN.Tests
             Assert.Equal("Иванов", fmDriver.getNameByRFID(worker, "12345", 1));
             Assert.Equal("777", fmDriver.getNameByRFID(worker, "777", 1));
             Assert.Equal(WebStatic.lang.translate("ErrorReferExists", "ru-ru"), new fmDriver { Name = "Иванов", Company_id = 1 }.Create(0, "ru-ru"));
+            Assert.EndsWith(WebStatic.lang.translate("ErrorDriverRfid", "ru-ru"), new fmDriver { Name = "Другой", Company_id = 1, RFID = "12345" }.Create(0, "ru-ru"));
             d.Name = "Петров";
             Assert.StartsWith("Ok - id:", d.Update(0, "ru-ru", false));
             Assert.Equal("Петров", new fmDriver(d.Uid).Name);
@@ -156,6 +157,52 @@ namespace NORTALIN.Tests
                 Assert.Equal("Кузнецов", fmDriver.getNameByRFID(fw, Fleet.Truck1Driver.ToString(), Fleet.CompanyId));
             }
             finally { d.Delete(0, Fleet.Lang); fmReferenceBase.worker = worker; }
+        }
+
+        [Fact] // Задача 5: прицепы — привязка к объекту при создании, периоды прицепов за отрезок, удаление с привязками
+        public void Trailers_PeriodsAndDelete()
+        {
+            DateTime day = new DateTime(2024, 5, 1);
+            fmTrailer t1 = new fmTrailer { Name = "Плуг", Company_id = 1, Width = 4.5, RFID10 = 555 };
+            t1.TrailerObj = new fmTrailerObj(0, 1, day.AddHours(6));
+            Assert.StartsWith("Ok - id:", t1.Create(0, "ru-ru"));
+            fmTrailer t2 = new fmTrailer { Name = "Борона", Company_id = 1, Width = 6 };
+            Assert.StartsWith("Ok - id:", t2.Create(0, "ru-ru"));
+            Assert.StartsWith("Ok - id:", new fmTrailerObj(t2.Uid, 1, day.AddHours(9)).Create());
+            Assert.Equal("Плуг", fmTrailer.getNameByRFID(worker, "555", 1));
+
+            var periods = fmTrailerObj.GetListByPeriod(worker, day.AddHours(8), day.AddHours(12), new FObject(worker, 1, false, "ru-ru"));
+            Assert.Equal(2, periods.Count);
+            Assert.Equal("Плуг", periods[0].trailer.Name);
+            Assert.Equal(day.AddHours(9), periods[0].stop);
+            Assert.Equal("Борона", periods[1].trailer.Name);
+            Assert.Equal(day.AddHours(12), periods[1].stop);
+            Assert.StartsWith("Ok - id:", t1.Delete(0, "ru-ru"));
+            Assert.Equal(0, worker.SelectCount("f_trailers_obj", "uid", "trailer_id=" + t1.Uid));
+        }
+
+        [Fact] // Задача 5: команды пользователя по протоколу объекта; то же имя для того же протокола — отказ
+        public void UserCommand_ForObjectProtocol()
+        {
+            ulong fort = ulong.Parse(worker.SelectField("f_protocols", "protocol_id", "protocol_name=FORT-DB"));
+            Assert.StartsWith("Ok - id:", new fmUserCommand { Name = "pos", Company_id = 1, ProtocolId = fort, CommandText = "*getpos" }.Create(0, "ru-ru"));
+            Assert.Contains(new System.Collections.Generic.KeyValuePair<string, string>("pos", "*getpos"), fmUserCommand.getCommandsForObject(worker, 1));
+            Assert.EndsWith(WebStatic.lang.translate("ErrorReferExists", "ru-ru"),
+                new fmUserCommand { Name = "pos", Company_id = 1, ProtocolId = fort, CommandText = "*x" }.Create(0, "ru-ru", false));
+        }
+
+        [Fact] // Задача 5: карта RFID → объект: на дату берётся последняя привязка каждой карты, только объекты компании
+        public void RfidToObj_LastAssignmentOnDate()
+        {
+            DateTime day = new DateTime(2024, 5, 1);
+            Assert.StartsWith("Ok - id:", new fmRFIDToObj(900, 1, day.AddHours(6)).Create());
+            fmRFIDToObj later = new fmRFIDToObj(900, 1, day.AddHours(9));
+            Assert.StartsWith("Ok - id:", later.Create());
+            var onDate = fmRFIDToObj.LoadByPeriodInCompany(worker, day.AddHours(10), 1);
+            Assert.Single(onDate);
+            Assert.Equal(later.Uid, onDate[0].Uid);
+            Assert.Equal(day.AddHours(6), fmRFIDToObj.LoadByPeriodInCompany(worker, day.AddHours(8), 1)[0].Date);
+            Assert.Empty(fmRFIDToObj.LoadByPeriodInCompany(worker, day.AddHours(10), 2));
         }
     }
 }
