@@ -75,5 +75,19 @@ namespace NORTALIN.Tests
             Assert.Equal("0", Foi(2));
             Assert.Equal(2, worker.SelectCount("f_objects_blocks", "id", "oid=2"));
         }
+
+        [Fact] // Задача 9: первое число месяца — плата за хранение данных (cleaner_month, expiration_month компании) и разовый платёж
+        public void ProcessBalance_DataStorageAndSinglePayment()
+        {
+            worker.Execute("INSERT IGNORE INTO f_server_properties (`key`,value) VALUES ('cleaner_month','3')");
+            worker.Execute("UPDATE f_users_company SET expiration_month=2 WHERE users_company_id=2");
+            fmAccount acc = new fmAccount { account_number = "M2", balance = 1000, dataMonthPrice = 31, monthSinglePayment = 10 };
+            acc.compUids.Add(2);
+            Assert.Null(acc.createAccount(worker));
+            acc.processBalance(worker, new DateTime(2024, 5, 1)); // 1 объект x 2 мес. x 31 / 31 дн. = 2; разовый 10
+            Assert.Equal(988, fmAccount.getAccount(worker, acc.uid).balance);
+            Assert.Equal(3, fmAccount.getPayments(worker, new List<ulong> { acc.uid }, new DateTime(2024, 5, 1), new DateTime(2024, 5, 2)).Count);
+            worker.Execute("UPDATE f_users_company SET expiration_month=0 WHERE users_company_id=2");
+        }
     }
 }

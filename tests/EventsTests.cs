@@ -76,7 +76,34 @@ namespace NORTALIN.Tests
             es.commitEvent(worker, 1);
             Assert.True(es.isWasClosed(worker));
             fmAlarm.deleteAlarmsBySensor(worker, 7);
-            Assert.Equal(0, worker.SelectCount("f_alarms", "uid", "o_id=1"));
+            Assert.Equal(0, worker.SelectCount("f_alarms", "uid", "s_id=7"));
+        }
+
+        [Fact] // Задача 7: событие по параметру объекта; тревоги обновлённые и на момент; удаления тревог своего типа и по событию (с f_z_i)
+        public void EventObject_AlarmsUpdatedInPointAndDeletes()
+        {
+            fmEvent ev = new fmEvent("Параметр", fmEventCrit.Critical, "", 1, new List<fmEventAction>());
+            ev.Save(worker);
+            new fmEventObject(ev, "speed").Save(worker, 1);
+            fmEventObject eo = fmEventObject.getEventsListByObjectId(worker, 1).Find(e => e.Event.Event_id == ev.Event_id);
+            Assert.Equal("speed", eo.Param_name);
+            Assert.Equal("'Obj1'", ev.getEvObjectsName(worker));
+
+            ulong zone = GeoZonesTests.NewSquare(worker, "ev").geo_id;
+            ulong gc = new geoZones.fmGeoZoneControl("guard", ev.Event_id, geoZones.fmGeoZoneType.Safeguard, 1, new List<ulong> { 1 }, new List<ulong> { zone }).Insert(worker);
+            string now = worker.GetDateTime(DateTime.UtcNow);
+            worker.Execute("INSERT INTO f_alarms (atime,ztime,event_id,atype,sens_event_id,o_id,s_id,s_val,g_time,need_window,need_sound) VALUES " +
+                "('" + now + "',NULL," + ev.Event_id + ",3," + eo.Uid + ",1,0,1,'" + now + "',0,'')," +
+                "('" + now + "',NULL," + ev.Event_id + ",1,0,1," + gc + ",1,'" + now + "',0,'')");
+            worker.Execute("INSERT INTO f_z_i (oid,zid) VALUES (1," + gc + ")");
+            fmAlarm a = new fmAlarm();
+            Assert.Equal(2, a.getUpdatedAlarms(worker, new List<ulong> { 1 }, DateTime.UtcNow.AddMinutes(-1), out string err).Count);
+            Assert.Equal(2, a.getAlarmsInPoint(worker, new fmAlarmObject { uid = 1, name = "Obj1" }, DateTime.UtcNow.AddMinutes(1), out err).Count);
+            Assert.Equal(1, eo.Delete(worker));
+            Assert.Equal(1, worker.SelectCount("f_alarms", "uid", "event_id=" + ev.Event_id));
+            fmAlarm.deleteAlarmsByEvent(worker, ev.Event_id);
+            Assert.Equal(0, worker.SelectCount("f_alarms", "uid", "event_id=" + ev.Event_id));
+            Assert.Equal(0, worker.SelectCount("f_z_i", "oid", "zid=" + gc));
         }
     }
 }
