@@ -150,5 +150,34 @@ namespace NORTALIN.Tests
             }
             finally { z.deleteGeoZone(fw); }
         }
+
+        [Fact] // Задача 6: контроль заправок «вне зон» — заправка в зоне не тревога, вне зоны тревога (после загрузки из БД)
+        public void FuelingControl_OutZones_IsAlarm()
+        {
+            fmGeoZone z = NewSquare(worker, "base");
+            ulong ev = new fmEvent("ev4", fmEventCrit.Critical, "", 1, new List<fmEventAction>()).Save(worker);
+            ulong uid = new fmFuelingZoneControl("depot", ev, fmFuelingZoneType.out_zones, 1, new List<ulong> { 1 }, new List<ulong> { z.geo_id }).Insert(worker);
+            fmFuelingZoneControl fc = fmFuelingZoneControl.Load(worker, uid);
+            Assert.False(fc.IsAlarm(worker, 55.005, 37.005));
+            Assert.True(fc.IsAlarm(worker, 55.005, 37.02));
+        }
+
+        [Fact] // Задача 6: платные дороги «Платон» — въезд делится при переходе с одного участка на другой
+        public void PlatonZone_EntrancesSplitByWay()
+        {
+            fmPlatonZone m1 = new fmPlatonZone { name = "M1" }, m2 = new fmPlatonZone { name = "M2" };
+            m1.points.AddRange(new[] { new fmGeoZonePoint(55.0, 37.00, 0), new fmGeoZonePoint(55.0, 37.01, 1) });
+            m2.points.AddRange(new[] { new fmGeoZonePoint(55.0, 37.01, 0), new fmGeoZonePoint(55.0, 37.02, 1) });
+            DateTime t0 = new DateTime(2024, 5, 1, 8, 0, 0);
+            ApiTrack track = new ApiTrack { coords = new List<TrackPoint>() };
+            double[] lons = { 37.002, 37.006, 37.015, 37.03 };
+            for (int i = 0; i < lons.Length; i++) track.coords.Add(new TrackPoint { lat = 55.0, lon = lons[i], dt = t0.AddMinutes(i), dst = 0.3 });
+            var ents = fmPlatonZone.getZoneEntrances(track, new List<fmPlatonZone> { m1, m2 }, 50);
+            Assert.Equal(2, ents.Count);
+            Assert.Equal("M1", ents[0].routeName);
+            Assert.Equal(t0.AddMinutes(2), ents[0].end);
+            Assert.Equal("M2", ents[1].routeName);
+            Assert.Equal(t0.AddMinutes(3), ents[1].end);
+        }
     }
 }
