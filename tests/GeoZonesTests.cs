@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using Xunit;
+using NORTALIN.Agriculture;
 using NORTALIN.Base;
 using NORTALIN.Event;
 using NORTALIN.geoZones;
@@ -178,6 +179,31 @@ namespace NORTALIN.Tests
             Assert.Equal(t0.AddMinutes(2), ents[0].end);
             Assert.Equal("M2", ents[1].routeName);
             Assert.Equal(t0.AddMinutes(3), ents[1].end);
+        }
+
+        [Fact] // Задача 6: группа геозон — удаление отказывает, пока в группе есть зона, потом удаляет
+        public void GeoZoneGroup_DeleteRefusedWhileNotEmpty()
+        {
+            fmGeoZoneGroup g = new fmGeoZoneGroup { group_name = "Склады", company_id = 1 };
+            Assert.Null(g.createGroup(worker));
+            fmGeoZone z = new fmGeoZone { geo_name = "store", company_id = 1, group_id = g.group_id, geo_type = 0 };
+            z.points.Add(new fmGeoZonePoint(55.0, 37.0, 0));
+            Assert.Null(z.createGeoZone(worker));
+            Assert.Equal("ErrorGroupGeoGeozones", WebStatic.deleteGeoZoneGroup(worker, 2, g.group_id));
+            Assert.Null(z.deleteGeoZone(worker));
+            Assert.Equal("Ok - id:" + g.group_id, WebStatic.deleteGeoZoneGroup(worker, 2, g.group_id));
+        }
+
+        [Fact] // Задача 6: агро-подразделение из геозон; пока зона в нём — deleteGeoZone отказывает
+        public void Agriculture_HoldsZoneFromDelete()
+        {
+            fmGeoZone z = NewSquare(worker, "field");
+            fmAgriculture agri = new fmAgriculture("Отделение 1", "#00ff00", 1, new List<ulong> { z.geo_id });
+            Assert.NotEqual(0UL, agri.Save(worker));
+            Assert.Equal(new List<ulong> { z.geo_id }, fmAgriculture.Load(worker, agri.Uid).GeoZones);
+            Assert.Equal(WebStatic.lang.translate("ErrorAgriLimits", "ru-ru") + ": Отделение 1", WebStatic.deleteGeoZone(worker, 2, z.geo_id, "ru-ru"));
+            Assert.Null(agri.Delete(worker));
+            Assert.StartsWith("Ok - id:", WebStatic.deleteGeoZone(worker, 2, z.geo_id, "ru-ru"));
         }
     }
 }

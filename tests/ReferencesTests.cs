@@ -204,5 +204,19 @@ namespace NORTALIN.Tests
             Assert.Equal(day.AddHours(6), fmRFIDToObj.LoadByPeriodInCompany(worker, day.AddHours(8), 1)[0].Date);
             Assert.Empty(fmRFIDToObj.LoadByPeriodInCompany(worker, day.AddHours(10), 2));
         }
+
+        [Fact] // Задача 5: техобслуживание объекта — запись, загрузка с именем объекта, изменение, удаление по объекту
+        public void Maintenance_SaveLoadUpdateDeleteByObject()
+        {
+            Maintenance.fmMaintenance m = new Maintenance.fmMaintenance(1, 1, new DateTime(2024, 5, 1), 120000, "ТО-1", 1);
+            Assert.NotEqual(0UL, m.Save(worker));
+            Maintenance.fmMaintenance loaded = Maintenance.fmMaintenance.Load(worker, m.Uid);
+            Assert.Equal("Obj1", loaded.Object_name);
+            loaded.Mileage = 121000;
+            Assert.Equal(1, loaded.Update(worker));
+            Assert.Equal(121000, Maintenance.fmMaintenance.Load(worker, m.Uid).Mileage);
+            Assert.Equal(1, Maintenance.fmMaintenance.DeleteByObjectId(worker, 1));
+            Assert.Null(Maintenance.fmMaintenance.Load(worker, m.Uid));
+        }
     }
 }
