@@ -43,9 +43,26 @@ namespace NORTALIN.Tests
 
             Assert.Null(fmSendTask.commitWorkTask(worker, task.uid, "pos: 55.0,37.0", false, "smpp-1", 2));
             Assert.Empty(fmSendTask.getAllNewTasks(worker));
-            Assert.Equal("smpp-1", new fmSendTask(worker, 1, true).messageID);
+            Assert.Equal(1, worker.SelectCount("f_send_task_history", "uid", "smpp_id=smpp-1"));
             Assert.Equal(6, fmAccount.getAccount(worker, acc.uid).balance);
             Assert.Single(WebStatic.getCommandMsgListUnique(worker, 1, fmCmdType.Answer, 5), "pos: 55.0,37.0");
+        }
+
+        [Fact] // Задача 8: e-mail и неудачная SMS уходят в историю без списания со счёта; на команду отвечает только SMS (текстом ошибки)
+        public void SendTask_ErrorOrEmail_NotCharged()
+        {
+            fmAccount acc = new fmAccount { account_number = "S2", balance = 10, sms_cost = 2 };
+            acc.compUids.Add(1);
+            Assert.Null(acc.createAccount(worker));
+            int answers = worker.SelectCount("f_command_msg", "uid", "type=" + (int)fmCmdType.Answer);
+            foreach (var type in new[] { fmEventTypeAction.SMS, fmEventTypeAction.Email })
+            {
+                fmSendTask task = new fmSendTask { task_type = type, company_id = 1, object_id = 1, source = "Command", time = DateTime.UtcNow, address = "x" };
+                task.save(worker);
+                Assert.Null(fmSendTask.commitWorkTask(worker, task.uid, "fail", type == fmEventTypeAction.SMS, ""));
+            }
+            Assert.Equal(10, fmAccount.getAccount(worker, acc.uid).balance);
+            Assert.Equal(answers + 1, worker.SelectCount("f_command_msg", "uid", "type=" + (int)fmCmdType.Answer));
         }
     }
 }
