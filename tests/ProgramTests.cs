@@ -21,9 +21,11 @@ namespace NORTALIN.Tests
         public readonly FMWork Worker;
         public readonly List<ulong> Oids = new List<ulong>();
 
-        public ProgramDb()
+        public ProgramDb() : this("nt_prog_db") { }
+
+        protected ProgramDb(string name)
         {
-            Dir = TestDb.NewNortalinDatabase("nt_prog_db");
+            Dir = TestDb.NewNortalinDatabase(name);
             Worker = new FMWork("tests", Dir);
             TestDb.SetStatics(Worker);
             Worker.Insert("f_groups", new List<string> { "parent_id", "group_name" }, new List<string> { "0", "fleet" });
@@ -62,6 +64,17 @@ namespace NORTALIN.Tests
             foreach (SensorInDescr i in ins)
                 if (i.SensorIn == null && i.InPosibleSensors.Count > 0) i.SensorIn = i.InPosibleSensors[0];
             return o.sensorManager.CreateSensor(user, st, ins, null, "", true, "ru-ru");
+        }
+
+        /// <summary>Пользователь users_id=type с правом этого типа (компания 1, группа и право с тем же номером).</summary>
+        public static void AddUser(FMWork w, fmPermisType type)
+        {
+            string t = ((int)type).ToString();
+            if (w.SelectCount("f_users_company", "users_company_id", "users_company_id=1") == 0)
+                w.Insert("f_users_company", new List<string> { "users_company_id", "users_company_name", "users_company_group" }, new List<string> { "1", "c", "1" });
+            w.Insert("f_users_permissions", new List<string> { "users_permissions_id", "users_permissions_name", "users_permissions_type" }, new List<string> { t, "p" + t, t });
+            w.Insert("f_users_groups", new List<string> { "users_groups_id", "users_company_id", "users_groups_name", "users_permissions_id" }, new List<string> { t, "1", "g" + t, t });
+            w.Insert("f_users", new List<string> { "users_id", "users_groups_id", "users_name" }, new List<string> { t, t, "u" + t });
         }
 
         public void Dispose() { Worker.Dispose(); }
@@ -131,13 +144,8 @@ namespace NORTALIN.Tests
         public void CheckVersion_AdminServerUpgradesInOrder_OthersNothing()
         {
             FMWork w = db.Worker;
-            w.Insert("f_users_company", new List<string> { "users_company_id", "users_company_name", "users_company_group" }, new List<string> { "1", "c", "1" });
-            foreach (int type in new[] { (int)fmPermisType.Admin_Server, (int)fmPermisType.Admin_Company })
-            {
-                w.Insert("f_users_permissions", new List<string> { "users_permissions_id", "users_permissions_name", "users_permissions_type" }, new List<string> { type.ToString(), "p" + type, type.ToString() });
-                w.Insert("f_users_groups", new List<string> { "users_groups_id", "users_company_id", "users_groups_name", "users_permissions_id" }, new List<string> { type.ToString(), "1", "g" + type, type.ToString() });
-                w.Insert("f_users", new List<string> { "users_id", "users_groups_id", "users_name" }, new List<string> { type.ToString(), type.ToString(), "u" + type });
-            }
+            ProgramDb.AddUser(w, fmPermisType.Admin_Server);
+            ProgramDb.AddUser(w, fmPermisType.Admin_Company);
             w.UpdateWhere("f_server_properties", "value", "3.9.1", "key=version");
             using (FMWork w2 = new FMWork("checkver", db.Dir))
             {

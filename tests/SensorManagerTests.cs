@@ -1,0 +1,88 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using NORTALIN.Base;
+using NORTALIN.CompositSensor;
+using NORTALIN.Sensors;
+using NORTALIN.Web;
+using Xunit;
+
+namespace NORTALIN.Tests
+{
+    public class SensorsDb : ProgramDb
+    {
+        public SensorsDb() : base("nt_prog_sens") { }
+    }
+
+    /// <summary>Задачи 1, 2, 4, 6 issue 8: модель датчиков, живое состояние, изменения датчиков, составные датчики.</summary>
+    public class SensorManagerTests : IClassFixture<SensorsDb>
+    {
+        private readonly SensorsDb db;
+        public SensorManagerTests(SensorsDb db) { this.db = db; }
+
+        private static string Sid(FMWork w, ulong oid, string sys_name) =>
+            w.SelectField(new List<string> { "f_sensors", "f_sensors_types" }, "sensor_id", "f_sensors.sensor_type_id=f_sensors_types.sensor_type_id and object_id=" + oid + " and sensor_sys_name=" + sys_name);
+
+        private static FObject Load(FMWork w, ulong oid)
+        {
+            FObject o = new FObject(w, w.SelectRow("f_objects", "object_id=" + oid));
+            o.SetWorkWeb("ru-ru");
+            return o;
+        }
+
+        private static void Packet(FMWork w, ulong oid, DateTime t, params string[] colVal)
+        {
+            List<string> cols = new List<string> { "p_time", "s_time" }, vals = new List<string> { w.GetDateTime(t), w.GetDateTime(t) };
+            foreach (string cv in colVal) { cols.Add(cv.Split('=')[0]); vals.Add(cv.Split('=')[1]); }
+            w.Insert("f_d_" + oid, cols, vals);
+        }
+
+        [Fact] // Задача 1: SetWorkWeb по объекту (≤50 объектов) и пакетно (>50): датчики, входы, свойства; датчик без входа — в BadSensors
+        public void SetWorkWeb_PerObjectAndBulk()
+        {
+            FMWork w = db.Worker;
+            ulong oid = ProgramDb.MakeObject(w, "job1", "200001", "pulse", "dut");
+            string pulse = Sid(w, oid, "pulse"), dut = Sid(w, oid, "dut");
+            w.Delete("f_sensors_in", "sensor_id=" + pulse);
+            w.Insert("f_properties", new List<string> { "key", "value", "object_id", "sensor_id", "vis" }, new List<string> { "calibration", "0_0;10_100", oid.ToString(), dut, "1" });
+            foreach (bool bulk in new[] { false, true })
+            {
+                for (int i = 0; bulk && i < 50; i++)
+                    w.Insert("f_objects", new List<string> { "group_id", "object_name", "imei", "protocol_id", "last_change" }, new List<string> { "1", "bare" + i, "9" + i, "1", w.GetDateTime(DateTime.UtcNow) });
+                ObjectsManager om = new ObjectsManager(new BaseManager(w));
+                om.SetWorkWeb("ru-ru");
+                Assert.Equal(bulk, om.Objs.Count > 50);
+                SensorManager sm = om.getObject(oid).sensorManager;
+                Assert.Equal(new[] { "lat1", "lon1", "speed1" }, sm.getSensor("gps").InSensors.Take(3).Select(i => i.SensorIn.sensor_sys_name));
+                Assert.Equal("lls1", sm.getSensor("dut").InSensors[0].SensorIn.sensor_sys_name);
+                Assert.Equal("0_0;10_100", sm.getSensor("dut").SensorProperties["calibration"]);
+                Assert.Equal(ulong.Parse(pulse), Assert.Single(sm.BadSensors).sensorId);
+                Assert.Null(sm.getSensor(ulong.Parse(pulse)));
+            }
+            w.Delete("f_objects", "object_name like bare%");
+        }
+
+        [Fact] // Задача 2: LoadForML — живое состояние в f_o_i (как его читает WebMOI) и флаги датчиков без данных
+        public void LoadForML_FillsFoiAndNullFlags()
+        {
+            FMWork w = db.Worker;
+            ulong oid = ProgramDb.MakeObject(w, "job2", "200002", "ign", "pulse");
+            DateTime t1 = DateTime.UtcNow.Date.AddHours(-3), t2 = t1.AddMinutes(10);
+            string probeg = "probeg" + Sid(w, oid, "gps"), ign = Sid(w, oid, "ign");
+            Packet(w, oid, t1, "lat1=55.75", "lon1=37.61", "speed1=0", "sat1=9", "di1=0", probeg + "=0");
+            Packet(w, oid, t2, "lat1=55.76", "lon1=37.62", "speed1=40", "angle1=90", "sat1=10", "di1=1", probeg + "=1200");
+            // пакеты вписаны мимо NewSensorsData: флаги «нет данных», поставленные при создании датчиков, сбрасываются как в UpdateUtils
+            w.Execute("truncate table f_sensors_nulls");
+            w.Execute("truncate table f_sensors_nulls2");
+            Load(w, oid).sensorManager.LoadForML();
+
+            ObjUpdInfo moi = FOI.getApiMOI(w, 0, oid, false);
+            Assert.Equal(55.76, moi.lat, 6);
+            Assert.Equal(37.62, moi.lon, 6);
+            Assert.Equal(90, moi.dir);
+            Assert.Matches("\\|" + ign + ":[0-9]+:v1", w.SelectField("f_o_i", "sens", "oid=" + oid + " and sid=0")); // состояния датчиков FOI2 — в строке sid=0
+            Assert.Equal(1, w.SelectCount("f_sensors_nulls", "sensor_id", "sensor_id=" + Sid(w, oid, "pulse")));
+            Assert.Equal(0, w.SelectCount("f_sensors_nulls", "sensor_id", "sensor_id=" + ign));
+        }
+    }
+}
