@@ -84,5 +84,45 @@ namespace NORTALIN.Tests
             Assert.Equal(1, w.SelectCount("f_sensors_nulls", "sensor_id", "sensor_id=" + Sid(w, oid, "pulse")));
             Assert.Equal(0, w.SelectCount("f_sensors_nulls", "sensor_id", "sensor_id=" + ign));
         }
+
+        [Fact] // Задача 4: CreateSensor/ChangeSensor/DeleteSensor/DeleteAllSensors, проверка прав, getWSSS, getExportSensors, getSupportedSensors, getINSensors
+        public void SensorChanges_CreateChangeDelete()
+        {
+            FMWork w = db.Worker;
+            ulong oid = ProgramDb.MakeObject(w, "job4", "200004");
+            ProgramDb.AddUser(w, fmPermisType.Operator);
+            SensorManager sm = Load(w, oid).sensorManager;
+            uint dutType = uint.Parse(w.SelectField("f_sensors_types", "sensor_type_id", "sensor_sys_name=dut"));
+            Assert.Contains(sm.getSupportedSensors(), k => k.Key == dutType && k.Value == "sensor_dut_name");
+            List<SensorInDescr> ins = sm.getINSensors(0, dutType);
+            Assert.Equal("lls1", ins[0].SensorIn.sensor_sys_name);
+            Assert.Null(ins[1].SensorIn); // необязательный вход extpwr не выбирается сам
+            Assert.Equal(WebStatic.lang.translate("PermissionsNotEnough", "ru-ru"), sm.CreateSensor((ulong)fmPermisType.Operator, dutType, ins, null, "", true, "ru-ru"));
+
+            List<ObjectParamClass> props = new List<ObjectParamClass> { new ObjectParamClass { sys_name = "calibration", value = "0_0;100_50" } };
+            string res = sm.CreateSensor(0, dutType, ins, props, "Бак", true, "ru-ru");
+            Assert.StartsWith("Ok - id:", res);
+            ulong sid = ulong.Parse(res.Substring(8));
+            string f_d = "f_d_" + oid, col = "dut" + sid;
+            Assert.Equal("Бак", w.SelectField("f_sensors", "sensor_name", "sensor_id=" + sid));
+            Assert.Equal(ins[0].SensorIn.protocol_sensor_id.ToString(), w.SelectField("f_sensors_in", "protocol_sensor_in", "sensor_id=" + sid));
+            Assert.Equal("0_0;100_50", w.SelectField("f_properties", "value", "sensor_id=" + sid + " and key=calibration"));
+            Assert.Contains(col, w.GetFieldsInTable(f_d));
+            Assert.Contains("p_time_" + col, w.GetIndexesInTable(f_d));
+            Assert.Contains(sm.getWSSS(), s => s.sid == sid);
+            Assert.Contains("calibration=0_0;100_50", Assert.Single(sm.getExportSensors(), s => s.sid == sid).props);
+
+            props[0].value = "0_0;100_80";
+            Assert.Equal("Ok", sm.ChangeSensor(0, sid, ins, props, "Бак 2", false));
+            Assert.Equal("Бак 2", w.SelectField("f_sensors", "sensor_name", "sensor_id=" + sid));
+            Assert.Equal("0", w.SelectField("f_sensors", "sensor_vis", "sensor_id=" + sid));
+            Assert.Equal("0_0;100_80", w.SelectField("f_properties", "value", "sensor_id=" + sid + " and key=calibration"));
+
+            Assert.Equal("Ok - id:" + sid, sm.DeleteSensor(0, sid));
+            Assert.DoesNotContain(col, w.GetFieldsInTable(f_d));
+            Assert.Equal(0, w.SelectCount("f_sensors_in", "sensor_id", "sensor_id=" + sid) + w.SelectCount("f_properties", "key", "sensor_id=" + sid));
+            Assert.Equal("Ok - id:" + oid, sm.DeleteAllSensors(0, false));
+            Assert.Equal(0, w.SelectCount("f_sensors", "sensor_id", "object_id=" + oid));
+        }
     }
 }
