@@ -124,5 +124,39 @@ namespace NORTALIN.Tests
             Assert.Equal("Ok - id:" + oid, sm.DeleteAllSensors(0, false));
             Assert.Equal(0, w.SelectCount("f_sensors", "sensor_id", "object_id=" + oid));
         }
+
+        [Fact] // Задача 6: FCompositSensor — сохранение, загрузка, изменение, удаление; формула над элементами даёт значения виртуального датчика
+        public void CompositSensor_SaveLoadUpdateDelete_Formula()
+        {
+            FMWork w = db.Worker;
+            ulong oid = ProgramDb.MakeObject(w, "job6", "200006", "ign", "pulse");
+            DateTime t = DateTime.UtcNow.Date.AddHours(-5);
+            Packet(w, oid, t, "di1=1", "cnt1=10");
+            Packet(w, oid, t.AddMinutes(1), "di1=0", "cnt1=10");
+            Packet(w, oid, t.AddMinutes(2), "di1=1", "cnt1=2");
+            // «зажигание = 1 и импульсы > 5»
+            FCompositSensor c = new FCompositSensor { name = "Работа", objectId = oid };
+            c.elements.Add(new FCompositElement { sid = ulong.Parse(Sid(w, oid, "ign")), elType = FCompositElementType.Sensor, actionType = FCompositActionType.Equals, value = "1" });
+            c.elements.Add(new FCompositElement { elType = FCompositElementType.Operand, actionType = FCompositActionType.And, value = "" });
+            c.elements.Add(new FCompositElement { sid = ulong.Parse(Sid(w, oid, "pulse")), elType = FCompositElementType.Sensor, actionType = FCompositActionType.Greater, value = "5" });
+            Assert.True(c.Save(w, out string ext, "ru-ru", 0), ext);
+
+            FCompositSensor loaded = FCompositSensor.LoadById(w, c.id, false);
+            Assert.Equal(c.fSensorId, loaded.fSensorId);
+            Assert.Equal("0=1 and 0>5", loaded.GetFormulaString());
+            Fsensor v = Load(w, oid).sensorManager.getSensor(c.fSensorId);
+            Assert.Empty(Load(w, oid).sensorManager.BadSensors);
+            // без зажигания импульсный датчик значения не даёт — точка пропускается
+            List<ValuePoint> vals = ((ApiParamValues)v.GetSensorData(t, t.AddMinutes(5), "graph")).vals;
+            Assert.Equal(new[] { t, t.AddMinutes(2) }, vals.Select(p => p.time));
+            Assert.Equal(new[] { 1.0, 0 }, vals.Select(p => p.val));
+
+            c.elements[2].value = "1";
+            Assert.True(c.Update(w, out ext, "ru-ru", 0), ext);
+            Assert.Equal("0=1 and 0>1", FCompositSensor.LoadById(w, c.id, false).GetFormulaString());
+            Assert.True(FCompositSensor.Delete(w, c.id, "ru-ru", 0));
+            Assert.Null(FCompositSensor.LoadById(w, c.id, true));
+            Assert.Equal(0, w.SelectCount("f_sensors", "sensor_id", "sensor_id=" + c.fSensorId) + w.SelectCount(FCompositElement.tableName, "composit_id", "composit_id=" + c.id));
+        }
     }
 }

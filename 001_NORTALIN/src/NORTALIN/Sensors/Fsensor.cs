@@ -1375,7 +1375,7 @@ namespace NORTALIN.Sensors
             uint sens_type_id = 0;
             try
             {
-                string st = worker.SelectField("f_sensors_types", "sensor_type_id", "sensor_sys_name='" + (sysName ?? "").Replace("'", "''") + "'");
+                string st = worker.SelectField("f_sensors_types", "sensor_type_id", "sensor_sys_name=" + sysName);
                 if (!string.IsNullOrEmpty(st))
                     sens_type_id = Convert.ToUInt32(st);
             }
