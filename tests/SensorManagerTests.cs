@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using NORTALIN.Base;
 using NORTALIN.CompositSensor;
 using NORTALIN.Sensors;
@@ -157,6 +158,44 @@ namespace NORTALIN.Tests
             Assert.True(FCompositSensor.Delete(w, c.id, "ru-ru", 0));
             Assert.Null(FCompositSensor.LoadById(w, c.id, true));
             Assert.Equal(0, w.SelectCount("f_sensors", "sensor_id", "sensor_id=" + c.fSensorId) + w.SelectCount(FCompositElement.tableName, "composit_id", "composit_id=" + c.id));
+        }
+
+        [Fact] // Ошибка из issue 8: calibration в 3 и 4 точки — линейная интерполяция по всем точкам, а не только по первым двум
+        public void Calibration_ThreeAndFourPoints_Piecewise()
+        {
+            Assert.Equal(110.0, new calibration("0_0;10_100;20_120").getCalibrValue(15), 9);
+            Assert.Equal(150.0, new calibration("0_0;10_100;20_120;30_180").getCalibrValue(25), 9);
+        }
+
+        [Fact] // Ошибки из issue 8: Fsensor.GetCountNulls (число пустых строк, а не id первой), f_sensor_pulse laststate (повтор с p_time< прочитанной строки), f_sensor_motohours.CalcNewData (счётчик растёт на часы между пакетами)
+        public void Slips_CountNulls_PulseLaststate_MotohoursCounter()
+        {
+            FMWork w = db.Worker;
+            ulong oid = ProgramDb.MakeObject(w, "slips", "200007", "ign", "pulse", "allmotohours", "dut");
+            string dut = "dut" + Sid(w, oid, "dut"), pulse = Sid(w, oid, "pulse");
+            w.Insert("f_properties", new List<string> { "key", "value", "object_id", "sensor_id", "vis" }, new List<string> { "filtering", "1000_NaN", oid.ToString(), pulse, "1" });
+            DateTime t = DateTime.UtcNow.Date.AddHours(-6);
+            Packet(w, oid, t, "di1=1", "cnt1=50", dut + "=5");
+            Packet(w, oid, t.AddMinutes(1), "di1=1", "cnt1=60", dut + "=6");
+            Packet(w, oid, t.AddMinutes(2), "di1=1", "cnt1=5000"); // последнее показание импульсов отфильтровано
+            w.Execute("truncate table f_sensors_nulls");
+            SensorManager sm = Load(w, oid).sensorManager;
+
+            Assert.Equal(1, sm.getSensor("dut").GetCountNulls(t, t.AddHours(1), ""));
+            var last = (KeyValuePair<DateTime, double>)sm.getSensor(ulong.Parse(pulse)).GetSensorData(DateTime.MinValue, DateTime.MinValue, "laststate");
+            Assert.Equal(60.0, last.Value);
+
+            // счётчик моточасов 10 ч при включённом зажигании: +1,5 ч, затем ещё +0,5 ч
+            Fsensor moto = sm.getSensor("allmotohours");
+            FieldInfo all = moto.GetType().GetField("LastAllMoto", BindingFlags.NonPublic | BindingFlags.Instance);
+            all.SetValue(moto, 10.0);
+            moto.GetType().GetField("lastState", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(moto, true);
+            moto.LastTime = t;
+            sm.getSensor("ign").NewData(1.0);
+            Assert.True(moto.CalcNewData(t.AddMinutes(90)));
+            Assert.Equal(11.5, (double)all.GetValue(moto), 9);
+            Assert.True(moto.CalcNewData(t.AddMinutes(120)));
+            Assert.Equal(12.0, (double)all.GetValue(moto), 9);
         }
     }
 }

@@ -81,7 +81,9 @@ namespace NORTALIN.Sensors
                 if (c_type == 1) return value = value * (Calibration[0, 1] / Calibration[0, 0]);  // калибровка в одну точку 
                 if (c_type > 1 && c_type < 5)
                 {	// калибровка в 2, 3 и 4 точки - линейная интерполяция
-                    return getLinearValue(value, Calibration[0, 0], Calibration[0, 1], Calibration[1, 0], Calibration[1, 1]);
+                    int k = 1;
+                    while (k < c_type - 1 && value > Calibration[k, 0]) k++;
+                    return getLinearValue(value, Calibration[k - 1, 0], Calibration[k - 1, 1], Calibration[k, 0], Calibration[k, 1]);
                 }
                 // калибровка в 5 точек и плюс - сплайны Акимы
                 if (spline != null && c_type >= 5)

@@ -105,16 +105,17 @@ namespace NORTALIN.Sensors
                 {
                     bool newState = !(InSens.getSimpleValue(InSens.getValue()) == 0);
 
-                    long ss = 0;
+                    double ss = 0;
                     if (lastState)
                     {
-                        ss = (long)((LastTime - newTime).TotalHours);
+                        ss = (newTime - LastTime).TotalHours;
                     }
 
                     if (LastAllMoto > 0) LastAllMoto += ss; else LastAllMoto -= ss;
 
                     sensorManager.foi2.Add2foi(object_id, sensor_id, sensor_type_id, newTime, LastAllMoto);
                     lastState = newState;
+                    LastTime = newTime;
                 }
                 catch { }
                 

@@ -1144,7 +1144,7 @@ namespace NORTALIN.Sensors
                 if (!string.IsNullOrEmpty(PrimaryColName))
                     colPrim = " and " + PrimaryColName + " is not null";
                 string fromStr = worker.SelectField("f_d_" + object_id, "id",
-                        "p_time>=" + worker.GetDateTime(From) + " and p_time<=" + worker.GetDateTime(To) + " and " + OutSensorName + " is null" + colPrim, "");
+                        "p_time>=" + worker.GetDateTime(From) + " and p_time<=" + worker.GetDateTime(To) + " and " + OutSensorName + " is null" + colPrim, fmFunctionDB.Count, "");
                 if (string.IsNullOrEmpty(fromStr))
                     return 0;
                 return int.Parse(fromStr);

@@ -278,7 +278,7 @@ namespace NORTALIN.Sensors
                                 if (dd == DateTime.MaxValue)
                                     dr = worker.SelectRow("f_d_" + object_id, _cols, InSens.getDBcolName() + " is not null", "p_time", false, "");
                                 else
-                                    dr = worker.SelectRow("f_d_" + object_id, _cols, "p_time" + "<=" + worker.GetDateTime(dd) + " AND " +
+                                    dr = worker.SelectRow("f_d_" + object_id, _cols, "p_time" + "<" + worker.GetDateTime(dd) + " AND " +
                                         InSens.getDBcolName()+" is not null", "p_time", false, "");
                                 if (dr != null)
                                 {
