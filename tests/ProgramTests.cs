@@ -9,16 +9,17 @@ using System.Threading;
 using System.Windows.Forms;
 using UpdateUtils;
 using NORTALIN.Base;
-using NORTALIN.Sensors;
+using NORTALIN.Web;
 using Xunit;
 
 namespace NORTALIN.Tests
 {
-    /// <summary>База NORTALIN с двумя объектами FORT-DB, созданными так, как их создаёт WebStatic.CreateObject за проверкой лицензии.</summary>
+    /// <summary>База NORTALIN с компанией и двумя объектами FORT-DB, созданными так, как их создаёт WebStatic.CreateObject за проверкой лицензии (Fleet.CreateObject).</summary>
     public class ProgramDb : IDisposable
     {
         public readonly string Dir;
         public readonly FMWork Worker;
+        public readonly ulong Group;
         public readonly List<ulong> Oids = new List<ulong>();
 
         public ProgramDb() : this("nt_prog_db") { }
@@ -27,54 +28,29 @@ namespace NORTALIN.Tests
         {
             Dir = TestDb.NewNortalinDatabase(name);
             Worker = new FMWork("tests", Dir);
-            TestDb.SetStatics(Worker);
-            Worker.Insert("f_groups", new List<string> { "parent_id", "group_name" }, new List<string> { "0", "fleet" });
-            Oids.Add(MakeObject(Worker, "truck1", "100001", "ign", "pulse", "allmotohours"));
-            Oids.Add(MakeObject(Worker, "truck2", "100002"));
+            Fleet.InitStatics(Worker);
+            Group = Fleet.CreateCompany(Worker, "Парк");
+            Oids.Add(MakeObject("truck1", "100001", "ign", "pulse", "allmotohours"));
+            Oids.Add(MakeObject("truck2", "100002"));
         }
 
-        /// <summary>Как WebStatic.CreateObject после проверок: строка f_objects, таблица f_d_oid со столбцами протокола, датчики gps и адреса, затем указанные.</summary>
-        public static ulong MakeObject(FMWork w, string name, string imei, params string[] sensors)
+        /// <summary>Объект (gps, адрес) и датчики sensors с входами по умолчанию; импульсный — на cnt1 с зажиганием.</summary>
+        public ulong MakeObject(string name, string imei, params string[] sensors)
         {
-            string gid = w.SelectField("f_groups", "group_id", "group_name=fleet");
-            string pid = w.SelectField("f_protocols", "protocol_id", "protocol_name=FORT-DB");
-            w.Insert("f_objects", new List<string> { "group_id", "object_name", "imei", "protocol_id", "last_change", "company_id" },
-                new List<string> { gid, name, imei, pid, w.GetDateTime(DateTime.UtcNow), "0" });
-            DataRow row = w.SelectRow("f_objects", "object_name=" + name);
-            string clist = "";
-            foreach (DataRow r in w.SelectTable(new List<string> { "f_protocols_sensors", "f_sensors_types" }, "f_protocols_sensors.sensor_type_id=f_sensors_types.sensor_type_id AND f_protocols_sensors.protocol_id=" + pid, false).Rows)
-            {
-                string ut = r["units_type"].ToString();
-                if (string.IsNullOrEmpty(ut)) ut = r["sensor_units_type"].ToString();
-                if (r["opt"].ToString() == "0") clist += r["sensor_sys_name"].ToString() + r["sensor_index"] + " " + Classes_DB.getColumnTypeString(ut.ToLower()) + " NULL DEFAULT NULL,";
-            }
-            w.Execute(string.Format("CREATE TABLE f_d_{0} (id BIGINT(20) UNSIGNED NOT NULL AUTO_INCREMENT, p_time DATETIME NOT NULL, s_time DATETIME NOT NULL,{1} PRIMARY KEY (id), INDEX p_time (p_time)) CHARACTER SET=utf8", row["object_id"], clist));
-            FObject o = new FObject(w, row);
-            o.SetWorkWeb("ru-ru");
-            foreach (string s in new List<string> { "gps", "address" }.Concat(sensors))
-                AddSensor(w, o, s);
+            FObject o = Fleet.CreateObject(Worker, Group, name, imei);
+            foreach (string s in sensors)
+                Fleet.AddSensor(Worker, o, s, s == "pulse" ? new[] { "cnt1", "ign1" } : null);
             return o.oid;
         }
 
-        /// <summary>Датчик типа sys_name с первыми подходящими входами (как CreateObject: getINSensors → CreateSensor).</summary>
-        public static string AddSensor(FMWork w, FObject o, string sys_name, ulong user = 0)
+        /// <summary>Пользователь с правом этого типа в компании парка; возвращает users_id.</summary>
+        public ulong AddUser(fmPermisType type)
         {
-            uint st = uint.Parse(w.SelectField("f_sensors_types", "sensor_type_id", "sensor_sys_name=" + sys_name));
-            List<SensorInDescr> ins = o.sensorManager.getINSensors(0, st);
-            foreach (SensorInDescr i in ins)
-                if (i.SensorIn == null && i.InPosibleSensors.Count > 0) i.SensorIn = i.InPosibleSensors[0];
-            return o.sensorManager.CreateSensor(user, st, ins, null, "", true, "ru-ru");
-        }
-
-        /// <summary>Пользователь users_id=type с правом этого типа (компания 1, группа и право с тем же номером).</summary>
-        public static void AddUser(FMWork w, fmPermisType type)
-        {
-            string t = ((int)type).ToString();
-            if (w.SelectCount("f_users_company", "users_company_id", "users_company_id=1") == 0)
-                w.Insert("f_users_company", new List<string> { "users_company_id", "users_company_name", "users_company_group" }, new List<string> { "1", "c", "1" });
-            w.Insert("f_users_permissions", new List<string> { "users_permissions_id", "users_permissions_name", "users_permissions_type" }, new List<string> { t, "p" + t, t });
-            w.Insert("f_users_groups", new List<string> { "users_groups_id", "users_company_id", "users_groups_name", "users_permissions_id" }, new List<string> { t, "1", "g" + t, t });
-            w.Insert("f_users", new List<string> { "users_id", "users_groups_id", "users_name" }, new List<string> { t, t, "u" + t });
+            FMWork w = Worker;
+            string company = WebStatic.getCompanyIdByObjectGroupId(w, Group).ToString(), t = ((int)type).ToString();
+            ulong p = w.InsertAndLastId("f_users_permissions", new List<string> { "users_permissions_name", "users_permissions_type", "users_permissions_company_id" }, new List<string> { "p" + t, t, company });
+            ulong g = w.InsertAndLastId("f_users_groups", new List<string> { "users_company_id", "users_groups_name", "users_permissions_id" }, new List<string> { company, "g" + t, p.ToString() });
+            return w.InsertAndLastId("f_users", new List<string> { "users_groups_id", "users_name" }, new List<string> { g.ToString(), "u" + t });
         }
 
         public void Dispose() { Worker.Dispose(); }
@@ -144,14 +120,13 @@ namespace NORTALIN.Tests
         public void CheckVersion_AdminServerUpgradesInOrder_OthersNothing()
         {
             FMWork w = db.Worker;
-            ProgramDb.AddUser(w, fmPermisType.Admin_Server);
-            ProgramDb.AddUser(w, fmPermisType.Admin_Company);
+            ulong admin = db.AddUser(fmPermisType.Admin_Server), other = db.AddUser(fmPermisType.Admin_Company);
             w.UpdateWhere("f_server_properties", "value", "3.9.1", "key=version");
             using (FMWork w2 = new FMWork("checkver", db.Dir))
             {
-                Assert.Null(BaseManager.CheckVersion(w2, 2));
+                Assert.Null(BaseManager.CheckVersion(w2, other));
                 Assert.Equal("3.9.1", w2.SelectField("f_server_properties", "value", "key=version"));
-                Assert.Equal("3.9.1", BaseManager.CheckVersion(w2, 1));
+                Assert.Equal("3.9.1", BaseManager.CheckVersion(w2, admin));
             }
             Assert.Equal("3.10.1", w.SelectField("f_server_properties", "value", "key=version"));
             List<string> steps = w.SelectList("f_logs", "message", "message like Started updating%", false);

@@ -42,14 +42,14 @@ namespace NORTALIN.Tests
         public void SetWorkWeb_PerObjectAndBulk()
         {
             FMWork w = db.Worker;
-            ulong oid = ProgramDb.MakeObject(w, "job1", "200001", "pulse", "dut");
+            ulong oid = db.MakeObject("job1", "200001", "ign", "pulse", "dut");
             string pulse = Sid(w, oid, "pulse"), dut = Sid(w, oid, "dut");
             w.Delete("f_sensors_in", "sensor_id=" + pulse);
             w.Insert("f_properties", new List<string> { "key", "value", "object_id", "sensor_id", "vis" }, new List<string> { "calibration", "0_0;10_100", oid.ToString(), dut, "1" });
             foreach (bool bulk in new[] { false, true })
             {
                 for (int i = 0; bulk && i < 50; i++)
-                    w.Insert("f_objects", new List<string> { "group_id", "object_name", "imei", "protocol_id", "last_change" }, new List<string> { "1", "bare" + i, "9" + i, "1", w.GetDateTime(DateTime.UtcNow) });
+                    w.Insert("f_objects", new List<string> { "group_id", "object_name", "imei", "protocol_id", "last_change" }, new List<string> { db.Group.ToString(), "bare" + i, "9" + i, "1", w.GetDateTime(DateTime.UtcNow) });
                 ObjectsManager om = new ObjectsManager(new BaseManager(w));
                 om.SetWorkWeb("ru-ru");
                 Assert.Equal(bulk, om.Objs.Count > 50);
@@ -67,7 +67,7 @@ namespace NORTALIN.Tests
         public void LoadForML_FillsFoiAndNullFlags()
         {
             FMWork w = db.Worker;
-            ulong oid = ProgramDb.MakeObject(w, "job2", "200002", "ign", "pulse");
+            ulong oid = db.MakeObject("job2", "200002", "ign", "pulse");
             DateTime t1 = DateTime.UtcNow.Date.AddHours(-3), t2 = t1.AddMinutes(10);
             string probeg = "probeg" + Sid(w, oid, "gps"), ign = Sid(w, oid, "ign");
             Packet(w, oid, t1, "lat1=55.75", "lon1=37.61", "speed1=0", "sat1=9", "di1=0", probeg + "=0");
@@ -90,15 +90,15 @@ namespace NORTALIN.Tests
         public void SensorChanges_CreateChangeDelete()
         {
             FMWork w = db.Worker;
-            ulong oid = ProgramDb.MakeObject(w, "job4", "200004");
-            ProgramDb.AddUser(w, fmPermisType.Operator);
+            ulong oid = db.MakeObject("job4", "200004");
+            ulong op = db.AddUser(fmPermisType.Operator);
             SensorManager sm = Load(w, oid).sensorManager;
             uint dutType = uint.Parse(w.SelectField("f_sensors_types", "sensor_type_id", "sensor_sys_name=dut"));
             Assert.Contains(sm.getSupportedSensors(), k => k.Key == dutType && k.Value == "sensor_dut_name");
             List<SensorInDescr> ins = sm.getINSensors(0, dutType);
             Assert.Equal("lls1", ins[0].SensorIn.sensor_sys_name);
             Assert.Null(ins[1].SensorIn); // необязательный вход extpwr не выбирается сам
-            Assert.Equal(WebStatic.lang.translate("PermissionsNotEnough", "ru-ru"), sm.CreateSensor((ulong)fmPermisType.Operator, dutType, ins, null, "", true, "ru-ru"));
+            Assert.Equal(WebStatic.lang.translate("PermissionsNotEnough", "ru-ru"), sm.CreateSensor(op, dutType, ins, null, "", true, "ru-ru"));
 
             List<ObjectParamClass> props = new List<ObjectParamClass> { new ObjectParamClass { sys_name = "calibration", value = "0_0;100_50" } };
             string res = sm.CreateSensor(0, dutType, ins, props, "Бак", true, "ru-ru");
@@ -130,7 +130,7 @@ namespace NORTALIN.Tests
         public void CompositSensor_SaveLoadUpdateDelete_Formula()
         {
             FMWork w = db.Worker;
-            ulong oid = ProgramDb.MakeObject(w, "job6", "200006", "ign", "pulse");
+            ulong oid = db.MakeObject("job6", "200006", "ign", "pulse");
             DateTime t = DateTime.UtcNow.Date.AddHours(-5);
             Packet(w, oid, t, "di1=1", "cnt1=10");
             Packet(w, oid, t.AddMinutes(1), "di1=0", "cnt1=10");
@@ -171,7 +171,7 @@ namespace NORTALIN.Tests
         public void Slips_CountNulls_PulseLaststate_MotohoursCounter()
         {
             FMWork w = db.Worker;
-            ulong oid = ProgramDb.MakeObject(w, "slips", "200007", "ign", "pulse", "allmotohours", "dut");
+            ulong oid = db.MakeObject("slips", "200007", "ign", "pulse", "allmotohours", "dut");
             string dut = "dut" + Sid(w, oid, "dut"), pulse = Sid(w, oid, "pulse");
             w.Insert("f_properties", new List<string> { "key", "value", "object_id", "sensor_id", "vis" }, new List<string> { "filtering", "1000_NaN", oid.ToString(), pulse, "1" });
             DateTime t = DateTime.UtcNow.Date.AddHours(-6);

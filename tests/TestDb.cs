@@ -50,13 +50,6 @@ namespace NORTALIN.Tests
             return dir;
         }
 
-        /// <summary>Статические поля библиотеки, которые ставит программа (UpdateUtils MainForm.createWorker): переводы и worker справочников.</summary>
-        public static void SetStatics(FMWork worker)
-        {
-            NORTALIN.Web.WebStatic.lang = new FMLang(worker, Path.Combine(Root, "002_FMLang", "Localization"), "CommonString");
-            NORTALIN.Reference.fmReferenceBase.worker = worker;
-        }
-
         /// <summary>Создаёт заново базу PostgreSQL name (через Npgsql, из базы postgres).</summary>
         public static void NewPgDatabase(string name)
         {
