@@ -1144,7 +1144,7 @@ namespace NORTALIN.Sensors
                 if (!string.IsNullOrEmpty(PrimaryColName))
                     colPrim = " and " + PrimaryColName + " is not null";
                 string fromStr = worker.SelectField("f_d_" + object_id, "id",
-                        "p_time>=" + worker.GetDateTime(From) + " and p_time<=" + worker.GetDateTime(To) + " and " + OutSensorName + " is null" + colPrim, "");
+                        "p_time>=" + worker.GetDateTime(From) + " and p_time<=" + worker.GetDateTime(To) + " and " + OutSensorName + " is null" + colPrim, fmFunctionDB.Count, "");
                 if (string.IsNullOrEmpty(fromStr))
                     return 0;
                 return int.Parse(fromStr);
@@ -1375,7 +1375,7 @@ namespace NORTALIN.Sensors
             uint sens_type_id = 0;
             try
             {
-                string st = worker.SelectField("f_sensors_types", "sensor_type_id", "sensor_sys_name='" + (sysName ?? "").Replace("'", "''") + "'");
+                string st = worker.SelectField("f_sensors_types", "sensor_type_id", "sensor_sys_name=" + sysName);
                 if (!string.IsNullOrEmpty(st))
                     sens_type_id = Convert.ToUInt32(st);
             }
