@@ -1,13 +1,164 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
+using NORTALIN.Base;
 using NORTALIN.Sensors;
+using NORTALIN.Web;
 using Xunit;
 
 namespace NORTALIN.Tests
 {
     /// <summary>Задача 5 issue 8: значения сенсоров — калибровка, фильтры, GetSensorData каждого класса.</summary>
-    public class SensorValuesTests
+    public class SensorValuesTests : IClassFixture<Fleet>
     {
+        static readonly DateTime Day = Fleet.Day, Day1 = Fleet.Day.AddDays(1);
+        static readonly Lazy<ObjectsManager> objects = new Lazy<ObjectsManager>(() =>
+        {
+            FMWork w = Fleet.Worker();
+            Fleet.InitStatics(w);
+            ObjectsManager om = new ObjectsManager(new BaseManager(w));
+            om.SetWorkWeb(Fleet.Lang);
+            return om;
+        });
+
+        /// <summary>Датчик sysName объекта oid из модели, загруженной как для веба (ObjectsManager.SetWorkWeb)</summary>
+        static Fsensor S(ulong oid, string sysName) { return objects.Value.getObject(oid).sensorManager.getSensor(Fleet.Sensor(oid, sysName)); }
+
+        [Fact] // Задача 5, gps: пробег, остановки, отчёты, трек, точки
+        public void Gps_TrackStopsProbeg()
+        {
+            Fsensor gps = S(Fleet.Truck1, "gps");
+            Assert.Equal((double)Fleet.Truck1Meters, (double)gps.GetSensorData(Day, Day1, "probeg"));
+            ApiStops stops = (ApiStops)gps.GetSensorData(Day, Day1, "stops");
+            Assert.Equal(new[] { Day, Fleet.Truck1Stops[0], Fleet.Truck1Stops[1], Fleet.Truck1Stops[2] }, stops.stops.Select(p => p.dt));
+            Assert.Equal(new[] { 7 * 3600, 1800, 7200, 37800 }, stops.stops.Select(p => p.duration));
+            Assert.Equal(55.75, stops.stops[1].lat, 5);
+            RepStops rs = (RepStops)gps.GetSensorData(Day, Day1, "repstops");
+            Assert.Equal(Fleet.Truck1Meters, rs.TotalProbeg);
+            Assert.Equal(86400 - 4 * 3600, rs.StopDuration);
+            Assert.Equal(30 * Fleet.Truck1StepMeters, rs.stops[2].probeg);
+            RepProbeg rp = (RepProbeg)gps.GetSensorData(Day, Day1, "repprobeg=1;dtz=0");
+            Assert.Single(rp.data);
+            Assert.Equal(Fleet.Truck1Meters, rp.data[0].probeg);
+            Assert.Equal(4 * 3600, rp.Total.duration);
+            Assert.Equal(27.8, rp.Total.max_speed);
+            Assert.Equal(Fleet.Truck1Starts[0], rp.Total.dt_move_from);
+            Assert.Equal(Fleet.Truck1Stops[2], rp.Total.dt_move_end);
+
+            ApiTrack track = (ApiTrack)gps.GetSensorData(Day, Day1, "track");
+            Assert.Equal(1 + Fleet.Truck1Steps, track.coords.Count);
+            Assert.Equal(Fleet.Truck1Meters, track.coords.Sum(p => p.dst));
+            Assert.Equal(Fleet.Truck1Packets, ((ApiTrack)gps.GetSensorData(Day, Day1, "trackfull")).coords.Count);
+            ApiTrackMM mm = (ApiTrackMM)gps.GetSensorData(Day, Day1, "trackmm");
+            Assert.Equal(Fleet.Truck1Steps, mm.coords.Count);
+            Assert.Equal(0, mm.coords[0].dst);
+            ApiParamValues speed = (ApiParamValues)gps.GetSensorData(Day, Day1, "speed");
+            Assert.Equal(27.8, speed.vals.Max(v => v.val));
+            Assert.Equal(Fleet.Truck1Packets, ((List<ApiVehicleTrackPoint>)gps.GetSensorData(Day, Day1, "integr_track")).Count);
+
+            GPSinfo last = (GPSinfo)gps.GetSensorData(Day, Day1, "lastgpsinfo");
+            Assert.Equal(Day.AddHours(14), last.time);
+            Assert.Equal(55.5, last.lat);
+            Assert.Equal(9, last.sat);
+            Assert.Equal(Day.AddHours(6), ((GPSinfo)gps.GetSensorData(Day, Day1, "firstgpsinfo")).time);
+            GPSinfo prev = (GPSinfo)gps.GetSensorData(Fleet.Truck1Stops[0], Day1, "prevgpsinfo");
+            Assert.Equal(Fleet.Truck1Stops[0], prev.time);
+            Assert.Equal(55.75, prev.lat);
+
+            // легковая 3: точка с широтой 95° не попадает в трек, её шаг пробега приходит со следующей точкой
+            ApiTrack car = (ApiTrack)S(Fleet.Car3, "gps").GetSensorData(Day, Day1, "track");
+            Assert.Equal(Fleet.Car3Packets - 1, car.coords.Count);
+            Assert.DoesNotContain(car.coords, p => p.dt == Fleet.Car3BadTime);
+            Assert.Equal(2 * Fleet.Truck1StepMeters - 1, car.coords.Single(p => p.dt == Fleet.Car3BadTime.AddMinutes(2)).dst);
+        }
+
+        [Fact] // Задача 5, dut: уровень (graph, nsgraph), заправки, расход за сутки, обрывы связи; уровень грузовика 2 - только при зажигании
+        public void Dut_GraphFillingsRashod()
+        {
+            Fsensor dut = S(Fleet.Truck1, "dut");
+            ApiParamValues g = (ApiParamValues)dut.GetSensorData(Day, Day1, "graph");
+            Assert.Equal(Fleet.Truck1Packets, g.vals.Count);
+            Assert.Equal(Fleet.Truck1FuelStart, g.vals[0].val, 6);
+            Assert.Equal(Fleet.Truck1FuelEnd, g.vals.Last().val, 6);
+            Assert.Equal(Fleet.Truck1Packets, ((ApiParamValues)dut.GetSensorData(Day, Day1, "nsgraph")).vals.Count);
+            ApiDutFilling f = (ApiDutFilling)dut.GetSensorData(Day, Day1, "fillings");
+            DutFilling fill = Assert.Single(f.dutfills);
+            Assert.Equal(Fleet.Truck1Filled, fill.end_level - fill.start_level, 6);
+            RepFuel r = (RepFuel)dut.GetSensorData(Day, Day1, "rashod");
+            RepFuelData day = Assert.Single(r.fuel_data);
+            Assert.Equal(Fleet.Truck1FuelStart, day.start_level, 6);
+            Assert.Equal(Fleet.Truck1FuelEnd, day.end_level, 6);
+            Assert.Equal(Fleet.Truck1FuelUsed + Fleet.Truck1Drained, day.rashod, 6); // слив ДУТ считает расходом
+            Assert.Empty((List<ReportsManager.Periods>)dut.GetSensorData(Day, Day1, "loose_connect"));
+
+            ApiParamValues g2 = (ApiParamValues)S(Fleet.Truck2, "dut").GetSensorData(Day, Day1, "graph");
+            Assert.Equal(Day.AddHours(9), g2.vals[0].time);
+            Assert.Equal(Fleet.Truck2FuelStart, g2.vals[0].val, 6);
+            Assert.Equal(Fleet.Truck2FuelEnd, g2.vals.Last().val, 6);
+        }
+
+        [Fact] // Задача 5, drt: накопленный расход, мгновенный расход и его распределение, последнее показание счётчика
+        public void Drt_GraphRtLaststate()
+        {
+            Fsensor drt = S(Fleet.Truck1, "drt");
+            ApiParamValues g = (ApiParamValues)drt.GetSensorData(Day, Day1, "graph");
+            Assert.Equal(Fleet.Truck1FlowLitres, g.vals.Last().val, 6);
+            ApiParamValues rt = (ApiParamValues)drt.GetSensorData(Day, Day1, "graphrt");
+            Assert.Equal(Fleet.Truck1FlowLitres, rt.vals.Sum(v => v.val), 6);
+            ApiParamValues distr = (ApiParamValues)drt.GetSensorData(Day, Day1, "graphrt_distr");
+            Assert.Equal(Fleet.Truck1FlowLitres, distr.vals.Sum(v => v.val), 6);
+            var last = (KeyValuePair<DateTime, double>)drt.GetSensorData(Day1, Day1, "laststate");
+            Assert.Equal(2.0 * Fleet.Truck1Steps, last.Value); // cnt2 без калибровки
+        }
+
+        [Fact] // Задача 5, di (зажигание): интервалы, моточасы, состояния
+        public void Di_PeriodsStates()
+        {
+            Fsensor ign = S(Fleet.Truck1, "ign");
+            ApiRepDI per = (ApiRepDI)ign.GetSensorData(Day, Day1, "periods");
+            Assert.Equal(Fleet.Truck1Ignition.Select(p => p[0]), per.Igns.Select(i => i.dt));
+            Assert.Equal(Fleet.Truck1Ignition.Select(p => (int)(p[1] - p[0]).TotalSeconds), per.Igns.Select(i => i.ign_duration));
+            Assert.Equal(Fleet.Truck1EngineHours.TotalHours, ((ApiRepDI)ign.GetSensorData(Day, Day1, "motohours")).getDurationHours(), 6);
+            Assert.Equal(new KeyValuePair<DateTime, bool>(Day.AddHours(14), false), ign.GetSensorData(Day, Day1, "laststate"));
+            Assert.Equal(new KeyValuePair<DateTime, bool>(Day.AddHours(8).AddMinutes(-2), true), ign.GetSensorData(Day.AddHours(8), Day1, "ignstate"));
+            Assert.Null(ign.GetSensorData(Day, Day1, "ignstate"));
+            Assert.Equal(new KeyValuePair<DateTime, bool>(Day.AddHours(13).AddMinutes(35), true), ign.GetSensorData(Day, Day1, "ignonafter"));
+        }
+
+        [Fact] // Задача 5, pulse: график счётчика, последнее значение и значение на момент
+        public void Pulse_GraphStates()
+        {
+            Fsensor pulse = S(Fleet.Truck1, "pulse");
+            ApiParamValues g = (ApiParamValues)pulse.GetSensorData(Day, Day1, "graph");
+            Assert.Equal(Fleet.Truck1Packets, g.vals.Count);
+            Assert.Equal(Fleet.Truck1PulseStart + Fleet.Truck1Pulses, g.vals.Last().val);
+            Assert.Equal(new KeyValuePair<DateTime, double>(Day.AddHours(14), Fleet.Truck1PulseStart + Fleet.Truck1Pulses), pulse.GetSensorData(Day, Day1, "laststate"));
+            Assert.Equal(new KeyValuePair<DateTime, double>(Day.AddHours(8), Fleet.Truck1PulseStart + 30), pulse.GetSensorData(Day.AddHours(8), Day1, "pulsestate"));
+        }
+
+        [Fact] // Задача 5, rfid: периоды водителя, смены карты, последнее значение
+        public void Rfid_PeriodsLast()
+        {
+            Fsensor rfid = S(Fleet.Truck1, "rfid");
+            List<RFIDPeriods> per = (List<RFIDPeriods>)rfid.GetSensorData(Day, Day1, "periods");
+            Assert.Equal(Fleet.Truck1Ignition.Select(p => p[0]), per.Select(p => p.start));
+            Assert.Equal(Fleet.Truck1Ignition.Select(p => p[1]), per.Select(p => p.stop));
+            Assert.All(per, p => Assert.Equal(Fleet.Truck1Driver.ToString(), p.rfid));
+            ApiParamValues changes = (ApiParamValues)rfid.GetSensorData(Day, Day1, "rfid");
+            Assert.Equal((double)Fleet.Truck1Driver, Assert.Single(changes.vals).val);
+            Assert.Equal("0", rfid.GetSensorData(Day, Day1, "last"));
+        }
+
+        [Fact] // Задача 5: SensorManager.GetSensorsData - строки f_d_ по датчикам протокола (p) и объекта (s)
+        public void SensorManager_GetSensorsData()
+        {
+            SensorManager sm = objects.Value.getObject(Fleet.Truck1).sensorManager;
+            Fsensor lls = sm.getSensor("lls"), dut = S(Fleet.Truck1, "dut");
+            ApiSensorsData d = sm.GetSensorsData(Fleet.Truck1FillTime, Fleet.Truck1FillTime.AddMinutes(5), "p" + lls.protocol_sensor_id + ",s" + dut.sensor_id);
+            Assert.Equal("Ok", d.result);
+            Assert.Equal(2, d.records.Count);
+            Assert.Equal(new List<string> { Fleet.Truck1FillTime.ToString(WebStatic.datePatt), "740.00", "74.00" }, d.records[0]);
+        }
         [Fact] // Задача 5: калибровка в одну точку, линейная по двум, сплайн Акимы от пяти точек
         public void Calibration_OnePoint_Linear_Akima()
         {
