@@ -149,6 +149,34 @@ namespace NORTALIN.Tests
             Assert.Equal("0", rfid.GetSensorData(Day, Day1, "last"));
         }
 
+        [Fact] // Задача 5, allmotohours и distance: итог по суточным строкам, пересчёт строки is_bb=1, setStartValue
+        public void Totals_MotohoursDistance_SetStartValue()
+        {
+            f_sensor_motohours moto = (f_sensor_motohours)S(Fleet.Truck1, "allmotohours");
+            f_sensor_distance dist = (f_sensor_distance)S(Fleet.Truck1, "distance");
+            DateTime yesterday = DateTime.Now.Date.AddDays(-1);
+            using FMWork w = Fleet.Worker();
+            try
+            {
+                // сутки до дня парка, день парка помечен к пересчёту (is_bb=1), вчера - 10 ч и 100 км
+                foreach (string t in new[] { "motohours:day_moto", "distance:day_dist" })
+                    foreach (var r in new[] { new[] { w.GetDateTime(Day.AddDays(-1)), "0", "0" }, new[] { w.GetDateTime(Day), "0", "1" }, new[] { w.GetDateTime(yesterday), t.StartsWith("m") ? "10" : "100", "0" } })
+                        w.Insert("f_objects_" + t.Split(':')[0], new List<string> { "data_day", "object_id", t.Split(':')[1], "is_bb" }, new List<string> { r[0], Fleet.Truck1.ToString(), r[1], r[2] });
+                Assert.Equal(10 + Fleet.Truck1EngineHours.TotalHours, (double)moto.GetSensorData(Day, Day1, ""), 3);
+                Assert.Equal("0", w.SelectField("f_objects_motohours", "is_bb", "object_id=" + Fleet.Truck1 + " and data_day=" + w.GetDateTime(Day)));
+                Assert.Equal(100 + Fleet.Truck1Meters / 1000.0, (double)dist.GetSensorData(Day, Day1, ""), 6);
+                // новое начальное значение на сегодня: одна строка вчерашних суток
+                Assert.Equal(500, moto.setStartValue(DateTime.Now.Date, 500, 0), 3);
+                Assert.Equal(1000, dist.setStartValue(DateTime.Now.Date, 1000, 0), 6);
+                Assert.Equal(1, w.SelectCount("f_objects_distance", "id", "object_id=" + Fleet.Truck1 + " and data_day=" + w.GetDateTime(yesterday)));
+            }
+            finally
+            {
+                w.Delete("f_objects_motohours", "object_id=" + Fleet.Truck1);
+                w.Delete("f_objects_distance", "object_id=" + Fleet.Truck1);
+            }
+        }
+
         [Fact] // Задача 5: SensorManager.GetSensorsData - строки f_d_ по датчикам протокола (p) и объекта (s)
         public void SensorManager_GetSensorsData()
         {
