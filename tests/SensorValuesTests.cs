@@ -21,6 +21,78 @@ namespace NORTALIN.Tests
             return om;
         });
 
+        /// <summary>
+        /// Датчики, которых нет в парке (drt_inst, два dut и sumdut, rfid_tar, geo_cellid, act), - на объекте "Тест 4" в своей базе,
+        /// сделанном теми же шагами (Fleet.CreateObject/AddSensor/Feed): 10:00-10:20 пакеты раз в 2 мин, стоит, зажигание до 10:16,
+        /// ai1 = 30 л/ч, ДУТ 50 л, карта 0x12345678 при зажигании. Строки 10:04 и 10:06 - без спутников, с сотой (cellid1), act1 = 3.
+        /// </summary>
+        static readonly DateTime T0 = Day.AddHours(10);
+        const uint Card = 0x12345678;
+        const string Cell = "250,1,7701,12345";
+        static ulong extraOid;
+        static readonly Lazy<string> extraDir = new Lazy<string>(() =>
+        {
+            var fleet = (Fleet.GroupId, Fleet.ProtocolId);
+            string dir = TestDb.NewNortalinDatabase("nt_sens_extra");
+            using FMWork w = new FMWork("tests", dir);
+            try
+            {
+                FMUsers.fmCompanyClass company = new FMUsers.fmCompanyClass { Name = "Тест", MaxObj = 1 };
+                WebStatic.CreateCompany(w, company, 0);
+                Fleet.GroupId = ulong.Parse(w.SelectField("f_groups", "group_id", "parent_id=" + company.IdGroup));
+                Fleet.ProtocolId = ulong.Parse(w.SelectField("f_protocols", "protocol_id", "protocol_name=FORT-DB"));
+                FObject o = Fleet.CreateObject(w, "Тест 4", "356938035643804");
+                extraOid = o.oid;
+                Fleet.AddSensor(w, o, "ign", new[] { "di1" });
+                Fleet.AddSensor(w, o, "drt_inst", new[] { "ai1", "ign1" }, "drt_max_time", "300");
+                Fleet.AddSensor(w, o, "dut", new[] { "lls1" }, "calibration", "0_0;1000_100");
+                uint dut = uint.Parse(w.SelectField("f_sensors_types", "sensor_type_id", "sensor_sys_name=dut"));
+                List<SensorInDescr> d2 = o.sensorManager.getINSensors(0, dut);
+                d2[0].SensorIn = d2[0].InPosibleSensors.First(x => x.sensor_sys_name == "lls1");
+                Assert.StartsWith("Ok", o.sensorManager.CreateSensor(0, dut, d2, new List<ObjectParamClass> { new ObjectParamClass { sys_name = "calibration", value = "0_0;1000_100" } }, "Бак 2", true, Fleet.Lang));
+                Fleet.AddSensor(w, o, "rfid_tar", new[] { "rfid1", "ign1" }, "rfidmask", "FFFF");
+                Fleet.AddSensor(w, o, "geo_cellid", new[] { "cellid1", "gps1" });
+                uint sumdut = uint.Parse(w.SelectField("f_sensors_types", "sensor_type_id", "sensor_sys_name=sumdut"));
+                List<SensorInDescr> ins = o.sensorManager.getINSensors(0, sumdut);
+                List<Fsensor> duts = ins[0].InPosibleSensors;
+                ins[0].SensorIn = duts[0];
+                ins.Add(new SensorInDescr { Place_Index = ins[0].Place_Index, Index = 1, sensor_type_ids = ins[0].sensor_type_ids, SensorIn = duts[1] });
+                Assert.StartsWith("Ok", o.sensorManager.CreateSensor(0, sumdut, ins, null, "", true, Fleet.Lang));
+                List<byte[]> ps = new List<byte[]>();
+                for (int k = 0; k <= 10; k++)
+                    ps.Add(FortPacket.Packet(0x5D, FortPacket.ImeiBcd("356938035643804"), FortPacket.Gps(T0.AddMinutes(2 * k), 55, 37, 0, 0, 9),
+                        FortPacket.Inputs((byte)(k <= 8 ? 0x40 : 0), 30), FortPacket.Counters(0, 0, k <= 8 ? Card : 0, 500)));
+                Fleet.Feed(w, new Dictionary<string, List<byte[]>> { { "356938035643804", ps } });
+                // соты и состояния в f_d_ (FORT-пакеты теста их не несут): вычисляемый столбец geo_cellid - к отложенному пересчёту
+                w.UpdateWhere("f_d_" + o.oid, new List<string> { "sat1", "cellid1", "geo_cellid" + Sid(w, "geo_cellid"), "act1" }, new List<string> { "0", Cell, "null", "3" },
+                    "p_time>=" + w.GetDateTime(T0.AddMinutes(4)) + " and p_time<=" + w.GetDateTime(T0.AddMinutes(6)));
+                w.Insert("f_gms_station", new List<string> { "mcc", "mnc", "lac", "cellid", "lat", "lon", "radius" }, new List<string> { "250", "1", "7701", "12345", "55.1", "37.2", "500" });
+                w.Insert("f_protocols_states", new List<string> { "protocol_id", "protocol_sensor_id", "col_name", "act_id", "state_name" },
+                    new List<string> { Fleet.ProtocolId.ToString(), w.SelectField("f_protocols_sensors", "protocol_sensor_id", "protocol_id=" + Fleet.ProtocolId + " and sensor_type_id=" + w.SelectField("f_sensors_types", "sensor_type_id", "sensor_sys_name=act")), "act1", "3", "Тревога" });
+                w.Delete("f_sensors_nulls", "sensor_id=" + Sid(w, "act")); // данные act пришли: флаг "нет данных" снимается, как при пакете с act
+                return dir;
+            }
+            finally { Fleet.GroupId = fleet.Item1; Fleet.ProtocolId = fleet.Item2; }
+        });
+        static readonly Lazy<ObjectsManager> extraObjects = new Lazy<ObjectsManager>(() =>
+        {
+            ObjectsManager om = new ObjectsManager(new BaseManager(new FMWork("tests", extraDir.Value)));
+            om.SetWorkWeb(Fleet.Lang);
+            return om;
+        });
+        static ulong Sid(FMWork w, string sysName, int n = 0)
+        {
+            return ulong.Parse(w.SelectList(new List<string> { "f_sensors", "f_sensors_types" }, "f_sensors.sensor_id",
+                "f_sensors.sensor_type_id=f_sensors_types.sensor_type_id and f_sensors.object_id=" + extraOid + " and f_sensors_types.sensor_sys_name=" + sysName)[n]);
+        }
+        /// <summary>Датчик sysName объекта "Тест 4"</summary>
+        static Fsensor X(string sysName, int n = 0)
+        {
+            ObjectsManager om = extraObjects.Value;
+            using FMWork w = new FMWork("tests", extraDir.Value);
+            return om.getObject(extraOid).sensorManager.getSensor(Sid(w, sysName, n));
+        }
+
         /// <summary>Датчик sysName объекта oid из модели, загруженной как для веба (ObjectsManager.SetWorkWeb)</summary>
         static Fsensor S(ulong oid, string sysName) { return objects.Value.getObject(oid).sensorManager.getSensor(Fleet.Sensor(oid, sysName)); }
 
@@ -175,6 +247,64 @@ namespace NORTALIN.Tests
                 w.Delete("f_objects_motohours", "object_id=" + Fleet.Truck1);
                 w.Delete("f_objects_distance", "object_id=" + Fleet.Truck1);
             }
+        }
+
+        [Fact] // Задача 5, drt_inst: мгновенный расход (ai1, л/ч) x время при зажигании - накопленный, по пакетам, последнее показание
+        public void DrtInst_GraphRtLaststate()
+        {
+            Fsensor d = X("drt_inst");
+            ApiParamValues g = (ApiParamValues)d.GetSensorData(Day, Day1, "graph");
+            Assert.Equal(11, g.vals.Count);
+            Assert.Equal(8.0, g.vals.Last().val, 6); // 8 интервалов по 2 мин при зажигании, 30 л/ч
+            ApiParamValues rt = (ApiParamValues)d.GetSensorData(Day, Day1, "graphrt");
+            Assert.Equal(8, rt.vals.Count);
+            Assert.All(rt.vals, v => Assert.Equal(1.0, v.val, 6));
+            Assert.Equal(8.0, ((ApiParamValues)d.GetSensorData(Day, Day1, "graphrt_distr")).vals.Sum(v => v.val), 6);
+            Assert.Equal(new KeyValuePair<DateTime, double>(T0.AddMinutes(20), 30), d.GetSensorData(Day1, Day1, "laststate"));
+        }
+
+        [Fact] // Задача 5, sumdut: сумма двух баков
+        public void SumDut_Graph()
+        {
+            ApiParamValues g = (ApiParamValues)X("sumdut").GetSensorData(Day, Day1, "graph");
+            Assert.Equal(11, g.vals.Count);
+            Assert.All(g.vals, v => Assert.Equal(100.0, v.val, 6));
+        }
+
+        [Fact] // Задача 5, rfid_tar: код прицепа по маске rfidmask, период до выключения зажигания, последнее значение
+        public void RfidTar_PeriodsMaskLast()
+        {
+            Fsensor t = X("rfid_tar");
+            RFIDPeriods p = Assert.Single((List<RFIDPeriods>)t.GetSensorData(Day, Day1, "periods"));
+            Assert.Equal((Card & 0xFFFF).ToString(), p.rfid);
+            Assert.Equal(T0, p.start);
+            Assert.Equal(T0.AddMinutes(18), p.stop);
+            Assert.Equal((double)(Card & 0xFFFF), Assert.Single(((ApiParamValues)t.GetSensorData(Day, Day1, "rfid")).vals).val);
+            Assert.Equal("0", t.GetSensorData(Day, Day1, "last"));
+        }
+
+        [Fact] // Задача 5, geo_cellid и отложенный пересчёт под блокировкой f_recalc: точка по соте из f_gms_station, блокировка снята
+        public void GeoCellid_TrackFromGmsStation()
+        {
+            Fsensor geo = X("geo_cellid");
+            TrackPointGSM p = Assert.Single((List<TrackPointGSM>)geo.GetSensorData(Day, Day1, "track"));
+            Assert.Equal(T0.AddMinutes(4), p.dt);
+            Assert.Equal(55.1, p.lat);
+            Assert.Equal(37.2, p.lon);
+            Assert.Equal(500, p.radius);
+            using FMWork w = new FMWork("tests", extraDir.Value);
+            Assert.Equal("-500", w.SelectField("f_d_" + extraOid, "sat1", "p_time=" + w.GetDateTime(T0.AddMinutes(4))));
+            Assert.Equal("0", w.SelectField("f_d_" + extraOid, geo.DBColumnName, "p_time=" + w.GetDateTime(T0.AddMinutes(6)))); // та же сота
+            Assert.Equal(0, w.SelectCount("f_recalc", "uid", "sensor_id=" + geo.sensor_id));
+        }
+
+        [Fact] // Задача 5, act: значения состояния и их имена из f_protocols_states
+        public void Act_GraphStateName()
+        {
+            Fsensor act = X("act");
+            ApiParamValues g = (ApiParamValues)act.GetSensorData(Day, Day1, "graph");
+            Assert.Equal(new[] { 3.0, 3.0 }, g.vals.Select(v => v.val));
+            Assert.Equal("3 - Тревога", act.GetStrVal(3));
         }
 
         [Fact] // Задача 5: SensorManager.GetSensorsData - строки f_d_ по датчикам протокола (p) и объекта (s)

@@ -50,7 +50,7 @@ namespace NORTALIN.Sensors
                 if (cc != null) atext = cc.ToString();
                 else
                 {
-                    string _t = worker.SelectField("f_protocols_states", "state_name", string.Format("protocol_id={0} and col_name='{1}' and act_id='{2}'",
+                    string _t = worker.SelectField("f_protocols_states", "state_name", string.Format("protocol_id={0} and col_name={1} and act_id={2}",
                         sensorManager.protocol_id, getDBcolName().Replace("'", "''"), d.ToString().Replace("'", "''")), "");
                     if (!string.IsNullOrEmpty(_t))
                     {
@@ -82,7 +82,7 @@ namespace NORTALIN.Sensors
                 string sname = wss.s_col;
                 if (string.IsNullOrEmpty(sname)) return;
 
-                string _t = w.SelectField("f_protocols_states", "state_name", string.Format("protocol_id={0} and col_name='{1}' and act_id='{2}'", wsos.proto_id, sname.Replace("'", "''"), val.Replace("'", "''")), "");
+                string _t = w.SelectField("f_protocols_states", "state_name", string.Format("protocol_id={0} and col_name={1} and act_id={2}", wsos.proto_id, sname.Replace("'", "''"), val.Replace("'", "''")), "");
                 if (string.IsNullOrEmpty(_t)) oi.val = val;
                 else
                 {
