@@ -249,6 +249,15 @@ namespace NORTALIN.Tests
             }
         }
 
+        [Fact] // Задача 5, address: в f_o_i - упакованные широта и долгота последней смены места (FMAclient.getDoubleLatLon)
+        public void Address_LastPositionInFoi()
+        {
+            using FMWork w = Fleet.Worker();
+            ulong sid = S(Fleet.Truck1, "address").sensor_id;
+            Assert.Equal(FMAclient.getDoubleLatLon(55.5, 37.5), WebStatic.StrToDbl(w.SelectField("f_o_i", "val", "oid=" + Fleet.Truck1 + " and sid=" + sid)));
+            Assert.Equal(Fleet.Truck1Stops[2], Convert.ToDateTime(w.SelectField("f_o_i", "dt", "oid=" + Fleet.Truck1 + " and sid=" + sid)));
+        }
+
         [Fact] // Задача 5, drt_inst: мгновенный расход (ai1, л/ч) x время при зажигании - накопленный, по пакетам, последнее показание
         public void DrtInst_GraphRtLaststate()
         {
