@@ -1,0 +1,131 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using NORTALIN.Base;
+using NORTALIN.ReportStructure;
+using Xunit;
+
+namespace NORTALIN.Tests
+{
+    /// <summary>Парк (Fleet) и сессия отчётов: UTC, ru-ru, компания парка.</summary>
+    public class FleetReports : IDisposable
+    {
+        public readonly FMWork W;
+        public readonly fmSession Sess;
+        public readonly DateTime From = Fleet.Day, To = Fleet.Day.AddDays(1);
+        public readonly List<ulong> Trucks;
+        public FleetReports()
+        {
+            W = Fleet.Worker();
+            Fleet.InitStatics(W);
+            Sess = new fmSession { Lang = Fleet.Lang, Time_zone = 0, Current_company = Fleet.CompanyId };
+            Trucks = new List<ulong> { Fleet.Truck1, Fleet.Truck2 };
+        }
+        public void Dispose() => W.Dispose();
+
+        public ObjectsManager OM(params ulong[] oids)
+        {
+            var om = new ObjectsManager(W, oids.ToList(), Fleet.Lang);
+            om.SetWorkReports();
+            return om;
+        }
+
+        /// <summary>Строки таблиц отчёта: ячейки через " | "</summary>
+        public static List<string> Rows(Structure r) =>
+            r.items.Where(i => i.table != null).SelectMany(i => i.table.rows).Select(row => string.Join(" | ", row.cells.Select(c => c.data))).ToList();
+    }
+
+    public class ReportsByTypeTests : IClassFixture<FleetReports>
+    {
+        readonly FleetReports f;
+        public ReportsByTypeTests(FleetReports f) { this.f = f; }
+
+        // Задача: Structure.getReportByType по каждому типу отчёта, с цифрами дня парка
+        [Theory]
+        [InlineData("stops", "2 | 15.03.2024 8:00:00 | 15.03.2024 8:30:00 | 0:30:00 | 27.8", "3 | 15.03.2024 9:30:00 | 15.03.2024 11:30:00 | 2:00:00", "Итого: 4 | 20:00:00 | 111.4", "Итого: 3 | 22:40:00 | 37.1")]
+        [InlineData("mileage", "15.03.2024 | 111.4 | 4:00:00 | 20:00:00 | 27.8 | 27.8 | 07:00 | 13:30", "15.03.2024 | 37.1 | 1:20:00")]
+        [InlineData("routes", "Нет маршрутов")]
+        [InlineData("motohours", "15.03.2024 | 4:50:00 | 4:00:00 | 0:50:00", "15.03.2024 | 2:30:00 | 1:20:00 | 1:10:00")]
+        [InlineData("fuel", "03/15/2024 | 60 | 51", "Итого |  | 40 | 25 |  | ", "03/15/2024 | 80 | 72", "Итого | 0 | 0 | 23.4 | 21 | 111.4 | 0.6 | 0.7 | 00:50:00 | 04:50:00 | 24")]
+        [InlineData("normafuel", "15.03.2024 | 111.4 | 0 | 0:50:00 | 0 | 4:50:00")]
+        [InlineData("speed", "Превышений скорости нет")]
+        [InlineData("devstatus", "Итого: 2. На связи: 2")]
+        [InlineData("extdevstatus", "Импульсный датчик | 1120.00  | 15.03.2024 14:00:00 | Импульсный датчик | Счётчик 1")]
+        [InlineData("worktime", "Нет назначенного графика работы")]
+        [InlineData("shifts", "Нет назначенного графика работы")]
+        [InlineData("geozonescontrol", "Нет назначений")]
+        [InlineData("termo", "Нет датчика температуры")]
+        [InlineData("actions", "В движении | 15.03.2024 11:30:00 | 2:00:00 | 55.7 (Общий пробег: 111.4 км)", "На стоянке | 15.03.2024 9:30:00 | 2:00:00 | Москва, улица Воздвиженка, 10")]
+        [InlineData("sos", "Нет датчика тревожной кнопки")]
+        [InlineData("shake", "Грузовик 1 | Нет датчика ускорения")]
+        [InlineData("agro", "В движении |  |  |  |  |  |  | 4:00:00 | 111.4 |  |  | 24 |  |  | ")]
+        [InlineData("idents", "15.03.2024 7:00:00 | 10597059 | 10597059 | Москва, Красная площадь", "15.03.2024 9:00:00 | 11259375 | 11259375")]
+        [InlineData("task", "Нет назначенных заданий")]
+        [InlineData("addequip", "Нет датчика доп. оборудования")]
+        [InlineData("consolidzones", "Грузовик 1. Группа: Парк", "Нет назначений")]
+        [InlineData("fueldistribution", "Нет датчика уровня топлива")]
+        [InlineData("weight", "Нет датчика веса")]
+        [InlineData("platon", "Посещений не было")]
+        [InlineData("cguardzonesreport", "Нет данных")]
+        [InlineData("cguardoutzonesreport", "Грузовик 1 | 15.03.2024 14:00:00 | NC | Москва, Красная площадь | Москва, Красная площадь")]
+        [InlineData("cguardlocationreport", "Грузовик 2 | Москва, Красная площадь | Москва, Красная площадь")]
+        public void GetReportByType(string type, params string[] rows)
+        {
+            List<string> got = FleetReports.Rows(Structure.getReportByType(f.W, f.Trucks, f.From, f.To, type, f.Sess));
+            foreach (string r in rows) Assert.Contains(got, x => x.StartsWith(r));
+        }
+
+        // Задача: getReportByType("templ-<id>") для каждого типа шаблона, что разбирает getReportByType
+        [Theory]
+        [InlineData("stops", "Итого: 4 | 20:00:00 | 111.4")]
+        [InlineData("mileage", "Итого | 111.4 | 4:00:00 | 20:00:00")]
+        [InlineData("geozones", "Посещений не было")]
+        [InlineData("routes", "Нет маршрутов")]
+        [InlineData("motohours", "Итого | 4:50:00 | 4:00:00 | 0:50:00")]
+        [InlineData("fuel", "Итого |  | 40 | 25 |  | ")]
+        [InlineData("normaFuel", "Итого | 111.4 | 0 | 0:50:00")]
+        [InlineData("speed", "15.03.2024 7:02:00 | 0:58:00 |  | 28 | 28")]
+        [InlineData("worktime", "Нет назначенного графика работы")]
+        [InlineData("shifts", "Нет назначенного графика работы")]
+        [InlineData("geozonescontrol", "Нет назначений")]
+        [InlineData("termo", "Нет датчика температуры")]
+        [InlineData("actions", "В движении | 15.03.2024 7:00:00 | 1:00:00 | 27.8")]
+        [InlineData("sos", "Нет датчика тревожной кнопки")]
+        [InlineData("shake", "10597059 (15.03.2024 7:00:00 - 15.03.2024 9:40:00)")]
+        [InlineData("agro", "Нет данных")]
+        [InlineData("idents", "15.03.2024 11:30:00 | 10597059")]
+        [InlineData("task", "Нет назначенных заданий")]
+        [InlineData("addequip", "Нет датчика доп. оборудования")]
+        [InlineData("consolidzones", "Нет назначений")]
+        [InlineData("fueldistribution", "Нет датчика уровня топлива")]
+        [InlineData("weight", "Нет датчика веса")]
+        [InlineData("taho", "10597059 | 15.03.2024 7:00:00 | 15.03.2024 9:40:00 | 2:40:00 | 55.7 | 12", "Моточасы | 4:50:00")]
+        [InlineData("taho_driver")] // водителей в шаблоне нет — пустой отчёт
+        [InlineData("events", "Нарушений нет")]
+        [InlineData("device_work")] // нарушений связи нет, show_no_data=false — пустой отчёт
+        [InlineData("alarms", "Датчик уровня топлива | Слив | 15.03.2024 10:25:00 | 15.03.2024 10:30:00")]
+        [InlineData("platon", "Посещений не было")]
+        [InlineData("extdevstatus", "1 | Парк | Парк | Грузовик 1 | FORT-DB | 356938035643801")]
+        [InlineData("addequipaction", "Нет датчика доп. оборудования")]
+        [InlineData("system", "Количество объектов | 0")] // за 15.03.2024 дневной статистики нет
+        public void GetReportByTemplate(string templType, params string[] rows)
+        {
+            var t = new reportTemplate { name = templType, company_id = Fleet.CompanyId, repType = templType };
+            t.selectedObjects.AddRange(f.Trucks);
+            Assert.Null(t.save(f.W));
+            Structure rep = Structure.getReportByType(f.W, f.Trucks, f.From, f.To, "templ-" + t.Id, f.Sess);
+            List<string> got = FleetReports.Rows(rep);
+            if (rows.Length == 0) Assert.Empty(got);
+            foreach (string r in rows) Assert.Contains(got, x => x.StartsWith(r));
+            reportTemplate.delete(f.W, t.Id);
+        }
+
+        [Fact] // Задача: неизвестный тип — пустой отчёт; шаблона нет — null (исключение ловит getReportByType)
+        public void GetReportByType_UnknownTypeAndMissingTemplate()
+        {
+            Structure rep = Structure.getReportByType(f.W, f.Trucks, f.From, f.To, "nope", f.Sess);
+            Assert.Empty(rep.items);
+            Assert.Null(Structure.getReportByType(f.W, f.Trucks, f.From, f.To, "templ-999999", f.Sess));
+        }
+    }
+}
