@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using NORTALIN.Base;
+using NORTALIN.geoZones;
 using NORTALIN.ReportStructure;
 using Xunit;
 
@@ -126,6 +127,36 @@ namespace NORTALIN.Tests
             Structure rep = Structure.getReportByType(f.W, f.Trucks, f.From, f.To, "nope", f.Sess);
             Assert.Empty(rep.items);
             Assert.Null(Structure.getReportByType(f.W, f.Trucks, f.From, f.To, "templ-999999", f.Sess));
+        }
+    
+        // Слип Structure.cs:850: шаблон «geozones» по зонам передаёт getReportByZone минимум пребывания в минутах, а тот сравнивает секунды
+        [Fact]
+        public void TemplateGeozonesByZone_MinStayInMinutes()
+        {
+            var pass = new fmGeoZone { geo_name = "Проезд", company_id = Fleet.CompanyId, radius = 300 };
+            pass.points.Add(new fmGeoZonePoint(55.5 + 10 * 0.5 / 60, 37.5, 0)); // одна точка поездки 1 (07:20), 2 мин в зоне
+            var stay = new fmGeoZone { geo_name = "Стоянка", company_id = Fleet.CompanyId, radius = 300 };
+            stay.points.Add(new fmGeoZonePoint(56, 37.5, 0)); // стоянка 2, 09:30-11:30
+            Assert.Null(pass.createGeoZone(f.W));
+            Assert.Null(stay.createGeoZone(f.W));
+            var t = new reportTemplate { name = "zones", company_id = Fleet.CompanyId, repType = "geozones" };
+            t.selectedObjects.Add(Fleet.Truck1);
+            t.additionalUids.AddRange(new[] { pass.geo_id, stay.geo_id });
+            t.repParams["group_zones_by_obj"] = "false";
+            t.repParams["min_location"] = "5";
+            t.save(f.W);
+            try
+            {
+                List<string> got = FleetReports.Rows(Structure.getReportByType(f.W, f.Trucks, f.From, f.To, "templ-" + t.Id, f.Sess));
+                Assert.Contains(got, x => x.Contains("15.03.2024 9:30:00"));
+                Assert.DoesNotContain(got, x => x.Contains("15.03.2024 7:2"));
+            }
+            finally
+            {
+                pass.deleteGeoZone(f.W);
+                stay.deleteGeoZone(f.W);
+                reportTemplate.delete(f.W, t.Id);
+            }
         }
     }
 }

@@ -847,7 +847,7 @@ namespace NORTALIN.ReportStructure
                                 Hashtable hstByOb = new Hashtable();
                                 for (int i = 0; i < templ.additionalUids.Count; i++)
                                 {                                    
-                                    report = GeoZonesEntrancesReport.getReportByZone(fmworkGlobal, from, to, templ.additionalUids[i], fmsessGlobal, time_geozone, report, OM, templ.selectedObjects, ref  hstByOb, show_unvisited, not_show_visited);
+                                    report = GeoZonesEntrancesReport.getReportByZone(fmworkGlobal, from, to, templ.additionalUids[i], fmsessGlobal, time_geozone * 60, report, OM, templ.selectedObjects, ref  hstByOb, show_unvisited, not_show_visited);
                                 }
                             }
                             break;

@@ -337,9 +337,9 @@ namespace NORTALIN.ReportDesigner
             {
 				if (sensorCache.ContainsKey(fuelSens.sensor_id.ToString() + "-" + "refuel" + "-" + dataSourceIndex.ToString())) return;
 				SensorCacheData d = new SensorCacheData() { sensorVals = vals, sensor = fuelSens };
-				c.sensorChart = vals;
-				CountDrainsAndRefuelings(fuelSens, vals, ref c);
-				c.needEqualsFuelLevelOnPrevPeriod = IsNeedEqualsFuelLevel(fuelSens);
+				d.sensorChart = vals;
+				CountDrainsAndRefuelings(fuelSens, vals, ref d);
+				d.needEqualsFuelLevelOnPrevPeriod = IsNeedEqualsFuelLevel(fuelSens);
 				sensorCache[fuelSens.sensor_id.ToString() + "-" + "refuel" + "-" + dataSourceIndex.ToString()] = d;
             }
 		}
@@ -665,7 +665,7 @@ namespace NORTALIN.ReportDesigner
 		internal void GetIdlePeriods()
         {
 			GetIgnPeriods();
-			GetStops();
+			GetMovesAndStopsPeriods();
 			if (idleIgnitionPeriods == null) idleIgnitionPeriods = getIntersectsPeriods(stopsPeriods, ignitionPeriods);
 		}
 		public void PrepareDataForReport(List<DataSource> dataSources)
