@@ -1087,7 +1087,7 @@ namespace NORTALIN.ReportStructure
                     //получим тревоги и тд
                     if (shake_sensors != null) {
                         foreach (Fsensor s in shake_sensors) {
-                            ApiParamValues param_values = (ApiParamValues)obj.reports_manager.getReportData(start, stop, "", "");
+                            ApiParamValues param_values = (ApiParamValues)obj.reports_manager.getReportData(start, stop, "", "", s);
                             if (param_values == null)
                                 continue;
                             if (param_values.result == "Empty data")

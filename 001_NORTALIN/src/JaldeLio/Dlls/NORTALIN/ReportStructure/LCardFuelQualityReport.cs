@@ -45,7 +45,7 @@ namespace NORTALIN.ReportStructure
                     else density = densitySensors.FirstOrDefault(x => x.SensorTypeNumber == fuel.SensorTypeNumber);
                     if (density == null) continue;
                     Fsensor therm = null;
-                    if (thermSensors.Count == 1 && thermSensors.Count == 1) therm = thermSensors[0];
+                    if (fuelSensors.Count == 1 && thermSensors.Count == 1) therm = thermSensors[0];
                     else therm = thermSensors.FirstOrDefault(x => x.SensorTypeNumber == fuel.SensorTypeNumber);
 
                     List <ReportsManager.RefulDrain> fuelMasses = new List<ReportsManager.RefulDrain>();
