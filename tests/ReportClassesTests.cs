@@ -5,6 +5,8 @@ using System.Linq;
 using NORTALIN.Base;
 using NORTALIN.ReportStructure;
 using NORTALIN.Sensors;
+using NORTALIN.Alarms;
+using NORTALIN.ReportStructure.AgroReport;
 using Xunit;
 
 namespace NORTALIN.Tests
@@ -45,6 +47,99 @@ namespace NORTALIN.Tests
             List<LCardFuelQualitySensorRefuelingsData> vols = data.sensors.SelectMany(s => s.fuelVolumes).ToList();
             Assert.Equal(new double[] { Fleet.Truck1Filled, Fleet.Truck1Drained }, vols.Select(v => v.volume));
             Assert.All(vols, v => Assert.Equal(-1, v.therm)); // термодатчика №2 у ДУТ №1 нет
+        }
+    
+        static void Has(Structure rep, params string[] rows)
+        {
+            List<string> got = FleetReports.Rows(rep);
+            foreach (string r in rows) Assert.Contains(got, x => x.StartsWith(r));
+        }
+
+        [Fact] // Задача: TransportUsingReport — поездки по водителю и итог дня
+        public void TransportUsingReport_TripsAndTotal() =>
+            Has(TransportUsingReport.getReport(f.W, f.From, f.To, Fleet.Truck1, f.Sess, 300u, new Structure(), f.OM(Fleet.Truck1)),
+                " | 10597059 | 1:00:00 | 0:00:00 | 07:00 | 08:00 | 1:00:00", "Итого |  | 4:00:00 | 0:00:00 |  |  | 4:00:00 | 4:00:00 | 4:00:00 | 27.8 | 27.8 | 111.36");
+
+        [Fact] // Задача: FuelConsolidReport по дням — пробег и заправка/слив ДУТ
+        public void FuelConsolidReport_ByDay() =>
+            Has(FuelConsolidReport.getReport(f.W, f.From, f.To, Fleet.Truck1, f.Sess, new Structure(), f.OM(Fleet.Truck1), true),
+                "15.03.2024 | 07:00:00 | 13:30:00 | 111.4 | 4:00:00", "15.03.2024 | 60 | 51", "15.03.2024 8:05:00 | 54 | 40 |  | 94", "15.03.2024 10:25:00 | 88 |  | 25 | 63");
+
+        [Fact] // Задача: GSMQualityReport — у FORT-объектов парка датчика GSM нет
+        public void GSMQualityReport_NoSensor() =>
+            Has(GSMQualityReport.getReport(f.W, f.From, f.To, Fleet.Truck1, f.Sess, new Structure(), f.OM(Fleet.Truck1), 600, 60), "Нет датчика уровня GSM");
+
+        [Fact] // Задача: IdentWorkReport — периоды водителя по зажиганию
+        public void IdentWorkReport_DriverPeriods() =>
+            Has(IdentWorkReport.getReport(f.W, f.From, f.To, Fleet.Truck1, f.Sess, new Structure(), f.OM(Fleet.Truck1), new List<string>()),
+                "15.03.2024 | 10597059 | 07:00:00 | 09:40:00 | 00:40:00", "15.03.2024 | 10597059 | 11:30:00 | 13:40:00 | 00:10:00", "Итого |  |  |  | 00:50:00");
+
+        [Fact] // Задача: SpecialMachineryReport — моточасы, работа на стоянке и расход (расходомер 24 л)
+        public void SpecialMachineryReport_Day() =>
+            Has(SpecialMachineryReport.getReport(f.W, f.From, f.To, Fleet.Truck1, f.Sess, new Structure(), f.OM(Fleet.Truck1)),
+                "Итого | 111.4 | 4:50:00 | 0:00:00 | 4:50:00 | 4:00:00 | 0:50:00 | 24");
+
+        [Fact] // Задача: PowerInGeozonesReport — зажигание в зоне стоянки 2 (09:30-09:40)
+        public void PowerInGeozonesReport_IgnitionInZone()
+        {
+            var zone = new NORTALIN.geoZones.fmGeoZone { geo_id = 1, geo_name = "База", radius = 300 };
+            zone.points.Add(new NORTALIN.geoZones.fmGeoZonePoint(56, 37.5, 0));
+            zone.correctMaxRectOnRadius();
+            var data = PowerInGeozonesReport.GetObjectInfo(f.W, f.From, f.To, f.OM(Fleet.Truck1).getObject(Fleet.Truck1), f.Sess, new List<NORTALIN.geoZones.fmGeoZone> { zone }, 60, 60);
+            Has(PowerInGeozonesReport.GetReport(f.W, f.From, f.To, data, f.Sess),
+                "1 | Грузовик 1 |  | База | 15.03.2024 9:30:00 | 15.03.2024 11:32:00 | 02:02:00 | 15.03.2024 9:30:00 | 15.03.2024 9:40:00 | 00:10:00",
+                "Итого по объекту | 02:02:00 |  | 02:20:00");
+        }
+
+        [Fact] // Задача: HarvesterUnloadsReport (getReportData и getReport) и HarvesterTSReport — у грузовика нет датчиков комбайна
+        public void HarvesterReports_NoHarvesterSensors()
+        {
+            FObject o = f.OM(Fleet.Truck1).getObject(Fleet.Truck1);
+            var unloads = HarvesterUnloadsReport.getReportData(f.W, f.From, f.To, o, 60);
+            Assert.Empty(unloads);
+            Assert.Single(FleetReports.Rows(HarvesterUnloadsReport.getReport(f.W, unloads, f.From, f.To, f.Sess, HarvesterUnloadsReport.GroupUnloadsEnum.None)));
+            var cache = new List<HarvesterUnloadsForCompany>();
+            HarvesterTSInfo ts = HarvesterTSReport.GetReportData(f.W, f.From, f.To, o, 60, true, ref cache);
+            Assert.Equal(new[] { "Грузовик 1" }, FleetReports.Rows(HarvesterTSReport.getReport(f.W, new List<HarvesterTSInfo> { ts }, f.From, f.To, f.Sess)));
+        }
+
+        [Fact] // Задача: TrailerSensorWorkReport и RollReport — без своих датчиков дают строку-сообщение
+        public void TrailerAndRollReports_NoSensors()
+        {
+            FObject o = f.OM(Fleet.Truck1).getObject(Fleet.Truck1);
+            Has(TrailerSensorWorkReport.GetReport(f.W, f.From, f.To, new List<ObjectReportInfo> { TrailerSensorWorkReport.GetObjectInfo(f.W, f.From, f.To, o, f.Sess) }, f.Sess),
+                "Отсутствует датчик работы прицепного устройства");
+            Has(RollReport.getReport(f.W, f.From, f.To, Fleet.Truck1, f.Sess, new Structure(), f.OM(Fleet.Truck1)), "Нет одного из датчиков");
+        }
+
+        [Fact] // Задача: DriverFuelDistributionReport — выдачи топлива водителю (операции компании кэшируются в списке)
+        public void DriverFuelDistributionReport_Driver()
+        {
+            var driver = new NORTALIN.Reference.fmDriver { Company_id = Fleet.CompanyId, RFID = Fleet.Truck1Driver.ToString(), Name = "Иванов" };
+            var ops = new List<FuelDistributionOperationForCompany>();
+            Has(DriverFuelDistributionReport.getReport(f.W, f.From, f.To, driver, f.Sess, new Structure(), ref ops), "Иванов", "Итого |  | 0 |  | 0"); // топливозаправщиков в парке нет
+            Assert.Single(ops);
+        }
+
+        [Fact] // Задача: AlarmReport — слив ДУТ как тревога (без потерь связи)
+        public void AlarmReport_Drain() =>
+            Has(AlarmReport.getReport(f.W, f.From, f.To, Fleet.Truck1, f.Sess, 1, false, new Structure(), f.OM(Fleet.Truck1)),
+                "Датчик уровня топлива | Слив | 15.03.2024 10:25:00 | 15.03.2024 10:30:00");
+
+        [Fact] // Задача: SpeedAlarms.getAlarms — движение быстрее 20 км/ч по трём поездкам
+        public void SpeedAlarms_GetAlarms()
+        {
+            double max;
+            var al = SpeedAlarms.getAlarms(f.W, f.From, f.To, f.OM(Fleet.Truck1).getObject(Fleet.Truck1), false, 20, new FMAclient(f.W, Fleet.CompanyId, Fleet.Lang), out max);
+            Assert.Equal(new[] { Fleet.Day.AddMinutes(7 * 60 + 2), Fleet.Day.AddMinutes(8 * 60 + 32), Fleet.Day.AddMinutes(11 * 60 + 32) }, al.Select(x => x.start));
+            Assert.Equal(28, max);
+        }
+
+        [Fact] // Задача: EventsReport.getReportByObject — событие объекта с длительностью и итогом
+        public void EventsReport_ByObject()
+        {
+            var a = new fmAlarm { oid = Fleet.Truck1, objName = Fleet.Truck1Name, alText = "Слив", atime = Fleet.Truck1DrainTime, ztime = Fleet.Truck1DrainTime.AddMinutes(5) };
+            Has(EventsReport.getReportByObject(f.W, f.From, f.To, f.Sess, new List<fmAlarm> { a }), Fleet.Truck1Name, " | Слив | 15.03.2024 10:30:00 | 15.03.2024 10:35:00 | 0:05:00", "Итого: 1, Длительность: 0:05:00");
         }
     }
 }
