@@ -346,7 +346,7 @@ namespace NORTALIN.Web {
 				DataRow drSideGPS = null;
 				MethodInfo fDefaultParamDstatic = Type.GetType("NORTALIN.Sensors.Fsensor").GetMethod("GetParamDstaticBase");
 				if (!isLastValue) 
-					worker.SelectRow("f_d_"+oss.oid, new List<string>{"*"}, "p_time="+worker.GetDateTime(dat), "p_time", false, "");
+					drSideGPS = worker.SelectRow("f_d_"+oss.oid, new List<string>{"*"}, "p_time="+worker.GetDateTime(dat), "p_time", false, "");
 
 				foreach (WebSimpleSensor sensor in oss.sensors) {
 					DateTime dt1 = DateTime.UtcNow;
