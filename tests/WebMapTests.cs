@@ -76,5 +76,87 @@ namespace NORTALIN.Tests
             Assert.Contains(now.sensors, x => x.val == "Москва, Красная площадь");
             Assert.Equal("error", FOI.getOUI(w, 987654, Fleet.Truck1, DateTime.MinValue, Fleet.Lang).result);
         }
+    
+        fmSession Session()
+        {
+            return WebStatic.SessionCheck(w, WebStatic.SessionCreate(w, "webmap", "pw", Fleet.Lang, 0, "127.0.0.1", "h"), 30);
+        }
+
+        [Fact] // Задача 3: скорости движущихся объектов (getSpeedInfo) и датчики объекта (getSensorsInfo) из f_o_i
+        public void Job3_SpeedAndSensorsInfo()
+        {
+            fmSession s = Session();
+            ApiObjectsSpeedInfo sp = FOI.getSpeedInfo(w, s);
+            Assert.Equal("Ok", sp.result);
+            Assert.DoesNotContain(sp.objects, o => o.oid == Fleet.Truck1); // к 14:00 стоит
+            Assert.Equal("NoAuth", FOI.getSpeedInfo(w, null).result);
+            ApiObjInfo si = FOI.getSensorsInfo(w, s, new ObjectsManager(new BaseManager(w)).getObject(Fleet.Truck1), Fleet.CompanyId);
+            Assert.Equal(Fleet.Truck1Name, si.Name);
+            Assert.Equal(Fleet.Day.AddHours(14), si.dtt);
+            Assert.StartsWith("1120", si.sensors.Find(x => x.sid == Fleet.Sensor(Fleet.Truck1, "pulse")).val);
+        }
+
+        [Fact] // Задача 3: объекты для карты (getWebSimleObject(s)), зоны объекта (getZOI), пробеги (getMoves), потери связи, периоды датчиков трека
+        public void Job3_ObjectsMovesGaps()
+        {
+            List<WebSimpleObjectInfo> objs = WebStatic.getWebSimleObjects(w, f.GroupId);
+            Assert.Equal(Fleet.Truck2Imei, objs.Find(o => o.object_id == Fleet.Truck2).imei);
+            Assert.Equal(Fleet.Truck1Name, WebStatic.getWebSimleObject(w, f.GroupId, Fleet.Truck1).name);
+            Assert.Null(WebStatic.getWebSimleObject(w, 987654, Fleet.Truck1));
+            Assert.Empty(WebStatic.getZOI(w, Fleet.Truck1, Fleet.Lang));
+
+            ApiMoves mv = WebStatic.getMoves(w, Fleet.Truck1, WebStatic.WebServerInit(w).gps_type_id, Fleet.Day, Fleet.Day.AddDays(1), 60);
+            Assert.Equal(Fleet.Truck1Starts, mv.moves.Select(m => m.dt));
+            Assert.Equal(Fleet.Truck1Stops, mv.moves.Select(m => m.ldt));
+
+            var gaps = WebStatic.getObjectLooseConnectionPeriods(w, Fleet.Truck2, Fleet.Day.AddHours(8), Fleet.Day.AddHours(13), 10);
+            Assert.Equal(Fleet.Day.AddHours(12), Assert.Single(gaps).begin); // пакеты до 12:00
+            Assert.Single(WebStatic.getObjectLooseConnectionPeriods(w, Fleet.Truck2, Fleet.Day.AddDays(1), Fleet.Day.AddDays(2), 10));
+
+            ObjectsManager om = new ObjectsManager(new BaseManager(w));
+            om.SetWorkWeb(Fleet.Lang);
+            FObject t2 = om.getObject(Fleet.Truck2);
+            t2.sensorManager.getSensor(Fleet.Sensor(Fleet.Truck2, "ign")).SensorProperties["for_track"] = "true";
+            ApiTrack track = new ApiTrack { oid = Fleet.Truck2 };
+            track.coords.Add(new TrackPoint { dt = Fleet.Day.AddHours(8), lat = 56, lon = 38 });
+            track.coords.Add(new TrackPoint { dt = Fleet.Day.AddHours(9), lat = 56, lon = 38 });
+            track.coords.Add(new TrackPoint { dt = Fleet.Day.AddHours(11.5), lat = 56, lon = 38.1 });
+            List<SensorPoint> sp = WebStatic.GetTrackSensorsPeriods(w, t2, Fleet.Day, Fleet.Day.AddDays(1), track);
+            Assert.Equal(Fleet.Day.AddHours(9), sp[0].dt);
+        }
+
+        [Fact] // Задача 3: фото трека (getTrackPhotos, getPhoto из photos_dir, BindPhotos даёт фото без места точку трека)
+        public void Job3_Photos()
+        {
+            w.Delete("f_photo", "object_id=" + Fleet.Car3);
+            w.Insert("f_photo", new List<string> { "object_id", "ph_time", "ph_name" }, new List<string> { Fleet.Car3.ToString(), w.GetDateTime(Fleet.Day.AddHours(12).AddMinutes(3)), "p1.jpg" });
+            string dir = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "nt_web_photos") + "/";
+            System.IO.Directory.CreateDirectory(dir + Fleet.Car3);
+            System.IO.File.WriteAllBytes(dir + Fleet.Car3 + "/p1.jpg", new byte[] { 1, 2, 3 });
+            w.Delete("f_server_properties", "key=photos_dir");
+            w.Insert("f_server_properties", new List<string> { "key", "value" }, new List<string> { "photos_dir", dir });
+
+            PhotoPoint ph = Assert.Single(WebStatic.getTrackPhotos(w, Fleet.Car3, Fleet.Day, Fleet.Day.AddDays(1)));
+            Assert.Equal(new byte[] { 1, 2, 3 }, WebStatic.getPhoto(w, Fleet.Car3, ph.photo_name));
+            Assert.Null(WebStatic.getTrackPhotos(w, Fleet.Car3, Fleet.Day.AddDays(1), Fleet.Day.AddDays(2)));
+            ApiTrack track = new ApiTrack { oid = Fleet.Car3, photos = new List<PhotoPoint> { ph } };
+            track.coords.Add(new TrackPoint { dt = Fleet.Day.AddHours(12), lat = 55, lon = 37 });
+            track.coords.Add(new TrackPoint { dt = Fleet.Day.AddHours(12).AddMinutes(4), lat = 55.01, lon = 37 });
+            WebStatic.BindPhotos(w, track);
+            Assert.Equal(55.01, ph.lat);
+            Assert.Equal(60u, ph.ddt);
+            Assert.Equal(55.01, WebStatic.getTrackPhotos(w, Fleet.Car3, Fleet.Day, Fleet.Day.AddDays(1))[0].lat);
+        }
+
+        [Fact] // Задача 3: комбайны и тахографы компании, счётчики пакетов терминалов по видимым объектам
+        public void Job3_HarvestersTahographsPackets()
+        {
+            Assert.Empty(WebStatic.getOidsHarvesters(w, Fleet.CompanyId));
+            Assert.Empty(WebStatic.getOidsTahographs(w, f.GroupId));
+            List<terminalPacketsInfo> pk = WebStatic.getTerminalsPackectsInfo(w, f.GroupId);
+            Assert.Equal(Fleet.Truck1Packets, pk.Find(p => p.oid == Fleet.Truck1).all_packs);
+            Assert.Equal(Fleet.Car3Packets, pk.Find(p => p.oid == Fleet.Car3).all_packs);
+            Assert.Equal("Парк", pk.Find(p => p.oid == Fleet.Car3).company_name);
+        }
     }
 }

@@ -87,7 +87,7 @@ namespace NORTALIN.Web
                                     else
                                         mtmp.duration = (int)(dt - mtmp.dt).TotalSeconds; //если mtmp.ldt не был проставлен, то фиксируем пробег до тех пор когда встали.
                                     rezMoves.moves.Add(mtmp);
-                                    mtmp = null;
+                                    mtmp = type == "1" ? new MovePoint() { dt = dt } : null; // точка движения после стоянки - начало следующего пробега
                                 }
                                 else if (type == "0" && mtmp.ldt == DateTime.MinValue) //начало стоянки
                                     mtmp.ldt = dt;
