@@ -158,5 +158,38 @@ namespace NORTALIN.Tests
             Assert.Equal(Fleet.Car3Packets, pk.Find(p => p.oid == Fleet.Car3).all_packs);
             Assert.Equal("Парк", pk.Find(p => p.oid == Fleet.Car3).company_name);
         }
+    
+        [Fact] // Задача 4: тревоги (зона контроля Легковой 3): последние, обновлённые, в точке, за трек, объекты тревог
+        public void Job4_Alarms()
+        {
+            ulong ev = new NORTALIN.Event.fmEvent("webev", NORTALIN.Event.fmEventCrit.Critical, "%o_name% в зоне %s_name%", Fleet.CompanyId, new List<NORTALIN.Event.fmEventAction>()).Save(w);
+            var gc = new NORTALIN.geoZones.fmGeoZoneControl("webzone", ev, NORTALIN.geoZones.fmGeoZoneType.Restricted, Fleet.CompanyId, null, null);
+            Assert.Equal("Ok", WebStatic.CreateGeozoneControl(w, 0, gc));
+            DateTime now = DateTime.UtcNow, a2 = Fleet.Day.AddHours(12).AddMinutes(5);
+            Func<DateTime, DateTime?, int> alarm = (at, zt) => w.Insert("f_alarms", new List<string> { "atime", "ztime", "event_id", "atype", "o_id", "s_id", "g_time" },
+                new List<string> { w.GetDateTime(at), zt == null ? "null" : w.GetDateTime(zt.Value), ev.ToString(), "1", Fleet.Car3.ToString(), gc.Uid.ToString(), w.GetDateTime(now) });
+            try
+            {
+                alarm(now.AddHours(-1), null);
+                alarm(a2, a2.AddMinutes(10));
+                ApiAlarm last = Assert.Single(WebStatic.getAlarms(w, f.GroupId, 10).alarms);
+                Assert.Equal(Fleet.Car3Name + " в зоне webzone", last.text);
+                Assert.Equal("zone_no.png", last.iconName);
+                Assert.Empty(WebStatic.getAlarms(w, 987654, 10).alarms);
+                Assert.Equal(2, WebStatic.updateAlarms(w, f.GroupId, now.AddMinutes(-1)).alarms.Count);
+                Assert.Empty(WebStatic.updateAlarms(w, f.GroupId, now.AddMinutes(5)).alarms);
+                Assert.Equal(a2, Assert.Single(WebStatic.getAlarmsInPoint(w, Fleet.Car3, a2.AddMinutes(5)).alarms).atm);
+                Assert.Equal(a2, Assert.Single(WebStatic.getTrackAlarms(w, Fleet.Car3, Fleet.Day, Fleet.Day.AddDays(1))).atm);
+                Assert.Equal(2, WebStatic.getAlarms(w, f.GroupId, new List<ulong> { Fleet.Car3 }, Fleet.Day, now).alarms.Count);
+                Assert.Equal(Fleet.Car3Name, WebStatic.getAlarmSimpleObject(w, Fleet.Car3).name);
+                Assert.Equal(3, WebStatic.getAlarmSimpleObjects(w, f.GroupId).Count);
+            }
+            finally
+            {
+                w.Delete("f_alarms", "event_id=" + ev);
+                w.Delete("f_geozones_control", "geozones_control_id=" + gc.Uid);
+                w.Delete("f_events", "event_id=" + ev);
+            }
+        }
     }
 }
