@@ -6,6 +6,8 @@ using NORTALIN.Web;
 using Xunit;
 using OfficeOpenXml;
 using NORTALIN.Base;
+using System.Linq;
+using NORTALIN.ReportStructure;
 using static NORTALIN.FMUsers;
 
 namespace NORTALIN.Tests
@@ -15,6 +17,7 @@ namespace NORTALIN.Tests
     {
         public readonly FMWork Worker;
         public ulong AdminId, D1, D2, O1, O2, Car1, Car2;
+        public static readonly DateTime Day = Fleet.Day.AddHours(8);
 
         public RnisFixture()
         {
@@ -29,8 +32,15 @@ namespace NORTALIN.Tests
             D2 = new District { name = "D2" }.save(Worker, AdminId);
             O1 = new BalansOwner { name = "O1", district = District.load(Worker, D1, false) }.save(Worker, AdminId);
             O2 = new BalansOwner { name = "O2", district = District.load(Worker, D2, false) }.save(Worker, AdminId);
-            Car1 = WebFixture.Obj(Worker, "bus1", 2, 1, 1);
-            Car2 = WebFixture.Obj(Worker, "bus2", 2, 1, 1);
+            // автобусы, как объекты парка (Fleet.CreateObject); bus1 едет 20 мин на север, две точки на 95 км/ч (08:10-08:12)
+            Fleet.InitStatics(Worker);
+            Car1 = Fleet.CreateObject(Worker, 2, "bus1", "356938035643811").oid;
+            Car2 = Fleet.CreateObject(Worker, 2, "bus2", "356938035643812").oid;
+            List<byte[]> trip = new List<byte[]>();
+            for (int k = 0; k <= 10; k++)
+                trip.Add(FortPacket.Packet(0x5D, FortPacket.ImeiBcd("356938035643811"), FortPacket.Gps(Day.AddMinutes(2 * k), 55 + k * 0.5 / 60, 37, k == 5 || k == 6 ? 95 : (k < 10 ? 27.8 : 0), 0, 9),
+                    FortPacket.Inputs(0x40, 0), FortPacket.Counters(0, 0, 0, 0)));
+            Fleet.Feed(Worker, new Dictionary<string, List<byte[]>> { { "356938035643811", trip } });
             Worker.UpdateWhere("f_objects", new List<string> { "distr_uid", "owner_uid" }, new List<string> { D1.ToString(), O1.ToString() }, "object_id=" + Car1);
             Worker.UpdateWhere("f_objects", new List<string> { "distr_uid", "owner_uid" }, new List<string> { D2.ToString(), O2.ToString() }, "object_id=" + Car2);
         }
@@ -94,7 +104,7 @@ namespace NORTALIN.Tests
         {
             ExcelWorksheet addon = BalansOwner.getExcelAddon(w, f.O1, 0, true).Workbook.Worksheets["Приложение"];
             Assert.Equal("Балансовая стоимость оборудования, руб.", addon.Cells["G1"].Value);
-            Assert.Equal("bus1", addon.Cells["E2"].Value);
+            Assert.Equal("356938035643811", addon.Cells["E2"].Value);
             Assert.Null(addon.Cells["E3"].Value);
 
             string dir = Path.Combine(Path.GetTempPath(), "nt_web_rnis_xlsx");
@@ -120,14 +130,53 @@ namespace NORTALIN.Tests
             SubSystem.fillDayStatistics(w, day);
             Assert.Equal("2", w.SelectField("f_rnis_stat_subsys", "obj_count", "subsys_id=0 and stat_day=" + w.GetDateTime(day)));
             Assert.Equal("2", w.SelectField("f_rnis_stat_subsys", "obj_count", "subsys_id=1 and stat_day=" + w.GetDateTime(day)));
-            w.Insert("f_rnis_stat", new List<string> { "stat_day", "subsys_id", "oid", "alarm_count", "speed_count", "dist" }, new List<string> { w.GetDateTime(day), "1", f.Car1.ToString(), "2", "3", "10.5" });
-            w.Insert("f_rnis_stat", new List<string> { "stat_day", "subsys_id", "oid", "alarm_count", "speed_count", "dist" }, new List<string> { w.GetDateTime(day), "1", f.Car2.ToString(), "1", "0", "4.5" });
+            // bus1 проехал 10 шагов по 0.5' (около 9.3 км); bus2 без данных (проходит порог rnisMinActivityDist=0)
+            Assert.Equal(2, w.SelectList("f_rnis_stat", "oid", "stat_day=" + w.GetDateTime(day)).Count);
             SubSystemInfo info = SubSystemInfo.getInfo(w, day, day.AddDays(1), 1);
-            Assert.Equal(3, info.alarm_count);
-            Assert.Equal(3, info.speed_count);
-            Assert.Equal(15, info.dist);
             Assert.Equal(2, info.work_objs);
+            Assert.InRange(info.dist, 9, 9.5);
+            Assert.Equal(0, info.alarm_count);
             Assert.Equal(1, info.obj_count);
+        }
+
+        [Fact] // Задача 10: отчёты РНИС по поездке bus1
+        public void Job10_Reports()
+        {
+            fmSession sess = WebStatic.SessionCheck(w, WebStatic.SessionCreate(w, "admin", "pw", "ru-ru", 0, "127.0.0.1", "h", "pass"), 30);
+            ObjectsManager om = new ObjectsManager(new BaseManager(w));
+            om.SetWorkWeb("ru-ru");
+            om.SetWorkReports();
+            DateTime a = RnisFixture.Day, b = a.AddHours(1);
+            Func<Structure, string> text = r => System.Text.RegularExpressions.Regex.Replace(r.toHTMLString(false), "<[^>]*>", " ");
+            var mon = new List<MonitoringReport.objectMonInfo> { MonitoringReport.getObjState(w, a, b, f.Car1, om, false, 90), MonitoringReport.getObjState(w, a, b, f.Car2, om, false, 90) };
+            Assert.Equal(new[] { "D1", "D2" }, mon.Select(m => m.distr_name));
+            Assert.InRange(mon[0].dist, 9.2, 9.4);
+            Assert.Equal(1, mon[0].speed_alarm);
+            Assert.Contains("Муниципальное образование: D2", text(MonitoringReport.getReport(w, a, b, mon, true, sess)));
+            Assert.Contains("отсутствуют назначенные или выполненные маршруты", text(MonitoringRouteReport.getReport(w, a, b, MonitoringRouteReport.getObjState(w, a, b, f.Car1, om, true, 90), sess)));
+
+            var econ = new List<EconomycReport.objectEconInfo> { EconomycReport.getObjState(w, a, b, f.Car1, om, sess, null), EconomycReport.getObjState(w, a, b, f.Car2, om, sess, null) };
+            Assert.Contains("Средняя скорость", text(EconomycReport.getReport(w, a, b, econ, sess, true, null)));
+            Assert.Matches(@"O1\s+bus1\s.*\s1\s+08:00\s+08:20", text(WorkAnalyzeDetailReport.getReport(w, a, b, econ, sess)));
+            Assert.Matches(@"O1\s+bus1\s.*\s0.3\s+0.3\s+9.3\s+27.8", text(WorkAnalyzeReport.getReport(w, a, b, econ, sess)));
+            var dev = new List<UsingDevicesReport.objectState> { UsingDevicesReport.getObjState(w, f.Car1, sess, 1, new Structure(), om), UsingDevicesReport.getObjState(w, f.Car2, sess, 1, new Structure(), om) };
+            Assert.Matches(@"bus1\s.*На связи.*bus2\s.*Нет данных", text(UsingDevicesReport.getReport(w, b, dev, true)));
+
+            Assert.Matches(@"O1\s+08:10\s+08:14\s+00:04\s+95", text(SpeedAlarmDetailReport.getReport(w, a, b, f.Car1, sess, false, 90, new Structure(), om)));
+            Assert.Matches(@"O1\s+1\s+00:04\s+95", text(SpeedAlarmOverviewReport.getReport(w, a, b, f.Car1, sess, false, 90, new Structure(), om)));
+            Assert.Contains("9.3", text(NORTALIN.RNIS.NormalFuelReport.getReport(w, a, b, f.Car1, sess, new Structure(), om, "")));
+        }
+
+        [Fact] // Задача 10: объекты РНИС по списку (getObjectsByListId: балансодержатель, гос. и инвентарный номер)
+        public void Job10_ObjectsByListId()
+        {
+            w.Delete("f_properties", "object_id=" + f.Car1 + " and sensor_id=0");
+            w.Insert("f_properties", new List<string> { "key", "value", "object_id", "sensor_id" }, new List<string> { "state_number", "А001АА", f.Car1.ToString(), "0" });
+            w.Insert("f_properties", new List<string> { "key", "value", "object_id", "sensor_id" }, new List<string> { "invent_code", "77", f.Car1.ToString(), "0" });
+            RnisObject o = Assert.Single(WebStatic.getObjectsByListId(w, new List<ulong> { f.Car1, f.Car2 }, ""));
+            Assert.Equal("O1", o.name_owner);
+            Assert.Equal("А001АА", o.number);
+            Assert.Equal("77", o.invent);
         }
 
         [Fact] // Ошибка из задачи 11: getContractsByDistrict с балансодержателем терял отбор по муниципальному образованию
