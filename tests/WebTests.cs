@@ -245,6 +245,20 @@ namespace NORTALIN.Tests
             Assert.Empty(WebStatic.getTrailerList(w, 1));
         }
 
+        [Fact] // Задача 6: расписания и техобслуживание — списки компании; без прав на справочники создать нельзя
+        public void Job6_SchedulesMaintenance()
+        {
+            var sch = new NORTALIN.Schedules.fmSchedule { name = "sch2", company_id = f.CompId, From = new DateTime(2024, 1, 1), To = new DateTime(2024, 12, 31) };
+            Assert.Equal("Ok", WebStatic.CreateOrChangeSchedule(w, f.AdminId, sch));
+            Assert.Equal(new[] { "sch2" }, WebStatic.getSchedulesList(w, f.CompId).Select(x => x.name));
+            Assert.Empty(WebStatic.getSchedulesList(w, 1));
+            var m = new NORTALIN.Maintenance.fmMaintenance(1, f.Car1, new DateTime(2024, 3, 1), 15000, "ТО-1", f.CompId);
+            Assert.Equal("PermissionsNotEnough", WebStatic.CreateMaintenance(w, f.UserId, m));
+            Assert.Equal("Ok", WebStatic.CreateMaintenance(w, f.CompAdminId, m));
+            Assert.Equal(new[] { "ТО-1" }, WebStatic.getMaintenanceList(w, f.CompId).Select(x => x.Description));
+            Assert.Empty(WebStatic.getMaintenanceList(w, 1));
+        }
+
         [Fact] // Задача 7: сведения о лицензии — заглушка лицензии отказывает: дней нет (-1), CreateObject не создаёт объект; срок хранения данных
         public void Job7_LicenceRefused()
         {
