@@ -32,16 +32,13 @@ namespace NORTALIN.Tests
         static ulong extraOid;
         static readonly Lazy<string> extraDir = new Lazy<string>(() =>
         {
-            var fleet = (Fleet.GroupId, Fleet.ProtocolId);
             string dir = TestDb.NewNortalinDatabase("nt_sens_extra");
             using FMWork w = new FMWork("tests", dir);
-            try
-            {
                 FMUsers.fmCompanyClass company = new FMUsers.fmCompanyClass { Name = "Тест", MaxObj = 1 };
                 WebStatic.CreateCompany(w, company, 0);
-                Fleet.GroupId = ulong.Parse(w.SelectField("f_groups", "group_id", "parent_id=" + company.IdGroup));
-                Fleet.ProtocolId = ulong.Parse(w.SelectField("f_protocols", "protocol_id", "protocol_name=FORT-DB"));
-                FObject o = Fleet.CreateObject(w, "Тест 4", "356938035643804");
+                ulong group = ulong.Parse(w.SelectField("f_groups", "group_id", "parent_id=" + company.IdGroup));
+                uint fort = Fleet.FortId(w);
+                FObject o = Fleet.CreateObject(w, group, "Тест 4", "356938035643804");
                 extraOid = o.oid;
                 Fleet.AddSensor(w, o, "ign", new[] { "di1" });
                 Fleet.AddSensor(w, o, "drt_inst", new[] { "ai1", "ign1" }, "drt_max_time", "300");
@@ -68,11 +65,9 @@ namespace NORTALIN.Tests
                     "p_time>=" + w.GetDateTime(T0.AddMinutes(4)) + " and p_time<=" + w.GetDateTime(T0.AddMinutes(6)));
                 w.Insert("f_gms_station", new List<string> { "mcc", "mnc", "lac", "cellid", "lat", "lon", "radius" }, new List<string> { "250", "1", "7701", "12345", "55.1", "37.2", "500" });
                 w.Insert("f_protocols_states", new List<string> { "protocol_id", "protocol_sensor_id", "col_name", "act_id", "state_name" },
-                    new List<string> { Fleet.ProtocolId.ToString(), w.SelectField("f_protocols_sensors", "protocol_sensor_id", "protocol_id=" + Fleet.ProtocolId + " and sensor_type_id=" + w.SelectField("f_sensors_types", "sensor_type_id", "sensor_sys_name=act")), "act1", "3", "Тревога" });
+                    new List<string> { fort.ToString(), w.SelectField("f_protocols_sensors", "protocol_sensor_id", "protocol_id=" + fort + " and sensor_type_id=" + w.SelectField("f_sensors_types", "sensor_type_id", "sensor_sys_name=act")), "act1", "3", "Тревога" });
                 w.Delete("f_sensors_nulls", "sensor_id=" + Sid(w, "act")); // данные act пришли: флаг "нет данных" снимается, как при пакете с act
                 return dir;
-            }
-            finally { Fleet.GroupId = fleet.Item1; Fleet.ProtocolId = fleet.Item2; }
         });
         static readonly Lazy<ObjectsManager> extraObjects = new Lazy<ObjectsManager>(() =>
         {
@@ -205,7 +200,8 @@ namespace NORTALIN.Tests
             Assert.Equal(Fleet.Truck1Packets, g.vals.Count);
             Assert.Equal(Fleet.Truck1PulseStart + Fleet.Truck1Pulses, g.vals.Last().val);
             Assert.Equal(new KeyValuePair<DateTime, double>(Day.AddHours(14), Fleet.Truck1PulseStart + Fleet.Truck1Pulses), pulse.GetSensorData(Day, Day1, "laststate"));
-            Assert.Equal(new KeyValuePair<DateTime, double>(Day.AddHours(8), Fleet.Truck1PulseStart + 30), pulse.GetSensorData(Day.AddHours(8), Day1, "pulsestate"));
+            // pulsestate: последнее значение до From (p_time<, как у drt_inst)
+            Assert.Equal(new KeyValuePair<DateTime, double>(Day.AddHours(8).AddMinutes(-2), Fleet.Truck1PulseStart + 29), pulse.GetSensorData(Day.AddHours(8), Day1, "pulsestate"));
         }
 
         [Fact] // Задача 5, rfid: периоды водителя, смены карты, последнее значение
