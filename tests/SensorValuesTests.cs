@@ -181,6 +181,12 @@ namespace NORTALIN.Tests
             Assert.Equal(Fleet.Truck1FlowLitres, distr.vals.Sum(v => v.val), 6);
             var last = (KeyValuePair<DateTime, double>)drt.GetSensorData(Day1, Day1, "laststate");
             Assert.Equal(2.0 * Fleet.Truck1Steps, last.Value); // cnt2 без калибровки
+            // отложенный пересчёт: обнулённый столбец считается заново под блокировкой f_recalc, блокировка снимается
+            drt.NullOutData(Day, Day1);
+            Assert.Equal(Fleet.Truck1FlowLitres, ((ApiParamValues)drt.GetSensorData(Day, Day1, "graph")).vals.Last().val, 6);
+            using FMWork w = Fleet.Worker();
+            Assert.Equal(0, w.SelectCount("f_d_" + Fleet.Truck1, "id", drt.OutSensorName + " is null"));
+            Assert.Equal(0, w.SelectCount("f_recalc", "uid", "sensor_id=" + drt.sensor_id));
         }
 
         [Fact] // Задача 5, di (зажигание): интервалы, моточасы, состояния
