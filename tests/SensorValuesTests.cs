@@ -32,47 +32,38 @@ namespace NORTALIN.Tests
         static ulong extraOid;
         static readonly Lazy<string> extraDir = new Lazy<string>(() =>
         {
-            var fleet = (Fleet.GroupId, Fleet.ProtocolId);
             string dir = TestDb.NewNortalinDatabase("nt_sens_extra");
             using FMWork w = new FMWork("tests", dir);
-            try
-            {
-                FMUsers.fmCompanyClass company = new FMUsers.fmCompanyClass { Name = "Тест", MaxObj = 1 };
-                WebStatic.CreateCompany(w, company, 0);
-                Fleet.GroupId = ulong.Parse(w.SelectField("f_groups", "group_id", "parent_id=" + company.IdGroup));
-                Fleet.ProtocolId = ulong.Parse(w.SelectField("f_protocols", "protocol_id", "protocol_name=FORT-DB"));
-                FObject o = Fleet.CreateObject(w, "Тест 4", "356938035643804");
-                extraOid = o.oid;
-                Fleet.AddSensor(w, o, "ign", new[] { "di1" });
-                Fleet.AddSensor(w, o, "drt_inst", new[] { "ai1", "ign1" }, "drt_max_time", "300");
-                Fleet.AddSensor(w, o, "dut", new[] { "lls1" }, "calibration", "0_0;1000_100");
-                uint dut = uint.Parse(w.SelectField("f_sensors_types", "sensor_type_id", "sensor_sys_name=dut"));
-                List<SensorInDescr> d2 = o.sensorManager.getINSensors(0, dut);
-                d2[0].SensorIn = d2[0].InPosibleSensors.First(x => x.sensor_sys_name == "lls1");
-                Assert.StartsWith("Ok", o.sensorManager.CreateSensor(0, dut, d2, new List<ObjectParamClass> { new ObjectParamClass { sys_name = "calibration", value = "0_0;1000_100" } }, "Бак 2", true, Fleet.Lang));
-                Fleet.AddSensor(w, o, "rfid_tar", new[] { "rfid1", "ign1" }, "rfidmask", "FFFF");
-                Fleet.AddSensor(w, o, "geo_cellid", new[] { "cellid1", "gps1" });
-                uint sumdut = uint.Parse(w.SelectField("f_sensors_types", "sensor_type_id", "sensor_sys_name=sumdut"));
-                List<SensorInDescr> ins = o.sensorManager.getINSensors(0, sumdut);
-                List<Fsensor> duts = ins[0].InPosibleSensors;
-                ins[0].SensorIn = duts[0];
-                ins.Add(new SensorInDescr { Place_Index = ins[0].Place_Index, Index = 1, sensor_type_ids = ins[0].sensor_type_ids, SensorIn = duts[1] });
-                Assert.StartsWith("Ok", o.sensorManager.CreateSensor(0, sumdut, ins, null, "", true, Fleet.Lang));
-                List<byte[]> ps = new List<byte[]>();
-                for (int k = 0; k <= 10; k++)
-                    ps.Add(FortPacket.Packet(0x5D, FortPacket.ImeiBcd("356938035643804"), FortPacket.Gps(T0.AddMinutes(2 * k), 55, 37, 0, 0, 9),
-                        FortPacket.Inputs((byte)(k <= 8 ? 0x40 : 0), 30), FortPacket.Counters(0, 0, k <= 8 ? Card : 0, 500)));
-                Fleet.Feed(w, new Dictionary<string, List<byte[]>> { { "356938035643804", ps } });
-                // соты и состояния в f_d_ (FORT-пакеты теста их не несут): вычисляемый столбец geo_cellid - к отложенному пересчёту
-                w.UpdateWhere("f_d_" + o.oid, new List<string> { "sat1", "cellid1", "geo_cellid" + Sid(w, "geo_cellid"), "act1" }, new List<string> { "0", Cell, "null", "3" },
-                    "p_time>=" + w.GetDateTime(T0.AddMinutes(4)) + " and p_time<=" + w.GetDateTime(T0.AddMinutes(6)));
-                w.Insert("f_gms_station", new List<string> { "mcc", "mnc", "lac", "cellid", "lat", "lon", "radius" }, new List<string> { "250", "1", "7701", "12345", "55.1", "37.2", "500" });
-                w.Insert("f_protocols_states", new List<string> { "protocol_id", "protocol_sensor_id", "col_name", "act_id", "state_name" },
-                    new List<string> { Fleet.ProtocolId.ToString(), w.SelectField("f_protocols_sensors", "protocol_sensor_id", "protocol_id=" + Fleet.ProtocolId + " and sensor_type_id=" + w.SelectField("f_sensors_types", "sensor_type_id", "sensor_sys_name=act")), "act1", "3", "Тревога" });
-                w.Delete("f_sensors_nulls", "sensor_id=" + Sid(w, "act")); // данные act пришли: флаг "нет данных" снимается, как при пакете с act
-                return dir;
-            }
-            finally { Fleet.GroupId = fleet.Item1; Fleet.ProtocolId = fleet.Item2; }
+            FObject o = Fleet.CreateObject(w, Fleet.CreateCompany(w, "Тест"), "Тест 4", "356938035643804");
+            extraOid = o.oid;
+            Fleet.AddSensor(w, o, "ign", new[] { "di1" });
+            Fleet.AddSensor(w, o, "drt_inst", new[] { "ai1", "ign1" }, "drt_max_time", "300");
+            Fleet.AddSensor(w, o, "dut", new[] { "lls1" }, "calibration", "0_0;1000_100");
+            uint dut = uint.Parse(w.SelectField("f_sensors_types", "sensor_type_id", "sensor_sys_name=dut"));
+            List<SensorInDescr> d2 = o.sensorManager.getINSensors(0, dut);
+            d2[0].SensorIn = d2[0].InPosibleSensors.First(x => x.sensor_sys_name == "lls1");
+            Assert.StartsWith("Ok", o.sensorManager.CreateSensor(0, dut, d2, new List<ObjectParamClass> { new ObjectParamClass { sys_name = "calibration", value = "0_0;1000_100" } }, "Бак 2", true, Fleet.Lang));
+            Fleet.AddSensor(w, o, "rfid_tar", new[] { "rfid1", "ign1" }, "rfidmask", "FFFF");
+            Fleet.AddSensor(w, o, "geo_cellid", new[] { "cellid1", "gps1" });
+            uint sumdut = uint.Parse(w.SelectField("f_sensors_types", "sensor_type_id", "sensor_sys_name=sumdut"));
+            List<SensorInDescr> ins = o.sensorManager.getINSensors(0, sumdut);
+            List<Fsensor> duts = ins[0].InPosibleSensors;
+            ins[0].SensorIn = duts[0];
+            ins.Add(new SensorInDescr { Place_Index = ins[0].Place_Index, Index = 1, sensor_type_ids = ins[0].sensor_type_ids, SensorIn = duts[1] });
+            Assert.StartsWith("Ok", o.sensorManager.CreateSensor(0, sumdut, ins, null, "", true, Fleet.Lang));
+            List<byte[]> ps = new List<byte[]>();
+            for (int k = 0; k <= 10; k++)
+                ps.Add(FortPacket.Packet(0x5D, FortPacket.ImeiBcd("356938035643804"), FortPacket.Gps(T0.AddMinutes(2 * k), 55, 37, 0, 0, 9),
+                    FortPacket.Inputs((byte)(k <= 8 ? 0x40 : 0), 30), FortPacket.Counters(0, 0, k <= 8 ? Card : 0, 500)));
+            Fleet.Feed(w, new Dictionary<string, List<byte[]>> { { "356938035643804", ps } });
+            // соты и состояния в f_d_ (FORT-пакеты теста их не несут): вычисляемый столбец geo_cellid - к отложенному пересчёту
+            w.UpdateWhere("f_d_" + o.oid, new List<string> { "sat1", "cellid1", "geo_cellid" + Sid(w, "geo_cellid"), "act1" }, new List<string> { "0", Cell, "null", "3" },
+                "p_time>=" + w.GetDateTime(T0.AddMinutes(4)) + " and p_time<=" + w.GetDateTime(T0.AddMinutes(6)));
+            w.Insert("f_gms_station", new List<string> { "mcc", "mnc", "lac", "cellid", "lat", "lon", "radius" }, new List<string> { "250", "1", "7701", "12345", "55.1", "37.2", "500" });
+            w.Insert("f_protocols_states", new List<string> { "protocol_id", "protocol_sensor_id", "col_name", "act_id", "state_name" },
+                new List<string> { Fleet.FortId(w).ToString(), w.SelectField("f_protocols_sensors", "protocol_sensor_id", "protocol_id=" + Fleet.FortId(w) + " and sensor_type_id=" + w.SelectField("f_sensors_types", "sensor_type_id", "sensor_sys_name=act")), "act1", "3", "Тревога" });
+            w.Delete("f_sensors_nulls", "sensor_id=" + Sid(w, "act")); // данные act пришли: флаг "нет данных" снимается, как при пакете с act
+            return dir;
         });
         static readonly Lazy<ObjectsManager> extraObjects = new Lazy<ObjectsManager>(() =>
         {
