@@ -4,6 +4,7 @@ using System.Linq;
 using NORTALIN.Base;
 using NORTALIN.geoZones;
 using NORTALIN.ReportStructure;
+using NORTALIN.Web;
 using Xunit;
 
 namespace NORTALIN.Tests
@@ -157,6 +158,50 @@ namespace NORTALIN.Tests
                 stay.deleteGeoZone(f.W);
                 reportTemplate.delete(f.W, t.Id);
             }
+        }
+    }
+}
+
+namespace NORTALIN.Tests
+{
+    public class ConstructorReportTests : IClassFixture<FleetReports>
+    {
+        readonly FleetReports f;
+        public ConstructorReportTests(FleetReports f) { this.f = f; }
+
+        static List<reportConstructorCell> Cells() =>
+            new[] { "period_name", "dist", "motohours", "idle_time", "fuelings", "drains", "all_fuel", "formula" }
+                .Select((n, i) => new reportConstructorCell { name = n, left_pos = i, format = n == "formula" ? "{dist}*2" : "" }).ToList();
+
+        // Задача: WebStatic.getApiReport по каждому разбиению, параметры ReportConstructorHelper.GetParameterValue и столбец-формула
+        [Theory]
+        [InlineData("none", 1, 0, "dist=111.36;motohours=17400;idle_time=3000;fuelings=40;drains=25;all_fuel=24;formula1=222.72")]
+        [InlineData("day", 2, 0, "period_name=15.03.2024;dist=111.36;motohours=17400")]
+        [InlineData("stops", 5, 1, "period_name=15.03.2024 8:00:00;dist=0;motohours=1800;idle_time=1800;fuelings=40;drains=0")]
+        [InlineData("sensor", 2, 1, "period_name=Итого;dist=111.36")]
+        [InlineData("actions", 8, 5, "period_name=В движении;dist=55.68;motohours=7200;idle_time=0;fuelings=0;drains=0;all_fuel=12;formula1=111.36")]
+        [InlineData("shifts", 2, 0, "period_name= ;dist=111.36")]
+        [InlineData("geozonescontrol", 2, 0, "dist=111.36")]
+        public void GetApiReport_BySplit(string split, int periods, int index, string prms)
+        {
+            List<ReportObjectInfo> r = WebStatic.getApiReport(f.W, f.From, f.To, new List<ulong> { Fleet.Truck1 }, split, Cells(), 0, Fleet.Lang, f.OM(Fleet.Truck1), new List<ulong>());
+            Assert.Equal(periods, r[0].list_periods.Count);
+            string got = string.Join(";", r[0].list_periods[index].prms.Select(x => x.name + "=" + x.value));
+            Assert.StartsWith(prms, got);
+        }
+
+        [Fact] // Задача: getReportByType("constr-<id>") — сохранённый конструктор через getReportForWeb
+        public void GetReportByType_Constructor()
+        {
+            var rc = new reportConstructor { name = "Сводка", company_id = Fleet.CompanyId, split = "day" };
+            rc.caption_list.AddRange(Cells().Select(c => new reportConstructorCell { name = c.name, left_pos = c.left_pos, width = 80 }));
+            rc.row_list.AddRange(Cells());
+            rc.save(f.W);
+            Structure rep = Structure.getReportByType(f.W, f.Trucks, f.From, f.To, "constr-" + rc.id, f.Sess);
+            List<string> got = FleetReports.Rows(rep);
+            Assert.Contains("15.03.2024 | 111.36 | 04:50:00 | 00:50:00 | 40 | 25 | 24 | 222.72", got);
+            Assert.Contains("15.03.2024 | 37.12 | 02:30:00 | 01:10:00 | 0 | 0 | 8 | 74.24", got);
+            rc.delete(f.W, 0, Fleet.Lang);
         }
     }
 }

@@ -32,5 +32,40 @@ namespace NORTALIN.Tests
             h.PrepareDataForReport(new List<DataSource> { new DataSource { sysName = "idle_time" } });
             Assert.Equal(TimeSpan.FromMinutes(50), TimeSpan.FromSeconds(h.idleIgnitionPeriods.Sum(p => (p.stop - p.start).TotalSeconds)));
         }
+    
+        [Fact] // Задача: Report.GenerateReport из JSON (ReportModel): таблица с разбиением строк по суткам (источники данных по id каталога) и график скорости
+        public void GenerateReport_TableByDayAndChart()
+        {
+            string json = @"{'component':'report','id':'d-1','name':'Сутки','orientation':'portrait','children':[
+              {'component':'table','id':'t1','name':'T','fragmentation':'1','children':[
+                {'component':'row','id':'r1','name':'R','fragmentation':'2','countTotal':true,'children':[
+                  {'component':'column','id':'c1','name':'Пробег','dataSource':{'id':'1'}},
+                  {'component':'column','id':'c2','name':'Моточасы','dataSource':{'id':'28'}},
+                  {'component':'column','id':'c3','name':'Заправки','dataSource':{'id':'27'}}]}]},
+              {'component':'chart','id':'ch1','name':'Скорость','children':[
+                  {'component':'column','id':'c4','name':'Скорость','dataSource':{'id':'46'}}]}]}".Replace('\'', '"');
+            ReportModel.CreateUpdateReport(Newtonsoft.Json.Linq.JObject.Parse(json), Fleet.CompanyId, f.W);
+            Report rep = ReportModel.GetReportByGuid("d-1", Fleet.CompanyId, f.W);
+            ReportView v = rep.GenerateReport(f.W, new ReportSettings { from = f.From, to = f.To, objUids = new List<ulong> { Fleet.Truck1 } }, f.Sess);
+            ReportModel.DeleteReportByGuid("d-1", Fleet.CompanyId, f.W);
+            RowView day = (RowView)((TableView)v.exportList[0]).children[0];
+            Assert.Equal("15.03.2024", day.periods[0].name);
+            Assert.Equal(new[] { "111.36", "17400", "40" }, day.children.Select(c => ((ColumnView)c).value));
+            Assert.Equal(Fleet.Truck1Packets, ((ChartView)v.exportList[1]).children[0].values[0].vals.Count);
+        }
+    
+        [Fact] // Задача: QuickReport.FillReportData — движения, стоянки, заправки и сливы с итогами
+        public void QuickReport_FillReportData()
+        {
+            var q = new NORTALIN.ReportStructure.QuickReport();
+            q.FillReportData(new NORTALIN.ReportStructure.QuickReportSettings { from = f.From, to = f.To, oid = Fleet.Truck1 }, f.Sess, f.W);
+            Assert.Equal("Ok", q.result);
+            Assert.Equal(new[] { "На стоянке", "В движении", "На стоянке", "Заправка: 40", "В движении", "На стоянке", "Слив: 25", "В движении", "На стоянке" }, q.actions.Select(a => a.actionName));
+            Assert.Equal(Fleet.Truck1DrainTime, q.actions[6].stop);
+            Assert.Equal(Fleet.Truck1Filled, q.total.refielings);
+            Assert.Equal(Fleet.Truck1Drained, q.total.drains);
+            Assert.Equal(TimeSpan.FromHours(4), q.total.moveTime);
+            Assert.Equal(TimeSpan.FromHours(20), q.total.parkingTime);
+        }
     }
 }
