@@ -141,5 +141,40 @@ namespace NORTALIN.Tests
             var a = new fmAlarm { oid = Fleet.Truck1, objName = Fleet.Truck1Name, alText = "Слив", atime = Fleet.Truck1DrainTime, ztime = Fleet.Truck1DrainTime.AddMinutes(5) };
             Has(EventsReport.getReportByObject(f.W, f.From, f.To, f.Sess, new List<fmAlarm> { a }), Fleet.Truck1Name, " | Слив | 15.03.2024 10:30:00 | 15.03.2024 10:35:00 | 0:05:00", "Итого: 1, Длительность: 0:05:00");
         }
+    
+        [Fact] // Задача: EmailReport.sendReport — файлы PDF и XLSX в <root>/emails/, строка f_send_task, отметка last_send
+        public void EmailReport_SendReport()
+        {
+            string root = ReportDb.PdfRoot();
+            foreach (string form in new[] { "pdf", "xlsx" })
+            {
+                var er = new EmailReport { name = "Почта " + form, companyId = Fleet.CompanyId, eMails = "a@b.c", reportForm = form, timeZone = 0, reportSendHour = DateTime.UtcNow.Hour };
+                er.obj_uids.AddRange(f.Trucks);
+                er.reportTypes.AddRange(new[] { "stops", "mileage" });
+                er.create(f.W);
+                Assert.Equal("", er.sendReport(f.W, root));
+                string files = f.W.SelectField("f_send_task", "files", "caption like " + er.name + "%");
+                Assert.Equal(2, files.Split(';').Length);
+                Assert.All(files.Split(';'), x => Assert.True(File.Exists(Path.Combine(root, "emails", x)) && x.EndsWith("." + form)));
+                Assert.False(EmailReport.Load(f.W, er.uid).checkSendTime()); // отправлен сегодня
+                er.delete(f.W);
+            }
+            f.W.Execute("delete from f_send_task where caption like 'Почта %'");
+        }
+    
+        [Fact] // Задача: SystemDayInf.fillDayStatistics за день парка, SystemInfoReport.getByPeriod/getReport с ExtendedSystemInfo
+        public void SystemInfoReport_DayOfFleet()
+        {
+            SystemDayInf.fillDayStatistics(f.W, f.From, f.To);
+            try
+            {
+                SystemInfoReport info = SystemInfoReport.getByPeriod(f.W, f.From, f.To, true, Fleet.Lang);
+                Assert.Equal(3, info.current.obj_all);
+                Assert.Equal(3, info.current.protocols.Find(x => x.proto_name == "FORT-DB").count);
+                Assert.NotNull(info.extendedInfo);
+                Assert.Contains(FleetReports.Rows(SystemInfoReport.getReport(f.W, f.From, f.To, f.Sess, true, true)), x => x.StartsWith("Количество объектов | 3"));
+            }
+            finally { f.W.Execute("delete from f_day_stat_info"); f.W.Execute("delete from f_day_stat_proto"); }
+        }
     }
 }
