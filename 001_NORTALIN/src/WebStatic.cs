@@ -27,7 +27,7 @@ namespace NORTALIN.Web
         public static Dictionary<string, string> rnisReferences = new Dictionary<string, string>();
         //const
         public static string datePatt = "yyyy-MM-dd HH:mm:ss";
-        public static double NANvalue = -101;
+        public static double NANvalue = -1000;
         public static double NANvalue2 = -273;
         /// <summary>
         /// Словарь отчетов, для РНИС - кроме Отчета о проведении сельскохозяйственных работ. Словарь - "код отчета" = "Название класса".
