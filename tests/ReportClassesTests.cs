@@ -169,12 +169,27 @@ namespace NORTALIN.Tests
             try
             {
                 SystemInfoReport info = SystemInfoReport.getByPeriod(f.W, f.From, f.To, true, Fleet.Lang);
-                Assert.Equal(3, info.current.obj_all);
-                Assert.Equal(3, info.current.protocols.Find(x => x.proto_name == "FORT-DB").count);
+                int objs = f.W.SelectCount("f_objects", "object_id", "object_id>0"); // парк и объекты, что добавили другие тесты
+                Assert.Equal(objs, info.current.obj_all);
+                Assert.Equal(objs, info.current.protocols.Find(x => x.proto_name == "FORT-DB").count);
                 Assert.NotNull(info.extendedInfo);
-                Assert.Contains(FleetReports.Rows(SystemInfoReport.getReport(f.W, f.From, f.To, f.Sess, true, true)), x => x.StartsWith("Количество объектов | 3"));
+                Assert.Contains(FleetReports.Rows(SystemInfoReport.getReport(f.W, f.From, f.To, f.Sess, true, true)), x => x.StartsWith("Количество объектов | " + objs));
             }
             finally { f.W.Execute("delete from f_day_stat_info"); f.W.Execute("delete from f_day_stat_proto"); }
+        }
+    
+        [Fact] // Задача: отчёты по рабочему времени и сменам с графиком 08:00-12:00 (периоды из расписания ReportsManager)
+        public void WorkTimeAndShifts_BySchedule()
+        {
+            ObjectsManager om = f.OM(Fleet.Truck1);
+            var day = new NORTALIN.Schedules.fmSchedule { name = "День", From = new DateTime(2024, 1, 1), To = new DateTime(2025, 1, 1), isWorkShedule = true };
+            day.Spans.Add(new NORTALIN.Schedules.fmSchedulePart { from = 8 * 60, duration = 4 * 60, OnDays = new List<int> { 0, 1, 2, 3, 4, 5, 6 } });
+            om.getObject(Fleet.Truck1).schedule = new NORTALIN.Schedules.fmScheduleObj { Object_id = Fleet.Truck1, WorkTime = day, Shift1 = day };
+            // 08:00-12:00: поездка 2 (27.8 км) и полчаса поездки 3 (13.9 км); зажигание 08:00-09:40 и 11:30-12:00
+            Has(NORTALIN.Web.WebStatic.getWorkTimeReport(f.W, f.From, f.To, Fleet.Truck1, f.Sess, true, new Structure(), om),
+                "15.03.2024 | В рабочее время | 41.8 | 2:10:00", " | В нерабочее время | 69.6 | 2:40:00");
+            Has(NORTALIN.Web.WebStatic.getShiftsReport(f.W, f.From, f.To, Fleet.Truck1, f.Sess, true, new Structure(), om),
+                "День | 15.03.2024 8:00:00 | 15.03.2024 12:00:00 | 41.8 | 2:10:00");
         }
     }
 }
