@@ -191,5 +191,28 @@ namespace NORTALIN.Tests
             Has(NORTALIN.Web.WebStatic.getShiftsReport(f.W, f.From, f.To, Fleet.Truck1, f.Sess, true, new Structure(), om),
                 "День | 15.03.2024 8:00:00 | 15.03.2024 12:00:00 | 41.8 | 2:10:00");
         }
+    
+        [Fact] // Задача: нормативный расход (ReportsManager, NormaFuelReport) — норма 20 л/100 км и 2 л/ч на стоянке
+        public void NormaFuelReport_ByNorms()
+        {
+            ObjectsManager om = f.OM(Fleet.Truck1);
+            FObject o = om.getObject(Fleet.Truck1);
+            o.ObjectProperties["objSummerFuelCost"] = "20";
+            o.ObjectProperties["objMotoHoursFuel"] = "2";
+            // 111.4 км x 20/100, март — зимний период (+10% по умолчанию): 24.5 л; 50 мин на стоянке x 2 л/ч: 1.7 л
+            Has(NORTALIN.Web.WebStatic.getNormalFuelReport(f.W, f.From, f.To, Fleet.Truck1, f.Sess, true, new Structure(), om),
+                "15.03.2024 | 111.4 | 24.5 | 0:50:00 | 1.7 | 4:50:00 | 0 | 26.2");
+        }
+    
+        [Fact] // Задача: ReportsManager — выбор датчика для отчёта: расход — расходомер, если он есть, заправки — ДУТ
+        public void ReportsManager_SensorChoice()
+        {
+            ReportsManager t1 = f.OM(Fleet.Truck1).getObject(Fleet.Truck1).reports_manager, t2 = f.OM(Fleet.Truck2).getObject(Fleet.Truck2).reports_manager;
+            Assert.Equal(Fleet.Sensor(Fleet.Truck1, "drt"), t1.getSensor4Report("fuel").sensor_id);
+            Assert.Equal(Fleet.Sensor(Fleet.Truck1, "dut"), t1.getSensor4Report("fuelings").sensor_id);
+            Assert.Equal(Fleet.Sensor(Fleet.Truck1, "ign"), t1.getSensor4Report("motohours").sensor_id);
+            Assert.Equal(Fleet.Sensor(Fleet.Truck2, "dut"), t2.getSensor4Report("fuel").sensor_id);
+            Assert.Null(t2.getSensor4Report("addequip"));
+        }
     }
 }
