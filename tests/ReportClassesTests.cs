@@ -214,5 +214,25 @@ namespace NORTALIN.Tests
             Assert.Equal(Fleet.Sensor(Fleet.Truck2, "dut"), t2.getSensor4Report("fuel").sensor_id);
             Assert.Null(t2.getSensor4Report("addequip"));
         }
+    
+        [Fact] // Задача: EventsReport.getReportByEvent — событие «уровень топлива меньше 55 л» по ДУТ грузовика 1
+        public void EventsReport_ByEvent()
+        {
+            var ev = new NORTALIN.Event.fmEvent("Мало топлива", NORTALIN.Event.fmEventCrit.Critical, "", Fleet.CompanyId, new List<NORTALIN.Event.fmEventAction>());
+            ev.Save(f.W);
+            var es = new NORTALIN.Event.fmEventSensor(ev, 55, NORTALIN.Event.fmEventRatio.Less);
+            es.Uid = es.Save(f.W, Fleet.Sensor(Fleet.Truck1, "dut"));
+            try
+            {
+                List<fmAlarm> alarms;
+                Structure rep = EventsReport.getReportByEvent(f.W, f.From, f.To, ev, f.Sess, new Structure(), new List<ulong>(), 0, out alarms, false);
+                // 60 - 0.2 на шаг: ниже 55 в 07:52 до заправки 08:10; после слива (63 л) — с 12:52 до конца данных
+                Has(rep, "Критическое | Грузовик 1 | 15.03.2024 7:52:00 | 15.03.2024 8:10:00 | 0:18:00",
+                    "Критическое | Грузовик 1 | 15.03.2024 12:52:00 | 15.03.2024 14:00:00", "Итого: 2, Длительность: 1:26:00");
+                EventsReport.getReportByEvent(f.W, f.From, f.To, ev, f.Sess, new Structure(), new List<ulong>(), 0, out alarms, true);
+                Assert.Equal(2, alarms.Count); // по объектам — тревоги отдаются для getReportByObject
+            }
+            finally { es.Delete(f.W); ev.Delete(f.W); }
+        }
     }
 }

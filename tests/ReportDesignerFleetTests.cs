@@ -39,7 +39,7 @@ namespace NORTALIN.Tests
             string json = @"{'component':'report','id':'d-1','name':'Сутки','orientation':'portrait','children':[
               {'component':'table','id':'t1','name':'T','fragmentation':'1','children':[
                 {'component':'row','id':'r1','name':'R','fragmentation':'2','countTotal':true,'children':[
-                  {'component':'column','id':'c1','name':'Пробег','dataSource':{'id':'1'}},
+                  {'component':'column','id':'c1','name':'Пробег','dataSource':{'id':'1','type':'number'}},
                   {'component':'column','id':'c2','name':'Моточасы','dataSource':{'id':'28'}},
                   {'component':'column','id':'c3','name':'Заправки','dataSource':{'id':'27'}}]}]},
               {'component':'chart','id':'ch1','name':'Скорость','children':[
@@ -51,6 +51,8 @@ namespace NORTALIN.Tests
             RowView day = (RowView)((TableView)v.exportList[0]).children[0];
             Assert.Equal("15.03.2024", day.periods[0].name);
             Assert.Equal(new[] { "111.36", "17400", "40" }, day.children.Select(c => ((ColumnView)c).value));
+            RowView total = (RowView)((TableView)v.exportList[0]).children.Last(); // countTotal: сумма по строкам
+            Assert.Equal(111.36, ((ColumnView)total.children[0]).doubleValue, 2);
             Assert.Equal(Fleet.Truck1Packets, ((ChartView)v.exportList[1]).children[0].values[0].vals.Count);
         }
     
