@@ -121,10 +121,10 @@ namespace NORTALIN.Tests
             Assert.Single(ops);
         }
 
-        [Fact] // Задача: AlarmReport — слив ДУТ как тревога (без потерь связи)
-        public void AlarmReport_Drain() =>
-            Has(AlarmReport.getReport(f.W, f.From, f.To, Fleet.Truck1, f.Sess, 1, false, new Structure(), f.OM(Fleet.Truck1)),
-                "Датчик уровня топлива | Слив | 15.03.2024 10:25:00 | 15.03.2024 10:30:00");
+        [Fact] // Задача: AlarmReport — слив ДУТ и потеря связи дольше 10 мин (после последнего пакета в 14:00)
+        public void AlarmReport_DrainAndLostConnection() =>
+            Has(AlarmReport.getReport(f.W, f.From, f.To, Fleet.Truck1, f.Sess, 10, true, new Structure(), f.OM(Fleet.Truck1)),
+                "Датчик уровня топлива | Слив | 15.03.2024 10:25:00 | 15.03.2024 10:30:00", " | Потеря связи с объектом | 15.03.2024 14:00:00 | 16.03.2024 0:00:00");
 
         [Fact] // Задача: SpeedAlarms.getAlarms — движение быстрее 20 км/ч по трём поездкам
         public void SpeedAlarms_GetAlarms()
