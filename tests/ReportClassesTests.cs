@@ -121,10 +121,10 @@ namespace NORTALIN.Tests
             Assert.Single(ops);
         }
 
-        [Fact] // Задача: AlarmReport — слив ДУТ как тревога (без потерь связи)
-        public void AlarmReport_Drain() =>
-            Has(AlarmReport.getReport(f.W, f.From, f.To, Fleet.Truck1, f.Sess, 1, false, new Structure(), f.OM(Fleet.Truck1)),
-                "Датчик уровня топлива | Слив | 15.03.2024 10:25:00 | 15.03.2024 10:30:00");
+        [Fact] // Задача: AlarmReport — слив ДУТ и потеря связи дольше 10 мин (после последнего пакета в 14:00)
+        public void AlarmReport_DrainAndLostConnection() =>
+            Has(AlarmReport.getReport(f.W, f.From, f.To, Fleet.Truck1, f.Sess, 10, true, new Structure(), f.OM(Fleet.Truck1)),
+                "Датчик уровня топлива | Слив | 15.03.2024 10:25:00 | 15.03.2024 10:30:00", " | Потеря связи с объектом | 15.03.2024 14:00:00 | 16.03.2024 0:00:00");
 
         [Fact] // Задача: SpeedAlarms.getAlarms — движение быстрее 20 км/ч по трём поездкам
         public void SpeedAlarms_GetAlarms()
@@ -169,12 +169,70 @@ namespace NORTALIN.Tests
             try
             {
                 SystemInfoReport info = SystemInfoReport.getByPeriod(f.W, f.From, f.To, true, Fleet.Lang);
-                Assert.Equal(3, info.current.obj_all);
-                Assert.Equal(3, info.current.protocols.Find(x => x.proto_name == "FORT-DB").count);
+                int objs = f.W.SelectCount("f_objects", "object_id", "object_id>0"); // парк и объекты, что добавили другие тесты
+                Assert.Equal(objs, info.current.obj_all);
+                Assert.Equal(objs, info.current.protocols.Find(x => x.proto_name == "FORT-DB").count);
                 Assert.NotNull(info.extendedInfo);
-                Assert.Contains(FleetReports.Rows(SystemInfoReport.getReport(f.W, f.From, f.To, f.Sess, true, true)), x => x.StartsWith("Количество объектов | 3"));
+                Assert.Contains(FleetReports.Rows(SystemInfoReport.getReport(f.W, f.From, f.To, f.Sess, true, true)), x => x.StartsWith("Количество объектов | " + objs));
             }
             finally { f.W.Execute("delete from f_day_stat_info"); f.W.Execute("delete from f_day_stat_proto"); }
+        }
+    
+        [Fact] // Задача: отчёты по рабочему времени и сменам с графиком 08:00-12:00 (периоды из расписания ReportsManager)
+        public void WorkTimeAndShifts_BySchedule()
+        {
+            ObjectsManager om = f.OM(Fleet.Truck1);
+            var day = new NORTALIN.Schedules.fmSchedule { name = "День", From = new DateTime(2024, 1, 1), To = new DateTime(2025, 1, 1), isWorkShedule = true };
+            day.Spans.Add(new NORTALIN.Schedules.fmSchedulePart { from = 8 * 60, duration = 4 * 60, OnDays = new List<int> { 0, 1, 2, 3, 4, 5, 6 } });
+            om.getObject(Fleet.Truck1).schedule = new NORTALIN.Schedules.fmScheduleObj { Object_id = Fleet.Truck1, WorkTime = day, Shift1 = day };
+            // 08:00-12:00: поездка 2 (27.8 км) и полчаса поездки 3 (13.9 км); зажигание 08:00-09:40 и 11:30-12:00
+            Has(NORTALIN.Web.WebStatic.getWorkTimeReport(f.W, f.From, f.To, Fleet.Truck1, f.Sess, true, new Structure(), om),
+                "15.03.2024 | В рабочее время | 41.8 | 2:10:00", " | В нерабочее время | 69.6 | 2:40:00");
+            Has(NORTALIN.Web.WebStatic.getShiftsReport(f.W, f.From, f.To, Fleet.Truck1, f.Sess, true, new Structure(), om),
+                "День | 15.03.2024 8:00:00 | 15.03.2024 12:00:00 | 41.8 | 2:10:00");
+        }
+    
+        [Fact] // Задача: нормативный расход (ReportsManager, NormaFuelReport) — норма 20 л/100 км и 2 л/ч на стоянке
+        public void NormaFuelReport_ByNorms()
+        {
+            ObjectsManager om = f.OM(Fleet.Truck1);
+            FObject o = om.getObject(Fleet.Truck1);
+            o.ObjectProperties["objSummerFuelCost"] = "20";
+            o.ObjectProperties["objMotoHoursFuel"] = "2";
+            // 111.4 км x 20/100, март — зимний период (+10% по умолчанию): 24.5 л; 50 мин на стоянке x 2 л/ч: 1.7 л
+            Has(NORTALIN.Web.WebStatic.getNormalFuelReport(f.W, f.From, f.To, Fleet.Truck1, f.Sess, true, new Structure(), om),
+                "15.03.2024 | 111.4 | 24.5 | 0:50:00 | 1.7 | 4:50:00 | 0 | 26.2");
+        }
+    
+        [Fact] // Задача: ReportsManager — выбор датчика для отчёта: расход — расходомер, если он есть, заправки — ДУТ
+        public void ReportsManager_SensorChoice()
+        {
+            ReportsManager t1 = f.OM(Fleet.Truck1).getObject(Fleet.Truck1).reports_manager, t2 = f.OM(Fleet.Truck2).getObject(Fleet.Truck2).reports_manager;
+            Assert.Equal(Fleet.Sensor(Fleet.Truck1, "drt"), t1.getSensor4Report("fuel").sensor_id);
+            Assert.Equal(Fleet.Sensor(Fleet.Truck1, "dut"), t1.getSensor4Report("fuelings").sensor_id);
+            Assert.Equal(Fleet.Sensor(Fleet.Truck1, "ign"), t1.getSensor4Report("motohours").sensor_id);
+            Assert.Equal(Fleet.Sensor(Fleet.Truck2, "dut"), t2.getSensor4Report("fuel").sensor_id);
+            Assert.Null(t2.getSensor4Report("addequip"));
+        }
+    
+        [Fact] // Задача: EventsReport.getReportByEvent — событие «уровень топлива меньше 55 л» по ДУТ грузовика 1
+        public void EventsReport_ByEvent()
+        {
+            var ev = new NORTALIN.Event.fmEvent("Мало топлива", NORTALIN.Event.fmEventCrit.Critical, "", Fleet.CompanyId, new List<NORTALIN.Event.fmEventAction>());
+            ev.Save(f.W);
+            var es = new NORTALIN.Event.fmEventSensor(ev, 55, NORTALIN.Event.fmEventRatio.Less);
+            es.Uid = es.Save(f.W, Fleet.Sensor(Fleet.Truck1, "dut"));
+            try
+            {
+                List<fmAlarm> alarms;
+                Structure rep = EventsReport.getReportByEvent(f.W, f.From, f.To, ev, f.Sess, new Structure(), new List<ulong>(), 0, out alarms, false);
+                // 60 - 0.2 на шаг: ниже 55 в 07:52 до заправки 08:10; после слива (63 л) — с 12:52 до конца данных
+                Has(rep, "Критическое | Грузовик 1 | 15.03.2024 7:52:00 | 15.03.2024 8:10:00 | 0:18:00",
+                    "Критическое | Грузовик 1 | 15.03.2024 12:52:00 | 15.03.2024 14:00:00", "Итого: 2, Длительность: 1:26:00");
+                EventsReport.getReportByEvent(f.W, f.From, f.To, ev, f.Sess, new Structure(), new List<ulong>(), 0, out alarms, true);
+                Assert.Equal(2, alarms.Count); // по объектам — тревоги отдаются для getReportByObject
+            }
+            finally { es.Delete(f.W); ev.Delete(f.W); }
         }
     }
 }
