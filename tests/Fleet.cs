@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using IxmeTec;
@@ -85,6 +86,11 @@ namespace NORTALIN.Tests
         public static readonly DateTime Car3BadTime = Day.AddHours(12) + TimeSpan.FromMinutes(10);
         #endregion
 
+        /// <summary>Федеральная трасса (f_platon_ways, точки f_platon_ways_points) по пути грузовика 1: 37°30' от 55.595° до 55.705°
+        /// (меж шагами, крайние точки в коридоре - шаги 12 и 24 поездки 1, 07:24-07:48, и 36-48 поездки 3, 12:42-13:06)</summary>
+        public const string PlatonWay = "М-4";
+        public static readonly double[][] PlatonWayPoints = { new[] { 55.595, 37.5 }, new[] { 55.705, 37.5 } };
+
         /// <summary>Имя базы парка: NT_FLEET_DB или nt_fleet</summary>
         public static readonly string DbName = string.IsNullOrEmpty(Environment.GetEnvironmentVariable("NT_FLEET_DB")) ? "nt_fleet" : Environment.GetEnvironmentVariable("NT_FLEET_DB");
         public static ulong CompanyId, GroupId;
@@ -136,6 +142,10 @@ namespace NORTALIN.Tests
             FObject c3 = CreateObject(w, GroupId, Car3Name, Car3Imei);
             Truck1 = t1.oid; Truck2 = t2.oid; Car3 = c3.oid;
 
+            w.Insert("f_platon_ways", new List<string> { "name", "min_lat", "max_lat", "min_lon", "max_lon" }, new List<string> { PlatonWay, "55.595", "55.705", "37.5", "37.5" });
+            string way = w.SelectField("f_platon_ways", "id", "name=" + PlatonWay);
+            for (int i = 0; i < PlatonWayPoints.Length; i++)
+                w.Insert("f_platon_ways_points", new List<string> { "way_id", "lat", "lon", "num" }, new List<string> { way, PlatonWayPoints[i][0].ToString(CultureInfo.InvariantCulture), PlatonWayPoints[i][1].ToString(CultureInfo.InvariantCulture), i.ToString() });
             Feed(w, new Dictionary<string, List<byte[]>> { { Truck1Imei, Truck1Day() }, { Truck2Imei, Truck2Day() }, { Car3Imei, Car3Day() } });
             w.Dispose();
             return d;

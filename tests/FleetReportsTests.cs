@@ -67,7 +67,7 @@ namespace NORTALIN.Tests
         [InlineData("consolidzones", "Грузовик 1. Группа: Парк", "Нет назначений")]
         [InlineData("fueldistribution", "Нет датчика уровня топлива")]
         [InlineData("weight", "Нет датчика веса")]
-        [InlineData("platon", "Посещений не было")]
+        [InlineData("platon", "М-4 | 0 | 15.03.2024 7:24:00 | 15.03.2024 7:50:00 | 0:26:00 | 11.1 | 17", "М-4 | 66.8 | 15.03.2024 12:42:00 | 15.03.2024 13:08:00", "Итого: 2 |  |  |  | 0:52:00 | 22.3 | 34.08", "Грузовик 2", "Посещений не было")]
         [InlineData("cguardzonesreport", "Нет данных")]
         [InlineData("cguardoutzonesreport", "Грузовик 1 | 15.03.2024 14:00:00 | NC | Москва, Красная площадь | Москва, Красная площадь")]
         [InlineData("cguardlocationreport", "Грузовик 2 | Москва, Красная площадь | Москва, Красная площадь")]
@@ -106,7 +106,7 @@ namespace NORTALIN.Tests
         [InlineData("events", "Нарушений нет")]
         [InlineData("device_work")] // нарушений связи нет, show_no_data=false — пустой отчёт
         [InlineData("alarms", "Датчик уровня топлива | Слив | 15.03.2024 10:25:00 | 15.03.2024 10:30:00")]
-        [InlineData("platon", "Посещений не было")]
+        [InlineData("platon", "М-4 | 0 | 15.03.2024 7:24:00", "Итого: 2 |  |  |  | 0:52:00 | 22.3 | 42.32", "Посещений не было")] // цена км по умолчанию 1.9
         [InlineData("extdevstatus", "1 | Парк | Парк | Грузовик 1 | FORT-DB | 356938035643801")]
         [InlineData("addequipaction", "Нет датчика доп. оборудования")]
         [InlineData("system", "Количество объектов | 0")] // за 15.03.2024 дневной статистики нет

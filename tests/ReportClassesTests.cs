@@ -163,9 +163,12 @@ namespace NORTALIN.Tests
         }
     
         [Fact] // Задача: SystemDayInf.fillDayStatistics за день парка, SystemInfoReport.getByPeriod/getReport с ExtendedSystemInfo
+        // и таблица объектов с числом точек за сутки больше 20000 (objPointsInfo по f_objects_day_stats, день - конец периода и два до него)
         public void SystemInfoReport_DayOfFleet()
         {
             SystemDayInf.fillDayStatistics(f.W, f.From, f.To);
+            foreach (var st in new[] { (Fleet.Truck1, 0, 25000), (Fleet.Truck1, -1, 21000), (Fleet.Truck1, -2, 20000), (Fleet.Truck2, 0, 19999) })
+                f.W.Insert("f_objects_day_stats", new List<string> { "object_id", "day", "points" }, new List<string> { st.Item1.ToString(), f.W.GetDateTime(f.To.AddDays(st.Item2)), st.Item3.ToString() });
             try
             {
                 SystemInfoReport info = SystemInfoReport.getByPeriod(f.W, f.From, f.To, true, Fleet.Lang);
@@ -173,9 +176,12 @@ namespace NORTALIN.Tests
                 Assert.Equal(objs, info.current.obj_all);
                 Assert.Equal(objs, info.current.protocols.Find(x => x.proto_name == "FORT-DB").count);
                 Assert.NotNull(info.extendedInfo);
-                Assert.Contains(FleetReports.Rows(SystemInfoReport.getReport(f.W, f.From, f.To, f.Sess, true, true)), x => x.StartsWith("Количество объектов | " + objs));
+                List<string> rows = FleetReports.Rows(SystemInfoReport.getReport(f.W, f.From, f.To, f.Sess, true, true));
+                Assert.Contains(rows, x => x.StartsWith("Количество объектов | " + objs));
+                Assert.Contains(Fleet.Truck1Name + " | " + Fleet.Truck1Imei + " | Парк | 20000 (14 p/m) | 21000 (15 p/m) | 25000 (17 p/m)", rows);
+                Assert.DoesNotContain(rows, x => x.StartsWith(Fleet.Truck2Name + " | " + Fleet.Truck2Imei));
             }
-            finally { f.W.Execute("delete from f_day_stat_info"); f.W.Execute("delete from f_day_stat_proto"); }
+            finally { f.W.Execute("delete from f_day_stat_info"); f.W.Execute("delete from f_day_stat_proto"); f.W.Execute("delete from f_objects_day_stats"); }
         }
     
         [Fact] // Задача: отчёты по рабочему времени и сменам с графиком 08:00-12:00 (периоды из расписания ReportsManager)

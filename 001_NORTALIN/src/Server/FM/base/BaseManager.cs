@@ -429,6 +429,9 @@ namespace NORTALIN
             a = "CREATE TABLE IF NOT EXISTS f_geozones_points (p_lat DOUBLE NOT NULL DEFAULT '0', p_lon DOUBLE NOT NULL DEFAULT '0', p_num INT(11) NOT NULL DEFAULT '0', geo_id BIGINT(20) NOT NULL DEFAULT '0', INDEX geo_id (geo_id))" +
                 " CHARACTER SET=utf8";
             worker.Execute(a);
+            // таблицы федеральных трасс и их точек (fmPlatonZone)
+            worker.Execute("CREATE TABLE IF NOT EXISTS f_platon_ways (id BIGINT(20) NOT NULL AUTO_INCREMENT, name VARCHAR(255) NOT NULL DEFAULT '', min_lat DOUBLE NOT NULL DEFAULT '0', max_lat DOUBLE NOT NULL DEFAULT '0', min_lon DOUBLE NOT NULL DEFAULT '0', max_lon DOUBLE NOT NULL DEFAULT '0', PRIMARY KEY (id)) CHARACTER SET=utf8");
+            worker.Execute("CREATE TABLE IF NOT EXISTS f_platon_ways_points (way_id BIGINT(20) NOT NULL, lat DOUBLE NOT NULL DEFAULT '0', lon DOUBLE NOT NULL DEFAULT '0', num INT(11) NOT NULL DEFAULT '0', INDEX way_id (way_id)) CHARACTER SET=utf8");
 
             // Таблица статистики сервера маршрутизации данных
             a = "CREATE TABLE IF NOT EXISTS f_logs_ml_stats (uid BIGINT(20) UNSIGNED NOT NULL AUTO_INCREMENT," +
@@ -984,6 +987,8 @@ namespace NORTALIN
             worker.Execute(NORTALIN.ReportStructure.SystemDayInf.table_create);
             //Таблица суточной информации для прототипов
             worker.Execute(NORTALIN.ReportStructure.SystemDayInf.table_proto_create);
+            //Таблица суточного числа точек объектов (objPointsInfo)
+            worker.Execute("CREATE TABLE IF NOT EXISTS f_objects_day_stats (object_id BIGINT(20) UNSIGNED NOT NULL, day DATETIME NOT NULL, points INT(11) NOT NULL DEFAULT '0', INDEX day_object (day, object_id)) CHARACTER SET=utf8");
 
             // Таблица логов управления терминалом
             worker.Execute(NORTALIN.Base.LoggingTerminalSource.tableCreateQuery);
