@@ -86,6 +86,16 @@ namespace NORTALIN.Tests
         public static readonly DateTime Car3BadTime = Day.AddHours(12) + TimeSpan.FromMinutes(10);
         #endregion
 
+        #region Фургон 4 (Van4): gps, address, rfid, act, termo (therm1), sos_di (di1), weight (ai1, калибровка "0_0;10_10000"); стоит в 55°48' 37°36', пакеты раз в 5 мин с 10:00 до 11:00
+        public const string Van4Name = "Фургон 4", Van4Imei = "356938035643804";
+        /// <summary>Температура therm1, °C: -5 в 10:00, на 1 больше в каждом пакете, 7 в 11:00</summary>
+        public const int Van4TempMin = -5, Van4TempMax = 7;
+        /// <summary>Тревожная кнопка (di1) нажата в пакетах 10:20 и 10:25, отпущена в 10:30</summary>
+        public static readonly DateTime Van4SosOn = Day.AddHours(10) + TimeSpan.FromMinutes(20), Van4SosOff = Day.AddHours(10.5);
+        /// <summary>Вес (ai1 x 1000 кг/В): 500 кг до 10:15, 3500 с 10:15 (погрузка 3000), 1500 с 10:45 (разгрузка 2000)</summary>
+        public static readonly DateTime Van4LoadTime = Day.AddHours(10.25), Van4UnloadTime = Day.AddHours(10.75);
+        #endregion
+
         /// <summary>Федеральная трасса (f_platon_ways, точки f_platon_ways_points) по пути грузовика 1: 37°30' от 55.595° до 55.705°
         /// (меж шагами, крайние точки в коридоре - шаги 12 и 24 поездки 1, 07:24-07:48, и 36-48 поездки 3, 12:42-13:06)</summary>
         public const string PlatonWay = "М-4";
@@ -94,7 +104,7 @@ namespace NORTALIN.Tests
         /// <summary>Имя базы парка: NT_FLEET_DB или nt_fleet</summary>
         public static readonly string DbName = string.IsNullOrEmpty(Environment.GetEnvironmentVariable("NT_FLEET_DB")) ? "nt_fleet" : Environment.GetEnvironmentVariable("NT_FLEET_DB");
         public static ulong CompanyId, GroupId;
-        public static ulong Truck1, Truck2, Car3;
+        public static ulong Truck1, Truck2, Car3, Van4;
 
         static readonly Lazy<string> dir = new Lazy<string>(Build);
         /// <summary>Папка config.cfg базы парка (строит базу при первом обращении)</summary>
@@ -140,13 +150,17 @@ namespace NORTALIN.Tests
             AddSensor(w, t2, "ign", new[] { "di1" });
             AddSensor(w, t2, "dut", new[] { "lls1", null, "ign1" }, "calibration", "0_0;1000_100");
             FObject c3 = CreateObject(w, GroupId, Car3Name, Car3Imei);
-            Truck1 = t1.oid; Truck2 = t2.oid; Car3 = c3.oid;
+            FObject v4 = CreateObject(w, GroupId, Van4Name, Van4Imei);
+            AddSensor(w, v4, "termo", new[] { "therm1" });
+            AddSensor(w, v4, "sos_di", new[] { "di1" });
+            AddSensor(w, v4, "weight", new[] { "ai1" }, "calibration", "0_0;10_10000");
+            Truck1 = t1.oid; Truck2 = t2.oid; Car3 = c3.oid; Van4 = v4.oid;
 
             w.Insert("f_platon_ways", new List<string> { "name", "min_lat", "max_lat", "min_lon", "max_lon" }, new List<string> { PlatonWay, "55.595", "55.705", "37.5", "37.5" });
             string way = w.SelectField("f_platon_ways", "id", "name=" + PlatonWay);
             for (int i = 0; i < PlatonWayPoints.Length; i++)
                 w.Insert("f_platon_ways_points", new List<string> { "way_id", "lat", "lon", "num" }, new List<string> { way, PlatonWayPoints[i][0].ToString(CultureInfo.InvariantCulture), PlatonWayPoints[i][1].ToString(CultureInfo.InvariantCulture), i.ToString() });
-            Feed(w, new Dictionary<string, List<byte[]>> { { Truck1Imei, Truck1Day() }, { Truck2Imei, Truck2Day() }, { Car3Imei, Car3Day() } });
+            Feed(w, new Dictionary<string, List<byte[]>> { { Truck1Imei, Truck1Day() }, { Truck2Imei, Truck2Day() }, { Car3Imei, Car3Day() }, { Van4Imei, Van4Day() } });
             w.Dispose();
             return d;
         }
@@ -295,6 +309,18 @@ namespace NORTALIN.Tests
             for (int m = 45; m < 100; m += 5) add(Day.AddHours(9).AddMinutes(m), 0, 0, true);
             leg(Day.AddHours(10) + TimeSpan.FromMinutes(40), 20, -1);
             for (int m = 25; m <= 60; m += 5) add(Day.AddHours(11).AddMinutes(m), 0, 0, m < 30);
+            return ps;
+        }
+
+        static List<byte[]> Van4Day()
+        {
+            List<byte[]> ps = new List<byte[]>();
+            for (int k = 0; k <= 12; k++)
+            {
+                DateTime t = Day.AddHours(10).AddMinutes(5 * k);
+                ps.Add(FortPacket.Packet(0x5D, FortPacket.ImeiBcd(Van4Imei), FortPacket.Gps(t, 55.8, 37.6, 0, 0, 9),
+                    FortPacket.Inputs((byte)(t >= Van4SosOn && t < Van4SosOff ? 0x40 : 0), t < Van4LoadTime ? 0.5 : t < Van4UnloadTime ? 3.5 : 1.5).Concat(new byte[] { 0x31, (byte)(sbyte)(Van4TempMin + k) }).ToArray()));
+            }
             return ps;
         }
 

@@ -32,6 +32,9 @@ namespace NORTALIN.Tests
             return om;
         }
 
+        /// <summary>Объекты отчёта типа type: по датчикам, что есть только у фургона 4 (termo, sos, weight), - он, иначе trucks</summary>
+        public static List<ulong> For(string type, List<ulong> trucks) => type == "termo" || type == "sos" || type == "weight" ? new List<ulong> { Fleet.Van4 } : trucks;
+
         /// <summary>Строки таблиц отчёта: ячейки через " | "</summary>
         public static List<string> Rows(Structure r) =>
             r.items.Where(i => i.table != null).SelectMany(i => i.table.rows).Select(row => string.Join(" | ", row.cells.Select(c => c.data))).ToList();
@@ -56,9 +59,9 @@ namespace NORTALIN.Tests
         [InlineData("worktime", "Нет назначенного графика работы")]
         [InlineData("shifts", "Нет назначенного графика работы")]
         [InlineData("geozonescontrol", "Нет назначений")]
-        [InlineData("termo", "Нет датчика температуры")]
+        [InlineData("termo", "Термометр", "15.03.2024 | -5 | 1 | 7", "Итого | -5 | 1 | 7")] // фургон 4: от -5 до 7 °C, в среднем 1
         [InlineData("actions", "В движении | 15.03.2024 11:30:00 | 2:00:00 | 55.7 (Общий пробег: 111.4 км)", "На стоянке | 15.03.2024 9:30:00 | 2:00:00 | Москва, улица Воздвиженка, 10")]
-        [InlineData("sos", "Нет датчика тревожной кнопки")]
+        [InlineData("sos", "Тревожная кнопка", "15.03.2024 10:20:00 | 0:10:00 | Москва", "Итого: Количество тревог = 1. Длительность = 600 с")] // фургон 4: 10:20-10:30
         [InlineData("shake", "Грузовик 1 | Нет датчика ускорения")]
         [InlineData("agro", "В движении |  |  |  |  |  |  | 4:00:00 | 111.4 |  |  | 24 |  |  | ")]
         [InlineData("idents", "15.03.2024 7:00:00 | 10597059 | 10597059 | Москва, Красная площадь", "15.03.2024 9:00:00 | 11259375 | 11259375")]
@@ -66,14 +69,14 @@ namespace NORTALIN.Tests
         [InlineData("addequip", "Нет датчика доп. оборудования")]
         [InlineData("consolidzones", "Грузовик 1. Группа: Парк", "Нет назначений")]
         [InlineData("fueldistribution", "Нет датчика уровня топлива")]
-        [InlineData("weight", "Нет датчика веса")]
+        [InlineData("weight", "03/15/2024 | 3000 | 2000 | 0", "Итого | 3000 | 2000 | 0", "15.03.2024 10:15:00 | 500 | 3000 |  | 3500 | 0", "15.03.2024 10:40:00 | 3500 |  | 2000 | 1500 | 0 | Москва")] // фургон 4: погрузка и разгрузка
         [InlineData("platon", "М-4 | 0 | 15.03.2024 7:24:00 | 15.03.2024 7:50:00 | 0:26:00 | 11.1 | 17", "М-4 | 66.8 | 15.03.2024 12:42:00 | 15.03.2024 13:08:00", "Итого: 2 |  |  |  | 0:52:00 | 22.3 | 34.08", "Грузовик 2", "Посещений не было")]
         [InlineData("cguardzonesreport", "Нет данных")]
         [InlineData("cguardoutzonesreport", "Грузовик 1 | 15.03.2024 14:00:00 | NC | Москва, Красная площадь | Москва, Красная площадь")]
         [InlineData("cguardlocationreport", "Грузовик 2 | Москва, Красная площадь | Москва, Красная площадь")]
         public void GetReportByType(string type, params string[] rows)
         {
-            List<string> got = FleetReports.Rows(Structure.getReportByType(f.W, f.Trucks, f.From, f.To, type, f.Sess));
+            List<string> got = FleetReports.Rows(Structure.getReportByType(f.W, FleetReports.For(type, f.Trucks), f.From, f.To, type, f.Sess));
             foreach (string r in rows) Assert.Contains(got, x => x.StartsWith(r));
         }
 
@@ -90,9 +93,9 @@ namespace NORTALIN.Tests
         [InlineData("worktime", "Нет назначенного графика работы")]
         [InlineData("shifts", "Нет назначенного графика работы")]
         [InlineData("geozonescontrol", "Нет назначений")]
-        [InlineData("termo", "Нет датчика температуры")]
+        [InlineData("termo", "15.03.2024 | -5 | 1 | 7", "Итого | -5 | 1 | 7")]
         [InlineData("actions", "В движении | 15.03.2024 7:00:00 | 1:00:00 | 27.8")]
-        [InlineData("sos", "Нет датчика тревожной кнопки")]
+        [InlineData("sos", "15.03.2024 10:20:00 | 0:10:00 | Москва", "Итого: Количество тревог = 1. Длительность = 600 с")]
         [InlineData("shake", "10597059 (15.03.2024 7:00:00 - 15.03.2024 9:40:00)")]
         [InlineData("agro", "Нет данных")]
         [InlineData("idents", "15.03.2024 11:30:00 | 10597059")]
@@ -100,7 +103,7 @@ namespace NORTALIN.Tests
         [InlineData("addequip", "Нет датчика доп. оборудования")]
         [InlineData("consolidzones", "Нет назначений")]
         [InlineData("fueldistribution", "Нет датчика уровня топлива")]
-        [InlineData("weight", "Нет датчика веса")]
+        [InlineData("weight", "15.03.2024 10:15:00 | 500 | 3000 |  | 3500 | 0", "15.03.2024 10:40:00 | 3500 |  | 2000 | 1500 | 0 | Москва", "Итого |  | 3000 | 2000")]
         [InlineData("taho", "10597059 | 15.03.2024 7:00:00 | 15.03.2024 9:40:00 | 2:40:00 | 55.7 | 12", "Моточасы | 4:50:00")]
         [InlineData("taho_driver")] // водителей в шаблоне нет — пустой отчёт
         [InlineData("events", "Нарушений нет")]
@@ -113,9 +116,9 @@ namespace NORTALIN.Tests
         public void GetReportByTemplate(string templType, params string[] rows)
         {
             var t = new reportTemplate { name = templType, company_id = Fleet.CompanyId, repType = templType };
-            t.selectedObjects.AddRange(f.Trucks);
+            t.selectedObjects.AddRange(FleetReports.For(templType, f.Trucks));
             Assert.Null(t.save(f.W));
-            Structure rep = Structure.getReportByType(f.W, f.Trucks, f.From, f.To, "templ-" + t.Id, f.Sess);
+            Structure rep = Structure.getReportByType(f.W, t.selectedObjects, f.From, f.To, "templ-" + t.Id, f.Sess);
             List<string> got = FleetReports.Rows(rep);
             if (rows.Length == 0) Assert.Empty(got);
             foreach (string r in rows) Assert.Contains(got, x => x.StartsWith(r));

@@ -182,7 +182,7 @@ namespace NORTALIN.Tests
                 Assert.Equal(a2, Assert.Single(WebStatic.getTrackAlarms(w, Fleet.Car3, Fleet.Day, Fleet.Day.AddDays(1))).atm);
                 Assert.Equal(2, WebStatic.getAlarms(w, f.GroupId, new List<ulong> { Fleet.Car3 }, Fleet.Day, now).alarms.Count);
                 Assert.Equal(Fleet.Car3Name, WebStatic.getAlarmSimpleObject(w, Fleet.Car3).name);
-                Assert.Equal(3, WebStatic.getAlarmSimpleObjects(w, f.GroupId).Count);
+                Assert.Equal(4, WebStatic.getAlarmSimpleObjects(w, f.GroupId).Count); // все объекты группы парка
             }
             finally
             {
