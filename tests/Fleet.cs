@@ -13,7 +13,7 @@ namespace NORTALIN.Tests
 {
     /// <summary>
     /// Парк машин для тестов датчиков, отчётов и веб-API: база NORTALIN (имя из NT_FLEET_DB, по умолчанию nt_fleet),
-    /// компания с группой, три объекта FORT-DB и день пакетов, пропущенных через конвейер проекта:
+    /// компания с группой, четыре объекта FORT-DB и день пакетов, пропущенных через конвейер проекта:
     /// байты FORT → Protocols.Protocol (Fort_v3) → MTInfo → SensorManager.NewSensorsData → FMWork.Insert → f_d_&lt;oid&gt;,
     /// f_sensor_stops; f_o_i пишет FOI2. Строится один раз за прогон: IClassFixture&lt;Fleet&gt; или Fleet.Dir.
     /// Известные цифры дня - константы ниже (время UTC, день Day).
@@ -86,12 +86,15 @@ namespace NORTALIN.Tests
         public static readonly DateTime Car3BadTime = Day.AddHours(12) + TimeSpan.FromMinutes(10);
         #endregion
 
-        #region Фургон 4 (Van4): gps, address, rfid, act, termo (therm1), sos_di (di1), weight (ai1, калибровка "0_0;10_10000"); стоит в 55°48' 37°36', пакеты раз в 5 мин с 10:00 до 11:00
+        #region Фургон 4 (Van4): gps, address, rfid, act, termo (therm1), sos_di (di1), weight (ai1, калибровка "0_0;10_10000"), cnt_acc (cnt1), cnt_brake (cnt2);
+        // стоит в 55°48' 37°36', пакеты раз в 5 мин с 10:00 до 11:00; 11:00-11:20 едет 10 шагов на север (9.3 км), входы - как в 11:00
         public const string Van4Name = "Фургон 4", Van4Imei = "356938035643804";
         /// <summary>Температура therm1, °C: -5 в 10:00, на 1 больше в каждом пакете, 7 в 11:00</summary>
         public const int Van4TempMin = -5, Van4TempMax = 7;
         /// <summary>Тревожная кнопка (di1) нажата в пакетах 10:20 и 10:25, отпущена в 10:30</summary>
         public static readonly DateTime Van4SosOn = Day.AddHours(10) + TimeSpan.FromMinutes(20), Van4SosOff = Day.AddHours(10.5);
+        /// <summary>Резкое ускорение (cnt1 = 1) в пакете 11:02, резкое торможение (cnt2 = 1) в 11:20; в остальных пакетах 0</summary>
+        public static readonly DateTime Van4AccTime = Day.AddHours(11).AddMinutes(2), Van4BrakeTime = Day.AddHours(11).AddMinutes(20);
         /// <summary>Вес (ai1 x 1000 кг/В): 500 кг до 10:15, 3500 с 10:15 (погрузка 3000), 1500 с 10:45 (разгрузка 2000)</summary>
         public static readonly DateTime Van4LoadTime = Day.AddHours(10.25), Van4UnloadTime = Day.AddHours(10.75);
         #endregion
@@ -154,6 +157,8 @@ namespace NORTALIN.Tests
             AddSensor(w, v4, "termo", new[] { "therm1" });
             AddSensor(w, v4, "sos_di", new[] { "di1" });
             AddSensor(w, v4, "weight", new[] { "ai1" }, "calibration", "0_0;10_10000");
+            AddSensor(w, v4, "cnt_acc", new[] { "cnt1" });
+            AddSensor(w, v4, "cnt_brake", new[] { "cnt2" });
             Truck1 = t1.oid; Truck2 = t2.oid; Car3 = c3.oid; Van4 = v4.oid;
 
             w.Insert("f_platon_ways", new List<string> { "name", "min_lat", "max_lat", "min_lon", "max_lon" }, new List<string> { PlatonWay, "55.595", "55.705", "37.5", "37.5" });
@@ -315,11 +320,12 @@ namespace NORTALIN.Tests
         static List<byte[]> Van4Day()
         {
             List<byte[]> ps = new List<byte[]>();
-            for (int k = 0; k <= 12; k++)
+            for (int k = 0; k <= 22; k++)
             {
-                DateTime t = Day.AddHours(10).AddMinutes(5 * k);
-                ps.Add(FortPacket.Packet(0x5D, FortPacket.ImeiBcd(Van4Imei), FortPacket.Gps(t, 55.8, 37.6, 0, 0, 9),
-                    FortPacket.Inputs((byte)(t >= Van4SosOn && t < Van4SosOff ? 0x40 : 0), t < Van4LoadTime ? 0.5 : t < Van4UnloadTime ? 3.5 : 1.5).Concat(new byte[] { 0x31, (byte)(sbyte)(Van4TempMin + k) }).ToArray()));
+                DateTime t = k <= 12 ? Day.AddHours(10).AddMinutes(5 * k) : Day.AddHours(11).AddMinutes(2 * (k - 12));
+                ps.Add(FortPacket.Packet(0x5D, FortPacket.ImeiBcd(Van4Imei), FortPacket.Gps(t, 55.8 + Math.Max(0, k - 12) * Step, 37.6, k > 12 && k < 22 ? Speed : 0, 0, 9),
+                    FortPacket.Inputs((byte)(t >= Van4SosOn && t < Van4SosOff ? 0x40 : 0), t < Van4LoadTime ? 0.5 : t < Van4UnloadTime ? 3.5 : 1.5).Concat(new byte[] { 0x31, (byte)(sbyte)Math.Min(Van4TempMax, Van4TempMin + k) }).ToArray(),
+                    FortPacket.Counters(t == Van4AccTime ? 1u : 0, t == Van4BrakeTime ? 1u : 0, 0, 0)));
             }
             return ps;
         }
