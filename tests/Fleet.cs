@@ -86,7 +86,7 @@ namespace NORTALIN.Tests
         public static readonly DateTime Car3BadTime = Day.AddHours(12) + TimeSpan.FromMinutes(10);
         #endregion
 
-        #region Фургон 4 (Van4): gps, address, rfid, act, termo (therm1), sos_di (di1), weight (ai1, калибровка "0_0;10_10000"), cnt_acc (cnt1), cnt_brake (cnt2);
+        #region Фургон 4 (Van4): gps, address, rfid, act, termo (therm1), sos_di (di1), weight (ai1, калибровка "0_0;10_10000"), cnt_acc (cnt1), cnt_brake (cnt2), gsm_level (gsm1);
         // стоит в 55°48' 37°36', пакеты раз в 5 мин с 10:00 до 11:00; 11:00-11:20 едет 10 шагов на север (9.3 км), входы - как в 11:00
         public const string Van4Name = "Фургон 4", Van4Imei = "356938035643804";
         /// <summary>Температура therm1, °C: -5 в 10:00, на 1 больше в каждом пакете, 7 в 11:00</summary>
@@ -95,6 +95,8 @@ namespace NORTALIN.Tests
         public static readonly DateTime Van4SosOn = Day.AddHours(10) + TimeSpan.FromMinutes(20), Van4SosOff = Day.AddHours(10.5);
         /// <summary>Резкое ускорение (cnt1 = 1) в пакете 11:02, резкое торможение (cnt2 = 1) в 11:20; в остальных пакетах 0</summary>
         public static readonly DateTime Van4AccTime = Day.AddHours(11).AddMinutes(2), Van4BrakeTime = Day.AddHours(11).AddMinutes(20);
+        /// <summary>Уровень GSM: 100% (31 из 31), 0 в пакетах 10:30 и 10:35 (связь пропала в 10:30, есть снова в 10:40)</summary>
+        public static readonly DateTime Van4GsmLost = Day.AddHours(10.5), Van4GsmBack = Day.AddHours(10) + TimeSpan.FromMinutes(40);
         /// <summary>Вес (ai1 x 1000 кг/В): 500 кг до 10:15, 3500 с 10:15 (погрузка 3000), 1500 с 10:45 (разгрузка 2000)</summary>
         public static readonly DateTime Van4LoadTime = Day.AddHours(10.25), Van4UnloadTime = Day.AddHours(10.75);
         #endregion
@@ -159,6 +161,7 @@ namespace NORTALIN.Tests
             AddSensor(w, v4, "weight", new[] { "ai1" }, "calibration", "0_0;10_10000");
             AddSensor(w, v4, "cnt_acc", new[] { "cnt1" });
             AddSensor(w, v4, "cnt_brake", new[] { "cnt2" });
+            AddSensor(w, v4, "gsm_level", new[] { "gsm1" });
             Truck1 = t1.oid; Truck2 = t2.oid; Car3 = c3.oid; Van4 = v4.oid;
 
             w.Insert("f_platon_ways", new List<string> { "name", "min_lat", "max_lat", "min_lon", "max_lon" }, new List<string> { PlatonWay, "55.595", "55.705", "37.5", "37.5" });
@@ -325,7 +328,8 @@ namespace NORTALIN.Tests
                 DateTime t = k <= 12 ? Day.AddHours(10).AddMinutes(5 * k) : Day.AddHours(11).AddMinutes(2 * (k - 12));
                 ps.Add(FortPacket.Packet(0x5D, FortPacket.ImeiBcd(Van4Imei), FortPacket.Gps(t, 55.8 + Math.Max(0, k - 12) * Step, 37.6, k > 12 && k < 22 ? Speed : 0, 0, 9),
                     FortPacket.Inputs((byte)(t >= Van4SosOn && t < Van4SosOff ? 0x40 : 0), t < Van4LoadTime ? 0.5 : t < Van4UnloadTime ? 3.5 : 1.5).Concat(new byte[] { 0x31, (byte)(sbyte)Math.Min(Van4TempMax, Van4TempMin + k) }).ToArray(),
-                    FortPacket.Counters(t == Van4AccTime ? 1u : 0, t == Van4BrakeTime ? 1u : 0, 0, 0)));
+                    FortPacket.Counters(t == Van4AccTime ? 1u : 0, t == Van4BrakeTime ? 1u : 0, 0, 0),
+                    new byte[] { 0x3F, (byte)(t >= Van4GsmLost && t < Van4GsmBack ? 0xC0 : 0xDF) })); // связь: элемент 0xC_ - уровень GSM x/31
             }
             return ps;
         }

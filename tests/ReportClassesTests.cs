@@ -65,9 +65,13 @@ namespace NORTALIN.Tests
             Has(FuelConsolidReport.getReport(f.W, f.From, f.To, Fleet.Truck1, f.Sess, new Structure(), f.OM(Fleet.Truck1), true),
                 "15.03.2024 | 07:00:00 | 13:30:00 | 111.4 | 4:00:00", "15.03.2024 | 60 | 51", "15.03.2024 8:05:00 | 54 | 40 |  | 94", "15.03.2024 10:25:00 | 88 |  | 25 | 63");
 
-        [Fact] // Задача: GSMQualityReport — у FORT-объектов парка датчика GSM нет
-        public void GSMQualityReport_NoSensor() =>
+        [Fact] // Задача: GSMQualityReport — у грузовика датчика GSM нет, у фургона 4 уровень пропадал с 10:30 до 10:40
+        public void GSMQualityReport_NoSensorAndLevel()
+        {
             Has(GSMQualityReport.getReport(f.W, f.From, f.To, Fleet.Truck1, f.Sess, new Structure(), f.OM(Fleet.Truck1), 600, 60), "Нет датчика уровня GSM");
+            // 23 пакета, 2 из них с нулевым уровнем; время передачи (s_time - p_time) у записанного задним числом дня больше 600 с - все отфильтрованы
+            Has(GSMQualityReport.getReport(f.W, f.From, f.To, Fleet.Van4, f.Sess, new Structure(), f.OM(Fleet.Van4), 600, 60), "23 | 91.3 | 0 | 23 | 1 (Итого: 1)");
+        }
 
         [Fact] // Задача: IdentWorkReport — периоды водителя по зажиганию
         public void IdentWorkReport_DriverPeriods() =>
