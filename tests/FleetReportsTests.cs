@@ -49,7 +49,6 @@ namespace NORTALIN.Tests
         [Theory]
         [InlineData("stops", "2 | 15.03.2024 8:00:00 | 15.03.2024 8:30:00 | 0:30:00 | 27.8", "3 | 15.03.2024 9:30:00 | 15.03.2024 11:30:00 | 2:00:00", "Итого: 4 | 20:00:00 | 111.4", "Итого: 3 | 22:40:00 | 37.1")]
         [InlineData("mileage", "15.03.2024 | 111.4 | 4:00:00 | 20:00:00 | 27.8 | 27.8 | 07:00 | 13:30", "15.03.2024 | 37.1 | 1:20:00")]
-        [InlineData("routes", "Нет маршрутов")]
         [InlineData("motohours", "15.03.2024 | 4:50:00 | 4:00:00 | 0:50:00", "15.03.2024 | 2:30:00 | 1:20:00 | 1:10:00")]
         [InlineData("fuel", "03/15/2024 | 60 | 51", "Итого |  | 40 | 25 |  | ", "03/15/2024 | 80 | 72", "Итого | 0 | 0 | 23.4 | 21 | 111.4 | 0.6 | 0.7 | 00:50:00 | 04:50:00 | 24")]
         [InlineData("normafuel", "15.03.2024 | 111.4 | 0 | 0:50:00 | 0 | 4:50:00")]
@@ -85,7 +84,6 @@ namespace NORTALIN.Tests
         [InlineData("stops", "Итого: 4 | 20:00:00 | 111.4")]
         [InlineData("mileage", "Итого | 111.4 | 4:00:00 | 20:00:00")]
         [InlineData("geozones", "Посещений не было")]
-        [InlineData("routes", "Нет маршрутов")]
         [InlineData("motohours", "Итого | 4:50:00 | 4:00:00 | 0:50:00")]
         [InlineData("fuel", "Итого |  | 40 | 25 |  | ")]
         [InlineData("normaFuel", "Итого | 111.4 | 0 | 0:50:00")]
@@ -123,6 +121,40 @@ namespace NORTALIN.Tests
             if (rows.Length == 0) Assert.Empty(got);
             foreach (string r in rows) Assert.Contains(got, x => x.StartsWith(r));
             reportTemplate.delete(f.W, t.Id);
+        }
+
+        [Fact] // Задача: отчёт по маршрутам (getReportByType и шаблон) — у грузовика 2 маршрутов нет, у грузовика 1 маршрут A→B по его пути
+        public void GetReportByType_Routes()
+        {
+            var a = new fmGeoZone { geo_name = "A", company_id = Fleet.CompanyId, radius = 300 };
+            a.points.Add(new fmGeoZonePoint(55.6, 37.5, 0));
+            var b = new fmGeoZone { geo_name = "B", company_id = Fleet.CompanyId, radius = 300 };
+            b.points.Add(new fmGeoZonePoint(55.7, 37.5, 0));
+            Assert.Null(a.createGeoZone(f.W));
+            Assert.Null(b.createGeoZone(f.W));
+            var route = new NORTALIN.Routes.fmRoute("A-B", Fleet.CompanyId, new List<NORTALIN.Routes.fmRoutePoint> { new NORTALIN.Routes.fmRoutePoint(0, a.geo_id), new NORTALIN.Routes.fmRoutePoint(0, b.geo_id) }, new List<ulong> { Fleet.Truck1 });
+            route.Save(f.W);
+            var t = new reportTemplate { name = "routes", company_id = Fleet.CompanyId, repType = "routes" };
+            t.selectedObjects.AddRange(f.Trucks);
+            t.repParams["min_location"] = "1"; // в зонах A и B грузовик по 2 мин, по умолчанию нужно 5
+            t.save(f.W);
+            try
+            {
+                // рейс от выезда из A до въезда в B в поездке 1 (12 шагов, расход 0.2 л на шаг); в поездке 3 - только A (на юг), рейс не закончен
+                List<string> got = FleetReports.Rows(Structure.getReportByType(f.W, f.Trucks, f.From, f.To, "routes", f.Sess));
+                foreach (string r in new[] { "1 |  | 15.03.2024 7:26:00 | 15.03.2024 7:48:00 | 0:22:00 | 0:22:00 | 11.1 | 2.4", " | B | 15.03.2024 7:48:00 | 15.03.2024 7:50:00",
+                    "- |  | 15.03.2024 13:08:00 |  |  | 0:00:00 | 0", " | Итого: 2 |  |  | 0:22:00 |  | 11.1 | 2.4", "Нет маршрутов" })
+                    Assert.Contains(got, x => x.StartsWith(r));
+                got = FleetReports.Rows(Structure.getReportByType(f.W, f.Trucks, f.From, f.To, "templ-" + t.Id, f.Sess));
+                Assert.Contains(" |  | 15.03.2024 7:26:00 | 15.03.2024 7:48:00 | 0:22:00 | 11.1 | 2.4 | 0 / 0 | 21.6", got); // незаконченные рейсы шаблон не показывает
+            }
+            finally
+            {
+                route.Delete(f.W);
+                a.deleteGeoZone(f.W);
+                b.deleteGeoZone(f.W);
+                reportTemplate.delete(f.W, t.Id);
+            }
         }
 
         [Fact] // Задача: неизвестный тип — пустой отчёт; шаблона нет — null (исключение ловит getReportByType)
