@@ -64,7 +64,6 @@ namespace NORTALIN.Tests
         [InlineData("shake", "Грузовик 1 | Нет датчика ускорения", "Резких ускорений всего | 1 | Резких ускорений на 100 км | 10.8", "Резких торможений всего | 1 |", "Резкое ускорение | - / - | 15.03.2024 11:02:00", "Резкое торможение | - / - | 15.03.2024 11:20:00")] // фургон 4: 9.3 км
         [InlineData("agro", "В движении |  |  |  |  |  |  | 4:00:00 | 111.4 |  |  | 24 |  |  | ")]
         [InlineData("idents", "15.03.2024 7:00:00 | 10597059 | 10597059 | Москва, Красная площадь", "15.03.2024 9:00:00 | 11259375 | 11259375")]
-        [InlineData("task", "Нет назначенных заданий")]
         [InlineData("addequip", "Нет датчика доп. оборудования")]
         [InlineData("consolidzones", "Грузовик 1. Группа: Парк", "Нет назначений")]
         [InlineData("fueldistribution", "Нет датчика уровня топлива")]
@@ -97,7 +96,6 @@ namespace NORTALIN.Tests
         [InlineData("shake", "10597059 (15.03.2024 7:00:00 - 15.03.2024 9:40:00)", "Пробег, км | 9.3 | Оценка качества вождения, % | 78.4")]
         [InlineData("agro", "Нет данных")]
         [InlineData("idents", "15.03.2024 11:30:00 | 10597059")]
-        [InlineData("task", "Нет назначенных заданий")]
         [InlineData("addequip", "Нет датчика доп. оборудования")]
         [InlineData("consolidzones", "Нет назначений")]
         [InlineData("fueldistribution", "Нет датчика уровня топлива")]
@@ -154,6 +152,45 @@ namespace NORTALIN.Tests
                 a.deleteGeoZone(f.W);
                 b.deleteGeoZone(f.W);
                 reportTemplate.delete(f.W, t.Id);
+            }
+        }
+
+        [Fact] // Задача: отчёт по заданиям (getReportByType и шаблон) — задание грузовику 1 на 07:00-09:00 с точками A и B на его пути
+        public void GetReportByType_Task()
+        {
+            var a = new fmGeoZone { geo_name = "TA", company_id = Fleet.CompanyId, radius = 300 };
+            a.points.Add(new fmGeoZonePoint(55.6, 37.5, 0));
+            var b = new fmGeoZone { geo_name = "TB", company_id = Fleet.CompanyId, radius = 300 };
+            b.points.Add(new fmGeoZonePoint(55.7, 37.5, 0));
+            Assert.Null(a.createGeoZone(f.W));
+            Assert.Null(b.createGeoZone(f.W));
+            // задания пишут веб-страницы, которых нет в этом коммите: строка f_tasks вставляется здесь
+            ulong task = f.W.InsertAndLastId("f_tasks", new List<string> { "name", "company_id", "object_id", "date_start", "date_finish", "deviation", "downtime", "downtime_in_task", "date_relative", "control_departure", "view_events", "downtime_value", "points_in_series" },
+                new List<string> { "Рейс", Fleet.CompanyId.ToString(), Fleet.Truck1.ToString(), f.W.GetDateTime(Fleet.Day.AddHours(7)), f.W.GetDateTime(Fleet.Day.AddHours(9)), "0", "0", "0", "0", "0", "0", "0", "1" });
+            var prev = NORTALIN.Reference.fmReferenceBase.worker; // задания и их точки читают и пишут через общий worker справочников (у программы он один)
+            NORTALIN.Reference.fmReferenceBase.worker = f.W;
+            new NORTALIN.Reference.fmTaskPoint(task, a.geo_id, Fleet.Day.AddHours(7), Fleet.Day.AddHours(8), 0).Create();
+            new NORTALIN.Reference.fmTaskPoint(task, b.geo_id, Fleet.Day.AddHours(7.5), Fleet.Day.AddHours(8.5), 1).Create();
+            var t = new reportTemplate { name = "task", company_id = Fleet.CompanyId, repType = "task" };
+            t.selectedObjects.AddRange(f.Trucks);
+            t.save(f.W);
+            try
+            {
+                // от въезда в TA (07:24) до выезда из TB (07:50): 13 шагов по 928 м, моточасы - всё время
+                string done = "15.03.2024 7:24:00 | 15.03.2024 7:50:00 | 0:26:00 | 2.8 | 12.1 | 0:26:00 | 0 | ";
+                List<string> got = FleetReports.Rows(Structure.getReportByType(f.W, f.Trucks, f.From, f.To, "task", f.Sess));
+                foreach (string r in new[] { "Рейс (15.03.2024 7:00:00 - 15.03.2024 9:00:00)", done, "07:24:00 | 07:26:00 | 0:02:00 | TA | ", "07:48:00 | 07:50:00 | 0:02:00 | TB | ", "Нет назначенных заданий" })
+                    Assert.Contains(r, got);
+                Assert.Contains(done, FleetReports.Rows(Structure.getReportByType(f.W, f.Trucks, f.From, f.To, "templ-" + t.Id, f.Sess)));
+            }
+            finally
+            {
+                f.W.Delete("f_tasks_points", "task_id=" + task);
+                f.W.Delete("f_tasks", "task_id=" + task);
+                a.deleteGeoZone(f.W);
+                b.deleteGeoZone(f.W);
+                reportTemplate.delete(f.W, t.Id);
+                NORTALIN.Reference.fmReferenceBase.worker = prev;
             }
         }
 
