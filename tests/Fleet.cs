@@ -65,7 +65,7 @@ namespace NORTALIN.Tests
         public const uint Truck1Driver = 10597059;
         #endregion
 
-        #region Грузовик 2 (Truck2): gps, address, rfid, act, ign (di1), dut (lls1 + зажигание: уровень только при включённом)
+        #region Грузовик 2 (Truck2): gps, address, rfid, act, ign (di1), dut (lls1 + зажигание: уровень только при включённом), roll (cnt1), roll_time (cnt2)
         public const string Truck2Name = "Грузовик 2", Truck2Imei = "356938035643802";
         // 08:00-09:00 стоянка, зажигание выкл.; 09:00 зажигание вкл., по меридиану 38° на север от 56°, 20 шагов до 09:40;
         // стоянка 09:40-10:40 (зажигание вкл.), 10:40-11:20 обратно на юг, зажигание выкл. с 11:30, пакеты до 12:00
@@ -75,6 +75,8 @@ namespace NORTALIN.Tests
         public const int Truck2Steps = 40;
         public const uint Truck2Driver = 11259375;
         public const double Truck2FuelStart = 80, Truck2FuelEnd = 72;
+        /// <summary>Наклон (roll, °) и его длительность (roll_time, с) на стоянке: пакеты 10:00, 10:05, 10:10 - по углу, длительности и времени ниже, в остальных 0</summary>
+        public static readonly (DateTime t, uint roll, uint time)[] Truck2Rolls = { (Day.AddHours(10), 12, 20), (Day.AddHours(10).AddMinutes(5), 12, 40), (Day.AddHours(10).AddMinutes(10), 20, 15) };
         #endregion
 
         #region Легковая 3 (Car3): только gps, address, rfid, act; один пакет с неверной широтой (95°) в 12:10
@@ -154,6 +156,8 @@ namespace NORTALIN.Tests
             FObject t2 = CreateObject(w, GroupId, Truck2Name, Truck2Imei);
             AddSensor(w, t2, "ign", new[] { "di1" });
             AddSensor(w, t2, "dut", new[] { "lls1", null, "ign1" }, "calibration", "0_0;1000_100");
+            AddSensor(w, t2, "roll", new[] { "cnt1" });
+            AddSensor(w, t2, "roll_time", new[] { "cnt2" });
             FObject c3 = CreateObject(w, GroupId, Car3Name, Car3Imei);
             FObject v4 = CreateObject(w, GroupId, Van4Name, Van4Imei);
             AddSensor(w, v4, "termo", new[] { "therm1" });
@@ -302,7 +306,7 @@ namespace NORTALIN.Tests
             List<byte[]> ps = new List<byte[]>();
             double lat = 56, lon = 38, fuel = Truck2FuelStart;
             Action<DateTime, double, double, bool> add = (t, speed, angle, ign) =>
-                ps.Add(Packet(Truck2Imei, t, lat, lon, speed, angle, ign, 0, 0, ign ? Truck2Driver : 0, fuel));
+                ps.Add(Packet(Truck2Imei, t, lat, lon, speed, angle, ign, Truck2Rolls.FirstOrDefault(r => r.t == t).roll, Truck2Rolls.FirstOrDefault(r => r.t == t).time, ign ? Truck2Driver : 0, fuel));
             Action<DateTime, int, int> leg = (t0, n, dir) =>
             {
                 add(t0, Speed, dir > 0 ? 0 : 180, true);

@@ -107,13 +107,16 @@ namespace NORTALIN.Tests
             Assert.Equal(new[] { "Грузовик 1" }, FleetReports.Rows(HarvesterTSReport.getReport(f.W, new List<HarvesterTSInfo> { ts }, f.From, f.To, f.Sess)));
         }
 
-        [Fact] // Задача: TrailerSensorWorkReport и RollReport — без своих датчиков дают строку-сообщение
+        [Fact] // Задача: TrailerSensorWorkReport и RollReport — без своих датчиков дают строку-сообщение; RollReport по датчикам ROLL грузовика 2
         public void TrailerAndRollReports_NoSensors()
         {
             FObject o = f.OM(Fleet.Truck1).getObject(Fleet.Truck1);
             Has(TrailerSensorWorkReport.GetReport(f.W, f.From, f.To, new List<ObjectReportInfo> { TrailerSensorWorkReport.GetObjectInfo(f.W, f.From, f.To, o, f.Sess) }, f.Sess),
                 "Отсутствует датчик работы прицепного устройства");
             Has(RollReport.getReport(f.W, f.From, f.To, Fleet.Truck1, f.Sess, new Structure(), f.OM(Fleet.Truck1)), "Нет одного из датчиков");
+            // грузовик 2: по углу наибольшая длительность и её время; нулевой угол приходит строкой не "0" и идёт строкой с последним пакетом дня
+            Assert.Equal(new[] { "0 | 0 | " + Fleet.Day.AddHours(12), "12 | 40 | " + Fleet.Truck2Rolls[1].t, "20 | 15 | " + Fleet.Truck2Rolls[2].t },
+                FleetReports.Rows(RollReport.getReport(f.W, f.From, f.To, Fleet.Truck2, f.Sess, new Structure(), f.OM(Fleet.Truck2))).Skip(2));
         }
 
         [Fact] // Задача: DriverFuelDistributionReport — выдачи топлива водителю (операции компании кэшируются в списке)
