@@ -24,7 +24,7 @@ namespace NORTALIN.Tests
         /// <summary>День данных (UTC)</summary>
         public static readonly DateTime Day = new DateTime(2024, 3, 15);
 
-        #region Грузовик 1 (Truck1): gps, address, rfid, act, ign (di1), dut (lls1), drt (cnt2), pulse (cnt1), allmotohours, distance
+        #region Грузовик 1 (Truck1): gps, address, rfid, act, ign (di1), dut (lls1), drt (cnt2), pulse (cnt1), allmotohours, distance, trailer (di1)
         public const string Truck1Name = "Грузовик 1", Truck1Imei = "356938035643801";
         // Путь по меридиану 37°30' от точки 55°30' на север; шаг 0.5' широты за 2 минуты (скорость 27.8 км/ч), курс 0/180.
         // Пакеты на стоянках раз в 5 мин (больше 5 мин между пакетами - f_sensor_gps считает связь потерянной)
@@ -63,6 +63,10 @@ namespace NORTALIN.Tests
         public const int Truck1PulseStart = 1000, Truck1Pulses = 120;
         /// <summary>Карта водителя (rfid1) при включённом зажигании, 0 при выключенном</summary>
         public const uint Truck1Driver = 10597059;
+        /// <summary>Прицеп (f_trailers, привязан к грузовику 1 с начала дня в f_trailers_obj) шириной 6 м; датчик прицепного устройства trailer
+        /// на di1 - работает при включённом зажигании (Truck1Ignition)</summary>
+        public const string Truck1Trailer = "Культиватор";
+        public const double Truck1TrailerWidth = 6;
         #endregion
 
         #region Грузовик 2 (Truck2): gps, address, rfid, act, ign (di1), dut (lls1 + зажигание: уровень только при включённом), roll (cnt1), roll_time (cnt2)
@@ -153,6 +157,7 @@ namespace NORTALIN.Tests
             AddSensor(w, t1, "pulse", new[] { "cnt1" });
             AddSensor(w, t1, "allmotohours", new[] { "ign1" });
             AddSensor(w, t1, "distance", new[] { "gps1" });
+            AddSensor(w, t1, "trailer", new[] { "di1" });
             FObject t2 = CreateObject(w, GroupId, Truck2Name, Truck2Imei);
             AddSensor(w, t2, "ign", new[] { "di1" });
             AddSensor(w, t2, "dut", new[] { "lls1", null, "ign1" }, "calibration", "0_0;1000_100");
@@ -167,6 +172,10 @@ namespace NORTALIN.Tests
             AddSensor(w, v4, "cnt_brake", new[] { "cnt2" });
             AddSensor(w, v4, "gsm_level", new[] { "gsm1" });
             Truck1 = t1.oid; Truck2 = t2.oid; Car3 = c3.oid; Van4 = v4.oid;
+            var refWorker = NORTALIN.Reference.fmReferenceBase.worker; // справочники пишут через общий worker справочников
+            NORTALIN.Reference.fmReferenceBase.worker = w;
+            new NORTALIN.Reference.fmTrailer { Name = Truck1Trailer, Company_id = CompanyId, Width = Truck1TrailerWidth, TrailerObj = new NORTALIN.Reference.fmTrailerObj(0, Truck1, Day) }.Create(0, Lang);
+            NORTALIN.Reference.fmReferenceBase.worker = refWorker;
 
             w.Insert("f_platon_ways", new List<string> { "name", "min_lat", "max_lat", "min_lon", "max_lon" }, new List<string> { PlatonWay, "55.595", "55.705", "37.5", "37.5" });
             string way = w.SelectField("f_platon_ways", "id", "name=" + PlatonWay);

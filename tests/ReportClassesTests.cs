@@ -107,12 +107,24 @@ namespace NORTALIN.Tests
             Assert.Equal(new[] { "Грузовик 1" }, FleetReports.Rows(HarvesterTSReport.getReport(f.W, new List<HarvesterTSInfo> { ts }, f.From, f.To, f.Sess)));
         }
 
-        [Fact] // Задача: TrailerSensorWorkReport и RollReport — без своих датчиков дают строку-сообщение; RollReport по датчикам ROLL грузовика 2
+        [Fact] // Задача: TrailerSensorWorkReport и RollReport — без своих датчиков дают строку-сообщение; с датчиками: прицеп грузовика 1, ROLL грузовика 2
         public void TrailerAndRollReports_NoSensors()
         {
-            FObject o = f.OM(Fleet.Truck1).getObject(Fleet.Truck1);
+            FObject o = f.OM(Fleet.Truck2).getObject(Fleet.Truck2);
             Has(TrailerSensorWorkReport.GetReport(f.W, f.From, f.To, new List<ObjectReportInfo> { TrailerSensorWorkReport.GetObjectInfo(f.W, f.From, f.To, o, f.Sess) }, f.Sess),
                 "Отсутствует датчик работы прицепного устройства");
+            // грузовик 1: прицеп работает при зажигании - 4:50 моточасов, 24 л, весь пробег 111.4 км (120 шагов по 928 м) с прицепом
+            // (без прицепа в движении 0), площадь 6 м x 111.36 км = 66.82 га, 0.4 л/га; 21.6 л/100 км, 5 л/ч, 23 км/ч
+            FObject t1 = f.OM(Fleet.Truck1).getObject(Fleet.Truck1);
+            var prev = NORTALIN.Reference.fmReferenceBase.worker; // прицеп читается через общий worker справочников
+            NORTALIN.Reference.fmReferenceBase.worker = f.W;
+            try
+            {
+                Has(TrailerSensorWorkReport.GetReport(f.W, f.From, f.To, new List<ObjectReportInfo> { TrailerSensorWorkReport.GetObjectInfo(f.W, f.From, f.To, t1, f.Sess) }, f.Sess),
+                    "15.03.24 | 24 | 4:50:00 | 0 | 0 | 0 | 0:00:00 | 0 | 24 | 21.6 | 5 | 4:50:00 | 23 | 111.4 | 66.82 | 0.4 | " + Fleet.Truck1Trailer + " | 0 | ",
+                    "Итого | 24 | 4:50:00 | 0 | 0 | 0 | 0:00:00 | 0 | 24 | 21.6 | 5 | 4:50:00 | 23 | 111.4 | 66.82 |  |  |  | ");
+            }
+            finally { NORTALIN.Reference.fmReferenceBase.worker = prev; }
             Has(RollReport.getReport(f.W, f.From, f.To, Fleet.Truck1, f.Sess, new Structure(), f.OM(Fleet.Truck1)), "Нет одного из датчиков");
             // грузовик 2: по углу наибольшая длительность и её время; нулевой угол приходит строкой не "0" и идёт строкой с последним пакетом дня
             Assert.Equal(new[] { "0 | 0 | " + Fleet.Day.AddHours(12), "12 | 40 | " + Fleet.Truck2Rolls[1].t, "20 | 15 | " + Fleet.Truck2Rolls[2].t },
