@@ -92,12 +92,12 @@ namespace NORTALIN.Tests
         public static readonly DateTime Car3BadTime = Day.AddHours(12) + TimeSpan.FromMinutes(10);
         #endregion
 
-        #region Фургон 4 (Van4): gps, address, rfid, act, termo (therm1), sos_di (di1), weight (ai1, калибровка "0_0;10_10000"), cnt_acc (cnt1), cnt_brake (cnt2), gsm_level (gsm1);
+        #region Фургон 4 (Van4): gps, address, rfid, act, termo (therm1), sos_di (di1), weight (ai1, калибровка "0_0;10_10000"), cnt_acc (cnt1), cnt_brake (cnt2), gsm_level (gsm1), screw (di1);
         // стоит в 55°48' 37°36', пакеты раз в 5 мин с 10:00 до 11:00; 11:00-11:20 едет 10 шагов на север (9.3 км), входы - как в 11:00
         public const string Van4Name = "Фургон 4", Van4Imei = "356938035643804";
         /// <summary>Температура therm1, °C: -5 в 10:00, на 1 больше в каждом пакете, 7 в 11:00</summary>
         public const int Van4TempMin = -5, Van4TempMax = 7;
-        /// <summary>Тревожная кнопка (di1) нажата в пакетах 10:20 и 10:25, отпущена в 10:30</summary>
+        /// <summary>Тревожная кнопка (di1) нажата в пакетах 10:20 и 10:25, отпущена в 10:30; тот же вход у шнека выгрузки (screw): выгрузка 10:20-10:30</summary>
         public static readonly DateTime Van4SosOn = Day.AddHours(10) + TimeSpan.FromMinutes(20), Van4SosOff = Day.AddHours(10.5);
         /// <summary>Резкое ускорение (cnt1 = 1) в пакете 11:02, резкое торможение (cnt2 = 1) в 11:20; в остальных пакетах 0</summary>
         public static readonly DateTime Van4AccTime = Day.AddHours(11).AddMinutes(2), Van4BrakeTime = Day.AddHours(11).AddMinutes(20);
@@ -171,6 +171,7 @@ namespace NORTALIN.Tests
             AddSensor(w, v4, "cnt_acc", new[] { "cnt1" });
             AddSensor(w, v4, "cnt_brake", new[] { "cnt2" });
             AddSensor(w, v4, "gsm_level", new[] { "gsm1" });
+            AddSensor(w, v4, "screw", new[] { "di1" });
             Truck1 = t1.oid; Truck2 = t2.oid; Car3 = c3.oid; Van4 = v4.oid;
             var refWorker = NORTALIN.Reference.fmReferenceBase.worker; // справочники пишут через общий worker справочников
             NORTALIN.Reference.fmReferenceBase.worker = w;

@@ -95,7 +95,7 @@ namespace NORTALIN.Tests
                 "Итого по объекту | 02:02:00 |  | 02:20:00");
         }
 
-        [Fact] // Задача: HarvesterUnloadsReport (getReportData и getReport) и HarvesterTSReport — у грузовика нет датчиков комбайна
+        [Fact] // Задача: HarvesterUnloadsReport (getReportData и getReport) и HarvesterTSReport — у грузовика нет датчиков комбайна; выгрузка шнеком фургона 4
         public void HarvesterReports_NoHarvesterSensors()
         {
             FObject o = f.OM(Fleet.Truck1).getObject(Fleet.Truck1);
@@ -105,6 +105,11 @@ namespace NORTALIN.Tests
             var cache = new List<HarvesterUnloadsForCompany>();
             HarvesterTSInfo ts = HarvesterTSReport.GetReportData(f.W, f.From, f.To, o, 60, true, ref cache);
             Assert.Equal(new[] { "Грузовик 1" }, FleetReports.Rows(HarvesterTSReport.getReport(f.W, new List<HarvesterTSInfo> { ts }, f.From, f.To, f.Sess)));
+            // фургон 4: шнек выгрузки (di1) включён 10:20-10:30 - одна выгрузка на 10 минут, без получателя и не тревожная
+            var u4 = HarvesterUnloadsReport.getReportData(f.W, f.From, f.To, f.OM(Fleet.Van4).getObject(Fleet.Van4), 60);
+            Assert.Equal((Fleet.Van4SosOn, Fleet.Van4SosOff), (Assert.Single(u4).start, u4[0].stop));
+            Has(HarvesterUnloadsReport.getReport(f.W, u4, f.From, f.To, f.Sess, HarvesterUnloadsReport.GroupUnloadsEnum.None),
+                "1 | 15.03.2024 10:20:00 | " + Fleet.Van4Name + " |  |  | 0:10:00 |  |  | Нет");
         }
 
         [Fact] // Задача: TrailerSensorWorkReport и RollReport — без своих датчиков дают строку-сообщение; с датчиками: прицеп грузовика 1, ROLL грузовика 2
