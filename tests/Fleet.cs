@@ -97,7 +97,9 @@ namespace NORTALIN.Tests
         public const string Van4Name = "Фургон 4", Van4Imei = "356938035643804";
         /// <summary>Температура therm1, °C: -5 в 10:00, на 1 больше в каждом пакете, 7 в 11:00</summary>
         public const int Van4TempMin = -5, Van4TempMax = 7;
-        /// <summary>Тревожная кнопка (di1) нажата в пакетах 10:20 и 10:25, отпущена в 10:30; тот же вход у шнека выгрузки (screw): выгрузка 10:20-10:30</summary>
+        /// <summary>Тревожная кнопка (di1) нажата в пакетах 10:20 и 10:25, отпущена в 10:30; тот же вход у шнека выгрузки (screw): выгрузка 10:20-10:30;
+        /// rfid1 с 10:20 до конца дня читает карту Van4Card - карту грузовика 2 (f_rfid_to_object), он получатель выгрузки</summary>
+        public const uint Van4Card = 7654321;
         public static readonly DateTime Van4SosOn = Day.AddHours(10) + TimeSpan.FromMinutes(20), Van4SosOff = Day.AddHours(10.5);
         /// <summary>Резкое ускорение (cnt1 = 1) в пакете 11:02, резкое торможение (cnt2 = 1) в 11:20; в остальных пакетах 0</summary>
         public static readonly DateTime Van4AccTime = Day.AddHours(11).AddMinutes(2), Van4BrakeTime = Day.AddHours(11).AddMinutes(20);
@@ -176,6 +178,7 @@ namespace NORTALIN.Tests
             var refWorker = NORTALIN.Reference.fmReferenceBase.worker; // справочники пишут через общий worker справочников
             NORTALIN.Reference.fmReferenceBase.worker = w;
             new NORTALIN.Reference.fmTrailer { Name = Truck1Trailer, Company_id = CompanyId, Width = Truck1TrailerWidth, TrailerObj = new NORTALIN.Reference.fmTrailerObj(0, Truck1, Day) }.Create(0, Lang);
+            new NORTALIN.Reference.fmRFIDToObj(Van4Card, Truck2, Day).Create();
             NORTALIN.Reference.fmReferenceBase.worker = refWorker;
 
             w.Insert("f_platon_ways", new List<string> { "name", "min_lat", "max_lat", "min_lon", "max_lon" }, new List<string> { PlatonWay, "55.595", "55.705", "37.5", "37.5" });
@@ -342,7 +345,7 @@ namespace NORTALIN.Tests
                 DateTime t = k <= 12 ? Day.AddHours(10).AddMinutes(5 * k) : Day.AddHours(11).AddMinutes(2 * (k - 12));
                 ps.Add(FortPacket.Packet(0x5D, FortPacket.ImeiBcd(Van4Imei), FortPacket.Gps(t, 55.8 + Math.Max(0, k - 12) * Step, 37.6, k > 12 && k < 22 ? Speed : 0, 0, 9),
                     FortPacket.Inputs((byte)(t >= Van4SosOn && t < Van4SosOff ? 0x40 : 0), t < Van4LoadTime ? 0.5 : t < Van4UnloadTime ? 3.5 : 1.5).Concat(new byte[] { 0x31, (byte)(sbyte)Math.Min(Van4TempMax, Van4TempMin + k) }).ToArray(),
-                    FortPacket.Counters(t == Van4AccTime ? 1u : 0, t == Van4BrakeTime ? 1u : 0, 0, 0),
+                    FortPacket.Counters(t == Van4AccTime ? 1u : 0, t == Van4BrakeTime ? 1u : 0, t >= Van4SosOn ? Van4Card : 0, 0),
                     new byte[] { 0x3F, (byte)(t >= Van4GsmLost && t < Van4GsmBack ? 0xC0 : 0xDF) })); // связь: элемент 0xC_ - уровень GSM x/31
             }
             return ps;

@@ -95,7 +95,7 @@ namespace NORTALIN.Tests
                 "Итого по объекту | 02:02:00 |  | 02:20:00");
         }
 
-        [Fact] // Задача: HarvesterUnloadsReport (getReportData и getReport) и HarvesterTSReport — у грузовика нет датчиков комбайна; выгрузка шнеком фургона 4
+        [Fact] // Задача: HarvesterUnloadsReport (getReportData и getReport) и HarvesterTSReport — у грузовика нет датчиков комбайна; выгрузка шнеком фургона 4 в грузовик 2
         public void HarvesterReports_NoHarvesterSensors()
         {
             FObject o = f.OM(Fleet.Truck1).getObject(Fleet.Truck1);
@@ -105,11 +105,22 @@ namespace NORTALIN.Tests
             var cache = new List<HarvesterUnloadsForCompany>();
             HarvesterTSInfo ts = HarvesterTSReport.GetReportData(f.W, f.From, f.To, o, 60, true, ref cache);
             Assert.Equal(new[] { "Грузовик 1" }, FleetReports.Rows(HarvesterTSReport.getReport(f.W, new List<HarvesterTSInfo> { ts }, f.From, f.To, f.Sess)));
-            // фургон 4: шнек выгрузки (di1) включён 10:20-10:30 - одна выгрузка на 10 минут, без получателя и не тревожная
-            var u4 = HarvesterUnloadsReport.getReportData(f.W, f.From, f.To, f.OM(Fleet.Van4).getObject(Fleet.Van4), 60);
-            Assert.Equal((Fleet.Van4SosOn, Fleet.Van4SosOff), (Assert.Single(u4).start, u4[0].stop));
-            Has(HarvesterUnloadsReport.getReport(f.W, u4, f.From, f.To, f.Sess, HarvesterUnloadsReport.GroupUnloadsEnum.None),
-                "1 | 15.03.2024 10:20:00 | " + Fleet.Van4Name + " |  |  | 0:10:00 |  |  | Нет");
+            // фургон 4 - комбайн: шнек выгрузки (di1) 10:20-10:30, с 10:20 карта грузовика 2 - одна выгрузка на 10 минут в грузовик 2;
+            // отчёт по ТС грузовика 2 показывает её с выездом в 10:30 (геозон и ХПП в парке нет)
+            var prev = NORTALIN.Reference.fmReferenceBase.worker; // получателя по карте ищут через общий worker справочников
+            NORTALIN.Reference.fmReferenceBase.worker = f.W;
+            try
+            {
+                var u4 = HarvesterUnloadsReport.getReportData(f.W, f.From, f.To, f.OM(Fleet.Van4).getObject(Fleet.Van4), 60);
+                Assert.Equal((Fleet.Van4SosOn, Fleet.Van4SosOff, Fleet.Truck2), (Assert.Single(u4).start, u4[0].stop, u4[0].receiverId));
+                Has(HarvesterUnloadsReport.getReport(f.W, u4, f.From, f.To, f.Sess, HarvesterUnloadsReport.GroupUnloadsEnum.None),
+                    "1 | 15.03.2024 10:20:00 | " + Fleet.Van4Name + " |  |  | 0:10:00 | " + Fleet.Truck2Name + " |  | Нет");
+                var c2 = new List<HarvesterUnloadsForCompany>();
+                HarvesterTSInfo ts2 = HarvesterTSReport.GetReportData(f.W, f.From, f.To, f.OM(Fleet.Truck2).getObject(Fleet.Truck2), 60, true, ref c2);
+                Has(HarvesterTSReport.getReport(f.W, new List<HarvesterTSInfo> { ts2 }, f.From, f.To, f.Sess),
+                    "15.03.2024 10:20:00 | " + Fleet.Van4Name + " | 0:10:00 |  |  | 15.03.2024 10:30:00 |  | ");
+            }
+            finally { NORTALIN.Reference.fmReferenceBase.worker = prev; }
         }
 
         [Fact] // Задача: TrailerSensorWorkReport и RollReport — без своих датчиков дают строку-сообщение; с датчиками: прицеп грузовика 1, ROLL грузовика 2

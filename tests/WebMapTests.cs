@@ -151,7 +151,7 @@ namespace NORTALIN.Tests
         [Fact] // Задача 3: комбайны и тахографы компании, счётчики пакетов терминалов по видимым объектам
         public void Job3_HarvestersTahographsPackets()
         {
-            Assert.Empty(WebStatic.getOidsHarvesters(w, Fleet.CompanyId));
+            Assert.Equal(new[] { Fleet.Van4 }, WebStatic.getOidsHarvesters(w, Fleet.CompanyId)); // шнек выгрузки - у фургона 4
             Assert.Empty(WebStatic.getOidsTahographs(w, f.GroupId));
             List<terminalPacketsInfo> pk = WebStatic.getTerminalsPackectsInfo(w, f.GroupId);
             Assert.Equal(Fleet.Truck1Packets, pk.Find(p => p.oid == Fleet.Truck1).all_packs);

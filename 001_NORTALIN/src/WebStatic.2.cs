@@ -296,7 +296,7 @@ namespace NORTALIN.Web
             try
             {
                 var oids = worker.SelectList(new List<string> { "f_objects", "f_sensors", "f_sensors_types" },
-                "f_sensors.object_id", "f_sensors_types.sensor_sys_name=" + "'screw'"
+                "f_sensors.object_id", "f_sensors_types.sensor_sys_name=" + "screw"
                 + " and f_sensors.sensor_type_id=f_sensors_types.sensor_type_id"
                 + " and f_objects.object_id=f_sensors.object_id" + " and f_objects.company_id="+ companyId, true, "");
                 if(oids == null || oids.Count == 0) return rez;
