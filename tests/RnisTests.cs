@@ -27,7 +27,7 @@ namespace NORTALIN.Tests
             Worker = new FMWork("tests", dir);
             if (WebStatic.lang == null)
                 WebStatic.lang = new FMLang(Worker, Path.Combine(TestDb.Root, "002_FMLang", "Localization"), "CommonString");
-            AdminId = WebFixture.Id(WebStatic.CreateSuperUser(Worker, "admin", "pw"));
+            AdminId = UsersFixture.Id(WebStatic.CreateSuperUser(Worker, "admin", "pw"));
             D1 = new District { name = "D1" }.save(Worker, AdminId);
             D2 = new District { name = "D2" }.save(Worker, AdminId);
             O1 = new BalansOwner { name = "O1", district = District.load(Worker, D1, false) }.save(Worker, AdminId);
@@ -61,10 +61,10 @@ namespace NORTALIN.Tests
             Assert.Equal("Любая", all[0].name);
             SubSystem school = all.Find(x => x.sys_name == "school");
             Assert.Equal("Школьные перевозки", SubSystem.getSubsysName(w, school.uid));
-            ulong p = WebFixture.Id(WebStatic.CreatePermiss(w, f.AdminId, new fmPermissionsClass("RU", "", fmPermisType.RNIS_user, 1)));
+            ulong p = UsersFixture.Id(WebStatic.CreatePermiss(w, f.AdminId, new fmPermissionsClass("RU", "", fmPermisType.RNIS_user, 1)));
             fmGroupsUsersClass g = new fmGroupsUsersClass(1, "SchoolUsers", "", p) { Subsystem_Id = school.uid };
-            ulong gid = WebFixture.Id(WebStatic.CreateUsersGroup(w, f.AdminId, g));
-            WebFixture.Id(WebStatic.CreateUser(w, f.AdminId, new fmUsersClass(gid, "teacher", "pw", "", "", 0, new DateTime(), 1, "")));
+            ulong gid = UsersFixture.Id(WebStatic.CreateUsersGroup(w, f.AdminId, g));
+            UsersFixture.Id(WebStatic.CreateUser(w, f.AdminId, new fmUsersClass(gid, "teacher", "pw", "", "", 0, new DateTime(), 1, "")));
             Assert.True(SubSystem.allowLogin(w, gid, "SCHOOL"));
             Assert.False(SubSystem.allowLogin(w, gid, "pass"));
             Assert.Equal("Отсутствуют права доступа к указанной подсистеме", WebStatic.SessionCreate(w, "teacher", "pw", "ru-ru", 0, "127.0.0.1", "h", "pass"));

@@ -23,8 +23,8 @@ namespace NORTALIN.Tests
             if (string.IsNullOrEmpty(uid))
             {
                 ulong p = new fmPermissionsClass("WebMapPermis", "", fmPermisType.Admin_Company, Fleet.CompanyId).Save(W);
-                GroupId = WebFixture.Id(WebStatic.CreateUsersGroup(W, 0, new fmGroupsUsersClass(Fleet.CompanyId, "WebMap", "", p)));
-                UserId = WebFixture.Id(WebStatic.CreateUser(W, 0, new fmUsersClass(GroupId, "webmap", "pw", "", "", 0, new DateTime(), 1, "")));
+                GroupId = UsersFixture.Id(WebStatic.CreateUsersGroup(W, 0, new fmGroupsUsersClass(Fleet.CompanyId, "WebMap", "", p)));
+                UserId = UsersFixture.Id(WebStatic.CreateUser(W, 0, new fmUsersClass(GroupId, "webmap", "pw", "", "", 0, new DateTime(), 1, "")));
             }
             else
             {

@@ -31,14 +31,14 @@ namespace NORTALIN.Tests
             if (WebStatic.lang == null)
                 WebStatic.lang = new FMLang(Worker, Path.Combine(TestDb.Root, "002_FMLang", "Localization"), "CommonString");
             NORTALIN.Reference.fmReferenceBase.worker = Worker;
-            AdminId = Id(WebStatic.CreateSuperUser(Worker, "admin", "pw"));
-            CompId = Id(WebStatic.CreateCompany(Worker, new fmCompanyClass("Comp", "", 10, "", 0), AdminId));
-            ulong pa = Id(WebStatic.CreatePermiss(Worker, AdminId, new fmPermissionsClass("PCA", "", fmPermisType.Admin_Company, CompId)));
-            ulong ga = CompAdminGroupId = Id(WebStatic.CreateUsersGroup(Worker, AdminId, new fmGroupsUsersClass(CompId, "CompAdmins", "", pa)));
-            CompAdminId = Id(WebStatic.CreateUser(Worker, AdminId, new fmUsersClass(ga, "cadmin", "pw", "", "", 0, new DateTime(), 1, "")));
-            ulong pc = Id(WebStatic.CreatePermiss(Worker, AdminId, new fmPermissionsClass("PC", "", fmPermisType.Custom, CompId)));
-            UserGroupId = Id(WebStatic.CreateUsersGroup(Worker, AdminId, new fmGroupsUsersClass(CompId, "Users", "", pc)));
-            UserId = Id(WebStatic.CreateUser(Worker, AdminId, new fmUsersClass(UserGroupId, "user", "pw", "", "", 0, new DateTime(), 0, "")));
+            AdminId = UsersFixture.Id(WebStatic.CreateSuperUser(Worker, "admin", "pw"));
+            CompId = UsersFixture.Id(WebStatic.CreateCompany(Worker, new fmCompanyClass("Comp", "", 10, "", 0), AdminId));
+            ulong pa = UsersFixture.Id(WebStatic.CreatePermiss(Worker, AdminId, new fmPermissionsClass("PCA", "", fmPermisType.Admin_Company, CompId)));
+            ulong ga = CompAdminGroupId = UsersFixture.Id(WebStatic.CreateUsersGroup(Worker, AdminId, new fmGroupsUsersClass(CompId, "CompAdmins", "", pa)));
+            CompAdminId = UsersFixture.Id(WebStatic.CreateUser(Worker, AdminId, new fmUsersClass(ga, "cadmin", "pw", "", "", 0, new DateTime(), 1, "")));
+            ulong pc = UsersFixture.Id(WebStatic.CreatePermiss(Worker, AdminId, new fmPermissionsClass("PC", "", fmPermisType.Custom, CompId)));
+            UserGroupId = UsersFixture.Id(WebStatic.CreateUsersGroup(Worker, AdminId, new fmGroupsUsersClass(CompId, "Users", "", pc)));
+            UserId = UsersFixture.Id(WebStatic.CreateUser(Worker, AdminId, new fmUsersClass(UserGroupId, "user", "pw", "", "", 0, new DateTime(), 0, "")));
             WebStatic.CreateVis(Worker, new fmGroupsUsersVisibleClass(UserGroupId, 4)); // обычный пользователь видит группу объектов компании
             // объекты: CreateObject упирается в лицензию (заглушка всегда отказывает), поэтому строки f_objects пишутся прямо
             Worker.Insert("f_protocols", new List<string> { "protocol_name", "protocol_type" }, new List<string> { "111 taho", "taho" });
@@ -52,12 +52,6 @@ namespace NORTALIN.Tests
             w.Insert("f_objects", new List<string> { "group_id", "object_name", "imei", "protocol_id", "last_change", "company_id" },
                 new List<string> { group.ToString(), name, name, proto.ToString(), w.GetDateTime(DateTime.UtcNow), company.ToString() });
             return Convert.ToUInt64(w.SelectField("f_objects", "object_id", "object_name=" + name));
-        }
-
-        public static ulong Id(string ok)
-        {
-            Assert.StartsWith("Ok - id:", ok);
-            return Convert.ToUInt64(ok.Split(':')[1]);
         }
 
         public void Dispose() { Worker.Dispose(); }
@@ -107,16 +101,16 @@ namespace NORTALIN.Tests
         public void Job2_LoginRefusals()
         {
             ulong g = f.UserGroupId;
-            WebFixture.Id(WebStatic.CreateUser(w, f.AdminId, new fmUsersClass(g, "banned", "pw", "", "", 1, new DateTime(), 0, "")));
+            UsersFixture.Id(WebStatic.CreateUser(w, f.AdminId, new fmUsersClass(g, "banned", "pw", "", "", 1, new DateTime(), 0, "")));
             Assert.Equal(WebStatic.lang.translate("Banned", "en-us"), WebStatic.SessionCreate(w, "banned", "pw", "en-us", 0, "127.0.0.1", "h"));
 
             fmUsersClass ipUser = new fmUsersClass(g, "ipuser", "pw", "", "", 0, new DateTime(), 0, "");
             ipUser.allowedIPs.Add("10.0.0.1");
-            WebFixture.Id(WebStatic.CreateUser(w, f.AdminId, ipUser));
+            UsersFixture.Id(WebStatic.CreateUser(w, f.AdminId, ipUser));
             Assert.Equal(WebStatic.lang.translate("NotAllowedIP", "en-us"), WebStatic.SessionCreate(w, "ipuser", "pw", "en-us", 0, "127.0.0.1", "h"));
             Assert.True(Guid.TryParse(WebStatic.SessionCreate(w, "ipuser", "pw", "en-us", 0, "10.0.0.1", "h"), out _));
 
-            ulong del = WebFixture.Id(WebStatic.CreateUser(w, f.AdminId, new fmUsersClass(g, "gone", "pw", "", "", 0, new DateTime(), 0, "")));
+            ulong del = UsersFixture.Id(WebStatic.CreateUser(w, f.AdminId, new fmUsersClass(g, "gone", "pw", "", "", 0, new DateTime(), 0, "")));
             string sid = WebStatic.SessionCreate(w, "gone", "pw", "en-us", 0, "127.0.0.1", "h");
             Assert.StartsWith("Ok", WebStatic.DeleteUser(w, f.AdminId, fmUsersClass.Load(w, del), 0));
             Assert.Null(WebStatic.SessionCheck(w, sid, 30));
@@ -231,8 +225,8 @@ namespace NORTALIN.Tests
         [Fact] // Задача 6: водители и счета по правам группы пользователя, прицепы по компании
         public void Job6_DriversAccountsTrailers()
         {
-            ulong d1 = WebFixture.Id(new fmDriver { Name = "d1", Company_id = 1 }.Create(f.AdminId, "en-us"));
-            ulong d2 = WebFixture.Id(new fmDriver { Name = "d2", Company_id = f.CompId }.Create(f.AdminId, "en-us"));
+            ulong d1 = UsersFixture.Id(new fmDriver { Name = "d1", Company_id = 1 }.Create(f.AdminId, "en-us"));
+            ulong d2 = UsersFixture.Id(new fmDriver { Name = "d2", Company_id = f.CompId }.Create(f.AdminId, "en-us"));
             Visible((u, g) => WebStatic.getVisibleDrivers(w, g), x => x.Uid, d1, d2);
             fmAccount a1 = new fmAccount { account_number = "A1" }, a2 = new fmAccount { account_number = "A2" };
             a1.compUids.Add(1);
@@ -240,7 +234,7 @@ namespace NORTALIN.Tests
             Assert.StartsWith("Ok", WebStatic.CreateAccount(w, a1, f.AdminId));
             Assert.StartsWith("Ok", WebStatic.CreateAccount(w, a2, f.AdminId));
             Visible((u, g) => WebStatic.getAccountsList(w, u), x => x.Uid, a1.Uid, a2.Uid);
-            ulong t2 = WebFixture.Id(new fmTrailer { Name = "t2", Company_id = f.CompId }.Create(f.AdminId, "en-us"));
+            ulong t2 = UsersFixture.Id(new fmTrailer { Name = "t2", Company_id = f.CompId }.Create(f.AdminId, "en-us"));
             Assert.Equal(new[] { t2 }, WebStatic.getTrailerList(w, f.CompId).Select(x => x.Uid));
             Assert.Empty(WebStatic.getTrailerList(w, 1));
         }
@@ -275,7 +269,7 @@ namespace NORTALIN.Tests
         {
             fmGeoZone z = new fmGeoZone { geo_name = name, geo_type = 0, radius = 100 };
             z.points.Add(new fmGeoZonePoint(55.75, 37.61, 0));
-            return WebFixture.Id(WebStatic.createGeoZone(w, f.AdminId, z, company, "en-us"));
+            return UsersFixture.Id(WebStatic.createGeoZone(w, f.AdminId, z, company, "en-us"));
         }
 
         [Fact] // Ошибка из задачи 11: getOidsTahographs отдавал тахографы всех компаний, а не видимые группе пользователя
