@@ -15,6 +15,7 @@ namespace NORTALIN.Tests
                 Assert.Contains(t, tables);
             Assert.True(worker.SelectCount("f_sensors_types", "sensor_type_id", "sensor_sys_name=gps") == 1);
             Assert.True(worker.SelectCount("f_protocols", "protocol_id", "protocol_name=FORT-DB") == 1);
+            Assert.Null(worker.Add2foi2(1, 4, "sens_st")); //f_o_i с колонкой sens_st, которую пишет Add2foi2(oid, st, sens_st)
         }
     }
 }

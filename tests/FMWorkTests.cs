@@ -35,6 +35,22 @@ namespace NORTALIN.Tests
             Assert.Equal("MainShard", worker.SelectField("f_w_shards", "shard_name", "shard_id=1"));
         }
 
+        [Fact] // Задача 1: база отказала во входе — Ping false; проверка связи по таймеру, что идёт уже после Dispose, не роняет процесс
+        public void Job1_RefusedLogin_PingAfterDispose()
+        {
+            string cfg = System.IO.Path.Combine(TestDb.ConfigDir(""), "config.cfg");
+            System.IO.File.WriteAllText(cfg, System.IO.File.ReadAllText(cfg).Replace("db_pass=" + TestDb.Pass, "db_pass=wrong"));
+            FMWork w = new FMWork("tests", System.IO.Path.GetDirectoryName(cfg));
+            Assert.False(w.Ping());
+            //пул потоков занят: проверка связи (через 1 с) ждёт в очереди и начинается после Dispose
+            ManualResetEvent busy = new ManualResetEvent(false);
+            for (int i = 0; i < 64; i++) ThreadPool.QueueUserWorkItem(_ => busy.WaitOne());
+            Thread.Sleep(1500);
+            w.Dispose();
+            busy.Set();
+            Thread.Sleep(500);
+        }
+
         [Fact] // Задача 2: чтение и запись через мини-язык where (значения экранирует парсер)
         public void Job2_ReadsAndWrites_WhereLanguage()
         {

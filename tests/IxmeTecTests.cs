@@ -128,7 +128,7 @@ namespace NORTALIN.Tests
             Assert.Contains("HEX: " + BitConverter.ToString(data).Replace("-", ""), File.ReadAllText(err));
         }
 
-        [Fact] // Задача 2: координаты числом float (0x42) южнее экватора и западнее Гринвича
+        [Fact] // Задача 2: координаты числом float (0x42) южнее экватора и западнее Гринвича, скорость с десятыми
         public void Job2_ProcessData_NegativeFloatCoordinates()
         {
             List<MTInfo> rec = new List<MTInfo>();
@@ -140,6 +140,7 @@ namespace NORTALIN.Tests
             w.ProcessData(p, p.Length);
             Assert.Equal(-55.5, rec[0].getSensorValue("lat"), 6);
             Assert.Equal(-37.25, rec[0].getSensorValue("lon"), 6);
+            Assert.Equal(45.6, rec[0].getSensorValue("speed"), 6); //десятые доли скорости (456 / 10.0)
         }
 
         [Fact] // Задача 3: загрузчик находит FORT-DB в Protocols/, удаляет там IxmeTec.dll, узнаёт протокол и IMEI

@@ -110,7 +110,7 @@ namespace NORTALIN.Tests
             webExportObject exp = new FObject(w, o, true, "en-us").getExportObject(null);
             exp.name = "lic3"; exp.imei = "113";
             var protos = new System.Collections.Hashtable { { "FORT-DB", f.Proto } };
-            Assert.Equal(WebStatic.lang.translate("ErrorLicenseCheck", "en-us"), exp.createObject(w, f.Cars, protos, "en-us", f.AdminId));
+            Assert.Equal("The licence check failed", exp.createObject(w, f.Cars, protos, "en-us", f.AdminId));
             Assert.Null(w.SelectField("f_objects", "object_id", "object_name=lic", ""));
         }
 

@@ -179,10 +179,12 @@ namespace NORTALIN.Tests
             Assert.Equal("77", o.invent);
         }
 
-        [Fact] // Ошибка из задачи 11: getContractsByDistrict с балансодержателем терял отбор по муниципальному образованию
+        [Fact] // Ошибки из задач 11 и 15: getContractsByDistrict с балансодержателем терял отбор по муниципальному образованию
+        // и выдавал документ муниципального образования с тем же uid договором балансодержателя
         public void Slip_ContractsByDistrictKeepsDistrict()
         {
-            Assert.Single(WebStatic.getContractsByDistrict(w, 0, f.D2, f.O2, 3));
+            new fileDocument { fileName = "d.pdf", docName = "Документ МО", ownerType = documentOwnerType.district, ownerUid = f.O2, docDate = "", docEndDate = "", fileSysPath = "/tmp/d.pdf" }.save(w);
+            Assert.Equal(0UL, Assert.Single(WebStatic.getContractsByDistrict(w, 0, f.D2, f.O2, 3)).file_id);
             Assert.Empty(WebStatic.getContractsByDistrict(w, 0, f.D1, f.O2, 3));
         }
     }

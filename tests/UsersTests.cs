@@ -166,6 +166,7 @@ namespace NORTALIN.Tests
             Assert.Contains(groups, g => g.group_id == sub);
             Assert.DoesNotContain(groups, g => g.group_id == WebStatic.getGroupIdCompany(w, superComp));
             Assert.True(WebStatic.IsVisibleObject(w, f.AdminGroupId, mine));
+            Assert.True(WebStatic.IsVisibleObject(w, f.CompAdminGroupId, Obj("job2c", root, f.CompId))); //в корневой группе компании
         }
 
         ulong Group(string name, ulong permiss) => UsersFixture.Id(WebStatic.CreateUsersGroup(w, f.AdminId, new fmGroupsUsersClass(f.CompId, name, "", permiss)));
@@ -210,7 +211,7 @@ namespace NORTALIN.Tests
             ulong cid = UsersFixture.Id(um.CreateCompany(bm, new fmCompanyClass("Job2a", "", 3, "", 0)));
             Assert.Equal("Компания с таким названием уже существует", um.CreateCompany(bm, new fmCompanyClass("Job2a", "", 3, "", 0)));
             ulong uid = UsersFixture.Id(um.CreateUser(f.AdminId, new fmUsersClass(f.UserGroupId, "job2a", "pw", "", "", 0, new DateTime(), 0, "")));
-            Assert.Equal(um.MD5HashWithSalt("pw"), um.getUser(uid).Pass);
+            Assert.Equal("Ok:" + uid, WebStatic.checkUser(w, "job2a", "pw", "en-us")); //пароль UsersManager принимает вход WebStatic
             Assert.Equal("Ok - id:" + uid, um.DeleteUser(f.AdminId, um.getUser(uid)));
             var list = new List<fmPermissionsClass>();
             ulong pid = UsersFixture.Id(um.CreatePermiss(f.AdminId, new fmPermissionsClass("Job2aUM", "", fmPermisType.Custom, cid), list));

@@ -612,7 +612,7 @@ namespace NORTALIN.Web
                 //получение всех необходимых файлов
                 DataTable all_files = worker.SelectTable(
                     new List<string>() { "f_rnis_balansowner as b", "f_rnis_files as f" },
-                    new List<string>() { "b.uid", "f.doc_name", "f.file_name", "f.file_path", "f.uid as file_id", "f.doc_end_date" }, "b.uid=f.owner_uid and doc_type=" + typeDoc, false, "");
+                    new List<string>() { "b.uid", "f.doc_name", "f.file_name", "f.file_path", "f.uid as file_id", "f.doc_end_date" }, "b.uid=f.owner_uid and f.owner_type=" + (int)documentOwnerType.balans + " and doc_type=" + typeDoc, false, "");
                 for (int i = 0; i < allData.Rows.Count; i++) {
                     bool exist = false;
                     for (int j = 0; j < all_files.Rows.Count; j++)

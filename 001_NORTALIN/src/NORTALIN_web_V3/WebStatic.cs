@@ -172,6 +172,7 @@ namespace NORTALIN.Web
                 if (fmp.Type == fmPermisType.Admin_Company)
                 {
                     ulong id_usractGroup = Convert.ToUInt64(worker.SelectField(new List<string> { "f_users_groups as g", "f_users_company as c" }, "c.users_company_group", "g.users_company_id=c.users_company_id and g.users_groups_id=" + id_group_user));
+                    if (id_usractGroup == id_group) return true;
 
                     List<Fgroup> res = makingGroups(worker, id_usractGroup, groups);
                     if (res != null)

@@ -423,7 +423,7 @@ namespace Protocols
                       cel = (int)(lat / 100);
                       lat = lat - cel * 100;
                       info.addSensor("lon", (double)(cel + lat / 60));
-                      info.addSensor("speed", System.BitConverter.ToUInt16(new byte[] { data[i + j++], data[i + j++] }, 0) / 10);
+                      info.addSensor("speed", System.BitConverter.ToUInt16(new byte[] { data[i + j++], data[i + j++] }, 0) / 10.0);
                       info.addSensor("angle", (double)System.BitConverter.ToUInt16(new byte[] { data[i + j++], data[i + j++] }, 0));
                       info.addSensor("alt", (double)System.BitConverter.ToInt16(new byte[] { data[i + j++], data[i + j++] }, 0));
                     }

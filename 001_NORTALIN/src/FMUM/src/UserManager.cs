@@ -780,7 +780,7 @@ namespace NORTALIN {
         /// <param name="instr"></param>
         /// <returns></returns>
         public string MD5HashWithSalt(string instr) {
-            return MD5Hash(MD5Hash(instr) + "Nortalin");
+            return MD5Hash(MD5Hash(instr) + "SALT_PLACEHOLDER");
         }
 
         /// <summary>

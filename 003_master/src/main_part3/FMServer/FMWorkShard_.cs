@@ -210,7 +210,7 @@ namespace NORTALIN
                 worker.fmExceptionMessage("CheckConnection()", e);
             }
             finally
-            { TimerPing.Change(1000, -1); }
+            { TimerPing?.Change(1000, -1); }
         }
 
         private FMW_Connection getConn(FMW_query query)

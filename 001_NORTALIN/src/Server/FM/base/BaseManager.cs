@@ -268,7 +268,7 @@ namespace NORTALIN
                 " `dt_add` DATETIME NOT NULL," +
                 " `tval` VARCHAR(255) NULL DEFAULT NULL," +
                 " `gps` VARCHAR(50) NULL DEFAULT NULL," +
-                " `sens` TEXT NULL," +
+                " `sens` TEXT NULL, `sens_st` TEXT NULL," +
                 "\t`status` TEXT NULL," +
                 " `ico` VARCHAR(50) NULL DEFAULT NULL," +
                 " `st` INT(10) UNSIGNED NOT NULL DEFAULT '5'," +
