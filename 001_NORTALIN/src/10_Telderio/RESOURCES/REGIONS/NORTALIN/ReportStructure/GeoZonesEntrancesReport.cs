@@ -64,6 +64,9 @@ namespace NORTALIN.ReportStructure
 						use_name_as_column = true;
 				}
 
+				if (use_name_as_column)
+					widths = new List<int> { 150, 150, 130, 130, 130, 130, 130, 250, 150 };
+
 				report.land_scape = true;
 
                 if (report.items.Count == 0)
