@@ -125,14 +125,16 @@ namespace NORTALIN.Tests
             var c2 = new fmCompanyClass { Uid = f.CompId };
             Assert.Null(c2.Load(w));
             Assert.Equal("Europe/Moscow", c2.notifyTimezone);
+            Assert.Equal("900", c2.Sms_Source);
 
             var u = fmUsersClass.Load(w, f.UserId);
-            u.Email = "u@x"; u.Settings = "{\"a\":1}";
+            u.Email = "u@x"; u.Settings = "{\"a\":1}"; u.allowedIPs.Add("10.0.0.1");
             Assert.Equal(1, u.Update(w, false));
             var u2 = new fmUsersClass { Uid = f.UserId };
             Assert.Null(u2.Load(w));
             Assert.Equal("u@x", u2.Email);
             Assert.Equal("{\"a\":1}", u2.Settings);
+            Assert.Equal(new List<string> { "10.0.0.1" }, u2.allowedIPs); // Update после Load не стирает ограничение по IP
         }
         ulong Obj(string name, ulong group, ulong company)
         {

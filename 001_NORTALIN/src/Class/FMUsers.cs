@@ -175,11 +175,12 @@ namespace NORTALIN
             idGroup = Convert.ToUInt64(row[5]);
             try
             {
-              expirationMonth = Convert.ToInt32(row[6]);
+              expirationMonth = Convert.ToInt32(row["expiration_month"]);
             }
             catch
             {
             }
+            try { Sms_Source = row["sms_source"].ToString(); } catch { }
             try
             {
               notifyTimezone = row[8].ToString();
@@ -1461,7 +1462,7 @@ namespace NORTALIN
         try
         {
           for (int i = 0; i < company.Count; ++i) if (company[i].Uid == company_id) return company[i];
-          return null;
+          return new fmCompanyClass();
         }
         catch { return null; }
       }
@@ -1670,6 +1671,20 @@ namespace NORTALIN
             if (string.IsNullOrEmpty(row[7].ToString())) dateDeleted = new DateTime(); else dateDeleted = DateTime.Parse(row[7].ToString());
             multilogin = Convert.ToInt32(row[8]);
             email = row[11].ToString();
+            allowedIPs.Clear();
+            deniedIPs.Clear();
+            try
+            {
+              string ips = row["allowed_ip"].ToString();
+              if (!string.IsNullOrEmpty(ips)) allowedIPs.AddRange(ips.Split(','));
+            }
+            catch { }
+            try
+            {
+              string dips = row["denied_ip"].ToString();
+              if (!string.IsNullOrEmpty(dips)) deniedIPs.AddRange(dips.Split(','));
+            }
+            catch { }
             return null;
           }
           return getErrorInstanceId(worker, this);
