@@ -77,7 +77,7 @@ namespace NORTALIN.Web
                 for (int i = 0; i < gruops2.Count; i++)
                 {
                     Fgroup parentGroup = getCompanyByGroupObject(gruops2[i], allGroups);
-                    if (parentGroup == null) worker.AddDebug("null parent group!", gruops2[i].group_id.ToString());
+                    if (parentGroup == null) { worker.AddDebug("null parent group!", gruops2[i].group_id.ToString()); continue; }
                     // Есть такая группа уже в списке?
                     bool bFoundGroup = false;
                     for (int j = 0; j < lstGroupParents.Count; j++) if (lstGroupParents[j].group_id == parentGroup.group_id)
