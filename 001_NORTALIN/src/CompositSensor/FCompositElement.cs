@@ -327,7 +327,7 @@ namespace NORTALIN.CompositSensor
                 return this.GetClone();
 
             Fsensor curr = allSensCurrent.FirstOrDefault(x => x.Sensor_id == sid && x.protocol_sensor_id == pid);
-            newSens = allSensNew.FirstOrDefault(x => x.sensor_sys_name == curr.sensor_sys_name);
+            newSens = allSensNew.FirstOrDefault(x => curr != null && x.sensor_sys_name == curr.sensor_sys_name);
             if (newSens != null)
             {
                 FCompositElement ret = this.GetClone();
@@ -336,7 +336,7 @@ namespace NORTALIN.CompositSensor
                 return ret;
             }
 
-            newSens = allSensNew.FirstOrDefault(x => x.sensor_sys_name_simple == curr.sensor_sys_name_simple);
+            newSens = allSensNew.FirstOrDefault(x => curr != null && x.sensor_sys_name_simple == curr.sensor_sys_name_simple);
             if (newSens != null)
             {
                 FCompositElement ret = this.GetClone();
