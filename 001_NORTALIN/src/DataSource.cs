@@ -433,7 +433,7 @@ namespace NORTALIN.ReportStructure
               "",
               "",
               WebStatic.ToStringTime(noDriver_duration, WebStatic.lang, sess.Lang),
-              WebStatic.ToStringTime(noDriver_duration_move - motohours_sum, WebStatic.lang, sess.Lang),
+              WebStatic.ToStringTime(motohours - motohours_sum, WebStatic.lang, sess.Lang),
               Math.Round(noDriver_avg_speed, 1).ToString(),
               Math.Round(data.Total.max_speed, 1).ToString(),                
               Math.Round(noDriver_probeg, 2).ToString(),
@@ -539,6 +539,10 @@ namespace NORTALIN.ReportStructure
 
           trip.work_time = (int)obj.reports_manager.getMotohours(trip.begin, trip.end, schedule).TotalSeconds;
           trip.not_work_time = (int)(trip.end - trip.begin).TotalSeconds - trip.work_time;
+        }
+        else
+        {
+          trip.not_work_time = (int)(trip.end - trip.begin).TotalSeconds;
         }
       }
     }
