@@ -1617,10 +1617,12 @@ namespace NORTALIN
             ApiTrack track = new ApiTrack();
             if (track_all != null) track = filterTrackByPeriod(track_all, from, to);
             else track = (ApiTrack)getReportData(from, to, "track", "track");
+            if (track == null) track = new ApiTrack();
 
             ApiStops stops = new ApiStops();
             if (stops_all != null) stops = stops_all;
             else stops = (ApiStops)getReportData(from, to, "stops", "stops=" + min_stop_t.ToString());
+            if (stops == null) stops = new ApiStops();
 
             Sensors.Fsensor fsensors_ign = getSensor4Report("motohours");
             ApiRepDI ign_periods = new ApiRepDI();
