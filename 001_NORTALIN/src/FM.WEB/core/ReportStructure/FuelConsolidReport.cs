@@ -49,8 +49,8 @@ namespace NORTALIN.ReportStructure
                 ds.stopMotohoursSeconds += x.stopMotohoursSeconds;
                 ds.allMotohoursSeconds += x.allMotohoursSeconds;
             }
-            ds.moveConsumption100km = (ds.distanceKm > 0) ? (ds.allConsumption / ds.distanceKm * 100) : 0;
-            ds.stopConsumption1hour = (ds.allMotohoursSeconds > 0) ? ds.stopConsumption / (TimeSpan.FromSeconds(ds.allMotohoursSeconds).TotalHours) : 0;
+            ds.moveConsumption100km = (ds.distanceKm > 0) ? (ds.moveConsumption / ds.distanceKm * 100) : 0;
+            ds.stopConsumption1hour = (ds.stopMotohoursSeconds > 0) ? ds.stopConsumption / (TimeSpan.FromSeconds(ds.stopMotohoursSeconds).TotalHours) : 0;
             ds.startFuelLevel = data[0].startFuelLevel;
             ds.stopFuelLevel = data[data.Count - 1].stopFuelLevel;
             return ds;
