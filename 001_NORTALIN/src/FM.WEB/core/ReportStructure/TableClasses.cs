@@ -39,7 +39,7 @@ namespace NORTALIN.ReportStructure
 
         public static Structure getReportByObject(FMWork worker, DateTime start, DateTime stop, fmSession sess, List<fmAlarm> all_alarms, bool need_rfid = false)
         {
-            if (!need_rfid) table1_widths = new List<int> { 130, 150, 130, 130, 100, 270 };
+            List<int> table1_widths = new List<int> { 130, 150, 130, 130, 100, 270 };
             Structure ret_struct = new Structure();
             ret_struct.rep_data = WebStatic.lang.translate("PeriodFrom", sess.Lang) + " " + worker.GetCultureDateTime(start.AddHours(sess.Time_zone), sess.Lang) + " " + WebStatic.lang.translate("PeriodTo", sess.Lang) + " " + worker.GetCultureDateTime(stop.AddHours(sess.Time_zone), sess.Lang) + Structure.GetGMTStringForReport(sess.Time_zone);
             ret_struct.rep_name = WebStatic.lang.translate("EventsReport", sess.Lang);
@@ -169,7 +169,7 @@ namespace NORTALIN.ReportStructure
             List<UInt64> filter_obj_uids, int min_duration_secs, out List<fmAlarm> evnt_alarms, bool group_by_obj,bool need_rfid=false)
         {
             evnt_alarms = new List<fmAlarm>();
-            if (!need_rfid) table1_widths = new List<int> { 130, 150, 130, 130, 100, 270 };
+            List<int> table1_widths = new List<int> { 130, 150, 130, 130, 100, 270 };
             try
             {
                 report.rep_data = WebStatic.lang.translate("PeriodFrom", sess.Lang) + " " + worker.GetCultureDateTime(start.AddHours(sess.Time_zone), sess.Lang) + " " + WebStatic.lang.translate("PeriodTo", sess.Lang) + " " + worker.GetCultureDateTime(stop.AddHours(sess.Time_zone), sess.Lang);
