@@ -32,13 +32,13 @@ namespace NORTALIN.ReportStructure
         public reportConstructorCell[] caption
         {
             get { return caption_list.ToArray(); }
-            set { caption_list.AddRange(value); }
+            set { (caption_list = caption_list ?? new List<reportConstructorCell>()).AddRange(value); }
         }
         [DataMember]
         public reportConstructorCell[] row
         {
             get { return row_list.ToArray(); }
-            set { row_list.AddRange(value); }
+            set { (row_list = row_list ?? new List<reportConstructorCell>()).AddRange(value); }
         }
         [DataMember]
         public string caption_str = "";
@@ -78,7 +78,10 @@ namespace NORTALIN.ReportStructure
                 {
                     id = worker.InsertAndLastId("f_constructor_report", new List<string>() { "name", "split", "caption", "rows", "company_id", "land" },
                         new List<string>() { name, split, captions, rows, company_id.ToString(), landscape ? "1" : "0" }, "");
-                    ret = "Ok - id:" + id.ToString();
+                    if (id != 0)
+                        ret = "Ok - id:" + id.ToString();
+                    else
+                        ret = worker.Error;
                 }
             }
             catch (Exception ex)
