@@ -326,8 +326,8 @@ namespace NORTALIN.Sensors
                     case "graph":
                         if (!CheckForNullData()) return getEmptyApiParamValues(ph.parameter);
                         ReCalcData(From, To);
-                        if (string.IsNullOrEmpty(OutSensorName)) OutSensorName = InSens.sensor_sys_name;
-                        DataTable _vals = worker.SelectTable("f_d_" + object_id.ToString(), new List<string>() { "id", "p_time", OutSensorName }, "p_time>=" + worker.GetDateTime(From) + " and p_time<=" + worker.GetDateTime(To) + " and " + OutSensorName + " is not null", "p_time", true, false, "");
+                        string _colName = string.IsNullOrEmpty(OutSensorName) ? InSens.sensor_sys_name : OutSensorName;
+                        DataTable _vals = worker.SelectTable("f_d_" + object_id.ToString(), new List<string>() { "id", "p_time", _colName }, "p_time>=" + worker.GetDateTime(From) + " and p_time<=" + worker.GetDateTime(To) + " and " + _colName + " is not null", "p_time", true, false, "");
                         ApiParamValues apvv = new ApiParamValues();
                         apvv.oid = object_id;
                         apvv.sid = sensor_id;
@@ -342,7 +342,7 @@ namespace NORTALIN.Sensors
                             ValuePoint vp = new ValuePoint();
                             vp.tm = Convert.ToDateTime(_dr["p_time"]).ToString(WebStatic.datePatt);
                             vp.id = _dr["id"].ToString();
-                            double val = WebStatic.StrToDbl(_dr[OutSensorName]);
+                            double val = WebStatic.StrToDbl(_dr[_colName]);
                             bool ok = true;
                             if (val > 0 && apvv.vals.Count>0)
                             {
@@ -366,8 +366,8 @@ namespace NORTALIN.Sensors
                     case "graphrt_distr":
                         if (!CheckForNullData()) return getEmptyApiParamValues(ph.parameter);
                         ReCalcData(From, To);
-                        if (string.IsNullOrEmpty(OutSensorName)) OutSensorName = InSens.sensor_sys_name;
-		                DataTable _valsRt = worker.SelectTable("f_d_" + object_id.ToString(), new List<string>() { "id", "p_time", OutSensorName }, "p_time>=" + worker.GetDateTime(From) + " and p_time<=" + worker.GetDateTime(To) + " and " + OutSensorName + " is not null", "p_time", true, false, "");
+                        string _colNameRt = string.IsNullOrEmpty(OutSensorName) ? InSens.sensor_sys_name : OutSensorName;
+		                DataTable _valsRt = worker.SelectTable("f_d_" + object_id.ToString(), new List<string>() { "id", "p_time", _colNameRt }, "p_time>=" + worker.GetDateTime(From) + " and p_time<=" + worker.GetDateTime(To) + " and " + _colNameRt + " is not null", "p_time", true, false, "");
 		                ApiParamValues apvvRt = new ApiParamValues();
 		                apvvRt.oid = object_id;
 		                apvvRt.sid = sensor_id;
@@ -379,7 +379,7 @@ namespace NORTALIN.Sensors
 		                {
 		                    ValuePoint vp = new ValuePoint();
 		                    vp.tm = Convert.ToDateTime(_dr["p_time"]).ToString(WebStatic.datePatt);
-		                    vp.val = WebStatic.StrToDbl(_dr[OutSensorName]);
+		                    vp.val = WebStatic.StrToDbl(_dr[_colNameRt]);
 		                    vp.id = _dr["id"].ToString();
 		                    if (vp.val > 0)
 		                    {
