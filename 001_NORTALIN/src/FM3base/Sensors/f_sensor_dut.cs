@@ -497,6 +497,7 @@ namespace NORTALIN.Sensors
 
           case "fillings":
             ApiParamValues apichart = (ApiParamValues)GetSensorData(From, To, "graph;dtz=" + ph.dtz);
+            if (apichart.vals == null) apichart.vals = new List<ValuePoint>();
             ApiDutFilling apires3 = new ApiDutFilling();
             apires3.oid = object_id;
 
