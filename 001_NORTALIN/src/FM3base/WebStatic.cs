@@ -421,7 +421,7 @@ namespace NORTALIN.Web
                         }
                         dt = worker.SelectTable("f_drivers", where, false, "");
                     } else {
-                        DataTable t = worker.SelectTable("f_drivers", new List<string>() { "driver_id", "company_id" }, false, "");
+                        DataTable t = worker.SelectTable("f_drivers", false, "");
                         if (t == null) return list;
 
                         dt = t.Copy();
@@ -474,7 +474,7 @@ namespace NORTALIN.Web
                         }
                         dt = worker.SelectTable("f_events", where, false, "");
                     } else {
-                        DataTable t = worker.SelectTable("f_events", new List<string>() { "event_id", "company_id" }, false, "");
+                        DataTable t = worker.SelectTable("f_events", false, "");
                         if (t == null) return list;
 
                         dt = t.Copy();
@@ -521,7 +521,7 @@ namespace NORTALIN.Web
                         }
                         dt = worker.SelectTable("f_geozones_control", where, false, "");
                     } else {
-                        DataTable t = worker.SelectTable("f_geozones_control", new List<string>() { "geozones_control_id", "company_id" }, false, "");
+                        DataTable t = worker.SelectTable("f_geozones_control", false, "");
                         if (t == null) return list;
 
                         dt = t.Copy();
