@@ -414,7 +414,11 @@ namespace NORTALIN.geoZones
                 second = this;
             }
             if (value.Split(' ')[0].ToLower() == "company")
-                return getCompany(company, first.company_id).Name.CompareTo(getCompany(company, second.company_id).Name);
+            {
+                FMUsers.fmCompanyClass firstCompany = getCompany(company, first.company_id);
+                FMUsers.fmCompanyClass secondCompany = getCompany(company, second.company_id);
+                return string.Compare(firstCompany == null ? null : firstCompany.Name, secondCompany == null ? null : secondCompany.Name);
+            }
             else
                 throw new System.ArgumentException("Key is not found");
         }
