@@ -212,8 +212,8 @@ namespace NORTALIN.ReportStructure
                                     worker.GetCultureDateTime(full_list[i].dt.AddHours(sess.Time_zone), sess.Lang),
                                     Math.Round(full_list[i].start_level, 1).ToString(), val_refuel, val_drain, Math.Round(full_list[i].stop_level, 1).ToString(),
                                      overWeight.ToString(), client.getAddress(full_list[i].lat, full_list[i].lon, true) }, new CSSStyle());
-                                if (full_list[i].stop_level > maxWeight) tblRow.cells[5].style.bg_color = CSSStyle.colorToHex(Color.LightPink);
-                                if (full_list[i].start_level > maxWeight) tblRow.cells[1].style.bg_color = CSSStyle.colorToHex(Color.LightPink);
+                                if (maxWeight > 0 && full_list[i].stop_level > maxWeight) tblRow.cells[5].style.bg_color = CSSStyle.colorToHex(Color.LightPink);
+                                if (maxWeight > 0 && full_list[i].start_level > maxWeight) tblRow.cells[1].style.bg_color = CSSStyle.colorToHex(Color.LightPink);
                                 // если координаты неизвестны то не будем делать строку кликабельной
                                 if (!(full_list[i].lon == 0))
                                 {
@@ -299,7 +299,7 @@ namespace NORTALIN.ReportStructure
                                                     Math.Round(refuel_val, 1).ToString(),
                                                     Math.Round(drain_val, 1).ToString(),
                                                     Math.Round(dist, 1).ToString(),
-                                                    timeMove.ToString(),
+                                                    timeIdle.ToString(),
                                                     timeWork.ToString()},
                                                     new CSSStyle());
                             if (group_by_day)
@@ -309,7 +309,7 @@ namespace NORTALIN.ReportStructure
                             count++;
                             in_total_dist += dist;
                             in_total_move_time += timeWork;
-                            in_total_idle_time += timeMove;
+                            in_total_idle_time += timeIdle;
                             in_total_refuel += refuel_val;
                             in_total_drain += drain_val;
                         }
