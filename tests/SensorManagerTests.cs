@@ -196,6 +196,9 @@ namespace NORTALIN.Tests
             Assert.Equal(11.5, (double)all.GetValue(moto), 9);
             Assert.True(moto.CalcNewData(t.AddMinutes(120)));
             Assert.Equal(12.0, (double)all.GetValue(moto), 9);
+            all.SetValue(moto, 0.0); // новый объект: счётчик с нуля растёт, а не уходит в минус
+            Assert.True(moto.CalcNewData(t.AddMinutes(150)));
+            Assert.Equal(0.5, (double)all.GetValue(moto), 9);
         }
     }
 }

@@ -111,7 +111,7 @@ namespace NORTALIN.Sensors
                         ss = (newTime - LastTime).TotalHours;
                     }
 
-                    if (LastAllMoto > 0) LastAllMoto += ss; else LastAllMoto -= ss;
+                    if (LastAllMoto >= 0) LastAllMoto += ss; else LastAllMoto -= ss;
 
                     sensorManager.foi2.Add2foi(object_id, sensor_id, sensor_type_id, newTime, LastAllMoto);
                     lastState = newState;
