@@ -208,7 +208,7 @@ namespace NORTALIN.ReportStructure
                                     {
                                         string Val = GetExcelColumnName(Convert.ToByte(curCell - 1 + colLimit[tbl.table_type - 1] + col_span)) + (j + additionalRow + row_span).ToString();
                                         for (int a = 0; a < col_span; a++) lockedCell.Add(GetExcelColumnName(Convert.ToByte(curCell + colLimit[tbl.table_type - 1] + a)) + (j + additionalRow).ToString());
-                                        for (int a = 0; a < row_span; a++) lockedCell.Add(GetExcelColumnName(Convert.ToByte(curCell + colLimit[tbl.table_type - 1] - 1)) + (j + additionalRow + a + 1).ToString());
+                                        for (int a = 0; a < row_span; a++) for (int b = 0; b <= col_span; b++) lockedCell.Add(GetExcelColumnName(Convert.ToByte(curCell + colLimit[tbl.table_type - 1] - 1 + b)) + (j + additionalRow + a + 1).ToString());
                                         worksheet.Cells[curName + ":" + Val].Merge = true;
                                     }
                                     switch (tbl.rows[j].cells[k].style.align)
