@@ -144,7 +144,7 @@ namespace NORTALIN.ReportStructure
                 TableRow strow = new TableRow(new List<string> { WebStatic.lang.translate("AllPackets", sess.Lang), WebStatic.lang.translate("AvgGSMLevel", sess.Lang) + ", %", WebStatic.lang.translate("AvgTransmitTime", sess.Lang), WebStatic.lang.translate("FilteredCount", sess.Lang), WebStatic.lang.translate("GSMLostCount", sess.Lang) }, greencs);
                 maintbl.rows.Add(strow);
                 
-                maintbl.rows.Add(new TableRow(new List<string> { total.ToString(), Math.Round(gsmlevel / summcount, 1).ToString(), Math.Round(delta_t / total, 1).ToString(), filteredcount.ToString(), gsmLostCount.ToString() + " (" + WebStatic.lang.translate("InTotal", sess.Lang) + ": " + gsmLostIn.ToString() + ")" }, new CSSStyle()));
+                maintbl.rows.Add(new TableRow(new List<string> { total.ToString(), Math.Round(gsmlevel / summcount, 1).ToString(), Math.Round(total > filteredcount ? delta_t / (total - filteredcount) : 0, 1).ToString(), filteredcount.ToString(), gsmLostCount.ToString() + " (" + WebStatic.lang.translate("InTotal", sess.Lang) + ": " + gsmLostIn.ToString() + ")" }, new CSSStyle()));
                 maintbl.setWidthToCells(widths);
                 report.items.Add(new itemClass(graph));
             }
