@@ -690,7 +690,7 @@ namespace NORTALIN.ReportDesigner
 			Fsensor ret = null;
 			if (dataSource.index == 0)
 			{
-				ret = obj.reports_manager.getSensor4Report("fuel");
+				ret = obj.reports_manager.getFuelDistribSensorPrior();
 			}
 			return ret;
 		}
