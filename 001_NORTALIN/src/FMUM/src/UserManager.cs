@@ -1418,6 +1418,7 @@ namespace NORTALIN {
             try {
                 FMWork w = bm.Worker;
                 UsersManager UM = new UsersManager(w, null);
+                GC.SuppressFinalize(UM);
                 ulong idCompany = 0, idGroup = 0;
                 //создаем дефолтную компанию (SuperCompany)
                 var company = new fmCompanyClass("SuperCompany",
