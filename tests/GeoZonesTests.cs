@@ -68,6 +68,10 @@ namespace NORTALIN.Tests
             l.correctMaxRectOnRadius();
             Assert.True(l.pointIntoZone(55.0003, 37.005)); // ~33 м от линии
             Assert.False(l.pointIntoZone(55.001, 37.005)); // ~111 м
+            fmGeoZone d = new fmGeoZone { geo_type = 1, radius = 50 }; // линия из двух совпадающих точек
+            d.points.AddRange(new[] { new fmGeoZonePoint(55.0, 37.0, 0), new fmGeoZonePoint(55.0, 37.0, 1) });
+            d.correctMaxRectOnRadius();
+            Assert.False(d.pointIntoZone(55.0004, 37.0007)); // ~63 м
         }
 
         [Fact] // Задача 6: deleteGeoZone отказывает без прав и пока зона в ограничении скорости; ограничение скорости по треку

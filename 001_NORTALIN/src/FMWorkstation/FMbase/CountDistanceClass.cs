@@ -99,13 +99,13 @@ namespace NORTALIN.Base
                 y1o = y1o - y_min;
                 y2o = y2o - y_min;
 
-                double a = CountDistanceClass.Distance(y_min, lon, y_min, x_min);
-                double b = CountDistanceClass.Distance(lat, x_min, y_min, x_min);
+                double a = CountDistanceClass.Distance(y_min, lon + x_min, y_min, x_min);
+                double b = CountDistanceClass.Distance(lat + y_min, x_min, y_min, x_min);
 
-                double c = CountDistanceClass.Distance(y_min, x1o, y_min, x_min);
-                double d = CountDistanceClass.Distance(y_min, x2o, y_min, x_min);
-                double e = CountDistanceClass.Distance(y1o, x_min, y_min, x_min);
-                double f = CountDistanceClass.Distance(y2o, x_min, y_min, x_min);
+                double c = CountDistanceClass.Distance(y_min, x1o + x_min, y_min, x_min);
+                double d = CountDistanceClass.Distance(y_min, x2o + x_min, y_min, x_min);
+                double e = CountDistanceClass.Distance(y1o + y_min, x_min, y_min, x_min);
+                double f = CountDistanceClass.Distance(y2o + y_min, x_min, y_min, x_min);
 
                 double g1 = getCosAngle( (c - a), (e - b), (d - c), (f - e));
                 double g2 = getCosAngle( (d - a), (f - b), (d - c), (f - e));
@@ -118,6 +118,10 @@ namespace NORTALIN.Base
                 else if (g1 < 0 && g2 < 0)
                 {
                     gres = getPointDist(a, b, d, f);
+                }
+                else if (c == d && e == f)
+                {
+                    gres = getPointDist(a, b, c, e);
                 }
                 else
                 {
