@@ -132,12 +132,13 @@ namespace NORTALIN.Base
 
         private void FillTerminalsList()
         {
-            terminalList = new Hashtable();
+            Hashtable newList = new Hashtable();
             List<LoggingTerminalSource> l = LoggingTerminalSource.GetAll(worker);
             foreach (LoggingTerminalSource l2 in l)
             {
-                terminalList[l2.ObjectID] = l2;
+                newList[l2.ObjectID] = l2;
             }
+            terminalList = Hashtable.Synchronized(newList);
         }
 
         public void StopWork()
