@@ -105,6 +105,8 @@ namespace NORTALIN.Web
                 foreach (Fsensor f in rfidSensors)
                 {
                     List<RFIDPeriods> value = (List<RFIDPeriods>)f.GetSensorData(start, stop, "periods");
+                    if (value == null)
+                        continue;
                     foreach (var item in value)
                     {
                         if (rfidlist.Contains(item.rfid.ToString()))
