@@ -159,7 +159,7 @@ namespace NORTALIN.Maintenance
             if (value.Split(new char[] { ' ' })[1].ToLower() == "ascending") { First = this; Second = main; }
             else { First = main; Second = this; }
 
-            if (value.Split(new char[] { ' ' })[0].ToLower() == "company") return getCompany(company, First.Company_id).Name.CompareTo(getCompany(company, Second.Company_id).Name);
+            if (value.Split(new char[] { ' ' })[0].ToLower() == "company") return string.Compare(getCompany(company, First.Company_id)?.Name, getCompany(company, Second.Company_id)?.Name);
             else throw new ArgumentException("Key is not found");
         }
         private FMUsers.fmCompanyClass getCompany(List<FMUsers.fmCompanyClass> company, ulong company_id)
