@@ -61,6 +61,13 @@ public class fmGeoZoneReports
                     }
                 }
             }
+            if (curEntr != null)
+            {
+                curEntr.dt_out = track.coords[track.coords.Count - 1].dt;
+                curEntr.duration = (int)((curEntr.dt_out - curEntr.dt_in).TotalSeconds);
+                result.entrances.Add(curEntr);
+                curEntr = null;
+            }
             result.result = "Ok";
             return result;
         }
