@@ -107,7 +107,7 @@ namespace NORTALIN.Sensors
 
                 if (ObjectProperties != null)
                 {
-                    try { Int32.TryParse(ObjectProperties["time_idle"], out const_IdleTime); } catch { }
+                    try { if (!Int32.TryParse(ObjectProperties["time_idle"], out const_IdleTime)) const_IdleTime = 5; } catch { }
                     try { const_probegQualifier = WebStatic.StrToDbl(ObjectProperties["probeg_qualifier"]); } catch { }
                     try { if (!WebStatic.StrToDbl(ObjectProperties["min_stop_time"], out const_min_stop_time)) const_min_stop_time = 5; } catch { }
                 }
@@ -703,7 +703,7 @@ namespace NORTALIN.Sensors
                                 col_val = this.OutSensorValue.ToString(),
                                 where = "id=" + rid
                             });
-                            LastTime = dtNew;
+                            LastTime = Convert.ToDateTime(dr["p_time"]);
                             continue;
                         }
                         else
@@ -711,7 +711,7 @@ namespace NORTALIN.Sensors
                             if (valid_LastSpeed > 0 && Convert.IsDBNull(dr[this.InSensSpeed.sensor_sys_name]))
                             {
                                 OutSensorValue = -1;
-                                LastTime = dtNew;
+                                LastTime = Convert.ToDateTime(dr["p_time"]);
                                 continue;
                             }
                         }
