@@ -26,7 +26,7 @@ namespace NORTALIN.RNIS
 
 			//Учитывая что f_rnis_stat_subsys хранит info по кол-ву объектов и мы не хотим хранить её уникальной проще взять её записи у которых count != 0
 			string obj_count = worker.SelectField("f_rnis_stat_subsys", "obj_count",
-			string.Format("stat_day >={0} and stat_day <={1} and subsys_id={2}", worker.GetDateTime(start_time), worker.GetDateTime(stop_time), subsys_uid),
+			debug_where,
 								fmFunctionDB.count, "");
 			int.TryParse(obj_count, out inf.obj_count);
 
