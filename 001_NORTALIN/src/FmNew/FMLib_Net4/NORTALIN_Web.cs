@@ -91,6 +91,8 @@ namespace NORTALIN.Web
                                 }
                                 else if (type == "0" && mtmp.ldt == DateTime.MinValue) //начало стоянки
                                     mtmp.ldt = dt;
+                                else if (type == "1") //движение возобновилось после короткой стоянки
+                                    mtmp.ldt = DateTime.MinValue;
                             }
 
                             // в спец случае, когда в f_sensor_stops pid=2 = это event_start и надо брать до предыдущего события прежде чем создавать новый по тому же event.
