@@ -135,7 +135,7 @@ namespace NORTALIN.RNIS
 					{
 						css.bg_color = ReportStructure.CSSStyle.colorToHex(Color.LightPink);
 						report.items[0].table.rows.Add(new ReportStructure.TableRow(new List<string>() { Web.WebStatic.lang.translate("NoMove", sess.Lang) }, css));
-						return report;
+						continue;
 						
 					}
 					Web.RepProbegData data = rep.Total;
