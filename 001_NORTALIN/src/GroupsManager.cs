@@ -103,7 +103,7 @@ namespace NORTALIN
         private int getRankForGroup(ulong group_id, List<Fgroup> AllGroups, int k)
         {
             Fgroup g = getGroup(group_id, AllGroups);
-            if (g.parent_id == 0)
+            if (g == null || g.parent_id == 0)
                 return k;
             else
             {
@@ -272,6 +272,22 @@ namespace NORTALIN
                 {
                     worker.Add("Редактирование группы объектов", "The group can not be a parent of itself", "group_id: " + group_id + ", parent_group_id: " + parent_group_id + ", name: " + name);
                     return "The group can not be a parent of itself";
+                }
+                if (parent_group_id != 0)
+                {
+                    DataTable dt = worker.SelectTable("f_groups");
+                    List<Fgroup> all = new List<Fgroup>();
+                    if (dt != null)
+                        foreach (DataRow r in dt.Rows)
+                            all.Add(new Fgroup(r, true));
+                    List<Fgroup> descendants = makingGroups(group_id, all);
+                    if (descendants != null)
+                        foreach (Fgroup d in descendants)
+                            if (d.group_id == parent_group_id)
+                            {
+                                worker.Add("Редактирование группы объектов", "The group can not be moved into its own subgroup", "group_id: " + group_id + ", parent_group_id: " + parent_group_id + ", name: " + name);
+                                return "The group can not be moved into its own subgroup";
+                            }
                 }
                 List<string> names = worker.SelectList("f_groups", "group_name", "parent_id=" + parent_group_id);
                 if (names != null)
