@@ -9,8 +9,10 @@ namespace NORTALIN.ReportStructure
         [System.Runtime.Serialization.DataMember()]
         public string type = "";
 
+        [System.Runtime.Serialization.DataMember()]
         public Table table = null;
 
+        [System.Runtime.Serialization.DataMember()]
         public Graph graph = null;
 
         public itemClass()
