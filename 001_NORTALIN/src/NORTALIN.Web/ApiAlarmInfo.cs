@@ -44,7 +44,7 @@ namespace NORTALIN.Web
             }
             set
             {
-                ztm = Convert.ToDateTime(value);
+                ztm = string.IsNullOrEmpty(value) ? DateTime.MinValue : Convert.ToDateTime(value);
             }
         }
         public DateTime ztm = DateTime.MinValue;
