@@ -169,7 +169,7 @@ namespace NORTALIN.Web
 
                                 if (test)
                                 {
-                                    if (ins.sid != 0 && (ulong)hwebExpID[ins.sid] != lstIN[i].InPosibleSensors[j].sensor_id)
+                                    if (ins.sid != 0 && (!hwebExpID.ContainsKey(ins.sid) || (ulong)hwebExpID[ins.sid] != lstIN[i].InPosibleSensors[j].sensor_id))
                                         continue;
                                     
                                     lstIN[i].SensorIn = lstIN[i].InPosibleSensors[j];
