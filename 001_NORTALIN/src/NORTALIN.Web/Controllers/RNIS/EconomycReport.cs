@@ -248,7 +248,7 @@ namespace NORTALIN.RNIS
                     var row3 = new TableRow(new List<string>() { "4", "Объем отработанных машино-часов", "маш-час", Math.Round(all_machine_time.TotalHours, 1).ToString(), "" }, new CSSStyle());
                     Report.items[0].table.rows.Add(row3);
 
-                    var row4 = new TableRow(new List<string>() { "5", "Средняя скорость", "км/час", all_machine_time.TotalHours > 0 ? Math.Round((double)avg_dist / all_machine_time.TotalHours, 1).ToString() : "0", "" }, new CSSStyle());
+                    var row4 = new TableRow(new List<string>() { "5", "Средняя скорость", "км/час", all_machine_time.TotalHours > 0 ? Math.Round(obj_info.Sum(x => x.avg_dist * x.work_dates.Count) / all_machine_time.TotalHours, 1).ToString() : "0", "" }, new CSSStyle());
                     Report.items[0].table.rows.Add(row4);
                     #endregion
                 }
@@ -326,16 +326,16 @@ namespace NORTALIN.RNIS
                         #endregion
 
                         #region
-                        var row1 = new TableRow(new List<string>() { "2", "Средняя продолжительность машино-смены", "час", Math.Round(all_shift_time.TotalHours / objects_owner.Count, 1).ToString(), "" }, new CSSStyle());
+                        var row1 = new TableRow(new List<string>() { "2", "Средняя продолжительность машино-смены", "час", Math.Round(all_shift_time.TotalHours / Math.Max(1, objects_owner.Count(x => x.avg_dist > WebStatic.rnisMinActivityDist)), 1).ToString(), "" }, new CSSStyle());
                         Report.items[0].table.rows.Add(row1);
 
-                        var row2 = new TableRow(new List<string>() { "3", "Среднесуточный пробег ТС", "км", Math.Round(avg_dist / objects_owner.Count, 1).ToString(), "" }, new CSSStyle());
+                        var row2 = new TableRow(new List<string>() { "3", "Среднесуточный пробег ТС", "км", Math.Round(avg_dist / Math.Max(1, objects_owner.Count(x => x.avg_dist > WebStatic.rnisMinActivityDist)), 1).ToString(), "" }, new CSSStyle());
                         Report.items[0].table.rows.Add(row2);
 
                         var row3 = new TableRow(new List<string>() { "4", "Объем отработанных машино-часов", "маш-час", Math.Round(all_machine_time.TotalHours, 1).ToString(), "" }, new CSSStyle());
                         Report.items[0].table.rows.Add(row3);
 
-                        var row4 = new TableRow(new List<string>() { "5", "Средняя скорость", "км/час", all_machine_time.TotalHours > 0 ? Math.Round((double)avg_dist / all_machine_time.TotalHours, 1).ToString() : "0", "" }, new CSSStyle());
+                        var row4 = new TableRow(new List<string>() { "5", "Средняя скорость", "км/час", all_machine_time.TotalHours > 0 ? Math.Round(objects_owner.Sum(x => x.avg_dist * x.work_dates.Count) / all_machine_time.TotalHours, 1).ToString() : "0", "" }, new CSSStyle());
                         Report.items[0].table.rows.Add(row4);
                         #endregion
                     }
