@@ -306,7 +306,7 @@ namespace NORTALIN.Sensors
                                 {
                                     if (vp.val > 0)
                                         vp.val = 0;
-                                    if(vp.val == 0)
+                                    else if(vp.val == 0)
                                         vp.val = 1;
                                 }
                                 newapval.vals.Add(new ValuePoint { time = vp.time, val = vp.val });
@@ -757,8 +757,7 @@ namespace NORTALIN.Sensors
             ap.oid = object_id;
             ap.sid = sensor_id;
             ap.param = param;
-            if (dt1.Rows.Count > 0)
-                ap.vals = new List<ValuePoint>();
+            ap.vals = new List<ValuePoint>();
             double val_prev = 0;
             string di_name = InSens.getDBcolName();
 
