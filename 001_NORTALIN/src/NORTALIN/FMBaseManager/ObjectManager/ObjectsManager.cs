@@ -33,7 +33,7 @@ namespace NORTALIN
                     worker = _BM.Worker;
 
                 BM = _BM;
-                Id_user = BM.Id_User;
+                if (BM != null) Id_user = BM.Id_User;
                 //Загружаем объекты
                 Objs = ListObj(groups);
             }
@@ -51,7 +51,7 @@ namespace NORTALIN
             else
                 worker = _BM.Worker;
             BM = _BM;
-            BM.Objects_manager = this;
+            if (BM != null) BM.Objects_manager = this;
 
 
             DateTime dt = DateTime.Now;
