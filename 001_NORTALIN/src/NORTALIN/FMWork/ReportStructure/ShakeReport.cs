@@ -74,7 +74,7 @@ namespace NORTALIN.ReportStructure
                     if (speedLimitList.Count > 0)
                     {
                         ApiTrack at = (ApiTrack)obj.reports_manager.getReportData(start, stop, "track", "track");
-                        if (at.coords != null && at.coords.Count > 0)
+                        if (at != null && at.coords != null && at.coords.Count > 0)
                         {
                             for (int sli = 0; sli < speedLimitList.Count; sli++)
                             {
@@ -97,6 +97,10 @@ namespace NORTALIN.ReportStructure
                                             alarmTimeBegin = DateTime.MinValue;
                                         }
                                     }
+                                }
+                                if (alarmTimeBegin != DateTime.MinValue)
+                                {
+                                    alarmTime += (at.coords[at.coords.Count - 1].dt - alarmTimeBegin).TotalSeconds;
                                 }
                             }
                         }
