@@ -290,7 +290,10 @@ namespace NORTALIN.Sensors
                                         {
                                             int ig = (int)InIgn.getSimpleValue(Web.WebStatic.StrToDbl(igns));
                                             if (ig == 0)
+                                            {
                                                 _ignState = false;
+                                                dd = Convert.ToDateTime(dr["p_time"]);
+                                            }
                                             else
                                                 _ignState = true;
                                         }
@@ -411,6 +414,7 @@ namespace NORTALIN.Sensors
 
                 int cycl = 1000;
                 DateTime end = dt;
+                string endCmp = "<=";
                 
                 List<string> _cols = new List<string>() { "p_time", d_name };
 
@@ -423,7 +427,7 @@ namespace NORTALIN.Sensors
                 {
                     cycl--;
                     r = w.SelectRow("f_d_" + wsos.oid, _cols,
-                               "p_time" + "<=" + w.GetDateTime(end) +" and " + "p_time" +">=" + w.GetDateTime(end.AddDays(-2)) + " AND " +
+                               "p_time" + endCmp + w.GetDateTime(end) +" and " + "p_time" +">=" + w.GetDateTime(end.AddDays(-2)) + " AND " +
                                 d_name + " is not null", "p_time", false, "");
                     if (r != null)
                     {
@@ -435,7 +439,11 @@ namespace NORTALIN.Sensors
                             wss.val = val;
                             break;
                         }
-                        else end = Convert.ToDateTime(r["p_time"]);
+                        else
+                        {
+                            end = Convert.ToDateTime(r["p_time"]);
+                            endCmp = "<";
+                        }
                     }
                 } while (r != null && cycl > 0);
                 return oi;
