@@ -333,7 +333,7 @@ namespace NORTALIN.Utils {
                 string strWTF = "";
                 foreach (var colName in foitable) {
                     if ((colName.StartsWith("di") || colName.StartsWith("do"))
-                        && char.IsDigit(colName[2])) {
+                        && char.IsDigit(colName[2]) && !columnset.Contains(colName)) {
                         sb.Append("DROP COLUMN ");
                         sb.Append(colName);
                         sb.Append(", ");
