@@ -62,6 +62,7 @@ namespace NORTALIN.Tests
         {
             fmDriver d = new fmDriver { Name = "Сидоров", Company_id = 1 };
             Assert.True(d.Create(0, "ru-ru", false).StartsWith("Ok - id:"));
+            Assert.StartsWith("Ok - id:", new fmDriver { Name = "Кузнецов", Company_id = 1 }.Create(0, "ru-ru")); // второй водитель без метки
             DateTime when = new DateTime(2024, 5, 1, 6, 0, 0);
             Assert.StartsWith("Ok - id:", new fmDriverObj(d.Uid, 1, when).Create());
             var found = new System.Collections.Generic.List<fmDriverObj>(fmDriverObj.LoadFilteredByCompanyId(worker, 1, DateTime.MinValue, DateTime.MinValue, "bj1", "идор"));

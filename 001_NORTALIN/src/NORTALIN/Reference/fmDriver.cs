@@ -272,7 +272,7 @@ namespace NORTALIN.Reference
         protected override string ExtensionCkeck(string lang, UInt64 companyId)
         {
             string ret = null;
-            if (!string.IsNullOrEmpty(RFID) && !isNumericRfid(RFID)) return ret;
+            if (!isNumericRfid(RFID)) return ret;
             string test = worker.SelectField("f_drivers", "driver_id", "rfid=" + RFID + " and driver_id<>" + Uid + " and company_id=" + companyId, fmFunctionDB.COUNT);
             if (Convert.ToInt32(test) > 0)
             {
