@@ -25,6 +25,8 @@ namespace NORTALIN.ReportDesigner
 
         public static List<Filter> GetAll(string language)
         {
+            lock (AllFiltersByLanguage)
+            {
             if (!AllFiltersByLanguage.ContainsKey(language))
             {
                 string[] agro = { "agrozone_name", "agrozone_culture", "trailer_name", "trailer_width", "agrozone_square", "agrozone_worked_square",
@@ -61,6 +63,7 @@ namespace NORTALIN.ReportDesigner
                 AllFiltersByLanguage.Add(language, newList);
             }
             return AllFiltersByLanguage[language];
+            }
         }
     }
 }
