@@ -25,6 +25,8 @@ namespace NORTALIN.ReportDesigner
 
         public static List<TypeFormat> GetAll(string language)
         {
+            lock (AllTypeFormatsByLanguage)
+            {
             if (!AllTypeFormatsByLanguage.ContainsKey(language))
             {
                 List<TypeFormat> allTypeFormatsByLanguage = new List<TypeFormat>();
@@ -49,6 +51,7 @@ namespace NORTALIN.ReportDesigner
                 AllTypeFormatsByLanguage.Add(language, allTypeFormatsByLanguage);
             }
             return AllTypeFormatsByLanguage[language];
+            }
         }
 
 
