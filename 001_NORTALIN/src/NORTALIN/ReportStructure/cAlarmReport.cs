@@ -205,7 +205,7 @@ namespace NORTALIN.ReportStructure
                     {
                         mh_api1 = (NORTALIN.Web.ApiRepDI)obj.reports_manager.getReportData(start, stop, "motohours", "motohours;dtz=" + sess.Time_zone.ToString());
                     }
-                    if ((mh_api2 == null) && (addequip_sensor != null)) mh_api2 = (NORTALIN.Web.ApiRepDI)obj.reports_manager.getReportData(start, stop, "motohours", "motohours;dtz=" + sess.Time_zone.ToString());
+                    if ((mh_api2 == null) && (addequip_sensor != null)) mh_api2 = (NORTALIN.Web.ApiRepDI)obj.reports_manager.getReportData(start, stop, "motohours", "motohours;dtz=" + sess.Time_zone.ToString(), addequip_sensor);
                     NORTALIN.Web.ApiParamValues pv = (NORTALIN.Web.ApiParamValues)obj.reports_manager.getReportData(start, stop, "graph","graph;dtz="+sess.Time_zone.ToString(), fuel_sensors[i]);
                     List<ReportsManager.RefulDrain> drain_info = obj.reports_manager.getDrains(fuel_sensors[i], pv, mh_api1, track_info, stops, mh_api2);
                     alarms.AddRange(alarmForAlarmReport.parseFromList(drain_info, alarmType.drain, fuel_sensors[i].SensorName));
