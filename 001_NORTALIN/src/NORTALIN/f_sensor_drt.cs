@@ -516,15 +516,16 @@ namespace NORTALIN.Sensors
 
                             ReCalcData(From, To);
                             bool OutSensorNameGenetated = false;
-                            if (string.IsNullOrEmpty(OutSensorName))
+                            string outCol = OutSensorName;
+                            if (string.IsNullOrEmpty(outCol))
                             {
                                 OutSensorNameGenetated = true;
-                                OutSensorName = InSens[0].getDBcolName();
+                                outCol = InSens[0].getDBcolName();
                             }
                             DataTable dt = worker.SelectTable("f_d_" + object_id,
-                                new List<string>() { "id", "p_time", OutSensorName },
+                                new List<string>() { "id", "p_time", outCol },
                                 "p_time>=" + worker.GetDateTime(From) + " and p_time<=" + worker.GetDateTime(To)
-                                + " and " + OutSensorName + " is not null", "p_time", true, false);
+                                + " and " + outCol + " is not null", "p_time", true, false);
 
                             var AFValues = new Web.ApiParamValues();
                             AFValues.oid = object_id;
@@ -540,7 +541,7 @@ namespace NORTALIN.Sensors
                                 Web.ValuePoint vl = new Web.ValuePoint();
                                 vl.tm = Convert.ToDateTime(dr["p_time"]).ToString(Web.WebStatic.datePatt);
                                 vl.id = dr["id"].ToString();
-                                double dvl = Web.WebStatic.StrToDbl(dr[OutSensorName]);
+                                double dvl = Web.WebStatic.StrToDbl(dr[outCol]);
                                 if (OutSensorNameGenetated && InSens[0].Filter_proto != null)
                                 {
                                     if (InSens[0].Filter_proto.IsFiltered(dvl))
@@ -579,14 +580,15 @@ namespace NORTALIN.Sensors
 
                             ReCalcData(From, To);
                             bool OutSensorNameGenerated = false;
-                            if (string.IsNullOrEmpty(OutSensorName))
+                            string outCol = OutSensorName;
+                            if (string.IsNullOrEmpty(outCol))
                             {
                                 OutSensorNameGenerated = true;
-                                OutSensorName = InSens[0].getDBcolName();
+                                outCol = InSens[0].getDBcolName();
                             }
                             DataTable dt = worker.SelectTable("f_d_" + object_id,
-                                new List<string>() { "id", "p_time", OutSensorName },
-                                "p_time>=" + worker.GetDateTime(From) + " and p_time<=" + worker.GetDateTime(To) + " and " + OutSensorName +
+                                new List<string>() { "id", "p_time", outCol },
+                                "p_time>=" + worker.GetDateTime(From) + " and p_time<=" + worker.GetDateTime(To) + " and " + outCol +
                                 " is not null", "p_time", true, false);
 
 
@@ -601,7 +603,7 @@ namespace NORTALIN.Sensors
                             foreach (DataRow dr in dt.Rows)
                             {
 
-                                double vrH = Web.WebStatic.StrToDbl(dr[OutSensorName]);
+                                double vrH = Web.WebStatic.StrToDbl(dr[outCol]);
                                 if (OutSensorNameGenerated && InSens[0].Filter_proto != null)
                                 {
                                     if (InSens[0].Filter_proto.IsFiltered(vrH))
@@ -707,7 +709,7 @@ namespace NORTALIN.Sensors
                                             }
                                             else if ((dblValue == 0.0) && (sensor_sys_name_simple == "can_drt"))
                                             {
-                                                dr = worker.SelectRow("f_d_" + object_id, lstCols, GetInSensDBColumnName(InSens[0]) + ">0", "p_time", false);
+                                                dr = worker.SelectRow("f_d_" + object_id, lstCols, strTimeTo + GetInSensDBColumnName(InSens[0]) + ">0", "p_time", false);
                                                 if (dr != null)
                                                 {
                                                     dblValue = Web.WebStatic.StrToDbl(dr[GetInSensDBColumnName(InSens[0])].ToString());
@@ -736,6 +738,7 @@ namespace NORTALIN.Sensors
                                                     if (dr == null)
                                                         return null;
                                                     LastCnts.Clear();
+                                                    break;
                                                 }
                                                 else
                                                     LastCnts.Add(dblValue);
