@@ -129,13 +129,18 @@ namespace NORTALIN.ReportStructure
             total = new QuickReportTotal();
             foreach (QuickReportAction act in actions)
             {
-                total.distance += act.distance;
+                bool isPeriod = act.actionType == QuickReportActionEnum.Move || act.actionType == QuickReportActionEnum.Parking;
+                if (isPeriod)
+                    total.distance += act.distance;
                 if (act.actionType == QuickReportActionEnum.Drain)
                     total.drains += act.actionDoubleValue;
                 if (act.actionType == QuickReportActionEnum.Refueling)
                     total.refielings += act.actionDoubleValue;
-                total.fuel += act.fuel;
-                total.motoHours += act.motoHours;
+                if (isPeriod)
+                {
+                    total.fuel += act.fuel;
+                    total.motoHours += act.motoHours;
+                }
                 if (act.actionType == QuickReportActionEnum.Parking)
                     total.parkingTime += act.stop - act.start;
                 if (act.actionType == QuickReportActionEnum.Move)
