@@ -290,7 +290,7 @@ namespace NORTALIN.ReportStructure
         {
             public int Compare(CurveItem x, CurveItem y)
             {
-                return ((int)x.Tag).CompareTo((int)y.Tag);
+                return (x.Tag is int ? (int)x.Tag : 0).CompareTo(y.Tag is int ? (int)y.Tag : 0);
             }
         }
 
