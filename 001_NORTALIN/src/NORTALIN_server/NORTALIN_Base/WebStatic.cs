@@ -375,6 +375,11 @@ namespace NORTALIN.Web
                 var company = getCompanyIdByObjectGroupId(worker, group_id);
                 if (!IsAdminServerByUserId(worker, Id_User))
                 {
+                    if (!IsVisibleCompany(worker, getUserGroupIdByUserId(worker, Id_User), company))
+                    {
+                        worker.Add("Creating a object", lang.translate("PermissionsNotEnough", "en-us"), ("Name: " + name + ", imei: " + imei + ", group_id: " + group_id + ", protocol_id: " + protocol_id));
+                        return "PermissionsNotEnough";
+                    }
                     //Узнаём значение всех объектов в компании
                     ulong cnt = getCountObjByGroupId(worker, getGroupIdCompany(worker, company));
                     if (cnt > 0)
@@ -382,7 +387,7 @@ namespace NORTALIN.Web
                         //Узнаём привязанные значение объектов в выбранной компании
                         //если = 0 - разрешаем
                         var maxObj = getMaxObjInCompany(worker, company);
-                        if (cnt >= maxObj)
+                        if (maxObj != 0 && cnt >= maxObj)
                         {
                             worker.AddError("Creating a object ", lang.translate("ErrorObjectMax", "en-us"), ("Name: " + name + ", imei: " + imei + ", group_id: " + group_id + ", protocol_id: " + protocol_id + ", company: " + company + ", maxObj: " + maxObj + ", currObj: " + cnt));
                             return "ErrorObjectMax";
@@ -727,6 +732,13 @@ namespace NORTALIN.Web
 
                 ulong comp_id = getCompanyByGroupId(worker, group_id).Uid; //Получение нового идентификатора компании
 
+                ulong user_group_id = getUserGroupIdByUserId(worker, Id_User);
+                if (!IsVisibleObject(worker, user_group_id, object_id) || !IsVisibleCompany(worker, user_group_id, comp_id))
+                {
+                    worker.Add("Editing a object", lang.translate("PermissionsNotEnough", "en-us"), ("object_id: " + object_id + ", group_id: " + group_id + ", name: " + name));
+                    return "PermissionsNotEnough";
+                }
+
                 if (getCompanyByGroupId(worker, System.Convert.ToUInt64(object_group_id)).Uid != comp_id) //если компании не совпадают
                 {
                     #region Проверка на количество доступных объектов
@@ -739,7 +751,7 @@ namespace NORTALIN.Web
                             //Узнаём привязанные значение объектов в выбранной компании
                             //если = 0 - разрешаем
                             var maxObj = getMaxObjInCompany(worker, comp_id);
-                            if (cnt >= maxObj)
+                            if (maxObj != 0 && cnt >= maxObj)
                             {
                                 worker.AddError("Editing a object ", lang.translate("ErrorObjectMax", "en-us"), ("Name: " + name + ", imei: " + imei + ", group_id: " + group_id));
                                 return "ErrorObjectMax";
