@@ -97,7 +97,7 @@ namespace NORTALIN.Web
                         foreach (DataRow dr in dt.Rows)
                         {
                             if (!idGroups.Contains(Convert.ToUInt64(dr["group_id"]))) continue;
-                            if (isRNIS)
+                            if (isRNIS && (gu.visDistricts.Count > 0 || gu.visOwners.Count > 0))
                             {
                                 if (!(gu.visDistricts.Contains(Convert.ToUInt64(dr["distr_uid"])) || gu.visOwners.Contains(Convert.ToUInt64(dr["owner_uid"]))))
                                 {
