@@ -138,7 +138,7 @@ namespace NORTALIN.CompositSensor
             }
             else {
                 string qqq = obj.sensorManager.ChangeSensor(idUser, fSensorId, SensorsIN, paramList, name, visible);
-                if (!qqq.StartsWith("Ok - id:"))
+                if (qqq != "Ok")
                 {
                     extension = qqq;
                     return ok;
@@ -227,7 +227,7 @@ namespace NORTALIN.CompositSensor
                 else
                     this.fSensorId = old.fSensorId;
 
-                var newEventIsNeed = false;
+                var newEventIsNeed = !oldEventChanged && this.eventId != 0;
                 if (((this.eventId != old.eventId)) && oldEventChanged)
                 {
                     //remove if exists
@@ -242,6 +242,7 @@ namespace NORTALIN.CompositSensor
                         newEventIsNeed = true;
                 }
                 bool ok = WorkVirtualFSensor(worker, out extension, lang, oldEventChanged, idUser);
+                if (!ok) return false;
 
                 worker.UpdateWhere(tableName, new List<string> { "name", "event_id", "object_id", "fsensor_id", "vis", "use_report" }, new List<string> { name, eventId.ToString(), objectId.ToString(), fSensorId.ToString(), visible ? "1" : "0", useInReport ? "1" : "0" }, "id=" + id);
                 if (SaveElements(worker))
