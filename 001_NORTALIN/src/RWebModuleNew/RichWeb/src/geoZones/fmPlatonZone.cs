@@ -48,7 +48,7 @@ namespace NORTALIN.geoZones
             {
                 var dop = 1d;
                 var zonestbl = worker.SelectTable(table_name, 
-                    String.Format("min_lat>{0} and max_lat<{1} and min_lon>{2} and max_lon<{3}", min_lat - dop, max_lat + dop, min_lon - dop, max_lon + dop));
+                    String.Format(System.Globalization.CultureInfo.InvariantCulture, "min_lat>{0} and max_lat<{1} and min_lon>{2} and max_lon<{3}", min_lat - dop, max_lat + dop, min_lon - dop, max_lon + dop));
                 if (zonestbl == null) return result;
                 foreach (DataRow zrow in zonestbl.Rows)
                 {
