@@ -248,6 +248,7 @@ namespace NORTALIN.ReportStructure.AgroReport
                     day.allMotoHours = TimeSpan.FromHours(dayIgnitions.Sum(x => x.Duration.TotalHours));
 
                     ApiRepDI trailerWork = (ApiRepDI)obj.reports_manager.getReportData(dayPeriod.start, dayPeriod.stop, "motohours", "motohours;dtz=" + sess.Time_zone.ToString(), trailerSensor);
+                    if (trailerWork == null) continue;
                     foreach (RepDIon workPeriod in trailerWork.Igns)
                     {
                         TrailersPeriodWork work = new TrailersPeriodWork();
