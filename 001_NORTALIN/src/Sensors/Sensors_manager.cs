@@ -1690,7 +1690,7 @@ namespace NORTALIN
                         if (string.IsNullOrEmpty(PC.value)) continue;
                         if (PC.sys_name == "units")
                         {
-                            worker.UpdateWhere("f_sensors", "sensor_units", PC.value, "sensor_id=" + PC.sensor_id, "");
+                            worker.UpdateWhere("f_sensors", "sensor_units", PC.value, "sensor_id=" + PC.sensor_id, transId);
                         }
                     }
                     BaseManager.SaveParams(worker, properties, null, transId);
@@ -2119,7 +2119,7 @@ namespace NORTALIN
                     else
                         AllSensors.Remove(AllSensors[c - 1]);
                 }
-                ManualDeleteBadSensors();
+                ManualDeleteBadSensors(transId);
                 BaseManager.UserActionLog(worker, Id_User, (ulong)fmLogAction.AllSensorsDelete, "", "object_id: " + object_id, transId);
 
                 return "Ok - id:" + object_id;
@@ -2135,25 +2135,30 @@ namespace NORTALIN
 
         private void ManualDeleteBadSensors()
         {
+            ManualDeleteBadSensors("");
+        }
+
+        private void ManualDeleteBadSensors(string transId)
+        {
             try
             {
-                DataTable dt = worker.SelectTable("f_sensors", "object_id=" + object_id, false, "");
+                DataTable dt = worker.SelectTable("f_sensors", "object_id=" + object_id, false, transId);
                 if (dt == null || dt.Rows.Count == 0) return;
                 string gpsId = "";
-                string gpsIdtem = worker.SelectField("f_sensors_types", "sensor_type_id", "sensor_sys_name=gps", "");
+                string gpsIdtem = worker.SelectField("f_sensors_types", "sensor_type_id", "sensor_sys_name=gps", transId);
                 if (!string.IsNullOrEmpty(gpsIdtem)) gpsId = gpsIdtem;
                 foreach (DataRow dr in dt.Rows)
                 {
-                    worker.Delete("f_sensors_in", "sensor_id=" + dr["sensor_id"].ToString(), "");
-                    worker.Delete("f_properties", "sensor_id=" + dr["sensor_id"].ToString(), "");
-                    worker.Delete("f_events_sensors", "sensor_id=" + dr["sensor_id"].ToString(), "");
+                    worker.Delete("f_sensors_in", "sensor_id=" + dr["sensor_id"].ToString(), transId);
+                    worker.Delete("f_properties", "sensor_id=" + dr["sensor_id"].ToString(), transId);
+                    worker.Delete("f_events_sensors", "sensor_id=" + dr["sensor_id"].ToString(), transId);
                     if (gpsId == dr["sensor_type_id"].ToString())
                     {
-                        worker.Delete("f_sensor_stops", "sensor_id=" + dr["sensor_id"].ToString(), "");
+                        worker.Delete("f_sensor_stops", "sensor_id=" + dr["sensor_id"].ToString(), transId);
                     }
                     worker.AddDebug("ManualDeleteBadSensors", "sensor_id="+ dr["sensor_id"].ToString());
                 }
-                worker.Delete("f_sensors", "object_id=" + object_id, "");
+                worker.Delete("f_sensors", "object_id=" + object_id, transId);
             }
             catch (Exception ex)
             {
