@@ -23,7 +23,7 @@ namespace NORTALIN.Sensors
                 try
                 {
                     clbr = clbr.Replace(',', '.');
-                    string[] cal = clbr.Split(';');
+                    string[] cal = clbr.Split(';').Where(s => s.IndexOf('_') >= 0).ToArray();
                     Calibration = new double[cal.Length, 2];
                     for (int i = 0; i < cal.Length; i++)
                     {
