@@ -150,7 +150,7 @@ namespace NORTALIN.Sensors
                     string id = DR["id"].ToString();
                     double val = compositSensor.GetSensorData(DR);
                     if (!SensorManager.IsValidDoubleValue(val)) val = -1.0;
-                    dts.Add(new FMWupdate() { table_name = ("f_d_" + object_id), col_name = OutSensorName, col_val = val.ToString(), where = "id=" + id });
+                    dts.Add(new FMWupdate() { table_name = ("f_d_" + object_id), col_name = OutSensorName, col_val = val.ToString(System.Globalization.CultureInfo.InvariantCulture), where = "id=" + id });
                 }
                 double calctime = 0;
                 try
