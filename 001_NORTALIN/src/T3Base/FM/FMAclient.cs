@@ -162,7 +162,7 @@ namespace NORTALIN.Base {
                     string url = "";
                     try {
                         // работаем 
-                        url = $"http://{worker.Config.FMA_IP}:{worker.Config.FMA_http}/AddressService.svc/getaddress?x={Lon}&y={Lat}&lang={lang}";
+                        url = $"http://{worker.Config.FMA_IP}:{worker.Config.FMA_http}/AddressService.svc/getaddress?x={Lon.ToString(CultureInfo.InvariantCulture)}&y={Lat.ToString(CultureInfo.InvariantCulture)}&lang={lang}";
                         res = wc.DownloadString(url);
                         if (res.ToLower().Contains("server error") || res.ToLower().Contains("ошибка сервера"))
                             res = wc.DownloadString(url);
