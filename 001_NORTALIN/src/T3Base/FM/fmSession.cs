@@ -486,6 +486,8 @@ namespace NORTALIN.Base {
         /// <param name="visObjects">Перечень идентификаторов видимых объектов</param>
         public void UpdateVisibleObjects(FMWork worker, List<UInt64> visObjects) {
             string objstring = string.Join<UInt64>(",", visObjects);
+            visibleObjectsString = objstring;
+            visibleObjects = new List<UInt64>(visObjects);
             try {
                 int res = worker.UpdateWhere("f_sessions", "vis_objects", objstring, "session_id=" + safeSessionId(Id_session));
             }
