@@ -79,6 +79,9 @@ namespace NORTALIN.ReportDesigner
 				workedSquare = (zone.geo_length / 10000) * (worked_percent / 100);
 				workedPercent = worked_percent;
 			}
+			Pen.Dispose();
+			g.Dispose();
+			map.Dispose();
 			return workedSquare;
 		}
 
@@ -89,6 +92,9 @@ namespace NORTALIN.ReportDesigner
 
 			if (track == null || track.coords.Count < 2)
 				return workedSquare;
+			System.Drawing.Bitmap map = null;
+			System.Drawing.Graphics g = null;
+			System.Drawing.Pen Pen = null;
 			try
 			{
 
@@ -98,8 +104,6 @@ namespace NORTALIN.ReportDesigner
 				var trailerColor = System.Drawing.Color.FromArgb(50, Color.Green);
 				var zoneBrush = System.Drawing.Brushes.Blue;
 
-				System.Drawing.Bitmap map = null;
-				System.Drawing.Graphics g = null;
 
 
 				var pointsTr = new List<fmGeoZonePoint>();
@@ -116,7 +120,7 @@ namespace NORTALIN.ReportDesigner
 				g.FillPolygon(zoneBrush, preparedZone.polyNew.ToArray());
 				g.Flush();
 
-				var Pen = new Pen(trailerColor, (float)trailer.Width);				
+				Pen = new Pen(trailerColor, (float)trailer.Width);
 				pointsTrReal = fmGeoZone.smallingPointsCoordAsDefCoords_New(pointsTrReal, true, preparedZone.def_x_new, preparedZone.def_y_new, ref preparedZone.max_y_new);
 				var pointsTrReal2 = new List<Point>();
 				foreach (var item in pointsTrReal)
@@ -161,6 +165,15 @@ namespace NORTALIN.ReportDesigner
 			catch(Exception ex)
 			{
 				worker.AddError("GetWorkedSquare in ReportHelper. zone: " + zone.geo_name, ex);
+			}
+			finally
+			{
+				if (Pen != null)
+					Pen.Dispose();
+				if (g != null)
+					g.Dispose();
+				if (map != null)
+					map.Dispose();
 			}
 
 			return workedSquare;
