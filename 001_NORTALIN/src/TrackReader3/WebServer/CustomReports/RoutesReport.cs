@@ -263,7 +263,7 @@ namespace NORTALIN.ReportStructure
                                     cel_data.Add("");
                                     cel_data.Add(visit_info.visit.visited_points[i].point.geoZone.geo_name);
                                     cel_data.Add(worker.GetCultureDateTime(visit_info.visit.visited_points[i].visit.begin.AddHours(sess.Time_zone), sess.Lang));
-                                    cel_data.Add(worker.GetCultureDateTime(visit_info.visit.visited_points[i].visit.end.AddHours(sess.Time_zone), sess.Lang));
+                                    cel_data.Add(visit_info.visit.visited_points[i].visit.end != DateTime.MinValue ? worker.GetCultureDateTime(visit_info.visit.visited_points[i].visit.end.AddHours(sess.Time_zone), sess.Lang) : "");
                                     cel_data.Add(visit_info.visit.visited_points[i].visit.end != DateTime.MinValue ? WebStatic.ToStringTime(duration, WebStatic.lang, sess.Lang) : "");
                                     cel_data.Add(prev_time == DateTime.MinValue ? "" : WebStatic.ToStringTime((long)(visit_info.visit.visited_points[i].visit.begin - prev_time).TotalSeconds, WebStatic.lang, sess.Lang));
                                     cel_data.Add(Math.Round(visit_info.visit.visited_points[i].visit.dist / 1000, 1).ToString());
