@@ -432,7 +432,8 @@ namespace NORTALIN.Web
             // парсинг строки sens
             try
             {
-                if (string.IsNullOrEmpty(sens)) return;
+                if (!string.IsNullOrEmpty(sens))
+                {
                 string[] sa = sens.Split('|');
                 string[] fsa = sa[0].Split(':');
                 int.TryParse(fsa[1], out movement_span);
@@ -456,6 +457,7 @@ namespace NORTALIN.Web
                         else
                             wss.tval = ssa[2];
                     }
+                }
                 }
             }
             catch { }
