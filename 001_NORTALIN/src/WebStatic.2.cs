@@ -29,6 +29,13 @@ namespace NORTALIN.Web
                 }
 				DateTime last_time = Convert.ToDateTime(points[0]);
 
+                if ((last_time - start).TotalMinutes > min_duration_minutes) { 
+                    ReportsManager.Periods tempPrd = new ReportsManager.Periods();
+                    tempPrd.begin = start;
+                    tempPrd.end = last_time;
+                    rez.Add(tempPrd);
+                }
+
 				for (int j = 1; j < points.Count; j++) {
                     DateTime curr_time = Convert.ToDateTime(points[j]);
                     if ((curr_time - last_time).TotalMinutes > min_duration_minutes) { 
