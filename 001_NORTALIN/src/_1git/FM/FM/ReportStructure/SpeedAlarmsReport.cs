@@ -228,6 +228,8 @@ namespace NORTALIN.ReportStructure
                             }
 
                             nRow = null;
+                            m_probeg = 0;
+                            m_max_speed = 0;
                         }
                     }
 
