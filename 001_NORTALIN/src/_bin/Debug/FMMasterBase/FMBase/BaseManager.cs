@@ -305,6 +305,7 @@ namespace NORTALIN
                 foreach (XmlNode subnode in types.ChildNodes)
                 {
                     string id_s = "";
+                    bool created = false;
                     List<string> tabs = new List<string>();
                     List<string> fieldnames = new List<string>();
                     try
@@ -350,6 +351,7 @@ namespace NORTALIN
                         if (string.IsNullOrEmpty(id_s))
                         {
                             worker.Insert("f_sensors_types", fields, values);
+                            created = true;
                             id_s = worker.SelectField("f_sensors_types", "sensor_type_id", "sensor_sys_name=" + s_name);
                         }
                         else//--------Обновляем типы находящиеся в базе------------
@@ -561,8 +563,8 @@ namespace NORTALIN
                     catch (Exception er)
                     { 
                        worker.AddError("LoadSensorXML error in sensorXML", er);
-                        //Удаляем ошибочный тип.
-                       if (!string.IsNullOrEmpty(id_s))
+                        //Удаляем ошибочный тип, если он был создан при этой загрузке.
+                       if (created && !string.IsNullOrEmpty(id_s))
                         {
                             worker.Delete("f_sensors_types_in", "sensor_type_id=" + id_s);
                             worker.Delete("f_sensors_types", "sensor_type_id=" + id_s);
