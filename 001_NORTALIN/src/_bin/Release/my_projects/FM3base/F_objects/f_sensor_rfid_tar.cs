@@ -69,7 +69,7 @@ namespace NORTALIN.Sensors {
                     LastRFID = WebStatic.StrToDbl(dr_last[OutSensorName]);
                     sensorManager.foi2.Add2foi(object_id, sensor_id, sensor_type_id, LastTime, LastRFID);
                 } else {
-                    if (!InSens.CheckForNullData()) {
+                    if (InSens != null && !InSens.CheckForNullData()) {
                         SetNullFlag();
                     }
                 }
