@@ -41,7 +41,7 @@ namespace NORTALIN.Sensors {
 				}
 				string str= InSensGPS.getSensorsProperty("probeg_qualifier");
 				if (string.IsNullOrEmpty(str)) str = "1";
-				double.TryParse(str, out probeg_qualifier);
+				if (!WebStatic.StrToDbl(str, out probeg_qualifier)) probeg_qualifier = 1;
 				mustCalcNewData = true;
 			} catch (Exception ex) {
 				worker.AddError("f_sensor_distance SetSensorInputs error, sensor_id=" + sensor_id, ex);
@@ -86,7 +86,7 @@ namespace NORTALIN.Sensors {
 				if (!checkValid(newTime)) return false;
 				try {
 					double dDist = (InSensGPS.OutSensorValue * probeg_qualifier)/1000;
-					if(LastAllDist>0)LastAllDist += dDist;
+					if(LastAllDist>=0)LastAllDist += dDist;
 					else LastAllDist -= dDist;
 					sensorManager.foi2.Add2foi(object_id, sensor_id, sensor_type_id, newTime, LastAllDist);
 				} catch { }
