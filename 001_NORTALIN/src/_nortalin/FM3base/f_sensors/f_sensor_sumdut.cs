@@ -429,7 +429,6 @@ namespace NORTALIN.Sensors
 					{
 						if (i == 0 && TotalInIgn != null && TotalOtkidIndex > 0)
 						{
-							if (string.IsNullOrEmpty(val))
 							{
 								DataRow rif = worker.SelectRow("f_d_" + object_id.ToString(), lcols, col_iin + " is not null and p_time<" + worker.GetDateTime(dr["p_time"]), "p_time", false);
 								if (rif != null)
@@ -627,7 +626,7 @@ namespace NORTALIN.Sensors
 					bool ignon = true;
 					bool beffon = false;
 					DataRow dtb = null;
-                    Tanks.Clear();
+                    Hashtable Tanks = new Hashtable();
                     foreach (Fsensor f in InSens)
                     {
                         Tanks[f.getDBcolName()] = 0.0;
@@ -1034,7 +1033,7 @@ namespace NORTALIN.Sensors
 			{
 				if (Dif_tanks)
 				{
-					Tanks.Clear();
+					Hashtable Tanks = new Hashtable();
 					foreach (Fsensor f in InSens)
 					{
                         Tanks[f.getDBcolName()] = 0.0;
