@@ -118,6 +118,7 @@ namespace NORTALIN.ReportStructure
                 for (int i = 0; i < objs.Count; i++)
                 {
                     List<Fsensor> rfid_sensors = objs[i].reports_manager.getSensorList4Report("rfid");
+                    int countBefore = lstAll.Count;
                     if (rfid_sensors != null)
                     foreach (Fsensor rfid in rfid_sensors)
                     {
@@ -145,7 +146,7 @@ namespace NORTALIN.ReportStructure
                             }
                         }
                     }
-                    if (rfid_sensors == null || rfid_sensors.Count == 0 || lstAll.Count == 0)
+                    if (rfid_sensors == null || rfid_sensors.Count == 0 || lstAll.Count == countBefore)
                     {
                         List<RFIDPeriods> tmp_period = fmDriverObj.GetPeriodsForDriver(worker, start, stop, objs[i]);
                         lstAll.AddRange(tmp_period);
