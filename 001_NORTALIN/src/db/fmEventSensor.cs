@@ -289,13 +289,13 @@ namespace NORTALIN.Event
 
         public void commitEvent(FMWork worker, ulong obj_uid)
         {
-            worker.UpdateWhere("f_alarms", new List<string>() { "ztime", "g_time" }, new List<string>() { worker.GetDateTime(DateTime.UtcNow), worker.GetDateTime(DateTime.UtcNow) }, string.Format("sens_event_id={0} and ztime is null", this.Uid));
+            worker.UpdateWhere("f_alarms", new List<string>() { "ztime", "g_time" }, new List<string>() { worker.GetDateTime(DateTime.UtcNow), worker.GetDateTime(DateTime.UtcNow) }, string.Format("sens_event_id={0} and atype={1} and ztime is null", this.Uid, (int)fmAlarmTypeEnum.sensor));
             WebStatic.setObjectLastChange(worker, obj_uid);
         }
 
         public int getEventStatus(FMWork worker)
         {
-            System.Data.DataRow row = worker.SelectRow("f_alarms", new List<string>() { "uid", "ztime" }, string.Format("sens_event_id={0}", this.Uid), "uid", false);
+            System.Data.DataRow row = worker.SelectRow("f_alarms", new List<string>() { "uid", "ztime" }, string.Format("sens_event_id={0} and atype={1}", this.Uid, (int)fmAlarmTypeEnum.sensor), "uid", false);
             if (row == null) return 0;//event not asked
             if (String.IsNullOrEmpty(row["ztime"].ToString())) return 1;//event currently opened
             return 2;//event was opened and closed yet
