@@ -257,12 +257,14 @@ namespace NORTALIN.ReportDesigner
                             if (period.name == "Moving")
                                 period.name = WebStatic.lang.translate("Moving", helper.sess.Lang);
                         }
+                        list = list.Where(x => x.stop > start && x.start < stop).ToList();
                         break;
                     }
                 case "5":// по остановкам 
                     {
                         helper.GetMovesAndStopsPeriods();
                         list.AddRange(helper.stopsPeriods);
+                        list = list.Where(x => x.stop > start && x.start < stop).ToList();
                         break;
                     }
                 case "9": // превышения скорости 
@@ -274,6 +276,8 @@ namespace NORTALIN.ReportDesigner
                             foreach (var period in alarmsPeriods)
                             {
                                 if (period.duration.TotalSeconds < helper.minAlarmDurationSeconds)
+                                    continue;
+                                if (period.end <= start || period.begin >= stop)
                                     continue;
 
                                 var newPeriod = new Period() { start = period.begin, stop = period.end, name = period.name };
@@ -421,6 +425,8 @@ namespace NORTALIN.ReportDesigner
 
                                     foreach (var refulDrain in sensorCacheData.refuelingsAndDrains)
                                     {
+                                        if (refulDrain.stop_dt <= period.start || refulDrain.start_dt >= period.stop)
+                                            continue;
                                         FilterForData clone = parentFilter.Clone(true);
                                         clone.obj = helper.obj;
                                         clone.sensor = sensor;
@@ -470,6 +476,8 @@ namespace NORTALIN.ReportDesigner
 
                                     foreach (var distrOp in sensorCacheData.distrOperations)
                                     {
+                                        if (distrOp.endDistribDate <= period.start || distrOp.startDistribDate >= period.stop)
+                                            continue;
                                         FilterForData clone = parentFilter.Clone(true);
                                         clone.obj = helper.obj;
                                         clone.sensor = sensor;
@@ -812,17 +820,18 @@ namespace NORTALIN.ReportDesigner
                                             element.dataFilter = clone;
                                         }
                                         var geozonesVisits = helper.agroItems.agroZonesVisits.Where(x => x.geoZone.geo_id == zone.geoZone.geo_id);
-                                        
+                                        bool added = false;
                                         foreach (var geozonePeriod in geozonesVisits)
                                         {
                                             var periodForGeozone = new Period() { start = geozonePeriod.period.start, stop = geozonePeriod.period.stop, name = geozonePeriod.geoZone.geo_name };
 
                                             var trunctatedPeriods = ReportHelper.truncatePeriods(new List<Period>() { periodForGeozone }, period.start, period.stop);
 
-                                            if (trunctatedPeriods.Count > 0)
-                                                element.AddPeriod(trunctatedPeriods[0]);
+                                            if (trunctatedPeriods.Count > 0) { element.AddPeriod(trunctatedPeriods[0]); added = true; }
                                         }
                                         zonesIDs.Add(zone.geoZone.geo_id);
+                                        if (added && dictForTrailersPeriodsByFragmentationGeozone.ContainsKey(zone.geoZone.geo_id))
+                                            element.dataFilter.AddObjectId(helper.obj);
 
                                         if (!dictForTrailersPeriodsByFragmentationGeozone.ContainsKey(zone.geoZone.geo_id))
                                         {
@@ -942,20 +951,21 @@ namespace NORTALIN.ReportDesigner
                                                 element.dataFilter = clone;
                                             }
                                             var zonesTrips = helper.agroItems.agroZonesVisits.Where(x => x.trailer != null && x.trailer.Uid == zone.trailer.Uid);
-                                            
+                                            bool added = false;
                                             foreach (var zonePeriod in zonesTrips)
                                             {
                                                 var periodForAgroZone = new Period() { start = zonePeriod.period.start, stop = zonePeriod.period.stop, name = zonePeriod.trailer.Name };
 
                                                 var trunctatedPeriods = ReportHelper.truncatePeriods(new List<Period>() { periodForAgroZone }, period.start, period.stop);
 
-                                                if (trunctatedPeriods.Count > 0)
-                                                    element.AddPeriod(trunctatedPeriods[0]);
+                                                if (trunctatedPeriods.Count > 0) { element.AddPeriod(trunctatedPeriods[0]); added = true; }
                                             }
 
                                            
                                             
                                             trailersIDs.Add(zone.trailer.Uid);
+                                            if (added && dictForTrailersPeriods.ContainsKey(zone.trailer.Uid))
+                                                element.dataFilter.AddObjectId(helper.obj);
                                             if (!dictForTrailersPeriods.ContainsKey(zone.trailer.Uid))
                                             { 
                                                 if (element.periods.Count > 0 )
