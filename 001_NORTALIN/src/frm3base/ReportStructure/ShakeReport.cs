@@ -500,7 +500,7 @@ namespace NORTALIN.ReportStructure
                     dinfo.filterAlarms(alarms);
 
                     RepProbeg iprobeg = (RepProbeg)obj.reports_manager.getReportData(rfid.start, rfid.stop, "repprobeg", "repprobeg=0;dtz=" + sess.Time_zone);
-                    if (iprobeg != null) {
+                    if (iprobeg != null && iprobeg.Total != null) {
                         dinfo.dist = iprobeg.Total.probeg / 1000;
                         dinfo.move_secs = iprobeg.Total.duration;
                     }
@@ -518,7 +518,7 @@ namespace NORTALIN.ReportStructure
                     if (belt_sensors.Count > 0|| beam_sensors.Count > 0) {
 
                         string param = obj.getObjectProperty("min_stop_time");
-                        if (string.IsNullOrEmpty(param)) param = "300";
+                        if (string.IsNullOrEmpty(param)) param = "5";
 
                         int dt = 300;
                         try { dt = Convert.ToInt32(param) * 60; } catch { dt = 300; }
@@ -1121,8 +1121,12 @@ namespace NORTALIN.ReportStructure
 
                                     al.start = prev_dt;
                                     al.stop = p.time;
-                                    al.name = WebStatic.lang.translate(alarm_name, sess.Lang);
-                                    alarms.Add(al);
+                                    if (alarm_name != "")
+                                    {
+                                        al.name = WebStatic.lang.translate(alarm_name, sess.Lang);
+                                        alarms.Add(al);
+                                    }
+                                    prev_dt = p.time;
                                 }
                                 prev_val = p.val;
                             }
