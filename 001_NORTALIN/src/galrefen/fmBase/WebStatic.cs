@@ -178,7 +178,7 @@ namespace NORTALIN.Web
                 }
                 //Проверка на одинаковые названия
                 List<string> groups;
-                groups = worker.SelectList("f_groups", "group_name", "parent_id=" + parent_id + " AND group_name=" + name);
+                groups = worker.SelectList("f_groups", "group_name", "parent_id=" + parent_id);
                 if (groups != null)
                 {
                     foreach (string group in groups)
@@ -302,6 +302,11 @@ namespace NORTALIN.Web
                     worker.Add("Editing a group of objects", lang.translate("PermissionsNotEnough", "en-us"), "group_id: " + group_id + ", parent_group_id: " + parent_group_id + ", name: " + name + ", email: " + email);
                     return "PermissionsNotEnough";
                 }
+                if (!getVisibleGroups(worker, getUserGroupIdByUserId(worker, Id_User)).Any(g => g.group_id == group_id))
+                {
+                    worker.Add("Editing a group of objects", lang.translate("PermissionsNotEnough", "en-us"), "group_id: " + group_id + ", parent_group_id: " + parent_group_id + ", name: " + name + ", email: " + email);
+                    return "PermissionsNotEnough";
+                }
                 if (group_id == 0)
                 {
                     worker.AddError("Editing a group of objects", lang.translate("ErrorGroupNotExisit", "en-us") + " (group_id = 0)", "group_id: " + group_id + ", parent_group_id: " + parent_group_id + ", name: " + name + ", email: " + email);
@@ -332,14 +337,17 @@ namespace NORTALIN.Web
                         return "ErrorGroupNotExisit";
                     }
                 }
-                if (group_id == parent_group_id)
+                ulong anc = parent_group_id;
+                while (anc != 0 && anc != group_id)
+                    anc = getGroupById(worker, anc).parent_id;
+                if (anc == group_id)
                 {
                     worker.AddError("Editing a group of objects", lang.translate("ErrorGroupParentItself", "en-us"), "group_id: " + group_id + ", parent_group_id: " + parent_group_id + ", name: " + name + ", email: " + email);
                     return "ErrorGroupParentItself";
                 }
                 //Проверка на одинаковые названия
                 List<string> groups;
-                groups = worker.SelectList("f_groups", "group_name", "parent_id=" + parent_group_id + " AND group_name=" + name + " AND group_id<>" + group_id);
+                groups = worker.SelectList("f_groups", "group_name", "parent_id=" + parent_group_id + " AND group_id<>" + group_id);
                 if (groups != null)
                 {
                     foreach (string group in groups)
@@ -418,6 +426,7 @@ namespace NORTALIN.Web
                     ret.Add(group_id);
                     return ret;
                 }
+                ret.Add(group_id);
                 for (int i = 0; i < ssubGroups.Count; i++)
                 {
                     ulong sg = Convert.ToUInt64(ssubGroups[i]);
