@@ -85,11 +85,12 @@ namespace NORTALIN.Sensors
                 object o = dt.Compute(form, null);
                 if (o != null)
                 {
-                   double.TryParse(o.ToString(), out result);
+                   if (!double.TryParse(o.ToString(), out result)) throw new FormatException();
                 }
             }
             catch (Exception)
             {
+                throw;
             }
             return result;
         }
