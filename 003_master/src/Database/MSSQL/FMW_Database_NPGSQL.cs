@@ -178,7 +178,15 @@ namespace NORTALIN
                     {
                         problem_catch = true;
                         ex_result = null;
-                        int p = fmExecuteNonQuery(query);
+                        int p;
+                        try
+                        {
+                            p = fmExecuteNonQuery(query);
+                        }
+                        finally
+                        {
+                            problem_catch = false;
+                        }
                         if (p > -1)
                         {
                             problem_catch = false;
@@ -235,7 +243,15 @@ namespace NORTALIN
                 {
                     problem_catch = true;
                     ex_result = null;
-                    DataTable? t = fmExecuteToDataTable(query);
+                    DataTable? t;
+                    try
+                    {
+                        t = fmExecuteToDataTable(query);
+                    }
+                    finally
+                    {
+                        problem_catch = false;
+                    }
                     if (t != null)
                         problem_catch = false;
                     return t;
