@@ -298,7 +298,7 @@ namespace NORTALIN
         [Obsolete("Warning. ConnectionRollback!")]
         public string ConnectionRollback(string transId)
         {
-            ShardManager.TransactionAction(transId, true);
+            ShardManager.TransactionAction(transId, false);
             return null;
         }
 
@@ -709,9 +709,9 @@ namespace NORTALIN
                 cultures[Culture] = ci;
             }
             if (withSeconds)
-                return dateTime.TimeOfDay.ToString(ci.DateTimeFormat.LongTimePattern);
+                return dateTime.ToString(ci.DateTimeFormat.LongTimePattern, ci);
             else
-                return dateTime.TimeOfDay.ToString(ci.DateTimeFormat.ShortTimePattern);
+                return dateTime.ToString(ci.DateTimeFormat.ShortTimePattern, ci);
         }
 
         /// <summary>	Функция для удаления записей 
@@ -849,10 +849,10 @@ namespace NORTALIN
         private void WorkFoi(object stateInfo)
         {
             DateTime startInWork = DateTime.UtcNow; //время запуска обработчика очереди FOI
-            lock (TimerFoi) { foiInWork = true; }
 
             try
             {
+                lock (TimerFoi) { foiInWork = true; }
                 List<string> reqsList;
 
                 bool repeat = true;
@@ -937,8 +937,12 @@ namespace NORTALIN
 
                 if (delta <= 0 || delta > 1000) delta = PeriodOprosa; //На всякождный случай - восстановим период работы
                 if (DBAlarm) delta = 30000;
-                lock (TimerFoi) { foiInWork = false; }
-                TimerFoi.Change(delta, Timeout.Infinite);
+                try
+                {
+                    lock (TimerFoi) { foiInWork = false; }
+                    TimerFoi.Change(delta, Timeout.Infinite);
+                }
+                catch { foiInWork = false; }
             }
         }
 
@@ -2409,7 +2413,7 @@ namespace NORTALIN
             try
             {
                 if (String.IsNullOrEmpty(module)) return SelectLogs(startTime, stopTime);
-                if (startTime == new DateTime() || stopTime == new DateTime()) return SelectLogs(module);
+                if (startTime == new DateTime() || stopTime == new DateTime()) return SelectLogs(module, transId);
                 string time = string.Format("time >= {0} and time <= {1} ", GetDateTime(startTime), GetDateTime(stopTime));
                 return SelectTable(tabl, time + "and module like " + module + "%", false, transId);
             }
@@ -2500,7 +2504,7 @@ namespace NORTALIN
             try
             {
                 if (String.IsNullOrEmpty(module)) return SelectLogs(levels);
-                if (levels == null || levels.Count == 0) return SelectLogs(module);
+                if (levels == null || levels.Count == 0) return SelectLogs(module, transId);
                 string lev = string.Empty;
                 for (int i = 0; i < levels.Count; i++)
                     lev += string.Format("level = {0} or ", levels[i].GetHashCode());
