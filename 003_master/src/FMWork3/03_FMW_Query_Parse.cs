@@ -494,14 +494,14 @@ namespace NORTALIN
                 if (auto) //Если есть авто инкремент
                 {
                     //MySql
-                    fmwq.query = string.Format("CREATE TABLE IF NOT EXISTS {0} ({1} PRIMARY KEY ({2})) CHARACTER SET=utf8",
-                    fmGluingCommaTabl(fmwq,table), S, fmSeparateTableAndField(fmwq,fields[0]));
+                    fmwq.query = string.Format("CREATE TABLE IF NOT EXISTS {0} ({1} PRIMARY KEY ({2})){3}",
+                    fmGluingCommaTabl(fmwq,table), S, fmSeparateTableAndField(fmwq,fields[0]), fmwq.DBtype == fmDBMSenum.PostgreSQL ? "" : " CHARACTER SET=utf8");
                 }
                 else
                 {
                     S = S.Remove(S.Length - 2);
                     //MySql
-                    fmwq.query = string.Format("CREATE TABLE IF NOT EXISTS {0} ({1})CHARACTER SET=utf8", fmGluingCommaTabl(fmwq,table), S);
+                    fmwq.query = string.Format("CREATE TABLE IF NOT EXISTS {0} ({1}){2}", fmGluingCommaTabl(fmwq,table), S, fmwq.DBtype == fmDBMSenum.PostgreSQL ? "" : "CHARACTER SET=utf8");
 
                 }
 
