@@ -54,8 +54,8 @@ namespace NORTALIN
                     else
                     {
                         fmFoiTemp t = (fmFoiTemp)g;
-                        t.Fields = _fields;
-                        t.Values = _values;
+                        t.Fields = new List<string>(_fields);
+                        t.Values = new List<string>(_values);
                         lock (t)
                         {
                             t.used = false;
@@ -88,7 +88,7 @@ namespace NORTALIN
                             {
                                 t.used = true;
                             }
-                            if (l.Count >= 500)
+                            if (l.Count >= maxRecords)
                                 return l;
 
                         }
