@@ -96,6 +96,12 @@ namespace NORTALIN.Tests
             Assert.False(w.ProtocolUseConfirm);
             Assert.Empty(ans);
             Assert.Empty(log);
+
+            // последнее известное местоположение (0xB4) в блоке датчиков пропускается, запись остаётся
+            byte[] b4 = Packet(0x5D, true, FortPacket.Gps(new DateTime(2024, 3, 15, 10, 20, 30), 55.5, 37.5, 10, 0, 7), new byte[] { 0x1F, 0x52, 0x12, 0x34, 0xB4, 1, 2, 3, 4 });
+            rec.Clear();
+            Assert.Equal(b4.Length, w.ProcessData(b4, b4.Length));
+            Assert.Equal(12.34, Assert.Single(rec).getSensorValue("intpwr"), 6);
         }
 
         [Fact] // Задача 2: пакет, разорванный между чтениями, ProcessData не собирает: каждое чтение съедается целиком без записи
