@@ -168,7 +168,7 @@ namespace NORTALIN.Agriculture {
 
 
             if (value.Split(' ')[0].ToLower() == "company")
-                return getCompany(company, current.Company_id).Name.CompareTo(getCompany(company, target.Company_id).Name);
+                return string.Compare(getCompany(company, current.Company_id)?.Name, getCompany(company, target.Company_id)?.Name);
 
             else throw (new ArgumentException("Key is not found"));
         }

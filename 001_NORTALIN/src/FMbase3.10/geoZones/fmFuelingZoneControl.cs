@@ -374,7 +374,7 @@ namespace NORTALIN.geoZones
             if (value.Split(new char[] { ' ' })[1].ToLower() == "ascending") { First = this; Second = control; }
             else { First = control; Second = this; }
 
-            if (value.Split(new char[] { ' ' })[0].ToLower() == "company") return getCompany(company, First.company_id).Name.CompareTo(getCompany(company, Second.company_id).Name);
+            if (value.Split(new char[] { ' ' })[0].ToLower() == "company") return string.Compare(getCompany(company, First.company_id)?.Name, getCompany(company, Second.company_id)?.Name);
             else throw new ArgumentException("Key is not found");
         }
         private FMUsers.fmCompanyClass getCompany(List<FMUsers.fmCompanyClass> company, ulong company_id)

@@ -447,7 +447,7 @@ namespace NORTALIN.SpeedLimit
                 desLev = this;
             }
             if (value.Split(' ')[0].ToLower() == "company")
-                return getCompany(company, ascLev.company_id).Name.CompareTo(getCompany(company, desLev.company_id).Name);
+                return string.Compare(getCompany(company, ascLev.company_id)?.Name, getCompany(company, desLev.company_id)?.Name);
             else
                 throw new ArgumentException("Key is not found");
         }

@@ -414,7 +414,7 @@ namespace NORTALIN.Base {
             }
 
             if (value.Split(' ')[0].ToLower() == "company")
-                return (getCompany(company, getGroup(groups, sess1.id_group_user).IdCompany)).Name.CompareTo(getCompany(company, getGroup(groups, sess2.id_group_user).IdCompany).Name);
+                return string.Compare(getCompany(company, getGroup(groups, sess1.id_group_user).IdCompany)?.Name, getCompany(company, getGroup(groups, sess2.id_group_user).IdCompany)?.Name);
             else
                 throw new System.ArgumentException("Key is not found");
         }

@@ -70,7 +70,7 @@ namespace NORTALIN.Reference
             }
 
             if (value.Split(' ')[0].ToLower() == "company")
-                return getCompany(company, param1.Company_id).Name.CompareTo(getCompany(company, param2.Company_id).Name);
+                return string.Compare(getCompany(company, param1.Company_id)?.Name, getCompany(company, param2.Company_id)?.Name);
 
             else
                 throw new ArgumentException("Key is not found");

@@ -219,7 +219,7 @@ namespace NORTALIN.Event
             if (value.Split(' ')[1].ToLower() == "ascending") { first = this; second = evnt; }
             else { first = evnt; second = this; }
 
-            if (value.Split(' ')[0].ToLower() == "company") return getCompany(company, first.company_id).Name.CompareTo(getCompany(company, second.company_id).Name);
+            if (value.Split(' ')[0].ToLower() == "company") return string.Compare(getCompany(company, first.company_id)?.Name, getCompany(company, second.company_id)?.Name);
             else throw new System.ArgumentException("Key is not found");
         }
         private FMUsers.fmCompanyClass getCompany(List<FMUsers.fmCompanyClass> company, ulong company_id)

@@ -202,7 +202,7 @@ namespace NORTALIN.Routes {
                 max = this;
             }
             if (value.Split(' ')[0].ToLower() == "company")
-                return getCompany(company, min.company_id).Name.CompareTo(getCompany(company, max.company_id).Name);
+                return string.Compare(getCompany(company, min.company_id)?.Name, getCompany(company, max.company_id)?.Name);
             else
                 throw new ArgumentException("Key is not found");
         }
