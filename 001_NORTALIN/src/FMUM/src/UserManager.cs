@@ -1657,6 +1657,7 @@ namespace NORTALIN {
 
                 for (int i = 0; i < groups.Count; i++) {
                     var comp = getCompanyByGroupObject(groups[i], list);
+                    if (comp == null) continue;
                     // чтобы не дублировались компании и группы
                     bool iscomp = false;
                     for (int k = 0; k < lsComp.Count; k++)
