@@ -261,6 +261,7 @@ namespace NORTALIN.Web
 
 				foreach (var sensor in rfidSensors) {
 					var gotRfids = (List<RFIDPeriods>)sensor.GetSensorData(start, stop, "periods");
+					if (gotRfids == null) continue;
 
 					foreach (var rfidper in gotRfids) {
 						if (drivRfids.Contains(rfidper.rfid)) {
