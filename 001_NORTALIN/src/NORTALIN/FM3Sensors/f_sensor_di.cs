@@ -66,7 +66,7 @@ namespace NORTALIN.Sensors
             {
                 try
                 {
-                    int.TryParse(ObjectProperties["time_idle"], out const_IdleTime);
+                    if (!int.TryParse(ObjectProperties["time_idle"], out const_IdleTime)) const_IdleTime = 5;
                     if (const_IdleTime > 35791394)
                         const_IdleTime = 5000000;
                 }
@@ -322,7 +322,7 @@ namespace NORTALIN.Sensors
                         {
                             try
                             {
-                                int.TryParse(ObjectProperties["time_idle"], out const_idle_time);
+                                if (!int.TryParse(ObjectProperties["time_idle"], out const_idle_time)) const_idle_time = 5;
                             }
                             catch (Exception ex)
                             {
@@ -767,7 +767,7 @@ namespace NORTALIN.Sensors
             {
                 try
                 {
-                    int.TryParse(ObjectProperties["time_idle"], out const_idle_time);
+                    if (!int.TryParse(ObjectProperties["time_idle"], out const_idle_time)) const_idle_time = 5;
                 }
                 catch (Exception ex)
                 {
