@@ -33,14 +33,14 @@ namespace NORTALIN.Web
         public String from_time
         {
             get { return dt_from.ToString(WebStatic.datePatt); }
-            set { dt_from = Convert.ToDateTime(value); }
+            set { dt_from = string.IsNullOrEmpty(value) ? DateTime.MinValue : Convert.ToDateTime(value); }
         }
 
         [DataMember]
         public String end_time
         {
             get { return dt_end.ToString(WebStatic.datePatt); }
-            set { dt_end = Convert.ToDateTime(value); }
+            set { dt_end = string.IsNullOrEmpty(value) ? DateTime.MinValue : Convert.ToDateTime(value); }
         }
 
         [DataMember]
@@ -112,14 +112,14 @@ namespace NORTALIN.Web
         public String from_time
         {
             get { return dt_from.ToString(WebStatic.datePatt); }
-            set { dt_from = Convert.ToDateTime(value); }
+            set { dt_from = string.IsNullOrEmpty(value) ? DateTime.MinValue : Convert.ToDateTime(value); }
         }
 
         [DataMember]
         public String end_time
         {
             get { return dt_end.ToString(WebStatic.datePatt); }
-            set { dt_end = Convert.ToDateTime(value); }
+            set { dt_end = string.IsNullOrEmpty(value) ? DateTime.MinValue : Convert.ToDateTime(value); }
         }
 
         [DataMember]
@@ -190,7 +190,7 @@ namespace NORTALIN.Web
                     return dt_from.ToString(WebStatic.datePatt);
                 return "";
             }
-            set { dt_from = Convert.ToDateTime(value); }
+            set { dt_from = string.IsNullOrEmpty(value) ? DateTime.MinValue : Convert.ToDateTime(value); }
         }
 
         [DataMember]
@@ -202,7 +202,7 @@ namespace NORTALIN.Web
                     return dt_end.ToString(WebStatic.datePatt);
                 return "";
             }
-            set { dt_end = Convert.ToDateTime(value); }
+            set { dt_end = string.IsNullOrEmpty(value) ? DateTime.MinValue : Convert.ToDateTime(value); }
         }
 
         [DataMember]
@@ -214,7 +214,7 @@ namespace NORTALIN.Web
                     return dt_move_from.ToString(WebStatic.datePatt);
                 return "";
             }
-            set { dt_move_from = Convert.ToDateTime(value); }
+            set { dt_move_from = string.IsNullOrEmpty(value) ? DateTime.MinValue : Convert.ToDateTime(value); }
         }
 
         [DataMember]
@@ -226,7 +226,7 @@ namespace NORTALIN.Web
                     return dt_move_end.ToString(WebStatic.datePatt);
                 return "";
             }
-            set { dt_move_end = Convert.ToDateTime(value); }
+            set { dt_move_end = string.IsNullOrEmpty(value) ? DateTime.MinValue : Convert.ToDateTime(value); }
         }
     }
 
