@@ -65,7 +65,7 @@ namespace NORTALIN.ReportStructure
                     if (speed_limits.Count > 0)
                     {
                         ApiTrack track = (ApiTrack)obj.reports_manager.getReportData(start, stop, "track", "track");
-                        if ((track.coords != null) && (track.coords.Count > 0))
+                        if (track != null && track.coords != null && track.coords.Count > 0)
                         {
                             for(int j = 0; j < speed_limits.Count; j++)
                             {
@@ -102,6 +102,8 @@ namespace NORTALIN.ReportStructure
                                         }
                                     }
                                 }
+                                if (cur != DateTime.MinValue)
+                                    alarms.Add(new shakeAlarm() { name = WebStatic.lang.translate("SpeedAlarmName", sess.Lang), start = cur, stop = track.coords[track.coords.Count - 1].dt, isSpeed = true, limit = speed_limits[j].MaxSpeed, max_val = cur_max });
                             }
                         }
 
@@ -1019,7 +1021,7 @@ namespace NORTALIN.ReportStructure
                     if (speed_limits.Count > 0)
                     {
                         ApiTrack track = (ApiTrack)obj.reports_manager.getReportData(start, stop, "track", "track");
-                        if ((track.coords != null) && (track.coords.Count > 0))
+                        if (track != null && track.coords != null && track.coords.Count > 0)
                         {
                             for (int j = 0; j < speed_limits.Count; j++)
                             {
@@ -1059,6 +1061,12 @@ namespace NORTALIN.ReportStructure
                                             cur_max = 0;
                                         }
                                     }
+                                }
+                                if (cur != DateTime.MinValue)
+                                {
+                                    cnt_alarm_secs += (track.coords[track.coords.Count - 1].dt - cur).TotalSeconds;
+                                    alarms.Add(new shakeAlarm() { name = WebStatic.lang.translate("SpeedAlarmName", sess.Lang), start = cur, stop = track.coords[track.coords.Count - 1].dt, isSpeed = true, limit = speed_limits[j].MaxSpeed, max_val = cur_max });
+                                    shake_pass++;
                                 }
                             }
                         }                        
