@@ -70,6 +70,8 @@ namespace NORTALIN.ReportDesigner
         }
         public static List<DataSource> GetAll(string language)
         {
+            lock (AllDataSourcesByLanguage)
+            {
             if (!AllDataSourcesByLanguage.ContainsKey(language))
             {
                 var allDataSources = new List<DataSource>();
@@ -705,6 +707,7 @@ namespace NORTALIN.ReportDesigner
             }
 
             return AllDataSourcesByLanguage[language];
+            }
         }
         internal void RefillSysName()
         {

@@ -25,6 +25,8 @@ namespace NORTALIN.ReportDesigner
 
         public static List<Fragmentation> GetAll(string language)
         {
+            lock (AllFragmentationsByLanguage)
+            {
             if (!AllFragmentationsByLanguage.ContainsKey(language))
             {
 
@@ -99,6 +101,7 @@ namespace NORTALIN.ReportDesigner
                 AllFragmentationsByLanguage.Add(language, newList);
             }
             return AllFragmentationsByLanguage[language];
+            }
            
         }
         public static Fragmentation GetById(string Id, string language)
