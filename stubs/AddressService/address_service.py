@@ -1,6 +1,6 @@
 #!/usr/bin/env python3
 # Заглушка адресного сервиса FMAddress (AddressService.svc), которого нет в этом коммите. К нему обращается
-# NORTALIN.Base.FMAclient (001_NORTALIN/src/T3Base/FM/FMAclient.cs) по http://fma_ip:fma_http из config.cfg.
+# NORTALIN.Base.FMAclient (001_NORTALIN/src/Base/FMAclient.cs) по http://fma_ip:fma_http из config.cfg.
 # Отвечает простым текстом (UTF-8) по данным файла addresses.txt рядом:
 #   /AddressService.svc/getaddress?x=<долгота>&y=<широта>&lang=<язык> -> адрес ближайшего известного места
 #       не дальше MAX_KM, иначе "Адрес не определен" (FMAclient заменяет его своим переводом AddressNotDefined);
