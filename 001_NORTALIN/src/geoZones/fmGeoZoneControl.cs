@@ -414,11 +414,7 @@ namespace NORTALIN.geoZones
                 second = this;
             }
             if (value.Split(' ')[0].ToLower() == "company")
-            {
-                FMUsers.fmCompanyClass firstCompany = getCompany(company, first.company_id);
-                FMUsers.fmCompanyClass secondCompany = getCompany(company, second.company_id);
-                return string.Compare(firstCompany == null ? null : firstCompany.Name, secondCompany == null ? null : secondCompany.Name);
-            }
+                return string.Compare(getCompany(company, first.company_id)?.Name, getCompany(company, second.company_id)?.Name);
             else
                 throw new System.ArgumentException("Key is not found");
         }
