@@ -2133,11 +2133,6 @@ namespace NORTALIN
             return "ErrorUnknown";
         }
 
-        private void ManualDeleteBadSensors()
-        {
-            ManualDeleteBadSensors("");
-        }
-
         private void ManualDeleteBadSensors(string transId)
         {
             try
