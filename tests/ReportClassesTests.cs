@@ -25,7 +25,7 @@ namespace NORTALIN.Tests
             return s;
         }
 
-        [Fact] // Слип ShakeReport.cs:1091: данные каждого датчика тряски читаются по этому датчику (смены значения — события)
+        [Fact] // Слип ShakeReport2.cs:1091: данные каждого датчика тряски читаются по этому датчику (смены значения — события)
         public void ShakeReport_ReadsEachShakeSensor()
         {
             ObjectsManager om = f.OM(Fleet.Truck2);

@@ -68,7 +68,7 @@ namespace NORTALIN.Tests
             Assert.Null(Fragmentation.GetById("nope", "ru-ru"));
         }
 
-        [Fact] // Слип TableClasses.cs:68/180: ширины RFID-варианта не остаются для следующего отчёта без RFID
+        [Fact] // Слип EventsReport.cs:68/180: ширины RFID-варианта не остаются для следующего отчёта без RFID
         public void EventsReport_RfidWidthsDoNotLeak()
         {
             var sess = ReportDb.Session();
