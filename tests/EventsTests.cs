@@ -73,8 +73,12 @@ namespace NORTALIN.Tests
             Assert.Equal(2, a.getAlarms(worker, new List<ulong> { 1 }, t0, t0.AddHours(1), out string err).Count);
             Assert.Single(a.getTrackAlarms(worker, 1, t0.AddMinutes(3.5), t0.AddHours(1), out err));
             Assert.True(es.isCurrentOpened(worker));
+            // открытая тревога по объекту с тем же номером события остаётся открытой
+            worker.Execute("INSERT INTO f_alarms (atime,ztime,event_id,atype,sens_event_id,o_id,s_id,s_val,g_time,need_window,need_sound) VALUES " +
+                "('2024-05-01 08:05:00',NULL," + ev.Event_id + ",3," + es.Uid + ",1,99,1,'2024-05-01 08:05:00',0,'')");
             es.commitEvent(worker, 1);
             Assert.True(es.isWasClosed(worker));
+            Assert.Equal(1, worker.SelectCount("f_alarms", "uid", "s_id=99 and ztime is null"));
             fmAlarm.deleteAlarmsBySensor(worker, 7);
             Assert.Equal(0, worker.SelectCount("f_alarms", "uid", "s_id=7"));
         }
