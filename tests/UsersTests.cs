@@ -263,6 +263,8 @@ namespace NORTALIN.Tests
             Assert.Equal(fmPermisType.Custom, p.GetPermissType(w));
             Assert.True(p.IsVisibleObject(w, 9));
             Assert.False(p.IsVisibleObject(w, 8));
+            p.UpdateVisibleObjects(w, new List<ulong> { 8 }); // и в памяти сессии
+            Assert.True(p.IsVisibleObject(w, 8));
             var utc = new DateTime(2024, 7, 1, 12, 0, 0);
             Assert.Equal(utc.AddHours(3), p.GetLocalTime(utc));
             Assert.Equal(utc, p.GetUTCTime(utc.AddHours(3)));
