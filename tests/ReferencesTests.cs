@@ -72,6 +72,12 @@ namespace NORTALIN.Tests
             obj.SetWorkReport();
             Assert.Equal(d.Uid, fmDriver.getDriverOnDate(worker, obj, when.AddHours(1), when.AddHours(2), out string rfid).Uid);
             Assert.Null(fmDriver.getDriverOnDate(worker, obj, when.AddHours(-2), when.AddHours(-1), out rfid));
+            // текст поиска с « and » — значение параметра запроса, а не условие
+            fmDriver sons = new fmDriver { Name = "Smith and Sons", Company_id = 1, RFID = "5150" };
+            Assert.StartsWith("Ok - id:", sons.Create(0, "ru-ru"));
+            Assert.StartsWith("Ok - id:", new fmDriverObj(sons.Uid, 1, when.AddDays(1)).Create());
+            Assert.Single(fmDriverObj.LoadFilteredByCompanyId(worker, 1, DateTime.MinValue, DateTime.MinValue, "", "h and S"));
+            Assert.Single(WebStatic.getDriversList(worker, 1, "h and S", "15"));
         }
 
         [Fact] // Задача 5: расписание и смены объекта (spans "from,duration,дни"), дни-исключения, fmEvent.isWorkedTime
@@ -112,7 +118,7 @@ namespace NORTALIN.Tests
             DateTime t0 = new DateTime(2024, 5, 1, 8, 0, 0);
             // задания пишут веб-страницы, которых нет в этом коммите: строка f_tasks вставляется здесь
             ulong task = worker.InsertAndLastId("f_tasks", new System.Collections.Generic.List<string> { "name", "company_id", "object_id", "date_start", "date_finish", "deviation", "downtime", "downtime_in_task", "date_relative", "control_departure", "view_events", "downtime_value", "points_in_series" },
-                new System.Collections.Generic.List<string> { "Рейс", "1", "1", worker.GetDateTime(t0.AddHours(-1)), worker.GetDateTime(t0.AddHours(2)), "0", "0", "0", "0", "0", "0", "0", "1" });
+                new System.Collections.Generic.List<string> { "Рейс A and B", "1", "1", worker.GetDateTime(t0.AddHours(-1)), worker.GetDateTime(t0.AddHours(2)), "0", "0", "0", "0", "0", "0", "0", "1" });
             Assert.StartsWith("Ok - id:", new fmTaskPoint(task, a.geo_id, t0.AddHours(-1), t0.AddHours(1), 0).Create());
             Assert.StartsWith("Ok - id:", new fmTaskPoint(task, b.geo_id, t0.AddHours(1), t0.AddHours(2), 1).Create());
 
@@ -122,6 +128,7 @@ namespace NORTALIN.Tests
             Assert.Equal(t0.AddMinutes(1), v.realBegin);
             Assert.Single(v.alarms);
             Assert.Equal(WebStatic.lang.translate("NoVisited", "ru-ru") + ": B", v.alarms[0].text);
+            Assert.Single(WebStatic.getTasksListByObj(worker, 0, 1, null, "A and B", t0.AddHours(-2), t0)); // поиск по имени с « and »
         }
 
         [Fact] // Задача 5: сервер ретрансляции с объектами (свой объект и внешний id_), идентификатор Wialon из свойств, замена списка, удаление

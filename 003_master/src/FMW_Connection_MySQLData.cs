@@ -172,6 +172,7 @@ namespace NORTALIN
             try
             {
                 Cmd.CommandText = query.query;
+                foreach (var p in query.parameters) Cmd.Parameters.AddWithValue(p.Key, p.Value);
                 SetCmdTimeout(query);
 
                 using (var adap = new MySqlDataAdapter(Cmd))
@@ -197,6 +198,7 @@ namespace NORTALIN
             }
             finally
             {
+                Cmd?.Parameters.Clear();
                 CurrentRequest = null;
                 if (_err != null)
                     throw new Exception($"fmExecuteToDataTable({query}). DB: {shard_config.shard_name}", _err);

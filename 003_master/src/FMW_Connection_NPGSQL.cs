@@ -222,6 +222,7 @@ namespace NORTALIN
             try
             {
                 Cmd.CommandText = query.query;
+                foreach (var p in query.parameters) Cmd.Parameters.AddWithValue(p.Key, p.Value);
 
                 SetCmdTimeout(query);
 
@@ -260,6 +261,7 @@ namespace NORTALIN
             }
             finally
             {
+                Cmd?.Parameters.Clear();
                 CurrentRequest = null;
                 if (ex_result != null)
                     throw new Exception("fmExecuteToDataTable(" + query + "). DB: " + shard_config.shard_name, ex_result);

@@ -19,7 +19,7 @@ namespace NORTALIN
             else
                 return "utc_timestamp()";
         }
-        internal FMW_query getRequestSelect(object table, List<string> field, List<fmFunctionDB> fieldAgr, string where, object groupBy, string having, string orderBy, bool asc, int limit, bool distinct)
+        internal FMW_query getRequestSelect(object table, List<string> field, List<fmFunctionDB> fieldAgr, string where, object groupBy, string having, string orderBy, bool asc, int limit, bool distinct, Dictionary<string, string> parameters = null)
         {
             try
             {
@@ -32,6 +32,7 @@ namespace NORTALIN
 
                 FMW_query fmwq = new FMW_query();
                 fmwq.query_type = FMW_query_type.SELECT;
+                if (parameters != null) foreach (var p in parameters) fmwq.parameters.Add(p.Key, fmCorrectMes(p.Value));
                 StringBuilder final = new StringBuilder("SELECT ");
                 if (distinct) final.Append("DISTINCT ");
                 List<string> temp_tables;
@@ -857,6 +858,8 @@ namespace NORTALIN
                 val = "''";
             if (val == null)
                 val = "null";
+            if (fmwq.parameters.ContainsKey(val)) //имя параметра запроса
+                return val;
             if (val.ToLower() == "null" || val == "*" || val == "''" || val.ToLower() == "utc_timestamp()" || val.ToLower() == "now() at time zone 'utc'")
                 return val;            
             else if (val.Contains("."))

@@ -14,6 +14,7 @@ namespace NORTALIN
         internal FMW_query_type query_type = FMW_query_type.SELECT; //тип запроса select/insert и тд
         internal FMW_query_dest query_destination = FMW_query_dest.DB;
         internal List<string> tables = new List<string>(); //таблицы, участвующие в запросе
+        internal Dictionary<string, string> parameters = new Dictionary<string, string>(); //параметры запроса (@имя - значение)
         internal fmDBMSenum DBtype = fmDBMSenum.none;
 
         /// <summary>

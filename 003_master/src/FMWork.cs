@@ -2939,6 +2939,21 @@ namespace NORTALIN
             }
         }
 
+        public DataTable SelectTable(List<string> table, List<string> field, string where, Dictionary<string, string> parameters, string orderBy, bool asc, string transId = "")
+        {
+            try
+            {
+                FMW_query fmwq = Query_Parser.getRequestSelect(table, field, null, where, null, null, orderBy, asc, 0, false, parameters);
+                fmwq.tranzID = transId;
+                return fmExecuteToDataTable(fmwq);
+            }
+            catch (Exception e)
+            {
+                fmExceptionMessage(string.Format("SelectTable({0},{1},{2},{3},{4})", table.Count, where, parameters.Count, orderBy, asc.ToString()), e);
+                return null;
+            }
+        }
+
         public DataTable SelectTable(List<string> table, List<string> field, string where, string orderBy, bool asc, int limit, bool distinct, string transId = "")
         {
             try

@@ -379,6 +379,7 @@ namespace NORTALIN.Reference
             var allFields = new List<string>() { "f_driver_obj AS a", "f_drivers AS d", "f_objects AS o" };
             var allFields2 = new List<string>() { "a.*", "d.name as driver_name", "o.object_name" };
             System.Text.StringBuilder sb = new System.Text.StringBuilder();
+            var parameters = new Dictionary<string, string>();
             sb.Append("d.company_id=");
             sb.Append(companyId);
             sb.Append(" AND d.driver_id=a.driver_id AND o.object_id=a.object_id");
@@ -394,15 +395,15 @@ namespace NORTALIN.Reference
             }
             if (!string.IsNullOrEmpty(objectName))
             {
-                sb.Append(" AND o.object_name like ");
-                sb.Append(likePattern(objectName));
+                sb.Append(" AND o.object_name like @objectName");
+                parameters.Add("@objectName", likePattern(objectName));
             }
             if (!string.IsNullOrEmpty(driverName))
             {
-                sb.Append(" AND d.name like ");
-                sb.Append(likePattern(driverName));
+                sb.Append(" AND d.name like @driverName");
+                parameters.Add("@driverName", likePattern(driverName));
             }
-            DataTable tbl = worker.SelectTable(allFields, allFields2, sb.ToString(), false, "");
+            DataTable tbl = worker.SelectTable(allFields, allFields2, sb.ToString(), parameters, null, true);
             if (tbl == null || tbl.Rows.Count < 1)
             {
                 return new List<fmDriverObj>(); // Build empty list

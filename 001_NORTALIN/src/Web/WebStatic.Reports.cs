@@ -308,7 +308,7 @@ namespace NORTALIN.Web
             try
             {
                 List<fmDriver> li = new List<fmDriver>();
-                DataTable dt = worker.SelectTable("f_drivers", "company_id=" + current_company + " and rfid LIKE %" + rfid + "% and name LIKE %"+name+"%", "name", true, false, "");
+                DataTable dt = worker.SelectTable(new List<string> { "f_drivers" }, null, "company_id=" + current_company + " and rfid LIKE @rfid and name LIKE @name", new Dictionary<string, string> { { "@rfid", "%" + rfid + "%" }, { "@name", "%" + name + "%" } }, "name", true);
                 if (dt != null)
                 {
                     for (int i = 0; i < dt.Rows.Count; i++)
@@ -597,7 +597,7 @@ namespace NORTALIN.Web
         public static List<fmTask> getTasksListByObj(FMWork worker, ulong user_id, ulong current_company, List<ulong> objects, string name, DateTime dateStart, DateTime dateFinish)
         {
             string where = "company_id=" + current_company;
-            DataTable dt = worker.SelectTable("f_tasks", where + " and date_start>=" + worker.GetDateTime(dateStart) + " and date_start<" + worker.GetDateTime(dateFinish) + " and name LIKE %" + name +"%", "date_start", true, false, "");
+            DataTable dt = worker.SelectTable(new List<string> { "f_tasks" }, null, where + " and date_start>=" + worker.GetDateTime(dateStart) + " and date_start<" + worker.GetDateTime(dateFinish) + " and name LIKE @name", new Dictionary<string, string> { { "@name", "%" + name + "%" } }, "date_start", true);
             if (objects != null && objects.Count > 0)
             {
                 List<DataRow> drs = new List<DataRow>();
