@@ -64,11 +64,10 @@ namespace NORTALIN.Reference
         {
             try
             {
-                int trans = 0;
                 Uid = fmReferenceBase.worker.InsertAndLastId(tableName,
                     new List<string>() { "rfid","object_id", "date" },
                     new List<string>() { RFID.ToString(),Object_id.ToString(), fmReferenceBase.worker.GetDateTime(Date)}, "");
-                if (trans == -1)
+                if (Uid == 0)
                     return fmReferenceBase.worker.Error;
 
                 return "Ok - id:" + Uid;

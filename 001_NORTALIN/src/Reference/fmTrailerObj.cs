@@ -83,11 +83,10 @@ namespace NORTALIN.Reference
         {
             try
             {
-                int ret = 0;
                 Uid = fmReferenceBase.worker.InsertAndLastId("f_trailers_obj",
                     new List<string> { "trailer_id", "object_id", "date" },
                     new List<string> { Trailer_id.ToString(), Object_id.ToString(), fmReferenceBase.worker.GetDateTime(Date) }, transId);
-                if (ret == -1) return fmReferenceBase.worker.Error;
+                if (Uid == 0) return fmReferenceBase.worker.Error;
 
                 return "Ok - id:" + Uid;
             }
