@@ -56,6 +56,22 @@ namespace NORTALIN.Tests
             Assert.Equal(Fleet.Truck1Packets, ((ChartView)v.exportList[1]).children[0].values[0].vals.Count);
         }
     
+        [Fact] // Задача: итоговая строка конструктора по стоянкам и движениям — минимум и среднее строк (min_temp, avg_temp), а не начальный 0
+        public void GenerateReport_TotalRowMinAndAverage()
+        {
+            string json = @"{'component':'report','id':'d-2','name':'Температура','orientation':'portrait','children':[
+              {'component':'table','id':'t1','name':'T','fragmentation':'1','children':[
+                {'component':'row','id':'r1','name':'R','fragmentation':'4','countTotal':true,'children':[
+                  {'component':'column','id':'c1','name':'Мин','dataSource':{'id':'54'}},
+                  {'component':'column','id':'c2','name':'Сред','dataSource':{'id':'56'}}]}]}]}".Replace('\'', '"');
+            ReportModel.CreateUpdateReport(Newtonsoft.Json.Linq.JObject.Parse(json), Fleet.CompanyId, f.W);
+            Report rep = ReportModel.GetReportByGuid("d-2", Fleet.CompanyId, f.W);
+            ReportView v = rep.GenerateReport(f.W, new ReportSettings { from = Fleet.Day.AddHours(10.5), to = Fleet.Day.AddHours(11.5), objUids = new List<ulong> { Fleet.Van4 } }, f.Sess);
+            ReportModel.DeleteReportByGuid("d-2", Fleet.CompanyId, f.W);
+            RowView total = (RowView)((TableView)v.exportList[0]).children.Last(); // по строкам: стоянка 1 | 4.375, движение 7 | 7, стоянка 7 | 7
+            Assert.Equal(new[] { 1.0, 6.125 }, total.children.Select(c => ((ColumnView)c).doubleValue));
+        }
+
         [Fact] // Задача: QuickReport.FillReportData — движения, стоянки, заправки и сливы с итогами
         public void QuickReport_FillReportData()
         {

@@ -2277,13 +2277,16 @@ namespace NORTALIN.ReportDesigner
             return valStr;
         }
 
-        public double CountTotal(double total, double rowValue)
+        public double CountTotal(double total, double rowValue, int count)
         {
             double val = total;
             switch (typeForTotal)
             {
                 case TotalValueType.Summ:
                     val += rowValue;
+                    break;
+                case TotalValueType.Average:
+                    val += (rowValue - total) / count;
                     break;
                 case TotalValueType.First:
                     if (total == 0)
@@ -2293,10 +2296,10 @@ namespace NORTALIN.ReportDesigner
                     val = rowValue;
                     break;
                 case TotalValueType.Max:
-                    val = Math.Max(val, rowValue);
+                    val = count == 1 ? rowValue : Math.Max(val, rowValue);
                     break;
                 case TotalValueType.Min:
-                    val = Math.Min(val, rowValue);
+                    val = count == 1 ? rowValue : Math.Min(val, rowValue);
                     break;
             }
             return val;

@@ -109,11 +109,12 @@ namespace NORTALIN.ReportDesigner
                 }
                 //итог по колонке из уже посчитанных строк
                 double total = 0;
+                int count = 0;
                 foreach (RowView row in rowListForTotal)
                 {
                     ColumnView rowColumn = i < row.children.Count ? row.children[i] as ColumnView : null;
                     if (rowColumn != null)
-                        total = column.dataSourse.CountTotal(total, rowColumn.doubleValue);
+                        total = column.dataSourse.CountTotal(total, rowColumn.doubleValue, ++count);
                 }
                 column.doubleValue = total;
                 column.value = string.IsNullOrEmpty(column.dataSourse.type) ? "" : column.dataSourse.GetFormattedValue(total, helpers[0].sess);
