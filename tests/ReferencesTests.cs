@@ -211,6 +211,7 @@ namespace NORTALIN.Tests
             Assert.Equal(later.Uid, onDate[0].Uid);
             Assert.Equal(day.AddHours(6), fmRFIDToObj.LoadByPeriodInCompany(worker, day.AddHours(8), 1)[0].Date);
             Assert.Empty(fmRFIDToObj.LoadByPeriodInCompany(worker, day.AddHours(10), 2));
+            Assert.Equal(later.Uid, fmRFIDToObj.LoadByDriverRFIDAndPeriod(worker, "900", day.AddHours(10)).Uid); // последняя привязка карты на дату
         }
 
         [Fact] // Задача 5: техобслуживание объекта — запись, загрузка с именем объекта, изменение, удаление по объекту

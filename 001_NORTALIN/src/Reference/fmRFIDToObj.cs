@@ -187,11 +187,11 @@ namespace NORTALIN.Reference
         {
             try
             {
-                DataRow row = fmReferenceBase.worker.SelectRow
+                DataTable dt = fmReferenceBase.worker.SelectTable
                     (new List<string>() { tableName + " as tro", "f_objects as o" }
                     , new List<string>() { "tro.*", "object_name" }, 
-                    $"o.object_id=tro.object_id and tro.date<={worker.GetDateTime(endPeriod)} and tro.rfid={rfid}", "");
-                return Parse(row);
+                    $"o.object_id=tro.object_id and tro.date<={worker.GetDateTime(endPeriod)} and tro.rfid={rfid}", "date", false, false);
+                return Parse(dt != null && dt.Rows.Count > 0 ? dt.Rows[0] : null);
             }
             catch (Exception ex)
             {
