@@ -56,20 +56,34 @@ namespace NORTALIN.Tests
             Assert.Equal(Fleet.Truck1Packets, ((ChartView)v.exportList[1]).children[0].values[0].vals.Count);
         }
     
-        [Fact] // Задача: итоговая строка конструктора по стоянкам и движениям — минимум и среднее строк (min_temp, avg_temp), а не начальный 0
-        public void GenerateReport_TotalRowMinAndAverage()
+        List<RowView> Rows(string rowFragmentation, DateTime from, DateTime to, List<ulong> objUids, params string[] dataSourceIds)
         {
-            string json = @"{'component':'report','id':'d-2','name':'Температура','orientation':'portrait','children':[
+            string json = (@"{'component':'report','id':'d-2','name':'Строки','orientation':'portrait','children':[
               {'component':'table','id':'t1','name':'T','fragmentation':'1','children':[
-                {'component':'row','id':'r1','name':'R','fragmentation':'4','countTotal':true,'children':[
-                  {'component':'column','id':'c1','name':'Мин','dataSource':{'id':'54'}},
-                  {'component':'column','id':'c2','name':'Сред','dataSource':{'id':'56'}}]}]}]}".Replace('\'', '"');
+                {'component':'row','id':'r1','name':'R','fragmentation':'" + rowFragmentation + "','countTotal':true,'children':[" +
+                string.Join(",", dataSourceIds.Select(id => "{'component':'column','id':'c" + id + "','name':'C','dataSource':{'id':'" + id + "'}}")) + "]}]}]}").Replace('\'', '"');
             ReportModel.CreateUpdateReport(Newtonsoft.Json.Linq.JObject.Parse(json), Fleet.CompanyId, f.W);
-            Report rep = ReportModel.GetReportByGuid("d-2", Fleet.CompanyId, f.W);
-            ReportView v = rep.GenerateReport(f.W, new ReportSettings { from = Fleet.Day.AddHours(10.5), to = Fleet.Day.AddHours(11.5), objUids = new List<ulong> { Fleet.Van4 } }, f.Sess);
+            ReportView v = ReportModel.GetReportByGuid("d-2", Fleet.CompanyId, f.W).GenerateReport(f.W, new ReportSettings { from = from, to = to, objUids = objUids }, f.Sess);
             ReportModel.DeleteReportByGuid("d-2", Fleet.CompanyId, f.W);
-            RowView total = (RowView)((TableView)v.exportList[0]).children.Last(); // по строкам: стоянка 1 | 4.375, движение 7 | 7, стоянка 7 | 7
-            Assert.Equal(new[] { 1.0, 6.125 }, total.children.Select(c => ((ColumnView)c).doubleValue));
+            return ((TableView)v.exportList[0]).children.Cast<RowView>().ToList();
+        }
+        static List<double> Values(RowView row) => row.children.Select(c => ((ColumnView)c).doubleValue).ToList();
+
+        [Fact] // Задача: итоговая строка конструктора — минимум и среднее строк (min_temp, avg_temp), а не начальный 0; средний расход на моточас — среднее строк, а не сумма
+        public void GenerateReport_TotalRow()
+        {
+            RowView total = Rows("4", Fleet.Day.AddHours(10.5), Fleet.Day.AddHours(11.5), new List<ulong> { Fleet.Van4 }, "54", "56").Last(); // стоянка 1 | 4.375, движение 7 | 7, стоянка 7 | 7
+            Assert.Equal(new[] { 1.0, 6.125 }, Values(total));
+            List<RowView> actions = Rows("4", f.From, f.To, new List<ulong> { Fleet.Truck1 }, "29");
+            Assert.Equal(actions.Take(actions.Count - 1).Average(r => Values(r)[0]), Values(actions.Last())[0], 6);
+        }
+
+        [Fact] // Слипы колонок конструктора: расстояние от предыдущей стоянки без колонки пробега; длительность суток и адрес начала в отчёте по двум объектам
+        public void GenerateReport_DistFromPreviousDurationAddress()
+        {
+            Assert.Equal(new[] { 0, 26.912, 26.912, 54.752 }, Rows("5", f.From, f.To, new List<ulong> { Fleet.Truck1 }, "34").Take(4).Select(r => Values(r)[0]));
+            Assert.Equal(86399, Values(Rows("2", f.From, f.To, new List<ulong> { Fleet.Truck1, Fleet.Car3 }, "3")[0])[0]);
+            Assert.Equal("Москва, Красная площадь", ((ColumnView)Rows("6", f.From, f.To, new List<ulong> { Fleet.Truck1, Fleet.Car3 }, "15")[0].children[0]).value);
         }
 
         [Fact] // Задача: QuickReport.FillReportData — движения, стоянки, заправки и сливы с итогами

@@ -336,7 +336,7 @@ namespace NORTALIN.ReportDesigner
                     type = "number",
                     sysName = "avg_all_moto_fuel",
                     GroupsIds = new HashSet<string>() { "3" },
-                    typeForTotal = TotalValueType.Summ
+                    typeForTotal = TotalValueType.Average
 
                 });
                 allDataSources.Add(new DataSource()
@@ -728,6 +728,7 @@ namespace NORTALIN.ReportDesigner
             {
                 case "dist":
                 case "max_speed":
+                case "dist_from_prev_period":
                     helper.GetTrack();
                     break;
                 case "avg_speed":
@@ -780,6 +781,10 @@ namespace NORTALIN.ReportDesigner
                     helper.GetFuelData(this);
                     helper.GetIgnPeriods();
                     break;
+                case "fuel_1ha":
+                    helper.GetFuelData(this);
+                    helper.CountAgrozonesPeriods();
+                    break;
                 case "fuel_distrib":
                 case "distrib_start_fuel_level":
                 case "distrib_stop_fuel_level":
@@ -826,7 +831,6 @@ namespace NORTALIN.ReportDesigner
                 case "agrozone_worked_square_percent":
                 case "agrozone_worked_distance":
                 case "agrozone_worked_cost":
-                case "fuel_1ha":
                 case "agrozone_worked_square_overlayed":
                     helper.CountAgrozonesPeriods();
                     break;
@@ -1192,8 +1196,7 @@ namespace NORTALIN.ReportDesigner
                     case "obj_type":
                         return obj.getObjectProperty("obj_type");
                     case "duration":
-                        foreach (var p in periods)
-                            val += (p.stop - p.start).TotalSeconds;
+                        val = periods.Sum(p => (p.stop - p.start).TotalSeconds);
                         break;
                     case "start_period":
                         val = (periods.Min(x => x.start) - System.DateTime.MinValue).TotalSeconds;
@@ -1251,7 +1254,7 @@ namespace NORTALIN.ReportDesigner
                         }
                         break;
                     case "start_address":
-                        if (helpers.Count > 1)
+                        if (dataFilter.obj == null && dataFilter.objectsId.Count != 1 && helpers.Count > 1)
                             return "";
                         if (helper.gpsSens == null)
                             return "";
@@ -1260,7 +1263,7 @@ namespace NORTALIN.ReportDesigner
                             return helper.fma.getAddress(gpsInf.lat, gpsInf.lon);
                         return "";
                     case "stop_address":
-                        if (helpers.Count > 1)
+                        if (dataFilter.obj == null && dataFilter.objectsId.Count != 1 && helpers.Count > 1)
                             return "";
                         if (helper.gpsSens == null)
                             return "";
