@@ -215,6 +215,7 @@ namespace NORTALIN.Tests
             ulong uid = UsersFixture.Id(um.CreateUser(f.AdminId, new fmUsersClass(f.UserGroupId, "job2a", "pw", "", "", 0, new DateTime(), 0, "")));
             Assert.Equal("Ok:" + uid, WebStatic.checkUser(w, "job2a", "pw", "en-us")); //пароль UsersManager принимает вход WebStatic
             Assert.Equal("Ok - id:" + uid, um.DeleteUser(f.AdminId, um.getUser(uid)));
+            Assert.Contains(um.getUsersList(f.CompAdminId, true), u => u.Uid == uid); // удалённый — в списке удалённых своей компании
             var list = new List<fmPermissionsClass>();
             ulong pid = UsersFixture.Id(um.CreatePermiss(f.AdminId, new fmPermissionsClass("Job2aUM", "", fmPermisType.Custom, cid), list));
             ulong gid = UsersFixture.Id(um.CreateUsersGroup(f.AdminId, new fmGroupsUsersClass(cid, "Job2aUM", "", pid)));

@@ -1374,6 +1374,9 @@ namespace NORTALIN {
                 }
 
                 if (res_del > 0) {
+                    // обновление в этой библиотеке (группа deleted_users, компания в описании)
+                    users.Remove(getUser(user.Uid));
+                    users.Add(fmUsersClass.Load(worker, user.Uid));
                     worker.Add("Удаление пользователя", "Пользователь удален", 
                         string.Format("user_id: {0}, Имя: {1}, Описание: {2}, users_group_id: {3}, Заблокирован: {4}", user.Uid, user.Name, user.Description, user.IdUsersGroup, user.Ban));
                     BaseManager.UserActionLog(worker, id_user, 12, "", string.Format("user_id: {0}, Имя: {1}, Описание: {2}, users_group_id: {3}, Заблокирован: {4}", user.Uid, user.Name, user.Description, user.IdUsersGroup, user.Ban), "");
