@@ -144,7 +144,7 @@ namespace NORTALIN.Tests
             Assert.NotNull(WebStatic.SessionCheck(w, sid, "moi_alarm"));
             Assert.True(Convert.ToDateTime(w.SelectField("f_sessions", "moi_request", "session_id=" + sid)) > DateTime.UtcNow.AddHours(-1));
             Assert.True(Convert.ToDateTime(w.SelectField("f_sessions", "alarms_request", "session_id=" + sid)) > DateTime.UtcNow.AddHours(-1));
-            Assert.NotNull(WebStatic.SessionCheck(w, sid, (ulong)1));
+            Assert.Equal(1UL, WebStatic.SessionCheck(w, sid, (ulong)1).Current_company); // сессия этого запроса — уже в новой компании
             Assert.Equal("1", w.SelectField("f_sessions", "current_company", "session_id=" + sid));
             Assert.Equal(3, w.DeltaTimeZone);
             w.UpdateWhere("f_sessions", "time_request", w.GetDateTime(DateTime.UtcNow.AddMinutes(-31)), "session_id=" + sid);

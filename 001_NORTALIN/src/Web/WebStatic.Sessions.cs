@@ -537,6 +537,7 @@ namespace NORTALIN.Web
                 {
                     fields.Add("current_company");
                     values.Add(current_company.ToString());
+                    ses.Current_company = current_company;
                 }
                 worker.UpdateWhere("f_sessions", fields, values, "session_id=" + session_id);
                 return ses;
